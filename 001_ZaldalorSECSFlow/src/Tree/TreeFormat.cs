@@ -1,0 +1,99 @@
+using System.Windows.Forms;
+using Dalravik.SECSFlow.Core.Object;
+using Zaldalor.SECSFlow.Util;
+
+
+namespace Zaldalor.SECSFlow.Tree {
+  public class TreeFormat : TreeNode {
+
+    #region Properties -------------------------------------------------
+
+    public IFormat SxFormat { get; set; }
+
+    #endregion
+
+    #region Constructor ------------------------------------------------
+
+    public TreeFormat(IFormat format) {
+      SxFormat = format;
+      Refresh();
+    }
+
+    #endregion
+
+    #region Methods ----------------------------------------------------
+
+    public void Refresh() {
+      Format fmt = SxFormat as Format;
+      Text = fmt.TreeString().Trim();
+      ToolTipText = (SxFormat.HasName) ? SxFormat.Name : "-";
+    }
+
+    public TreeFormat AddChild() {
+      TreeFormat child = new TreeFormat(new AsciiFormat());
+      return AddChild(child);
+    }
+
+    /// <summary>
+    /// Each added child marks this group fixed-length and raises its Length by one, so a two-item
+    /// list becomes three.
+    /// </summary>
+    public TreeFormat AddChild(TreeFormat child) {
+      SxFormat.IsFixedLength = true;
+      SxFormat.Length++;
+      ((IFormatGroup)SxFormat).Add(child.SxFormat);
+      // Children share this node's context menu.
+      child.ContextMenuStrip = ContextMenuStrip;
+      Nodes.Add(child);
+      Refresh();
+      return child;
+    }
+
+    public TreeFormat Copy() {
+      TreeFormat treeFormat = new TreeFormat(SxFormat.Clone(SxFormat.Message));
+      treeFormat.ContextMenuStrip = ContextMenuStrip;
+      // Only the first model child, if any, gets a tree node in the copy.
+      if (((IFormatGroup)SxFormat).Children.Count > 0) {
+        TreeFormat treeChild = new TreeFormat(((IFormatGroup)SxFormat).Children[0]);
+        treeChild.ContextMenuStrip = ContextMenuStrip;
+        treeFormat.Nodes.Add(treeChild);
+      }
+      return treeFormat;
+    }
+
+    public void Insert(int idx, TreeFormat child) {
+      // Only list formats take children; other formats are left unchanged.
+      if (!SxFormat.IsListFormat) return;
+      SxFormat.Length++;
+      SxFormat.IsFixedLength = true;
+      SxFormat.Insert(idx, child.SxFormat);
+      child.ContextMenuStrip = ContextMenuStrip;
+      this.Nodes.Insert(idx, child);
+      Refresh();
+    }
+
+    public void Duplicate() {
+      // Position just after this node among its siblings.
+      int idx = Parent.Nodes.IndexOf(this) + 1;
+      TreeFormat treeFormat = this.Copy();
+      treeFormat.ContextMenuStrip = ContextMenuStrip;
+      IFormat parentSx = (IFormat)SxFormat.Parent;
+      // A format with no parent group is not duplicated.
+      if (parentSx == null) return;
+      parentSx.IsFixedLength = true;
+      if (parentSx != null) parentSx.Length++;
+      // Appends when this node is the last sibling, otherwise inserts right after it.
+      if (idx == ((IFormatGroup)parentSx).Children.Count) {
+        Parent.Nodes.Add(treeFormat);
+        ((IFormatGroup)parentSx).Children.Add(treeFormat.SxFormat);
+        treeFormat.SxFormat.Parent = (IFormatGroup)parentSx;
+      } else {
+        Parent.Nodes.Insert(idx, treeFormat);
+        parentSx.Insert(idx, treeFormat.SxFormat);
+      }
+      treeFormat.SxFormat.Parent = SxFormat.Parent;
+      (Parent as TreeFormat).Refresh();
+    }
+    #endregion
+  }
+}

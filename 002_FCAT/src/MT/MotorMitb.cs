@@ -1,0 +1,30 @@
+using Dalravik.LINQ;
+using Dalravik.PLC.CAT;
+using System;
+
+namespace FCAT.MT
+{
+    public class MotorMitb : Motor
+    {
+        static string[]
+            optRxpdoIds = OptName.RxPDOsMitb.option("6040,607A,6081,6083,6084,60FF,6060").ToUpper().split(","),
+            optTxpdoIds = OptName.TxPDOsMitb.option("6041,6064,606C,6077,603F").ToUpper().split(",");
+
+        public override string NetDetail => "{0}#{1}".format(optRxpdoIds.join(","), optTxpdoIds.join(","));
+
+        public override void RxPDO() => MapRxPDO(optRxpdoIds, 10);
+
+        public override void TxPDO() => MapTxPDO(optTxpdoIds, 10);
+
+        /// <summary>
+        /// Both branches pass ParamType.NONE to the base class; the requested type is ignored.
+        /// </summary>
+        public override void ParamROM(ParamAction action, ParamType type) {
+            if (action==ParamAction.STORE) {
+                base.ParamROM(action,ParamType.NONE);
+            } else {
+                base.ParamROM(action,ParamType.NONE);
+            }
+        }
+    }
+}

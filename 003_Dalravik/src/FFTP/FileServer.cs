@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+using Dalravik.Concurrent;
+using Dalravik.FileSystem;
+using Dalravik.LINQ;
+using Dalravik.TCP;
+using Dalravik.Utils;
+
+using static Dalravik.FileSystem.FileUtils;
+
+namespace Dalravik.FFTP
+{
+	/// <summary>
+	/// FFTP Dedicated server
+	/// </summary>
+	public class FileServer : FF
+	{
+		private static readonly Logging.Logger logger = Logging.Logger.GetLogger();
+
+		public void Open()
+		{
+			LinqConcurrent.thread(false, () =>
+			{
+				try
+				{
+					TcpListener serv = new TcpListener(IPAddress.Any, Port);
+					serv.Start();
+					logger.I("TCP LISTENING {0}", Port);
+
+					while (true)
+					{
+						try {
+							TcpClient so = serv.AcceptTcpClient();
+							logger.I("TCP ACCEPTED {0} < {1}", Port, so.Client.RemoteEndPoint);
+							Tcp4 h = new Tcp4
+							{
+								MaxBufSize = ByteUnit.Mega.intOf(100)
+							};
+							h.Comm.T6 = Timeout;
+							h.DefSckOpt(so);
+							ThreadUtils.InvokePool<Tcp4>(PoolWhatAction, h);
+						}
+						catch (SocketException e)
+						{
+							logger.E(e.Message);
+							LinqConcurrent.wait(1000);
+						}
+						catch (Exception e)
+						{
+							logger.E(e);
+						}
+					} // while
+				}
+				catch (Exception e)
+				{
+					logger.E(e);
+				}
+			});
+		}
+
+		private void PoolWhatAction(Tcp4 h)
+		{
+			try
+			{
+				while (true)
+				{
+					int actionCode = h.Read(4).ReadBeInt();
+					switch (actionCode)
+					{
+						case 1: ClientDwReq(h); break;
+						case 2: ClientUpReq(h); break;
+						default:
+							logger.W("FileServer unk action code [{0}]", actionCode);
+							break;
+					}
+				} // while
+			}
+			catch (SocketException)
+			{
+				h.Close();
+			}
+			catch (IOException)
+			{
+				h.Close();
+			}
+			catch (Exception e)
+			{
+				logger.E(e);
+			}
+			finally { }
+		}
+
+		/// <summary>
+		/// client XXXXYZZZZ...
+		/// X - command code
+		/// Y - path length
+		/// Z - path ascii
+		/// </summary>
+		private void ClientUpReq(Tcp4 h)
+		{
+			long t1 = SwUtils.T;
+
+			int pathlen = h.Read(4).ReadBeInt();
+			string path = h.Read(pathlen).ReadAscii(pathlen, PathEncoding);
+
+			if (File.Exists(path) &&
+				!File.GetAttributes(path).HasFlag(FileAttributes.Directory))
+				if (!DeleteFileIfExist(path))
+					path += "_FFS_DelFail" + LinqFw.make(UUID.Hyphenless);
+			FileUtils.CreateFolder(path);
+
+			int filesize = h.ReadInt(4);
+
+			using (var fsw = File.OpenWrite(path))
+			{
+				while (fsw.Length < filesize)
+				{
+					int r = h.Read(4).ReadBeInt();
+					byte[] bs = h.Read(r).ToBytes;
+					fsw.Write(bs, 0, r);
+					fsw.Flush();
+				}
+				logger.I("{0} ({1}kb) FileServer receive from client complete [{2}]",
+					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), path);
+				h.Send(0); //종료패킷
+			}
+		}
+
+		/// <summary>
+		/// client XXXXYZZZZ...
+		/// X - command code
+		/// Y - path length
+		/// Z - path ascii
+		/// </summary>
+		private void ClientDwReq(Tcp4 h)
+		{
+			long t1 = SwUtils.T;
+
+			int pathlen = h.ReadInt(4);
+			string path = h.Read(pathlen).ReadAscii(pathlen, PathEncoding);
+
+			using (var fsr = FileUtils.OpenRead(path, BufferSize))
+			{
+				int filesize = (int)fsr.Length;
+				h.Send(filesize);
+
+				int read_accum = 0;
+				while (read_accum < filesize)
+				{
+					byte[] buf = new byte[BufferSize];
+					if (!fsr.CanRead)
+					{
+						LinqConcurrent.wait(100);
+						continue;
+					}
+
+					int r = fsr.Read(buf, 0, buf.Length);
+					h.Send(r);
+					h.send(buf, 0, r);
+					read_accum += r;
+				}
+				logger.I("{0} ({1}kb) FileServer push to client completely [{2}]",
+					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), path);
+			}
+			h.Ignore(4);
+		}
+	}
+}

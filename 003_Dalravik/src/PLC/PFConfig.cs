@@ -1,0 +1,15 @@
+using System;
+
+using Dalravik.Logging;
+using Dalravik.UI;
+using Dalravik.UI.Install;
+using Dalravik.Utils;
+
+namespace Dalravik.PLC;
+
+/// <summary>
+/// Still the base type of FpcConfig, so removing it breaks that class.
+/// </summary>
+[Obsolete("Use FpcConfig")]
+public class PFConfig {
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Threading;
+using Dalravik.Utils;
+
+namespace Dalravik.Quartz
+{
+    [Obsolete]
+    public class CbTimer
+    {
+        private readonly Timer microsoft;
+        private Action call;
+
+        public CbTimer()
+        {
+            // Created with no due time, so nothing fires until Once or Repeat.
+            microsoft = new Timer(OnTime);
+            GC.KeepAlive(microsoft);
+        }
+
+        /// <summary>
+        /// Stops any pending tick before swapping the callback, so an old schedule never runs the
+        /// new method.
+        /// </summary>
+        public bool Once(Action method, int timeout)
+        {
+            Stop();
+            this.call = method;
+            // Infinite period makes this a single tick; the result is the Timer.Change return
+            // value.
+            return microsoft.Change(timeout, Timeout.Infinite);
+        }
+
+        public bool Repeat(Action method, int timeout)
+        {
+            Stop();
+            this.call = method;
+            return microsoft.Change(timeout, timeout);
+        }
+
+        public bool Stop()
+        {
+            return microsoft.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        private void OnTime(object obj)
+        {
+            DlgUtils.Invoke(call);
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using Dalravik.LINQ;
+using Dalravik.SECSFlow.Core.Utils;
+using Dalravik.Utils;
+
+namespace Dalravik.SECSFlow.Core.Object {
+	/// <summary>
+	/// Encodes with AsciiFormat.CharSet like plain text; only the format code differs.
+	/// </summary>
+	[Serializable]
+	public class JisFormat : AsciiFormat {
+		/// <summary>
+		/// Hides AsciiFormat.TYPE, so code reading AsciiFormat.TYPE still gets 0x40 while Type
+		/// reports 0x44.
+		/// </summary>
+		public new const int TYPE = 0x44;
+		public JisFormat() : this(string.Empty) { }
+		public JisFormat(string value) : this(string.Empty, value) { }
+		public JisFormat(string name, int value) : this(name, value.ToString()) { }
+		public JisFormat(string name, string value) {
+			IsFixedLength = false;
+			Length = value == null ? 0 : value.Length;
+			Name = name;
+			Value = value == null ? string.Empty : value;
+        }
+		public JisFormat(int length, string name, string value) : this(length, name, value, false) {}
+        public JisFormat(int length, string name, string value, bool padLeft) {
+			Length = length;
+			Name = name;
+			Value = value;
+		}
+		public override int Type { get { return TYPE; } }
+	}
+}
