@@ -8,70 +8,14 @@ using System.Text;
 
 namespace Dalravik
 {
-    public class Ztring
-    {
-        /// <summary>
-        /// The int is the starting capacity, so "(Ztring)200" makes an empty builder.
-        /// </summary>
-        public static implicit operator Ztring(int capacity) => new Ztring(capacity);
-
-        public static implicit operator string (Ztring ztr) => ztr.sb.ToString();
-
-        readonly StringBuilder sb;
-
-        Ztring(int capacity) => sb = new StringBuilder(capacity);
-
-        public void Clear() => sb.Clear();
-
-        internal Ztring Insert(object value, int pos = 0)
-        {
-            sb.Insert(pos, value);
-            return this;
-        }
-
-        public Ztring Add(string format, params object[] args)
-        {
-            if (!format.empty(false))
-            {
-                // Without args the text is appended as is, so braces are not read as format items.
-                if (args.empty()) sb.Append(format);
-                else sb.AppendFormat(format, args);
-            }
-            return this;
-        }
-
-        public Ztring Add(object obj)
-        {
-            sb.Append(obj);
-            return this;
-        }
-
-        public Ztring Repeat(int count, string s)
-        {
-            for (var i = 0; i < count; i++) Add(s);
-            return this;
-        }
-
-        public Ztring Line(int repeat = 1, bool html = false) => html ? Repeat(repeat, "<br/>") : Repeat(repeat, Environment.NewLine);
-
-        public Ztring Space(int size) => Add("".PadRight(size));
-
-        public Ztring CutEnd(int size)
-        {
-            // Cuts nothing when size is larger than the current length.
-            if (sb.Length >= size) sb.Length -= size;
-            return this;
-        }
-
-        public int Length => sb.Length;
-
-        public override string ToString() => sb.ToString();
-    }
-
     [Serializable]
     public abstract class Foco : INewLine
     {
         internal const string NULL = "[null]";
+        /// <summary>
+        /// The text written for a null value; StringExt.empty counts it as empty.
+        /// </summary>
+        internal const string NSS_NULL_STRING = NULL;
         const string INDEXER = "Item";
 
         protected void ChgNullValue(string value = "")

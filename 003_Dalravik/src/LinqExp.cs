@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
 using Dalravik.LINQ;
-using Dalravik.SQL;
 using Dalravik.Utils;
 
 namespace Dalravik

@@ -14,30 +14,30 @@ namespace Dalravik.Archive
 
 		private static void Check7z()
 		{
-			LINQ.LinqAssert.assertTrue(File.Exists(EXE_NAME), "{0} not exist", EXE_NAME);
+			LINQ.AssertExt.assertTrue(File.Exists(EXE_NAME), "{0} not exist", EXE_NAME);
 		}
 
 		public static void CompFolder(ArchiveType archiveType, string srcFolder, string archiveName)
 		{
-			LINQ.LinqAssert.assertTrue(Directory.Exists(srcFolder), "Not exist directory '{0}'", srcFolder);
+			LINQ.AssertExt.assertTrue(Directory.Exists(srcFolder), "Not exist directory '{0}'", srcFolder);
 			Check7z();
 
 			Utils.Assert.AreNotEqual(archiveType, ArchiveType.GZIP, "CompFolder not support gzip, use tar -> gzip");
 
 			string archiveTypeArg = GetArchiveArg(archiveType);
-			string arg = LINQ.LinqString.format("a -ssw -t{0} \"{1}\" \"{2}\\*\"", archiveTypeArg, archiveName, srcFolder);
+			string arg = LINQ.StringExt.format("a -ssw -t{0} \"{1}\" \"{2}\\*\"", archiveTypeArg, archiveName, srcFolder);
 			Exec7z(arg);
 		}
 
 		public static void CompFolderOnlyFiles(ArchiveType archiveType, string srcFolder, string archiveName)
 		{
-			LINQ.LinqAssert.assertTrue(Directory.Exists(srcFolder), "Not exist directory '{0}'", srcFolder);
+			LINQ.AssertExt.assertTrue(Directory.Exists(srcFolder), "Not exist directory '{0}'", srcFolder);
 			Check7z();
 
 			Utils.Assert.AreNotEqual(archiveType, ArchiveType.GZIP, "CompFolder not support gzip, use tar -> gzip");
 
 			string archiveTypeArg = GetArchiveArg(archiveType);
-			string arg = LINQ.LinqString.format("a -ssw -t{0} \"{1}\" \"{2}\\*.*\"", archiveTypeArg, archiveName, srcFolder);
+			string arg = LINQ.StringExt.format("a -ssw -t{0} \"{1}\" \"{2}\\*.*\"", archiveTypeArg, archiveName, srcFolder);
 			Exec7z(arg);
 		}
 
@@ -49,11 +49,11 @@ namespace Dalravik.Archive
 
 		public static void CompFile(ArchiveType archiveType, string srcFile, string archiveName)
 		{
-			LINQ.LinqAssert.assertTrue(File.Exists(srcFile), "Not exist file '{0}'", srcFile);
+			LINQ.AssertExt.assertTrue(File.Exists(srcFile), "Not exist file '{0}'", srcFile);
 			Check7z();
 
 			string archiveTypeArg = GetArchiveArg(archiveType);
-			string arg = LINQ.LinqString.format("a -ssw -t{0} \"{1}\" \"{2}\"", archiveTypeArg, archiveName, srcFile);
+			string arg = LINQ.StringExt.format("a -ssw -t{0} \"{1}\" \"{2}\"", archiveTypeArg, archiveName, srcFile);
 			Exec7z(arg);
 		}
 
@@ -79,7 +79,7 @@ namespace Dalravik.Archive
 		public static void ExtrcFolder(string srcArchiveFile, string destFolder)
 		{
 			Check7z();
-			string arg = LINQ.LinqString.format("x \"{0}\" -o\"{1}\" -aoa -y", srcArchiveFile, destFolder);
+			string arg = LINQ.StringExt.format("x \"{0}\" -o\"{1}\" -aoa -y", srcArchiveFile, destFolder);
 			Exec7z(arg);
 		}
 
@@ -100,7 +100,7 @@ namespace Dalravik.Archive
 			var sb = (Ztring)512;
 			foreach (string fn in srcFiles)
 			{
-				LINQ.LinqAssert.assertTrue(File.Exists(fn),
+				LINQ.AssertExt.assertTrue(File.Exists(fn),
 					"Not exist file: {0}", fn);
 				sb.Add("\"" + fn + "\"").Line();
 			}
@@ -112,10 +112,10 @@ namespace Dalravik.Archive
 			{
 				FileName = "makecab.exe",
 				Arguments = "/D MaxDiskSize=512000000 /F " + dir_list,
-				WorkingDirectory = LINQ.LinqEnv.getPath(SpecialPath.TempPath)
+				WorkingDirectory = LINQ.EnvironmentExt.getPath(SpecialPath.TempPath)
 			};
 
-			var spath = LINQ.LinqEnv.getPath(SpecialPath.TempPath) + @"Disk1\1.cab";
+			var spath = LINQ.EnvironmentExt.getPath(SpecialPath.TempPath) + @"Disk1\1.cab";
 			Process.Start(pi).WaitForExit();
 			File.Copy(spath, cabFileName, true);
 		}

@@ -1,4 +1,3 @@
-using Dalravik.SQL;
 
 namespace Dalravik.Callback
 {

@@ -36,26 +36,24 @@ namespace Dalravik.Common {
 
         public static QuartzChain Create(int threadCount = 4) {
             var qc = new QuartzChain();
-            // Daemon threads do not keep the process alive. A fire more than 5000 ms late counts
-            // as a misfire and follows the trigger's misfire instruction.
+            // A fire more than 5000 ms late counts as a misfire and follows the trigger's misfire instruction.
             var properties = new NameValueCollection {
                 { "quartz.scheduler.instanceName", SCH_PREFIX + Interlocked.Increment(ref _schSeqNo) },
-                { "quartz.scheduler.makeSchedulerThreadDaemon", "true" },
-                { "quartz.threadPool.MakeThreadsDaemons", "true" },
                 { "quartz.threadPool.ThreadCount", threadCount.ToString() },
                 { "quartz.jobStore.misfireThreshold", "5000" },
             };
             var schedFact = new StdSchedulerFactory(properties);
-            qc._schd = schedFact.GetScheduler();
-            qc._schd.Start();
+            qc._schd = schedFact.GetScheduler().GetAwaiter().GetResult();
+            qc._schd.Start().GetAwaiter().GetResult();
             return qc;
         }
 
         public class QuartzJob : IJob {
-            void IJob.Execute(IJobExecutionContext context) {
+            System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context) {
                 // If the job data does not hold an Action, the job does nothing.
                 var action = context.MergedJobDataMap[ACTION_KEY] as Action;
                 action?.callUiThread(); // IJob.Execute - caller not UI thread
+                return System.Threading.Tasks.Task.CompletedTask;
             }
         }
 
@@ -169,7 +167,7 @@ namespace Dalravik.Common {
                     else x.WithMisfireHandlingInstructionFireAndProceed();
                 }).Build();
 
-                _schd.ScheduleJob(job, trigger);
+                _schd.ScheduleJob(job, trigger).GetAwaiter().GetResult();
 
                 // The UTC form is logged only when it differs from the input.
                 string log = cronExpr.eqic(utcCron) ? string.Empty : $"[{utcCron} Z] ";
@@ -187,7 +185,7 @@ namespace Dalravik.Common {
         public void Unschedule(string jobName) {
             // DeleteJob also removes the job's triggers. The log line is written only when the job
             // existed.
-            if(_schd.DeleteJob(new JobKey(jobName))) logger.Ictx(jobName);
+            if(_schd.DeleteJob(new JobKey(jobName)).GetAwaiter().GetResult()) logger.Ictx(jobName);
         }
 
     }

@@ -8,7 +8,7 @@ namespace Dalravik.Concurrent {
     /// <summary>
     /// key당 하나의 Latch를 유지해서 다중 waiter를 통지하는 컨테이너.
     /// </summary>
-    internal class LatchMap<TKey, T> {
+    internal partial class LatchMap<TKey, T> {
         /// <summary>(EN) Gets number of keys. (KR) 키 개수를 가져옵니다.</summary>
         public int Count => _map.Count;
 

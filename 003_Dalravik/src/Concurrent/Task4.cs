@@ -167,41 +167,4 @@ namespace Dalravik.Concurrent {
             return i >= 0 ? args[i] : default(T);
         }
     }
-
-    /// <summary>
-    /// Manages task cancellation internally with CancellationTokenSource.
-    /// </summary>
-    public class TaskCancel {
-        /// <summary>
-        /// Tasks added since the last WaitAll.
-        /// </summary>
-        System.Collections.Concurrent.ConcurrentBag<Task> bag = new System.Collections.Concurrent.ConcurrentBag<Task>();
-        /// <summary>
-        /// Tasks never receive this token; Cancel only runs callbacks registered through Callback.
-        /// </summary>
-        System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource();
-
-        /// <summary>(EN) Registers a task to be tracked by this TaskCancel.\n(KR) 이 TaskCancel에서 추적할 작업을 등록합니다.</summary>
-        public void Add(System.Threading.Tasks.Task task) => bag.Add(task);
-
-        /// <summary>(EN) Registers a callback to run when Cancel is called.\n(KR) Cancel 호출 시 실행될 콜백을 등록합니다.</summary>
-        /// <param name="action">(EN) Action to invoke on cancellation.\n(KR) 취소 시 호출할 액션.</param>
-        public void Callback(System.Action action) => cts.Token.Register(action);
-
-        /// <summary>(EN) Whether cancellation has been requested.\n(KR) 취소가 요청되었는지 여부.</summary>
-        public bool Canceled => cts.IsCancellationRequested;
-
-        /// <summary>(EN) Waits on all registered tasks and resets internal state (cancellation, bag, cts).\n(KR) 등록된 모든 작업이 완료될 때까지 대기하고 내부 상태(취소, bag, cts)를 초기화합니다.</summary>
-        public void WaitAll() {
-            // If any task faulted this throws, and the bag and token below are not reset.
-            Task.WaitAll(bag.ToArray());
-            bag = new System.Collections.Concurrent.ConcurrentBag<Task>();
-            // A new source means Canceled reads false again, and callbacks registered before this
-            // no longer fire on Cancel.
-            cts = new System.Threading.CancellationTokenSource();
-        }
-
-        /// <summary>(EN) Requests cancellation; registered callbacks are invoked.\n(KR) 취소를 요청합니다. 등록된 콜백이 실행됩니다.</summary>
-        public void Cancel() => cts.Cancel();
-    }
 }

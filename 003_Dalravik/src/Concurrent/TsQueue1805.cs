@@ -61,7 +61,7 @@ namespace Dalravik.Concurrent
         /// <summary>
         /// Seconds become milliseconds, e.g. 1.5 gives 1500.
         /// </summary>
-        protected internal T Dequeue(float second) { return Dequeue(LinqNumber.intOf(second * 1000)); }
+        protected internal T Dequeue(float second) { return Dequeue(NumberExt.intOf(second * 1000)); }
         public T Dequeue(int ms)
         {
             try
@@ -90,7 +90,7 @@ namespace Dalravik.Concurrent
         {
             lock (lock1)
             {
-                if (Size > 0) logger.I(msg: "TsQueue ready to clear, count ({0})", args: Size);
+                if (Size > 0) logger.I("TsQueue ready to clear, count ({0})", Size);
                 while (sem.WaitOne(50)) ;
                 queue.Clear();
             }

@@ -20,9 +20,9 @@ namespace Dalravik.Dongle
 
 		private static bool ChkKey()
 		{
-			string licpath = LinqEnv.getPath(SpecialPath.AppExecute) + LIC_FILE;
+			string licpath = EnvironmentExt.getPath(SpecialPath.AppExecute) + LIC_FILE;
 			if (!File.Exists(licpath))
-				licpath = LinqEnv.getPath(SpecialPath.Windows) + LIC_FILE;
+				licpath = EnvironmentExt.getPath(SpecialPath.Windows) + LIC_FILE;
 			if (!File.Exists(licpath)) return false;
 
 			string key = File.ReadAllLines(licpath)[0].Trim();

@@ -20,7 +20,7 @@ namespace Dalravik.FFTP
 
 		public override string ToString()
 		{
-			return LinqString.format("{0}/{1}", AccumSize, TotalSize);
+			return StringExt.format("{0}/{1}", AccumSize, TotalSize);
 		}
 	}
 }

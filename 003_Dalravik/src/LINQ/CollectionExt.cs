@@ -1,5 +1,4 @@
 using Dalravik.Concurrent;
-using Dalravik.Misc;
 using System;
 using System.Collections;
 using System.Collections.Generic;

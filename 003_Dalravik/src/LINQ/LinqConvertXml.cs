@@ -12,7 +12,7 @@ namespace Dalravik.LINQ
         #region "从Xml加载对象"
         public static XmlDocument fromXmlPath(this XmlDocument source, string path)
         {
-            LinqAssert.assertNotNull(source, "XmlDocument source null");
+            AssertExt.assertNotNull(source, "XmlDocument source null");
             // Load replaces any content already in the document; the same instance is returned so
             // calls can be chained.
             source.Load(path);
@@ -21,7 +21,7 @@ namespace Dalravik.LINQ
 
         public static XmlDocument fromXmlString(this XmlDocument source, string xmlstring)
         {
-            LinqAssert.assertNotNull(source, "XmlDocument source null");
+            AssertExt.assertNotNull(source, "XmlDocument source null");
             source.LoadXml(xmlstring);
             return source;
         }

@@ -44,7 +44,7 @@ namespace Dalravik.LINQ
 			// With no format, parsing follows the current culture; an explicit format is matched
 			// exactly against the invariant culture. On failure the caller's own value comes back
 			// as the fallback.
-			if (LinqString.emptyNull(format))
+			if (StringExt.emptyNull(format))
 			{
 				if (DateTime.TryParse(datevalue, out var date))
 					return date;
@@ -83,7 +83,7 @@ namespace Dalravik.LINQ
 
 		public static DateTime beginOfQuarter(this DateTime source, int quater)
 		{
-			LinqAssert.assertTrue(quater.btw(1, 4), "quarter 1~4");
+			AssertExt.assertTrue(quater.btw(1, 4), "quarter 1~4");
 			// Quarter q starts (q-1)*3 months into the year; quarter 3 gives an offset of 6, which
 			// is July 1.
 			int n = quater - 1;
@@ -130,7 +130,7 @@ namespace Dalravik.LINQ
 
 		public static DateTime endOfQuarter(this DateTime source, int quater)
 		{
-			LinqAssert.assertTrue(quater.btw(1, 4), "quarter 1~4");
+			AssertExt.assertTrue(quater.btw(1, 4), "quarter 1~4");
 			var begin = source.beginOfQuarter(quater);
 			begin = begin.AddMonths(3);
 			return begin.AddMilliseconds(-1);

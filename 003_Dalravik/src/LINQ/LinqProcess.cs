@@ -44,7 +44,7 @@ namespace Dalravik.LINQ
 			// The process is looked up again because a Process object keeps its counter values
 			// until Refresh is called.
 			var procview = Process.GetProcessById(source.Id);
-			return LinqString.format("{0,4:f1}/{1,4:f1}", procview.PrivateMemorySize64 / mb, procview.PeakPagedMemorySize64 / mb);
+			return StringExt.format("{0,4:f1}/{1,4:f1}", procview.PrivateMemorySize64 / mb, procview.PeakPagedMemorySize64 / mb);
 		}
 
 		private static readonly float mb = ByteUnit.Mega.intOf(1);
@@ -53,7 +53,7 @@ namespace Dalravik.LINQ
 		{
 			// StartTime is local time, so it is compared with DateTime.Now.
 			var t = DateTime.Now - source.StartTime;
-			return LinqString.format("({0:MM-dd HH:mm})[{1:f2}days]", source.StartTime, t.TotalDays);
+			return StringExt.format("({0:MM-dd HH:mm})[{1:f2}days]", source.StartTime, t.TotalDays);
 		}
 
 		public static bool onlyOne(this Process source)
@@ -74,7 +74,7 @@ namespace Dalravik.LINQ
 				RegistryKey rk = localMachine.OpenSubKey(REG_CURR_VER_RUN, true);
 				var path = Application.ExecutablePath.ToString();
 				var dir = FileSystem.FileUtils.GetFolderName(path);
-				var task = LinqString.format("cmd /c start \"\" /d \"{0}\" \"{1}\"{2}", dir, path, args.join(" "));
+				var task = StringExt.format("cmd /c start \"\" /d \"{0}\" \"{1}\"{2}", dir, path, args.join(" "));
 				rk.SetValue(source.ProcessName + ".exe", task);
 			} catch (Exception) {
 			}

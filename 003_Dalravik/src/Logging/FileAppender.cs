@@ -1,6 +1,5 @@
 using System;
 using log4net;
-using log4net.File;
 using System.Linq;
 using log4net.Appender;
 using System.IO;

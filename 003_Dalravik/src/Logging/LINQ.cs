@@ -8,6 +8,7 @@ using log4net;
 using log4net.Appender;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
+using HLogger = log4net.Repository.Hierarchy.Logger;
 
 namespace Dalravik.Logging
 {
@@ -18,9 +19,9 @@ namespace Dalravik.Logging
     {
         private static Hierarchy Repo => LogManager.GetRepository() as Hierarchy ?? throw new InvalidOperationException("ILoggerRepository is not a Hierarchy.");
 
-        private static Logger RootLogger => Repo.Root;
+        private static HLogger RootLogger => Repo.Root;
 
-        private static Logger GetLogger(string loggerName) => (Logger)Repo.GetLogger(loggerName);
+        private static HLogger GetLogger(string loggerName) => (HLogger)Repo.GetLogger(loggerName);
 
         // Ensure root has at least Info if nothing is configured yet.
         private static void EnsureConfigured()
@@ -37,15 +38,15 @@ namespace Dalravik.Logging
         /// Searches named loggers, then root, and returns the first one holding an appender of that
         /// name, or null.
         /// </summary>
-        private static Logger FindLogger(IAppender appd)
+        private static HLogger FindLogger(IAppender appd)
         {
             AssertExt.assertFalse(StringExt.empty(appd.Name), "Appender name empty");
-            return Repo.GetCurrentLoggers().Cast<Logger>()
+            return Repo.GetCurrentLoggers().Cast<HLogger>()
                 .Concat(new[] { RootLogger })
                 .FirstOrDefault(logger => logger.Appenders.Cast<IAppender>().Any(a => a.Name == appd.Name));
         }
 
-        private static IAppender FindAppender(Logger logger, IAppender source)
+        private static IAppender FindAppender(HLogger logger, IAppender source)
         {
             if (logger == null) return null;
             return logger.Appenders.Cast<IAppender>().FirstOrDefault(a => a?.Name == source?.Name);
@@ -80,7 +81,7 @@ namespace Dalravik.Logging
         {
             EnsureConfigured();
             if (StringExt.empty(source.Name)) source.Name = loggerName + "-" + source.GetType().Name;
-            Logger logger = GetLogger(loggerName);
+            HLogger logger = GetLogger(loggerName);
             IAppender lost = FindAppender(logger, source);
             if (lost == null)
             {
@@ -96,7 +97,7 @@ namespace Dalravik.Logging
         public static IAppender @remove(this IAppender source)
         {
             // When no logger holds it, nothing is closed and source is returned.
-            Logger logger = FindLogger(source);
+            HLogger logger = FindLogger(source);
             IAppender lost = FindAppender(logger, source);
             if (lost != null)
             {
@@ -110,14 +111,14 @@ namespace Dalravik.Logging
         public static IAppender setAdditivity(this IAppender source, bool additivity)
         {
             // Falls back to a logger named after the appender, which GetLogger creates if missing.
-            Logger logger = FindLogger(source) ?? GetLogger(source.Name);
+            HLogger logger = FindLogger(source) ?? GetLogger(source.Name);
             logger.Additivity = additivity;
             return source;
         }
 
         public static IAppender setLevel(this IAppender source, Level level)
         {
-            Logger logger = FindLogger(source) ?? GetLogger(source.Name);
+            HLogger logger = FindLogger(source) ?? GetLogger(source.Name);
             logger.Level = level;
             return source;
         }

@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 
 using Dalravik.Common;
-using Dalravik.DAL;
 using Dalravik.LINQ;
 using Dalravik.Logging;
 

@@ -54,9 +54,9 @@ namespace Dalravik.PLC.FINS
         #region IPlcConnection members
         public override void Connect()
         {
-            if (!LinqString.empty(BindIp))
+            if (!StringExt.empty(BindIp))
             {
-                LinqAssert.assertTrue(NetworkUtils.ListIPv4().Select(x => x.Address.ToString())
+                AssertExt.assertTrue(NetworkUtils.ListIPv4().Select(x => x.Address.ToString())
                                              .Contains(BindIp), "{0} find fail or not operation", BindIp);
                 dp5.Bind(BindIp);
             }
@@ -286,7 +286,7 @@ namespace Dalravik.PLC.FINS
             var rd = dp5.Read();
 
             // Throws on a non-zero end code, which the RW loop then catches.
-            LinqAssert.assertTrue(TrxId_Nak(rd), "Nak {0}{1},{2}", d, addr, point);
+            AssertExt.assertTrue(TrxId_Nak(rd), "Nak {0}{1},{2}", d, addr, point);
             // Data starts after the 14-byte response prefix, at 2 bytes per point.
             return (MemoryBuffer)rd.copy(14, point * 2);
         }
@@ -313,7 +313,7 @@ namespace Dalravik.PLC.FINS
         public void WriteArray(FinsDevice d, int addr, byte[] bytes)
         {
             // Only whole words can be written, so the length must be even.
-            LinqAssert.assertFalse(bytes.Length.odd(), "WriteArray support even length:{0}", bytes.Length);
+            AssertExt.assertFalse(bytes.Length.odd(), "WriteArray support even length:{0}", bytes.Length);
 
             var ad = addr;
             if (bytes.Length <= MAX_B)

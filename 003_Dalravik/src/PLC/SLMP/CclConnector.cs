@@ -139,7 +139,7 @@ namespace Dalravik.PLC.SLMP
                         CloseBd();
                         break;
                     }
-                    else LinqAssert.assertTrue(false, "Unk queue object " + o);
+                    else AssertExt.assertTrue(false, "Unk queue object " + o);
                 }
                 catch (Exception x)
                 {

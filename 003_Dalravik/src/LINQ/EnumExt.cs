@@ -6,7 +6,7 @@ namespace Dalravik.LINQ
 
 	using Dalravik.Logging;
 
-	public static class LinqEnum
+	public static class EnumExt
 	{
 		private static readonly Logger logger = Logger.GetLogger();
 
@@ -19,6 +19,9 @@ namespace Dalravik.LINQ
 
 		public static int intOf(this Enum source) => Convert.ToInt32(source);
 
+		/// <summary> The member of enumType named name, ignoring case </summary>
+		public static object enumTypeOf(this Type enumType, string name) => Enum.Parse(enumType, name, true);
+
 		#endregion
 
 		/// <summary> Value of the app setting named by the enum, def if it is empty
@@ -27,13 +30,13 @@ namespace Dalravik.LINQ
 			// The setting key is the enum member's name.
 			var buf = ConfigurationManager.AppSettings[source.ToString()];
 			// A missing, empty or whitespace-only setting returns def.
-			return LinqString.emptyNull(buf, true) ? def : buf;
+			return StringExt.emptyNull(buf, true) ? def : buf;
 		}
 
 		#region 이 방법 밖에 없었나?
 
 		/// var ToppedMode = PubStr.enumOf(mode, EMODE.Square);
-		/// LinqEnum.enumOf(filterMode, FilterTableModel.EMODE.None)
+		/// EnumExt.enumOf(filterMode, FilterTableModel.EMODE.None)
 		///
 		/// https://stackoverflow.com/questions/7432674/how-to-get-the-enum-name-from-the-converted-string
 		/// https://stackoverflow.com/questions/44298274/how-to-use-the-type-of-t-as-a-switch-statement
@@ -41,7 +44,7 @@ namespace Dalravik.LINQ
 		public static T enumOf<T>(this T source, string v) where T : struct {
 			// The struct constraint also admits non-enum types, so the enum check happens at run
 			// time.
-			LinqAssert.assertTrue(source.GetType().IsEnum, "enumOf Only support Enum");
+			AssertExt.assertTrue(source.GetType().IsEnum, "enumOf Only support Enum");
 			if (v.emptyNull(true))
 				return source;
 			else {

@@ -8,22 +8,22 @@ namespace Dalravik.LINQ
 
 	using Dalravik.Utils;
 
-	public static class LinqString
+	public static class StringExt
 	{
 		public static IEnumerable<String> chunks(this string source, int size) {
 			// size must be positive. The last chunk holds the remainder: 10 characters with size 4
 			// give chunks of 4, 4 and 2. Errors show up only when the result is enumerated.
 			for (int i = 0; i < source.Length; i += size)
-				yield return source.Substring(i, LinqNumber.min(size, source.Length - i));
+				yield return source.Substring(i, NumberExt.min(size, source.Length - i));
 		}
 
 		public static string substring(this string source, string start, string end) {
 			// The end marker is searched only after the start marker. For example, "a[b]c" with
 			// "[" and "]" gives "b". A missing marker fails the assert.
 			var s = source.IndexOf(start);
-			LinqAssert.assertTrue(s > -1, "Can't find substring start '{0}'", start);
+			AssertExt.assertTrue(s > -1, "Can't find substring start '{0}'", start);
 			var e = source.IndexOf(end, s + start.Length);
-			LinqAssert.assertTrue(e > -1, "Can't find substring end '{0}'", end);
+			AssertExt.assertTrue(e > -1, "Can't find substring end '{0}'", end);
 			return source.Substring(s + start.Length, (e - s) - start.Length);
 		}
 
@@ -34,7 +34,7 @@ namespace Dalravik.LINQ
 			return source.Substring(source.Length - length);
 		}
 
-		#region Entity parse (LinqString.cs old?)
+		#region Entity parse (StringExt.cs old?)
 
 		public static bool boolOf(this string source) {
 			// Text starting with T or F, in any case, decides the result. Anything else is true
@@ -118,7 +118,7 @@ namespace Dalravik.LINQ
 			/// Converts "{}" escapes to "{0}"...
 			if (args.empty()) return source;
 			var format = source.Split(F, StringSplitOptions.None);
-			LinqAssert.assertEqual(args.Length, format.Length - 1);
+			AssertExt.assertEqual(args.Length, format.Length - 1);
 			var zt = (Ztring)200;
 			for (int i = 0; i < args.Length; i++) {
 				zt.Add(format[i]);
@@ -148,6 +148,12 @@ namespace Dalravik.LINQ
 
 		/// bool 반환 major empty(x) for semantics.
 		public static bool empty(this string source, bool trim = false) => emptyNull(source, trim) || Foco.NSS_NULL_STRING.Equals(source);
+		/// <summary> Equals, ignoring case </summary>
+		public static bool eqic(this string source, string value) => string.Equals(source, value, StringComparison.OrdinalIgnoreCase);
+
+		/// <summary> StartsWith, ignoring case </summary>
+		public static bool startic(this string source, string value) => source.StartsWith(value, StringComparison.OrdinalIgnoreCase);
+
 		internal static bool emptyNull(this string source, bool trim = false) {
 			if (string.IsNullOrEmpty(source)) return true;
 			// Whitespace-only text counts as empty only when trim is true.

@@ -5,7 +5,7 @@ namespace Dalravik.LINQ
 
 	using Dalravik.Utils;
 
-	public static class LinqNumber
+	public static class NumberExt
 	{
 		// https://stackoverflow.com/questions/14152120/how-do-you-convert-a-bitarray-to-int
 
@@ -54,7 +54,7 @@ namespace Dalravik.LINQ
 		/// https://stackoverflow.com/questions/9771954/in-c-sharp-is-there-a-way-to-check-if-a-value-is-within-a-given-range-inclusiv
 		public static bool btw<T>(this T source, T from, T to) where T : System.IComparable<T> {
 			// from must not exceed to, and both bounds are inclusive.
-			LinqAssert.assertTrue(from.CompareTo(to) <= 0, "from:{0} > to:{1}", from, to);
+			AssertExt.assertTrue(from.CompareTo(to) <= 0, "from:{0} > to:{1}", from, to);
 			return source.CompareTo(from) >= 0 && source.CompareTo(to) <= 0;
 		}
 
@@ -79,7 +79,7 @@ namespace Dalravik.LINQ
 				if (DateTime.TryParse(source, out var ret))
 					return ret.CompareTo(from) >= 0 && ret.CompareTo(to) <= 0;
 			} else
-				LinqAssert.assertTrue(false, $"{type} not support btw (int,long,float,double,DateTime only)");
+				AssertExt.assertTrue(false, $"{type} not support btw (int,long,float,double,DateTime only)");
 			return false;
 		}
 
@@ -95,14 +95,14 @@ namespace Dalravik.LINQ
 		public static int intOf(this double source) => source.intOf(string.Empty);
 		internal static int intOf(this double source, string err = "") {
 			if (source > int.MaxValue || source < int.MinValue)
-				LinqAssert.assertTrue(false, $"{err} {source} overflow");
+				AssertExt.assertTrue(false, $"{err} {source} overflow");
 			// Convert.ToInt32 rounds half to even, so 2.5 gives 2 and 3.5 gives 4.
 			return Convert.ToInt32(source);
 		}
 
 		public static int intOf(this float source) {
 			if (source > int.MaxValue || source < int.MinValue)
-				LinqAssert.assertTrue(false, $"{source} overflow");
+				AssertExt.assertTrue(false, $"{source} overflow");
 			return Convert.ToInt32(source);
 		}
 
