@@ -50,9 +50,11 @@ namespace fmqsend
                 mq.OnMQSent += new DlgMsg(mq_OnMQSent);
 
                 // The loop only ends through an exception; each line typed becomes one message.
+                // At the end of the input it stops reading and waits, as the usage path does.
                 while (true)
                 {
                     var m = Console.ReadLine();
+                    if (m == null) LockUtils.Wait();
                     var mm = new MQMessage();
                     mm.SetValue(m);
                     mq.Send(mm);

@@ -42,5 +42,14 @@ namespace Dalravik.LINQ
         {
             if (EqualityComparer<T>.Default.Equals(actual, unexpected)) throw Failure(fmt, args);
         }
+
+        // "using static Dalravik.LINQ.AssertExt" brings in no extension method as a bare call, so
+        // these plain forms serve the bare calls assertTrue(...), assertFalse(...), assertNotEqual(...).
+        public static void assertTrue(object condition, string fmt = "", params object[] args) => assertTrue((bool)condition, fmt, args);
+
+        public static void assertFalse(object condition, string fmt = "", params object[] args) => assertFalse((bool)condition, fmt, args);
+
+        public static void assertNotEqual(object actual, object unexpected, string fmt = "", params object[] args)
+            => assertFalse(Equals(actual, unexpected), fmt, args);
     }
 }

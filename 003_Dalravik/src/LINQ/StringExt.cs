@@ -89,7 +89,7 @@ namespace Dalravik.LINQ
 		/// <summary>
 		/// A value of 0 or less falls back to Encoding.Default, the system ANSI code page.
 		/// </summary>
-		static Encoding getEncoding(this Charset source) => source.intOf() > 0 ? Encoding.GetEncoding(source.intOf()) : Encoding.Default;
+		internal static Encoding getEncoding(this Charset source) => source.intOf() > 0 ? Encoding.GetEncoding(source.intOf()) : Encoding.Default;
 		public static byte[] getBytes(this Charset source, string str, int length = 0) {
 			if (str.emptyNull()) return new byte[0];
 			var arr = source.getEncoding().GetBytes(str);
