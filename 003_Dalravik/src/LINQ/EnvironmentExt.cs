@@ -22,7 +22,7 @@ namespace Dalravik.LINQ {
                 SpecialPath.Startup => Environment.GetFolderPath(Environment.SpecialFolder.Startup),
                 SpecialPath.Desktop => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 SpecialPath.System => Environment.GetFolderPath(Environment.SpecialFolder.System),
-                SpecialPath.Windows => Environment.GetEnvironmentVariable("windir"),
+                SpecialPath.Windows => Environment.GetEnvironmentVariable("windir") ?? string.Empty,
                 SpecialPath.TempPath => System.IO.Path.GetTempPath(),
                 _ => string.Empty,
             } switch { var path when path.EndsWith(PATH_SEPARATOR) => path,
