@@ -111,7 +111,7 @@ namespace Adapter.Test
                 // TPS만큼 전송
                 for (int i = 0; i < tps; i++)
                 {
-                    SendMessage(SampleData.CP1.ToString());
+                    SendMessage(nameof(TEST_MODE.CP1));
                     
                 }
                 

@@ -15,7 +15,7 @@
  * Routing of a MSG to a name: each Monitor client of the name gets a copy. Of the other clients,
  * the oldest decides the mode. Default: the oldest is active and gets it, the others stand by.
  * Queue: as Default, and the broker keeps messages while nobody is there. Balance: round robin,
- * all are active. A message to nobody is dropped.
+ * all are active. A message to nobody is dropped. Any other mode (Sync) is routed as Default.
  */
 using System;
 using System.IO;

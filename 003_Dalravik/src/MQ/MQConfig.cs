@@ -18,7 +18,11 @@ namespace Dalravik.MQ
             Default = 0,
             Queue = 0x10,
             Balance = 0x20,
-            Monitor = 0x30
+            Monitor = 0x30,
+            /// <summary>
+            /// The broker routes it as Default.
+            /// </summary>
+            Sync = 0x40
         }
 
         private Common.CycleCounter? _ccIp = null;
