@@ -43,8 +43,11 @@ namespace Dalravik.Tests
         [Fact]
         public void ButtonsSendSamplesLoadAndBinCommandAndColourFollowsTheBroker()
         {
+            // A monitor of the adapter's name gets a copy of each message, whether or not the
+            // adapter itself (004) is also connected.
             var adapter = new MQClient();
             adapter.Config.MyName = "K5.PRD.IW";
+            adapter.Config.RcvMode = MQConfig.Mode.Monitor;
             var got = new BlockingCollection<MQMessage>();
             adapter.OnMQRecd += got.Add;
             var broker = new Broker(7542);
@@ -52,7 +55,7 @@ namespace Dalravik.Tests
             try
             {
                 adapter.Init();
-                Assert.True(SpinWait.SpinUntil(() => adapter.IsMaster && Field<MQClient>(form, "mqc").Connected, 15000));
+                Assert.True(SpinWait.SpinUntil(() => adapter.Connected && Field<MQClient>(form, "mqc").Connected, 15000));
 
                 // A sample button sends its sample as the unnamed field.
                 Click(form, "button3");

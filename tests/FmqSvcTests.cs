@@ -77,8 +77,7 @@ namespace Dalravik.Tests
             Program.GetMethod("OnStart", Any).Invoke(svc, new object[] { new string[0] });
             Assert.True(SpinWait.SpinUntil(Listening, 15000));
             Program.GetMethod("OnStop", Any).Invoke(svc, null);
-            Assert.True(SpinWait.SpinUntil(() => Broker() == null, 10000));
-            Assert.False(Listening());
+            Assert.True(SpinWait.SpinUntil(() => Broker() == null && !Listening(), 10000));
         }
     }
 }

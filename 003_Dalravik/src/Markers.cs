@@ -30,3 +30,11 @@ namespace Dalravik
     /// </summary>
     public interface IMethod { }
 }
+
+namespace Dalravik
+{
+    /// <summary>
+    /// An object that the Spring container builds and hands its context to.
+    /// </summary>
+    public interface ISpringAware { }
+}

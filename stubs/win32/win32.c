@@ -23,3 +23,9 @@ int timeGetDevCaps(TIMECAPS *caps, unsigned int size)
 
 /* The OS thread id, as ProcessThread.Id reports it. */
 int GetCurrentThreadId(void) { return (int)syscall(SYS_gettid); }
+
+/* Console modes: a Linux terminal has no QuickEdit or other Win32 console modes to change, so
+ * the mode reads as none and setting one succeeds. The handle is the file descriptor. */
+long GetStdHandle(int nStdHandle) { return nStdHandle == -10 ? 0 : nStdHandle == -11 ? 1 : 2; }
+int GetConsoleMode(long handle, unsigned int *mode) { (void)handle; if (mode) *mode = 0; return 1; }
+int SetConsoleMode(long handle, unsigned int mode) { (void)handle; (void)mode; return 1; }

@@ -151,6 +151,9 @@ namespace Dalravik.LINQ
 		/// <summary> Equals, ignoring case </summary>
 		public static bool eqic(this string source, string value) => string.Equals(source, value, StringComparison.OrdinalIgnoreCase);
 
+		/// <summary> The first n characters, or all of a shorter string </summary>
+		public static string left(this string source, int n) => source.Length <= n ? source : source.Substring(0, n);
+
 		/// <summary> StartsWith, ignoring case </summary>
 		public static bool startic(this string source, string value) => source.StartsWith(value, StringComparison.OrdinalIgnoreCase);
 

@@ -9,7 +9,8 @@
  *   0x02 MSG    both ways       string from, string to, string corrId, byte flags, bytes payload.
  *                               The broker sets from to the sender's name and routes by to.
  *                               flags: 0x01 request, 0x02 reply, 0x04 payload gzip-compressed.
- *   0x03 ACTIVE broker->client  byte active (1/0): this connection's role under its name.
+ *   0x03 ACTIVE broker->client  byte active (1/0): this connection's role under its name; the
+ *                               first one answers HELLO (the client counts as connected from then).
  *   0x04 PING   client->broker  empty; sent when nothing else was sent for a heartbeat.
  *   0x05 PONG   broker->client  empty. Either side closes a link silent for three heartbeats.
  * Routing of a MSG to a name: each Monitor client of the name gets a copy. Of the other clients,
@@ -151,12 +152,7 @@ namespace Dalravik.MQ
                     tcp.ReceiveTimeout = hb > 0 ? hb * 3000 : 0;
                     _tcp = tcp;
                     Write(HELLO, w => { WriteString(w, Config.MyName); w.Write((byte)Config.RcvMode); WriteInt(w, hb); });
-                    Connected = true;
-                    logger.I($"FMQ connected {Config}");
-                    Raise(OnMQContd, Config);
-                    Raise(OnMQCommChgd, Config.MyName, true);
-                    ThreadExt.thread(true, () => SendLoop(tcp, hb));
-                    ReadLoop(tcp);
+                    ReadLoop(tcp, hb);
                 }
                 catch (Exception ex)
                 {
@@ -230,16 +226,30 @@ namespace Dalravik.MQ
             });
         }
 
-        void ReadLoop(TcpClient tcp)
+        void ReadLoop(TcpClient tcp, int heartbeat)
         {
             var r = new BinaryReader(tcp.GetStream(), Encoding.UTF8);
             while (true)
             {
                 var body = new BinaryReader(new MemoryStream(ReadExactly(r, ReadInt(r))));
                 var type = body.ReadByte();
-                if (type == ACTIVE) SetActive(body.ReadByte() == 1);
+                if (type == ACTIVE)
+                {
+                    // The broker's first ACTIVE answers HELLO: from then on the name is registered.
+                    if (!Connected) Registered(tcp, heartbeat);
+                    SetActive(body.ReadByte() == 1);
+                }
                 else if (type == MSG) OnMessage(body);
             }
+        }
+
+        void Registered(TcpClient tcp, int heartbeat)
+        {
+            Connected = true;
+            logger.I($"FMQ connected {Config}");
+            Raise(OnMQContd, Config);
+            Raise(OnMQCommChgd, Config.MyName, true);
+            ThreadExt.thread(true, () => SendLoop(tcp, heartbeat));
         }
 
         void SetActive(bool active)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 using System.Security.Principal;
 using System.Net;
 using System.Linq;
@@ -15,7 +13,6 @@ using MongoDB.Driver.Core.Configuration;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using Dalravik.Common;
-using Dalravik.Data;
 using Dalravik.Logging;
 
 namespace Dalravik.NoSQL
@@ -120,7 +117,7 @@ namespace Dalravik.NoSQL
 
 		public void ChgK<T>(string id, Expression<Func<T, bool>> props)
 		{
-			var v = new UpdVisitor();
+			var v = new SQL.VisitorUpdate();
 			v.Visit((Expression)props);
 			ChgK<T>(id, v.Added);
 		}

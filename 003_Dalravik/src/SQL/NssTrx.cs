@@ -1,12 +1,8 @@
-using Dalravik.Util;
 
 using log4net;
 using log4net.Config;
 
-using MongoDB.Driver;
-using MongoDB.Driver.Linq;
 
-using Spring.Dao;
 using Spring.Data.Common;
 using Spring.Transaction;
 

@@ -1,7 +1,6 @@
 using Dalravik.Logging;
 using Dalravik.MQ;
 using Dalravik.LINQ;
-using Dalravik.ServiceModel;
 
 namespace LorreLor.Adapter.Channel
 {
@@ -42,6 +41,7 @@ namespace LorreLor.Adapter.Channel
             smqc.OnMQDiscontd += OnMQDiscontd;
             smqc.OnMQTimeout += OnMQTimeout;
             smqc.OnMQRecd += OnFilter;
+            smqc.OnMQActiveChgd += OnMQActiveChgd;
         }
 
         private void UnbindMqEvents()
@@ -50,6 +50,7 @@ namespace LorreLor.Adapter.Channel
             smqc.OnMQDiscontd -= OnMQDiscontd;
             smqc.OnMQTimeout -= OnMQTimeout;
             smqc.OnMQRecd -= OnFilter;
+            smqc.OnMQActiveChgd -= OnMQActiveChgd;
         }
 
         protected void Send(MQMessage mqm) => smqc.Send(mqm);

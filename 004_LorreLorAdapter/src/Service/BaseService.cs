@@ -48,7 +48,7 @@ public abstract class BaseService : FmqComm, IMethod, IActivityListener, IApplic
             sql = this.sql
         };
 
-        bpelMgr.NewProcessAsync(vis, Dalravik.Utils.XmlUtils.LoadText(wf.Xml), wf);
+        bpelMgr.NewProcessAsync(vis, Dalravik.LINQ.XmlExt.fromXmlString(new System.Xml.XmlDocument(), wf.Xml), wf);
     }
     public void OnStart(BaseActivity activity, ActivityVisitor v)
     {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Dalravik.LINQ;
 using Dalravik.MQ;
 using LorreLor.Adapter.Utils;
-using sql;
 
 namespace LorreLor.Adapter.Service
 {
@@ -83,7 +82,7 @@ namespace LorreLor.Adapter.Service
                 }
                 // Started after parsing, so it times only the stored procedure call.
                 using var perfTimer = MeasureDatabase();
-                Nss.SpExec("USP_BinAgent_CallSP",
+                sql.Nss.SpExec("USP_BinAgent_CallSP",
                     ("CMD", typename),
                     ("Bin_string", sparg)
                 );

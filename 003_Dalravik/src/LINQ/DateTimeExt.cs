@@ -5,7 +5,7 @@ namespace Dalravik.LINQ
 	using System.IO;
 	using System.Reflection;
 
-	public static class LinqDateTime
+	public static class DateTimeExt
 	{
 		private static readonly CultureInfo koci = CultureInfo.CreateSpecificCulture("ko-KR");
 		private static readonly DateTime jan1970 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
