@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using Dalravik.SECSFlow.Core.Object;
-using Zaldalor.SECSFlow.Util;
 
 
 namespace Zaldalor.SECSFlow.Tree {
@@ -77,8 +76,8 @@ namespace Zaldalor.SECSFlow.Tree {
       int idx = Parent.Nodes.IndexOf(this) + 1;
       TreeFormat treeFormat = this.Copy();
       treeFormat.ContextMenuStrip = ContextMenuStrip;
-      IFormat parentSx = (IFormat)SxFormat.Parent;
-      // A format with no parent group is not duplicated.
+      IFormat parentSx = SxFormat.Parent as IFormat;
+      // A format whose parent is no item (a message's top-level item) is not duplicated.
       if (parentSx == null) return;
       parentSx.IsFixedLength = true;
       if (parentSx != null) parentSx.Length++;

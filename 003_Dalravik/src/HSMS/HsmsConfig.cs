@@ -1,5 +1,4 @@
 using Foco = Dalravik.Foco;
-using LoadFromFileAttribute = Dalravik.LoadFromFileAttribute;
 using EnumExt = Dalravik.LINQ.EnumExt;
 
 using System;

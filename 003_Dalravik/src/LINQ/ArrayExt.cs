@@ -101,6 +101,18 @@ namespace Dalravik.LINQ {
 
             return sb;
         }
+
+        /// <summary>
+        /// One byte as hex and a space: "0A ".
+        /// </summary>
+        public static string Hex2StringSpace(this byte source) => HexaUtils.hex[source] + " ";
+
+        /// <summary>
+        /// The bytes as spaced hex, perLine bytes a line.
+        /// </summary>
+        public static string ToString(this byte[] source, int perLine)
+            => string.Join(Environment.NewLine, Enumerable.Range(0, (source.Length + perLine - 1) / perLine)
+                .Select(i => string.Concat(source.Skip(i * perLine).Take(perLine).Select(Hex2StringSpace)).TrimEnd()));
     }
 
 }

@@ -8,7 +8,7 @@ namespace Dalravik.Utils
     /// Growable byte buffer with one cursor for reading and writing. Append writes at the cursor
     /// (the end, unless the cursor was moved), Read reads from it. "mb &gt;&gt; 0" rewinds the
     /// cursor to the start; "mb &gt;&gt; n" skips n bytes from where it stands. Numbers are little
-    /// endian (Le).
+    /// endian (Le) or big endian (Be) as the member names say.
     /// </summary>
     public class MemoryBuffer
     {
@@ -60,6 +60,25 @@ namespace Dalravik.Utils
         public MemoryBuffer AppendLeUshort(int value) => Append(BitConverter.GetBytes((ushort)value));
 
         public MemoryBuffer AppendLeInt(int value) => Append(BitConverter.GetBytes(value));
+
+        public MemoryBuffer AppendBeUshort(int value) => Append(Be(BitConverter.GetBytes((ushort)value)));
+
+        public MemoryBuffer AppendBeShort(int value) => Append(Be(BitConverter.GetBytes((short)value)));
+
+        public MemoryBuffer AppendBeInt(int value) => Append(Be(BitConverter.GetBytes(value)));
+
+        /// <summary>
+        /// The low three bytes of value, most significant first.
+        /// </summary>
+        public MemoryBuffer AppendBeInt3(int value) => Append(value >> 16).Append(value >> 8).Append(value);
+
+        public MemoryBuffer AppendBeUint(uint value) => Append(Be(BitConverter.GetBytes(value)));
+
+        public MemoryBuffer AppendBeLong(long value) => Append(Be(BitConverter.GetBytes(value)));
+
+        public MemoryBuffer AppendBeFloat(float value) => Append(Be(BitConverter.GetBytes(value)));
+
+        public MemoryBuffer AppendBeDouble(double value) => Append(Be(BitConverter.GetBytes(value)));
         #endregion
 
         #region Read
@@ -81,7 +100,36 @@ namespace Dalravik.Utils
         public ushort ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
 
         public int ReadLeInt() => BitConverter.ToInt32(ReadBytes(4), 0);
+
+        public ushort ReadBeUshort() => BitConverter.ToUInt16(Be(ReadBytes(2)), 0);
+
+        public short ReadBeShort() => BitConverter.ToInt16(Be(ReadBytes(2)), 0);
+
+        public int ReadBeInt() => BitConverter.ToInt32(Be(ReadBytes(4)), 0);
+
+        public int ReadBeInt3()
+        {
+            var bs = ReadBytes(3);
+            return bs[0] << 16 | bs[1] << 8 | bs[2];
+        }
+
+        public uint ReadBeUint() => BitConverter.ToUInt32(Be(ReadBytes(4)), 0);
+
+        public long ReadBeLong() => BitConverter.ToInt64(Be(ReadBytes(8)), 0);
+
+        public float ReadBeFloat() => BitConverter.ToSingle(Be(ReadBytes(4)), 0);
+
+        public double ReadBeDouble() => BitConverter.ToDouble(Be(ReadBytes(8)), 0);
         #endregion
+
+        /// <summary>
+        /// The machine's byte order turned to big endian, or back.
+        /// </summary>
+        static byte[] Be(byte[] bytes)
+        {
+            if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
+            return bytes;
+        }
 
         public override string ToString() => $"MemoryBuffer Pos={Pos} Length={Length}";
     }

@@ -7,14 +7,7 @@ namespace Dalravik.SECSFlow.Core.Object {
 	/// <summary>
 	/// Encodes with AsciiFormat.CharSet like plain text; only the format code differs.
 	/// </summary>
-	[Serializable]
-	public class JisFormat : AsciiFormat {
-		/// <summary>
-		/// Hides AsciiFormat.TYPE, so code reading AsciiFormat.TYPE still gets 0x40 while Type
-		/// reports 0x44.
-		/// </summary>
-		public new const int TYPE = 0x44;
-		public JisFormat() : this(string.Empty) { }
+	public partial class JisFormat : AsciiFormat {
 		public JisFormat(string value) : this(string.Empty, value) { }
 		public JisFormat(string name, int value) : this(name, value.ToString()) { }
 		public JisFormat(string name, string value) {

@@ -10,7 +10,7 @@ namespace Dalravik.SECSFlow.Core.Object
     [Serializable]
     [Guid("57133532-8D7F-4c97-9A5D-933D5124945B")]
     [ClassInterface(ClassInterfaceType.None)]
-    public class JisFormat : AsciiFormat
+    public partial class JisFormat : AsciiFormat
     {
         /// <summary>
         /// "new" hides the base constant, so only code that names JisFormat.TYPE sees this value.

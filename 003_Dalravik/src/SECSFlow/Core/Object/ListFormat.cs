@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Dalravik.Data;
 using Dalravik.Utils;
 using Dalravik.LINQ;
 using Dalravik.SECSFlow.Core.Utils;
@@ -16,7 +15,7 @@ namespace Dalravik.SECSFlow.Core.Object
     /// 我們判斷是否fixedLength時，必須吃xml規格檔內的設定而不是實方資料，resp & table，所以要增加判斷
     /// </summary>
     [Serializable]
-    public class ListFormat : Format
+    public partial class ListFormat : Format
     {
 		public const int TYPE = 0x00;
         public ListFormat()

@@ -142,7 +142,7 @@ namespace Dalravik.SECSFlow.Core.Object {
                             } else if (typeof(IFormat).IsAssignableFrom(prop.PropertyType)) {
                                 v = eachFormat;
                             } else {
-                                v = originvalue.change(prop.PropertyType);
+                                v = prop.PropertyType.change(originvalue);
                             }
                         }
                         prop.setCompiledValue(obj, v);

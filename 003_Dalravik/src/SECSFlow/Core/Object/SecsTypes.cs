@@ -88,7 +88,27 @@ namespace Dalravik.SECSFlow.Core.Object
         /// <summary>
         /// OriginValue
         /// </summary>
-        string OriginValue { get; }
+        string OriginValue { get; set; }
+
+        /// <summary>
+        /// Display text by value (IFormat.cs).
+        /// </summary>
+        System.Collections.Generic.IDictionary<string, string> AliasValues { get; set; }
+
+        /// <summary>
+        /// The SECS-II format code (IFormat.cs).
+        /// </summary>
+        int Type { get; }
+
+        /// <summary>
+        /// An item of an unknown format code (IFormat.cs).
+        /// </summary>
+        bool IsXFormat { get; }
+
+        /// <summary>
+        /// The item's line in a tree view (IFormat.cs).
+        /// </summary>
+        string TreeString();
 
         /// <summary>
         /// 只剩下value本身而已

@@ -1,6 +1,5 @@
 using System;
 using Dalravik.Utils;
-using Dalravik.Utils.I18n;
 using Dalravik.LINQ;
 
 namespace Dalravik.SECSFlow.Core.Object

@@ -2,7 +2,6 @@ using System;
 using System.Security.Principal;
 using System.Runtime.Remoting.Messaging;
 using Dalravik.Utils;
-using Dalravik.Utils.I18n;
 using Dalravik.LINQ;
 
 namespace Dalravik.SECSFlow.Core.Object
@@ -14,7 +13,7 @@ namespace Dalravik.SECSFlow.Core.Object
         /// <summary>
         /// Each item takes two bytes.
         /// </summary>
-        internal override int Multiple { get { return 2; } }
+        internal override int LengthMultiple { get { return 2; } }
         public Uint2Format() : this(string.Empty, 0) { }
         public Uint2Format(int value) : this(string.Empty, value) { }
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using Dalravik.Utils;
 using Dalravik.LINQ;
-using Dalravik.Utils.I18n;
 
 namespace Dalravik.SECSFlow.Core.Object
 {
@@ -12,7 +11,7 @@ namespace Dalravik.SECSFlow.Core.Object
         /// <summary>
         /// Each item takes four bytes.
         /// </summary>
-        internal override int Multiple { get { return 4; } }
+        internal override int LengthMultiple { get { return 4; } }
         public Uint4Format() : this(string.Empty, 0) { }
         public Uint4Format(int value) : this(string.Empty, value) { }
         public Uint4Format(string name, int value)

@@ -2,7 +2,6 @@ using System;
 using System.Security.Principal;
 using Dalravik.Utils;
 using Dalravik.LINQ;
-using Dalravik.Utils.I18n;
 
 namespace Dalravik.SECSFlow.Core.Object
 {
@@ -13,7 +12,7 @@ namespace Dalravik.SECSFlow.Core.Object
         /// <summary>
         /// Each item takes eight bytes.
         /// </summary>
-        internal override int Multiple { get { return 8; } }
+        internal override int LengthMultiple { get { return 8; } }
         public Uint8Format() : this(string.Empty, 0L) { }
         public Uint8Format(long value) : this(string.Empty, value) { }
 

@@ -1,0 +1,236 @@
+using Dalravik.HSMS;
+using Dalravik.SECSFlow.Core.Object;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using Zaldalor.SECSFlow.Codegen;
+using Zaldalor.SECSFlow.Model;
+using Zaldalor.SECSFlow.Sort;
+using Zaldalor.SECSFlow.Tree;
+
+namespace Zaldalor.SECSFlow
+{
+    /// <summary>
+    /// The message-definition editor: the messages of one XML file as a tree, with the item
+    /// commands of TreeFormat and TreeMessage, EditFormat for one item, the two sorts, the alias
+    /// grids and the generated access code of the selected message.
+    /// </summary>
+    public class MainForm : Form
+    {
+        const string ROOT = "messages";
+
+        readonly TreeView tree = new TreeView { Dock = DockStyle.Fill, HideSelection = false, ShowNodeToolTips = true };
+        readonly ContextMenuStrip formatMenu = new ContextMenuStrip();
+        readonly ContextMenuStrip messageMenu = new ContextMenuStrip();
+        readonly TextBox codeText = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 9) };
+        readonly DataGridView valueAliasGrid = new DataGridView { Dock = DockStyle.Fill };
+        readonly DataGridView nameAliasGrid = new DataGridView { Dock = DockStyle.Fill };
+        readonly TextBox linkText = new TextBox { Dock = DockStyle.Top };
+        BindingList<AliasFormatValueModel> valueAliases;
+        BindingList<AliasMessageNameModel> nameAliases;
+        TreeFormat copied;
+
+        public string Path { get; private set; }
+
+        public MainForm(string path)
+        {
+            Text = "SECSFlow " + Program.VERSION;
+            Width = 1000;
+            Height = 700;
+
+            var menu = new MenuStrip();
+            var file = new ToolStripMenuItem("&File");
+            file.DropDownItems.Add("&Open...", null, (s, e) => OpenDialog());
+            file.DropDownItems.Add("&Save", null, (s, e) => Save(Path));
+            file.DropDownItems.Add("Save &As...", null, (s, e) => SaveDialog());
+            var sort = new ToolStripMenuItem("&Sort");
+            sort.DropDownItems.Add("By &SxFy", null, (s, e) => SortMessages(new SxFyComparer()));
+            sort.DropDownItems.Add("By &Name", null, (s, e) => SortMessages(new NameComparer()));
+            menu.Items.Add(file);
+            menu.Items.Add(sort);
+
+            formatMenu.Items.Add("Edit", null, (s, e) => EditSelected());
+            formatMenu.Items.Add("Add child", null, (s, e) => Selected<TreeFormat>()?.AddChild());
+            formatMenu.Items.Add("Insert", null, (s, e) => InsertSelected());
+            formatMenu.Items.Add("Duplicate", null, (s, e) => Selected<TreeFormat>()?.Duplicate());
+            formatMenu.Items.Add("Copy", null, (s, e) => copied = Selected<TreeFormat>());
+            messageMenu.Items.Add("Add list", null, (s, e) => AddList());
+
+            tree.NodeMouseClick += (s, e) => tree.SelectedNode = e.Node;
+            tree.NodeMouseDoubleClick += (s, e) => EditSelected();
+            tree.AfterSelect += (s, e) => ShowSelected();
+
+            var tabs = new TabControl { Dock = DockStyle.Fill };
+            tabs.TabPages.Add(new TabPage("Code") { Controls = { codeText } });
+            tabs.TabPages.Add(new TabPage("Value aliases") { Controls = { valueAliasGrid } });
+            var namePage = new TabPage("Message aliases");
+            namePage.Controls.Add(nameAliasGrid);
+            namePage.Controls.Add(linkText);
+            namePage.Controls.Add(new Label { Text = "Link item (its value picks the alias name)", Dock = DockStyle.Top });
+            tabs.TabPages.Add(namePage);
+            linkText.TextChanged += (s, e) => { var m = SelectedMessage(); if (m != null) m.Message.LinkFormatName = linkText.Text; };
+
+            var split = new SplitContainer { Dock = DockStyle.Fill };
+            Load += (s, e) => split.SplitterDistance = ClientSize.Width / 2;
+            split.Panel1.Controls.Add(tree);
+            split.Panel2.Controls.Add(tabs);
+            Controls.Add(split);
+            Controls.Add(menu);
+            MainMenuStrip = menu;
+
+            if (path != null) Open(path);
+        }
+
+        T Selected<T>() where T : TreeNode => tree.SelectedNode as T;
+
+        TreeMessage SelectedMessage()
+        {
+            var node = tree.SelectedNode;
+            while (node != null && !(node is TreeMessage)) node = node.Parent;
+            return (TreeMessage)node;
+        }
+
+        #region Open and save
+        void OpenDialog()
+        {
+            using (var dlg = new OpenFileDialog { Filter = "Message definitions (*.xml)|*.xml|All files|*.*" })
+                if (dlg.ShowDialog(this) == DialogResult.OK) Open(dlg.FileName);
+        }
+
+        public void Open(string path)
+        {
+            var lib = new HsmsMsgLib();
+            lib.ReadMsgLib(path);
+            tree.BeginUpdate();
+            tree.Nodes.Clear();
+            foreach (var msg in lib.AllMsgList)
+            {
+                var node = new TreeMessage(msg) { ContextMenuStrip = messageMenu };
+                foreach (IFormat child in msg.Children) node.Nodes.Add(NewTree(child));
+                tree.Nodes.Add(node);
+            }
+            tree.EndUpdate();
+            Path = path;
+            Text = "SECSFlow " + Program.VERSION + " - " + path;
+        }
+
+        TreeFormat NewTree(IFormat format)
+        {
+            var node = new TreeFormat(format) { ContextMenuStrip = formatMenu };
+            foreach (IFormat child in ((IFormatGroup)format).Children) node.Nodes.Add(NewTree(child));
+            return node;
+        }
+
+        void SaveDialog()
+        {
+            using (var dlg = new SaveFileDialog { Filter = "Message definitions (*.xml)|*.xml|All files|*.*", FileName = Path })
+                if (dlg.ShowDialog(this) == DialogResult.OK) Save(dlg.FileName);
+        }
+
+        /// <summary>
+        /// The messages in tree order, each written by SFMessage.MakeXml, under one root element.
+        /// </summary>
+        public void Save(string path)
+        {
+            if (path == null) { SaveDialog(); return; }
+            var doc = new XmlDocument();
+            doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", null));
+            var root = doc.AppendChild(doc.CreateElement(ROOT));
+            foreach (TreeMessage node in tree.Nodes) root.AppendChild(node.Message.MakeXml(doc));
+            doc.Save(path);
+            Path = path;
+        }
+        #endregion
+
+        #region Commands
+        void EditSelected()
+        {
+            var node = Selected<TreeFormat>();
+            if (node != null) new EditFormat().ShowWithFormat(this, node);
+        }
+
+        /// <summary>
+        /// Inserts, as the first item of the selected list, a copy of the item last copied, or a
+        /// new ASCII item when none was.
+        /// </summary>
+        void InsertSelected()
+        {
+            var node = Selected<TreeFormat>();
+            node?.Insert(0, copied?.Copy() ?? new TreeFormat(new AsciiFormat()));
+        }
+
+        void AddList()
+        {
+            var node = SelectedMessage();
+            if (node == null) return;
+            node.AddChild().ContextMenuStrip = formatMenu;
+            node.Refresh();
+        }
+
+        void SortMessages(IComparer<TreeMessage> comparer)
+        {
+            var nodes = tree.Nodes.Cast<TreeMessage>().ToList();
+            nodes.Sort(comparer);
+            tree.BeginUpdate();
+            tree.Nodes.Clear();
+            tree.Nodes.AddRange(nodes.ToArray());
+            tree.EndUpdate();
+        }
+        #endregion
+
+        #region Selected message: code and aliases
+        void ShowSelected()
+        {
+            var msgNode = SelectedMessage();
+            if (msgNode == null) return;
+            codeText.Text = Code(msgNode.Message);
+
+            var format = Selected<TreeFormat>()?.SxFormat;
+            valueAliases = new BindingList<AliasFormatValueModel>(format == null ? new List<AliasFormatValueModel>()
+                : format.AliasValues.Select(kv => new AliasFormatValueModel { Value = kv.Key, AliasValue = kv.Value }).ToList());
+            valueAliases.ListChanged += (s, e) => { if (format != null) format.AliasValues = ToDictionary(valueAliases.Select(x => (x.Value, x.AliasValue))); };
+            valueAliasGrid.DataSource = valueAliases;
+            valueAliasGrid.Enabled = format != null;
+
+            var msg = msgNode.Message;
+            nameAliases = new BindingList<AliasMessageNameModel>(msg.AliasNames.Select(kv => new AliasMessageNameModel { Value = kv.Key, AliasName = kv.Value }).ToList());
+            nameAliases.ListChanged += (s, e) =>
+            {
+                msg.AliasNames.Clear();
+                foreach (var kv in ToDictionary(nameAliases.Select(x => (x.Value, x.AliasName)))) msg.AliasNames.Add(kv);
+                msgNode.Refresh();
+            };
+            nameAliasGrid.DataSource = nameAliases;
+            linkText.Text = msg.LinkFormatName;
+        }
+
+        /// <summary>
+        /// Rows with a blank value are left out; a repeated value keeps its last alias.
+        /// </summary>
+        static IDictionary<string, string> ToDictionary(IEnumerable<(string value, string alias)> rows)
+        {
+            var dict = new SortedDictionary<string, string>();
+            foreach (var (value, alias) in rows.Where(r => !string.IsNullOrWhiteSpace(r.value))) dict[value.Trim()] = alias ?? string.Empty;
+            return dict;
+        }
+
+        /// <summary>
+        /// The access lines and the outline of MessageCode, each from a fresh read of the message,
+        /// because writing one changes the variable lists the other reads.
+        /// </summary>
+        public static string Code(SFMessage msg)
+        {
+            MessageCode Read()
+            {
+                var code = new MessageCode();
+                code.ReadNode(msg.MakeXml(new XmlDocument()));
+                return code;
+            }
+            return Read().LogFormat() + Environment.NewLine + Read();
+        }
+        #endregion
+    }
+}

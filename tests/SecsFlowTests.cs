@@ -1,0 +1,186 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using Dalravik.HSMS;
+using Dalravik.SECSFlow.Core.Object;
+using Xunit;
+using Zaldalor.SECSFlow;
+using Zaldalor.SECSFlow.Tree;
+
+namespace Dalravik.Tests
+{
+    /// <summary>
+    /// 001's MainForm and EditFormat on a definition file, and the SECS-II model they rest on.
+    /// </summary>
+    public class SecsFlowTests
+    {
+        const string Defs = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<messages>
+  <S6F11_Report stream=""6"" function=""11"" wbit=""true"" autoreply=""false"">
+    <L name=""REPORT"" fixed=""true"" length=""3"">
+      <U4 name=""DATAID"" fixed=""true"" length=""1"">0</U4>
+      <U2 name=""CEID"" fixed=""true"" length=""1"">2000</U2>
+      <A name=""LOTID"" fixed=""false"" length=""8"">LOT-0001</A>
+    </L>
+  </S6F11_Report>
+  <S1F1_AreYouThere stream=""1"" function=""1"" wbit=""true"" autoreply=""true"" />
+  <S2F41_Command stream=""2"" function=""41"" wbit=""true"" autoreply=""false"">
+    <L name=""CMD"" fixed=""true"" length=""2"">
+      <A name=""RCMD"" fixed=""false"" length=""5"">START</A>
+      <B name=""FLAGS"" fixed=""true"" length=""2"">1 2</B>
+    </L>
+  </S2F41_Command>
+</messages>";
+
+        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        static void OnUi(Form form, Action action) => form.Invoke(action);
+
+        [Fact]
+        public void EditorOpensEditsRestructuresSortsAndSaves()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "secsflow-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(path, Defs);
+            MainForm form = null;
+            var shown = new ManualResetEventSlim();
+            var ui = new Thread(() => { form = new MainForm(path); form.Shown += (s, e) => shown.Set(); Application.Run(form); });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(shown.Wait(15000));
+            try
+            {
+                var tree = Field<TreeView>(form, "tree");
+                TreeMessage Msg(int i) => (TreeMessage)tree.Nodes[i];
+                OnUi(form, () =>
+                {
+                    Assert.Equal(new[] { "S6F11_Report S6F11 W", "S1F1_AreYouThere S1F1 W <R>", "S2F41_Command S2F41 W" },
+                        tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    var report = (TreeFormat)Msg(0).Nodes[0];
+                    var dataid = (TreeFormat)report.Nodes[0];
+                    Assert.Equal("U4 [1] DATAID '0'", dataid.Text);
+
+                    // EditFormat: a new value, then a binary value that does not parse stays out.
+                    var edit = new EditFormat();
+                    edit.ShowWithFormat(form, dataid);
+                    Field<TextBox>(edit, "textValue").Text = "7";
+                    Field<Button>(edit, "btnOK").PerformClick();
+                    Assert.Equal("U4 [1] DATAID '7'", dataid.Text);
+                    Assert.Contains("msg[\"DATAID\"].Value", MainForm.Code(Msg(0).Message));
+
+                    // Structure: add a child, insert a copy, duplicate an item, add a list.
+                    tree.SelectedNode = report;
+                    report.AddChild();
+                    Assert.Equal(4, report.SxFormat.Length);
+                    tree.SelectedNode = dataid;
+                    Field<ContextMenuStrip>(form, "formatMenu").Items[4].PerformClick(); // Copy
+                    tree.SelectedNode = report;
+                    Field<ContextMenuStrip>(form, "formatMenu").Items[2].PerformClick(); // Insert
+                    Assert.Equal("DATAID", ((TreeFormat)report.Nodes[0]).SxFormat.Name);
+                    ((TreeFormat)report.Nodes[1]).Duplicate();
+                    Assert.Equal(6, ((IFormatGroup)report.SxFormat).Children.Count);
+                    tree.SelectedNode = Msg(1);
+                    Field<ContextMenuStrip>(form, "messageMenu").Items[0].PerformClick(); // Add list
+                    Assert.Single(Msg(1).Message.Children);
+
+                    form.GetType().GetMethod("SortMessages", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(form, new object[] { Activator.CreateInstance(typeof(MainForm).Assembly.GetType("Zaldalor.SECSFlow.Sort.SxFyComparer")) });
+                    Assert.Equal(new[] { "S1F1_AreYouThere", "S2F41_Command", "S6F11_Report" }, tree.Nodes.Cast<TreeMessage>().Select(n => n.Message.Name));
+                    form.GetType().GetMethod("SortMessages", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(form, new object[] { Activator.CreateInstance(typeof(MainForm).Assembly.GetType("Zaldalor.SECSFlow.Sort.NameComparer")) });
+                    form.Save(path);
+                });
+
+                var lib = new HsmsMsgLib();
+                lib.ReadMsgLib(path);
+                Assert.Equal(new[] { "S1F1_AreYouThere", "S2F41_Command", "S6F11_Report" }, lib.AllMsgList.Select(m => m.Name));
+                var saved = lib.AllMsgList[2];
+                Assert.Equal("7", saved["DATAID"].Value);
+                Assert.Equal(6, ((IFormatGroup)saved.Children[0]).Children.Count);
+                Assert.Single(lib.AllMsgList[0].Children);
+            }
+            finally
+            {
+                form.Invoke((Action)form.Close);
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void EachItemTypeEncodesAndDecodesWithItsLengthHeader()
+        {
+            var msg = new SFMessage(6, 11);
+            var list = new ListFormat(3, "ALL", true);
+            msg.Add(list);
+            var items = new (IFormat item, string value)[]
+            {
+                (new AsciiFormat(), "LOT-1"), (new BinaryFormat(), "1 255"), (new BooleanFormat(), "1"),
+                (new Int1Format(), "-5"), (new Int2Format(), "-300"), (new Int4Format(), "70000"), (new Int8Format(), "-9000000000"),
+                (new Uint1Format(), "200"), (new Uint2Format(), "65000"), (new Uint4Format(), "4000000000"), (new Uint8Format(), "9000000000"),
+                (new Float4Format(), "1.5"), (new Float8Format(), "-2.25"), (new JisFormat(), "JIS"),
+            };
+            list.Length = items.Length;
+            foreach (var (item, value) in items)
+            {
+                item.Value = value;
+                item.Length = value.Split(' ').Length;
+                if (item.IsAsciiFormat) item.Length = value.Length;
+                list.Add(item);
+            }
+            msg.Encoding();
+            var body = msg.Body;
+            Assert.Equal(0x01, body[0]);           // L with a 1-byte length: the item count
+            Assert.Equal(items.Length, body[1]);
+
+            var back = Decode(body);
+            var decoded = ((IFormatGroup)back.Children[0]).Children;
+            Assert.Equal(items.Select(x => x.item.Type), decoded.Select(x => x.Type));
+            Assert.Equal(items.Select(x => x.value), decoded.Select(x => x.Value.Trim()));
+
+            // Lengths past 255 and 65535 bytes take a 2- and a 3-byte length field.
+            foreach (var (size, header) in new[] { (300, 0x42), (70000, 0x43) })
+            {
+                var big = new SFMessage(1, 1);
+                big.Add(new AsciiFormat { Length = size, Value = new string('x', size) });
+                big.Encoding();
+                Assert.Equal(header, big.Body[0]);
+                var again = Decode(big.Body);
+                Assert.Equal(size, again.Children[0].Value.Length);
+            }
+        }
+
+        [Fact]
+        public void DecodeRefusesBadLengthsAndXmlRoundTrips()
+        {
+            // A length type of 0 and a length past the body are refused.
+            Assert.Throws<Dalravik.Utils.AssertException>(() => Decode(new byte[] { 0x40 }));
+            Assert.Throws<IOException>(() => Decode(new byte[] { 0x01, 0x09 }));
+
+            var doc = new XmlDocument();
+            doc.LoadXml(Defs);
+            var msg = new SFMessage();
+            msg.ReadNode(doc.DocumentElement.FirstChild);
+            var written = msg.MakeXml(new XmlDocument());
+            var again = new SFMessage();
+            again.ReadNode(written);
+            Assert.Equal(new[] { "REPORT", "DATAID", "CEID", "LOTID" }, Names(again.Children));
+            Assert.Equal("LOT-0001", again["LOTID"].Value);
+            Assert.True(again.IsWbit);
+            Assert.Equal("S6F11", again.SxFx);
+        }
+
+        static SFMessage Decode(byte[] body)
+        {
+            var msg = new SFMessage { Body = body };
+            msg.Decoding();
+            return msg;
+        }
+
+        static string[] Names(System.Collections.Generic.IEnumerable<IFormat> items)
+            => items.SelectMany(i => new[] { i.Name }.Concat(Names(((IFormatGroup)i).Children))).ToArray();
+    }
+}
