@@ -72,6 +72,14 @@ namespace Dalravik.Tests
                     Assert.Equal("U4 [1] DATAID '7'", dataid.Text);
                     Assert.Contains("msg[\"DATAID\"].Value", MainForm.Code(Msg(0).Message));
 
+                    // The alias grids write the item's value aliases and the message's alias names.
+                    tree.SelectedNode = dataid;
+                    Field<DataGridView>(form, "valueAliasGrid").Rows.Add("Seven", "7");
+                    Assert.Equal("Seven", dataid.SxFormat.AliasValues["7"]);
+                    Field<TextBox>(form, "linkText").Text = "DATAID";
+                    Field<DataGridView>(form, "nameAliasGrid").Rows.Add("ReportSeven", "7");
+                    Assert.Equal("S6F11_Report S6F11 W [*]", Msg(0).Text);
+
                     // Structure: add a child, insert a copy, duplicate an item, add a list.
                     tree.SelectedNode = report;
                     report.AddChild();
@@ -99,9 +107,12 @@ namespace Dalravik.Tests
                 lib.ReadMsgLib(path);
                 Assert.Equal(new[] { "S1F1_AreYouThere", "S2F41_Command", "S6F11_Report" }, lib.AllMsgList.Select(m => m.Name));
                 var saved = lib.AllMsgList[2];
-                Assert.Equal("7", saved["DATAID"].Value);
+                Assert.Equal("7", saved["DATAID"].OriginValue);
+                Assert.Equal("Seven", saved["DATAID"].Value);
                 Assert.Equal(6, ((IFormatGroup)saved.Children[0]).Children.Count);
                 Assert.Single(lib.AllMsgList[0].Children);
+
+                Assert.Equal("ReportSeven", saved.AliasNames["7"]);
             }
             finally
             {

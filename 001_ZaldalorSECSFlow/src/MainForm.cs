@@ -2,7 +2,6 @@ using Dalravik.HSMS;
 using Dalravik.SECSFlow.Core.Object;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
@@ -26,12 +25,11 @@ namespace Zaldalor.SECSFlow
         readonly ContextMenuStrip formatMenu = new ContextMenuStrip();
         readonly ContextMenuStrip messageMenu = new ContextMenuStrip();
         readonly TextBox codeText = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 9) };
-        readonly DataGridView valueAliasGrid = new DataGridView { Dock = DockStyle.Fill };
-        readonly DataGridView nameAliasGrid = new DataGridView { Dock = DockStyle.Fill };
+        readonly DataGridView valueAliasGrid = AliasGrid(nameof(AliasFormatValueModel.AliasValue));
+        readonly DataGridView nameAliasGrid = AliasGrid(nameof(AliasMessageNameModel.AliasName));
         readonly TextBox linkText = new TextBox { Dock = DockStyle.Top };
-        BindingList<AliasFormatValueModel> valueAliases;
-        BindingList<AliasMessageNameModel> nameAliases;
         TreeFormat copied;
+        bool filling;
 
         public string Path { get; private set; }
 
@@ -71,7 +69,13 @@ namespace Zaldalor.SECSFlow
             namePage.Controls.Add(linkText);
             namePage.Controls.Add(new Label { Text = "Link item (its value picks the alias name)", Dock = DockStyle.Top });
             tabs.TabPages.Add(namePage);
-            linkText.TextChanged += (s, e) => { var m = SelectedMessage(); if (m != null) m.Message.LinkFormatName = linkText.Text; };
+            linkText.TextChanged += (s, e) => { var m = SelectedMessage(); if (m != null && !filling) m.Message.LinkFormatName = linkText.Text; };
+            foreach (var grid in new[] { valueAliasGrid, nameAliasGrid })
+            {
+                grid.CellValueChanged += (s, e) => AliasesChanged();
+                grid.RowsAdded += (s, e) => AliasesChanged();
+                grid.RowsRemoved += (s, e) => AliasesChanged();
+            }
 
             var split = new SplitContainer { Dock = DockStyle.Fill };
             Load += (s, e) => split.SplitterDistance = ClientSize.Width / 2;
@@ -182,29 +186,56 @@ namespace Zaldalor.SECSFlow
         #endregion
 
         #region Selected message: code and aliases
+        /// <summary>
+        /// Two text columns: the alias, then the value it stands for.
+        /// </summary>
+        static DataGridView AliasGrid(string aliasColumn)
+        {
+            var grid = new DataGridView { Dock = DockStyle.Fill };
+            grid.Columns.Add(aliasColumn, aliasColumn);
+            grid.Columns.Add("Value", "Value");
+            return grid;
+        }
+
+        static IEnumerable<(string alias, string value)> Rows(DataGridView grid)
+            => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => ((string)r.Cells[0].Value, (string)r.Cells[1].Value));
+
         void ShowSelected()
         {
             var msgNode = SelectedMessage();
             if (msgNode == null) return;
             codeText.Text = Code(msgNode.Message);
 
+            filling = true;
             var format = Selected<TreeFormat>()?.SxFormat;
-            valueAliases = new BindingList<AliasFormatValueModel>(format == null ? new List<AliasFormatValueModel>()
-                : format.AliasValues.Select(kv => new AliasFormatValueModel { Value = kv.Key, AliasValue = kv.Value }).ToList());
-            valueAliases.ListChanged += (s, e) => { if (format != null) format.AliasValues = ToDictionary(valueAliases.Select(x => (x.Value, x.AliasValue))); };
-            valueAliasGrid.DataSource = valueAliases;
+            valueAliasGrid.Rows.Clear();
+            if (format != null) foreach (var kv in format.AliasValues) valueAliasGrid.Rows.Add(kv.Value, kv.Key);
             valueAliasGrid.Enabled = format != null;
+            nameAliasGrid.Rows.Clear();
+            foreach (var kv in msgNode.Message.AliasNames) nameAliasGrid.Rows.Add(kv.Value, kv.Key);
+            linkText.Text = msgNode.Message.LinkFormatName;
+            filling = false;
+        }
 
-            var msg = msgNode.Message;
-            nameAliases = new BindingList<AliasMessageNameModel>(msg.AliasNames.Select(kv => new AliasMessageNameModel { Value = kv.Key, AliasName = kv.Value }).ToList());
-            nameAliases.ListChanged += (s, e) =>
+        /// <summary>
+        /// The grids' rows, through the alias models, into the selected item's value aliases and
+        /// its message's alias names.
+        /// </summary>
+        void AliasesChanged()
+        {
+            var msgNode = SelectedMessage();
+            if (filling || msgNode == null) return;
+            var format = Selected<TreeFormat>()?.SxFormat;
+            if (format != null)
             {
-                msg.AliasNames.Clear();
-                foreach (var kv in ToDictionary(nameAliases.Select(x => (x.Value, x.AliasName)))) msg.AliasNames.Add(kv);
-                msgNode.Refresh();
-            };
-            nameAliasGrid.DataSource = nameAliases;
-            linkText.Text = msg.LinkFormatName;
+                var models = Rows(valueAliasGrid).Select(r => new AliasFormatValueModel { AliasValue = r.alias, Value = r.value });
+                format.AliasValues = ToDictionary(models.Select(x => (x.Value, x.AliasValue)));
+                Selected<TreeFormat>().Refresh();
+            }
+            var names = Rows(nameAliasGrid).Select(r => new AliasMessageNameModel { AliasName = r.alias, Value = r.value });
+            msgNode.Message.AliasNames.Clear();
+            foreach (var kv in ToDictionary(names.Select(x => (x.Value, x.AliasName)))) msgNode.Message.AliasNames.Add(kv);
+            msgNode.Refresh();
         }
 
         /// <summary>
