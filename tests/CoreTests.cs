@@ -64,7 +64,7 @@ namespace Dalravik.Tests
         public void TsQueueHandsItemsAcrossThreadsInOrder()
         {
             var q = new TsQueue<int>();
-            var consumer = Task.Run(() => q.Consume().ToList());
+            var consumer = Task.Factory.StartNew(() => q.Consume().ToList(), TaskCreationOptions.LongRunning);
             for (var i = 0; i < 100; i++) q.Enqueue(i);
             q.ConsumeEnd();
             Assert.True(consumer.Wait(5000));
@@ -91,12 +91,12 @@ namespace Dalravik.Tests
             var latch = new Lockable();
             Assert.False(latch.wait(50));
 
-            var waited = Task.Run(() => latch.wait(5000));
+            var waited = Task.Factory.StartNew(() => latch.wait(5000), TaskCreationOptions.LongRunning);
             Assert.True(SpinWait.SpinUntil(() => latch.IsWaiting, 5000));
             latch.notify();
             Assert.True(waited.Result);
 
-            var refused = Task.Run(() => latch.wait(5000));
+            var refused = Task.Factory.StartNew(() => latch.wait(5000), TaskCreationOptions.LongRunning);
             Assert.True(SpinWait.SpinUntil(() => latch.IsWaiting, 5000));
             latch.notifyFalse();
             Assert.False(refused.Result);
