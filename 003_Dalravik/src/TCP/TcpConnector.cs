@@ -73,8 +73,10 @@ namespace Dalravik.TCP
 							return;
 						}
 						// Sleeps only for what is left of T5, so each attempt plus its pause takes
-						// about T5 seconds.
-						MonitorExt.wait(TimeSpan.FromSeconds(comm.T5-watch.Seconds));
+						// about T5 seconds. Nothing is left once T5 has passed: a remainder of -1 ms
+						// would read as an endless wait.
+						var rest = comm.T5 - watch.Seconds;
+						if (rest > 0) MonitorExt.wait(TimeSpan.FromSeconds(rest));
 					}
 				}
 				finally

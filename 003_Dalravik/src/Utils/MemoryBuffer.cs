@@ -44,6 +44,11 @@ namespace Dalravik.Utils
 
         public byte[] ToBytes => ms.ToArray();
 
+        /// <summary>
+        /// The stream under the buffer, e.g. to WriteTo another stream.
+        /// </summary>
+        public MemoryStream MemStream => ms;
+
         #region Write
         public MemoryBuffer Append(int value)
         {
@@ -96,6 +101,8 @@ namespace Dalravik.Utils
             ms.Read(bs, 0, count);
             return bs;
         }
+
+        public string ReadAscii(int count, System.Text.Encoding encoding) => encoding.GetString(ReadBytes(count));
 
         public ushort ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
 
