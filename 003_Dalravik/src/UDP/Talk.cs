@@ -1,11 +1,8 @@
-using Dalravik.EF.Data.EFBase;
 using Dalravik.LINQ;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Dalravik.Utils;
-using Dalravik.Exception;
-using Dalravik.Trace;
 
 namespace Dalravik.UDP
 {

@@ -42,6 +42,11 @@ namespace Dalravik.Utils
 
         public int Pos => (int)ms.Position;
 
+        /// <summary>
+        /// The cursor to the start, as "&gt;&gt; 0" does.
+        /// </summary>
+        public MemoryBuffer PosBegin() => this >> 0;
+
         public byte[] ToBytes => ms.ToArray();
 
         /// <summary>
@@ -103,6 +108,11 @@ namespace Dalravik.Utils
         }
 
         public string ReadAscii(int count, System.Text.Encoding encoding) => encoding.GetString(ReadBytes(count));
+
+        /// <summary>
+        /// The bytes from the cursor to the end.
+        /// </summary>
+        public byte[] ReadBytesRest() => ReadBytes(Length - Pos);
 
         public ushort ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
 
