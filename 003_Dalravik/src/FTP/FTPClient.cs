@@ -97,7 +97,7 @@ namespace Dalravik.FTP
 
             // Splits on each of CR and LF and drops empty pieces, so "a\r\nb\r\n" gives ["a",
             // "b"].
-            string[] tokenizer = new StreamReader(((FtpWebResponse)ftpWebRequest.GetResponse()).GetResponseStream()).ReadToEnd().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] tokenizer = new StreamReader(((FtpWebResponse)ftpWebRequest.GetResponse()).GetResponseStream()).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             var result = new List<string>();
             foreach (var s in tokenizer)

@@ -1,0 +1,18 @@
+namespace Dalravik.Utils
+{
+    public static class StringUtils
+    {
+        /// <summary>
+        /// The text between the first begin and the end that follows it: 257 "/home" gives
+        /// /home for the quotes. Empty when either is missing.
+        /// </summary>
+        public static string Substring(this string source, string begin, string end)
+        {
+            var from = source.IndexOf(begin);
+            if (from < 0) return string.Empty;
+            from += begin.Length;
+            var to = source.IndexOf(end, from);
+            return to < 0 ? string.Empty : source.Substring(from, to - from);
+        }
+    }
+}
