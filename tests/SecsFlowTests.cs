@@ -27,7 +27,7 @@ namespace Dalravik.Tests
       <A name=""LOTID"" fixed=""false"" length=""8"">LOT-0001</A>
     </L>
   </S6F11_Report>
-  <S1F1_AreYouThere stream=""1"" function=""1"" wbit=""true"" autoreply=""true"" />
+  <Z1_AreYouThere stream=""1"" function=""1"" wbit=""true"" autoreply=""true"" />
   <S2F41_Command stream=""2"" function=""41"" wbit=""true"" autoreply=""false"">
     <L name=""CMD"" fixed=""true"" length=""2"">
       <A name=""RCMD"" fixed=""false"" length=""5"">START</A>
@@ -58,7 +58,7 @@ namespace Dalravik.Tests
                 TreeMessage Msg(int i) => (TreeMessage)tree.Nodes[i];
                 OnUi(form, () =>
                 {
-                    Assert.Equal(new[] { "S6F11_Report S6F11 W", "S1F1_AreYouThere S1F1 W <R>", "S2F41_Command S2F41 W" },
+                    Assert.Equal(new[] { "S6F11_Report S6F11 W", "Z1_AreYouThere S1F1 W <R>", "S2F41_Command S2F41 W" },
                         tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
                     var report = (TreeFormat)Msg(0).Nodes[0];
                     var dataid = (TreeFormat)report.Nodes[0];
@@ -97,20 +97,43 @@ namespace Dalravik.Tests
 
                     form.GetType().GetMethod("SortMessages", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(form, new object[] { Activator.CreateInstance(typeof(MainForm).Assembly.GetType("Zaldalor.SECSFlow.Sort.SxFyComparer")) });
-                    Assert.Equal(new[] { "S1F1_AreYouThere", "S2F41_Command", "S6F11_Report" }, tree.Nodes.Cast<TreeMessage>().Select(n => n.Message.Name));
+                    Assert.Equal(new[] { "Z1_AreYouThere", "S2F41_Command", "S6F11_Report" }, tree.Nodes.Cast<TreeMessage>().Select(n => n.Message.Name));
                     form.GetType().GetMethod("SortMessages", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(form, new object[] { Activator.CreateInstance(typeof(MainForm).Assembly.GetType("Zaldalor.SECSFlow.Sort.NameComparer")) });
                     form.Save(path);
                 });
 
+                // A binary value that does not parse is refused with a message box; the item keeps
+                // its value and the dialog stays open.
+                EditFormat bad = null;
+                TreeFormat flags = null;
+                OnUi(form, () =>
+                {
+                    flags = (TreeFormat)Msg(0).Nodes[0].Nodes[1];
+                    bad = new EditFormat();
+                    bad.ShowWithFormat(form, flags);
+                    Field<TextBox>(bad, "textValue").Text = "ZZ";
+                });
+                form.BeginInvoke((Action)(() => Field<Button>(bad, "btnOK").PerformClick()));
+                Form box = null;
+                Assert.True(SpinWait.SpinUntil(() => (box = (Form)form.Invoke((Func<Form>)(() =>
+                    Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f != bad)))) != null, 10000));
+                box.Invoke((Action)box.Close);
+                OnUi(form, () =>
+                {
+                    Assert.False(bad.IsDisposed);
+                    Assert.Equal("1 2", flags.SxFormat.Value);
+                    bad.Close();
+                });
+
                 var lib = new HsmsMsgLib();
                 lib.ReadMsgLib(path);
-                Assert.Equal(new[] { "S1F1_AreYouThere", "S2F41_Command", "S6F11_Report" }, lib.AllMsgList.Select(m => m.Name));
-                var saved = lib.AllMsgList[2];
+                Assert.Equal(new[] { "S2F41_Command", "S6F11_Report", "Z1_AreYouThere" }, lib.AllMsgList.Select(m => m.Name));
+                var saved = lib.AllMsgList[1];
                 Assert.Equal("7", saved["DATAID"].OriginValue);
                 Assert.Equal("Seven", saved["DATAID"].Value);
                 Assert.Equal(6, ((IFormatGroup)saved.Children[0]).Children.Count);
-                Assert.Single(lib.AllMsgList[0].Children);
+                Assert.Single(lib.AllMsgList[2].Children);
 
                 Assert.Equal("ReportSeven", saved.AliasNames["7"]);
             }
