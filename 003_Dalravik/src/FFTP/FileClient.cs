@@ -122,7 +122,7 @@ namespace Dalravik.FFTP
 						byte[] buf = new byte[BufferSize];
 						if (!fsr.CanRead)
 						{
-							LinqConcurrent.wait(100);
+							MonitorExt.wait(100);
 							continue;
 						}
 
@@ -171,7 +171,7 @@ namespace Dalravik.FFTP
 				fphead.AppendBeInt(fphead.Length - 8);
 				h.Send(fphead);
 
-				FileUtils.CreateFolder(local);
+				FileUtils.CreateFolder(local, true);
 
 				int filesize = h.Read(4).ReadBeInt();
 				using (var fsw = File.OpenWrite(local))
@@ -189,7 +189,7 @@ namespace Dalravik.FFTP
 					logger.I("{0} ({1}kb) download comp. [{2}]",
 					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), local);
 					h.Send(0); //종료패킷
-					LinqConcurrent.wait(100);
+					MonitorExt.wait(100);
 				} //using
 
 				DlgUtils.Invoke(OnCompleted, remote, local);

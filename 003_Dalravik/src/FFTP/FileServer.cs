@@ -22,7 +22,7 @@ namespace Dalravik.FFTP
 
 		public void Open()
 		{
-			LinqConcurrent.thread(false, () =>
+			ThreadExt.thread(false, () =>
 			{
 				try
 				{
@@ -46,7 +46,7 @@ namespace Dalravik.FFTP
 						catch (SocketException e)
 						{
 							logger.E(e.Message);
-							LinqConcurrent.wait(1000);
+							MonitorExt.wait(1000);
 						}
 						catch (Exception e)
 						{
@@ -109,8 +109,8 @@ namespace Dalravik.FFTP
 			if (File.Exists(path) &&
 				!File.GetAttributes(path).HasFlag(FileAttributes.Directory))
 				if (!DeleteFileIfExist(path))
-					path += "_FFS_DelFail" + LinqFw.make(UUID.Hyphenless);
-			FileUtils.CreateFolder(path);
+					path += "_FFS_DelFail" + DalravikExt.make(UUID.Hyphenless);
+			FileUtils.CreateFolder(path, true);
 
 			int filesize = h.ReadInt(4);
 
@@ -153,7 +153,7 @@ namespace Dalravik.FFTP
 					byte[] buf = new byte[BufferSize];
 					if (!fsr.CanRead)
 					{
-						LinqConcurrent.wait(100);
+						MonitorExt.wait(100);
 						continue;
 					}
 

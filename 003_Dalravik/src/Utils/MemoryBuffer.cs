@@ -47,6 +47,15 @@ namespace Dalravik.Utils
         /// </summary>
         public MemoryBuffer PosBegin() => this >> 0;
 
+        /// <summary>
+        /// The cursor to offset pos from the start.
+        /// </summary>
+        public MemoryBuffer PosChange(int pos)
+        {
+            ms.Position = pos;
+            return this;
+        }
+
         public byte[] ToBytes => ms.ToArray();
 
         /// <summary>
@@ -64,6 +73,17 @@ namespace Dalravik.Utils
         public MemoryBuffer Append(byte[] data)
         {
             if (data != null) ms.Write(data, 0, data.Length);
+            return this;
+        }
+
+        public MemoryBuffer AppendAscii(string text, System.Text.Encoding encoding) => Append(encoding.GetBytes(text));
+
+        /// <summary>
+        /// count bytes of value.
+        /// </summary>
+        public MemoryBuffer Fill(int count, int value = 0)
+        {
+            for (var i = 0; i < count; i++) Append(value);
             return this;
         }
 

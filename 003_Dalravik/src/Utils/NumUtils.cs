@@ -6,5 +6,10 @@ namespace Dalravik.Utils
         /// value / unit rounded up: the count of units that hold value, e.g. Ceiling(9, 8) = 2.
         /// </summary>
         public static int Ceiling(int value, int unit) => (value + unit - 1) / unit;
+
+        /// <summary>
+        /// part of whole in %, e.g. Percent(1, 4) = 25.
+        /// </summary>
+        public static double Percent(int part, int whole) => part * 100.0 / whole;
     }
 }

@@ -1,0 +1,21 @@
+using System.Diagnostics;
+
+namespace Dalravik.Utils
+{
+    /// <summary>
+    /// Elapsed time from a timestamp taken with T.
+    /// </summary>
+    public static class SwUtils
+    {
+        public static long T => Stopwatch.GetTimestamp();
+
+        /// <summary>
+        /// The time since the timestamp as text: "12.345ms" or "1.234s".
+        /// </summary>
+        public static string F(long since)
+        {
+            var ms = (Stopwatch.GetTimestamp() - since) * 1000.0 / Stopwatch.Frequency;
+            return ms < 1000 ? $"{ms:0.###}ms" : $"{ms / 1000:0.###}s";
+        }
+    }
+}

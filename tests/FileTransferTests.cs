@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using Dalravik.FFTP;
+using Xunit;
+
+namespace Dalravik.Tests
+{
+    public class FileTransferTests
+    {
+        [Fact]
+        public void ClientUploadsAndDownloadsThroughTheServerWithProgress()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "fftp-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            new FileServer { Port = 17831, BufferSize = 1000 }.Open();
+            var data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
+            var local = Path.Combine(dir, "local.bin");
+            File.WriteAllBytes(local, data);
+
+            var remote = Path.Combine(dir, "server", "copy.bin");
+            var client = new FileClient { Port = 17831, BufferSize = 1000, Timeout = 5 };
+            client.UploadSync(remote, local);
+            Assert.Equal(data, File.ReadAllBytes(remote));
+
+            // Asynchronous download: progress per block, then completion.
+            var progress = new BlockingCollection<string>();
+            var done = new BlockingCollection<string>();
+            var asyncClient = new FileClient { Port = 17831, BufferSize = 1000, Timeout = 5 };
+            asyncClient.OnProgressChanged += p => progress.Add(p + " " + p.ProgressPercentage);
+            asyncClient.OnCompleted += (r, l) => done.Add(l);
+            var back = Path.Combine(dir, "back.bin");
+            asyncClient.Download(remote, back);
+            Assert.True(done.TryTake(out var completed, 10000));
+            Assert.Equal(back, completed);
+            Assert.Equal(data, File.ReadAllBytes(back));
+            Assert.Equal(new[] { "1000/2500 40", "2000/2500 80", "2500/2500 100" }, progress.ToArray());
+
+            // A missing remote file: the server answers nothing and the client gives up after its
+            // timeout without a file.
+            var none = Path.Combine(dir, "none.bin");
+            new FileClient { Port = 17831, Timeout = 1 }.DownloadSync(Path.Combine(dir, "missing.bin"), none);
+            Assert.False(File.Exists(none) && new FileInfo(none).Length > 0);
+            // No server: the client refuses.
+            Assert.Throws<Dalravik.Utils.AssertException>(() => new FileClient { Port = 17832, Timeout = 1 }.UploadSync(remote, local));
+            Directory.Delete(dir, true);
+        }
+    }
+}
