@@ -17,7 +17,7 @@ namespace Dalravik.Tests
         /// The host's side of the contract: it answers each call from what it was sent.
         /// </summary>
         [System.ServiceModel.ServiceBehavior(InstanceContextMode = System.ServiceModel.InstanceContextMode.Single)]
-        class Acs : IAcsService
+        internal class Acs : IAcsService
         {
             public bool IsAlive() => true;
             public BaseProtoAck OnHostControl(HostTscControl control) => new BaseProtoAck { AckCode = control.State, AckMessage = "state " + control.State };

@@ -20,6 +20,7 @@ namespace Spring.Context
         object this[string name] { get; }
         object GetObject(string name);
         IDictionary GetObjectsOfType(Type type);
+        bool IsSingleton(string name);
     }
 
     public interface IApplicationContextAware
@@ -87,6 +88,11 @@ namespace Spring.Context.Support
         public object this[string name] => GetObject(name);
 
         public object GetObject(string name) => _objects.TryGetValue(name, out var o) ? o : throw new KeyNotFoundException($"No object named '{name}'");
+
+        /// <summary>
+        /// Every object of this container is a singleton; an unknown name throws.
+        /// </summary>
+        public bool IsSingleton(string name) => GetObject(name) != null;
 
         public IDictionary GetObjectsOfType(Type type)
             => _objects.Where(kv => type.IsInstanceOfType(kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value);

@@ -38,6 +38,8 @@ namespace Dalravik.WEB
 			// One timeout covers both send and receive. It defaults to one minute.
 			Binding.SendTimeout = Binding.ReceiveTimeout = this.Timeout;
 			var Factory = new System.ServiceModel.ChannelFactory<T>(Binding, HttpAdr);
+			// The web behavior set by BehaviorOptions, as the server's endpoint has it.
+			Factory.Endpoint.Behaviors.Add(Behavior);
 			this._factory = Factory;
 			if (IsCredential) {
 				Binding.Security.Mode = WebHttpSecurityMode.TransportCredentialOnly;

@@ -62,7 +62,7 @@ namespace Dalravik.WEB {
             if (IsCredential) {
                 Binding.Security.Mode = WebHttpSecurityMode.TransportCredentialOnly;
                 Binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic; //HTTP Basic 전용
-                Host.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Windows;
+                Host.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = System.ServiceModel.Security.UserNamePasswordValidationMode.Windows;
             }
 
             //>netsh http add urlacl url=http://+:80/ user=Everyone
