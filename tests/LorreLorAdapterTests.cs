@@ -16,7 +16,7 @@ namespace Dalravik.Tests
     [Collection("fmq")]
     public class LorreLorAdapterTests
     {
-        const string Db = "Server=127.0.0.1;Port=3306;Database=lorrelor;User ID=lorrelor;Password=lorrelor;";
+        const string Db = "Server=127.0.0.1;Port=3306;Database=lorrelor;User ID=lorrelor;Password=lorrelor;SslMode=None;";
 
         static List<string> BinRows()
         {
@@ -57,7 +57,7 @@ namespace Dalravik.Tests
             using (new Broker(7542))
             using (var adapter = new Tool(exe, ""))
             {
-                adapter.WaitFor("[LorreLorService] fmq ready");
+                adapter.WaitFor("FMQ K5.PRD.IW active=True");
                 var ecim = Client("K5.PRD.BM.ECIM");
                 Send(ecim, "BIN", "WAFERBIN,HOSTNAME=tester01,LOT=L1,WAFER=W-01,BIN=0/0/1,0/1/1,IT=10.4");
                 adapter.WaitFor("database completed");

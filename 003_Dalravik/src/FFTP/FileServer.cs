@@ -125,8 +125,9 @@ namespace Dalravik.FFTP
 				}
 				logger.I("{0} ({1}kb) FileServer receive from client complete [{2}]",
 					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), path);
-				h.Send(0); //종료패킷
 			}
+			// The end packet goes once the file is closed, so the client can open it at once.
+			h.Send(0); //종료패킷
 		}
 
 		/// <summary>

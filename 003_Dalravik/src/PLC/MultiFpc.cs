@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 
-using static Dalravik.LINQ.NullUtils;
 
 using Dalravik.Logging;
 using Dalravik.Callback;

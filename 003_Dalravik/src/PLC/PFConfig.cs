@@ -1,8 +1,6 @@
 using System;
 
 using Dalravik.Logging;
-using Dalravik.UI;
-using Dalravik.UI.Install;
 using Dalravik.Utils;
 
 namespace Dalravik.PLC;

@@ -29,7 +29,7 @@ namespace Dalravik.Utils
 
         public static implicit operator MemoryBuffer(int capacity) => new MemoryBuffer(capacity);
 
-        public static explicit operator MemoryBuffer(byte[] data) => new MemoryBuffer(data);
+        public static implicit operator MemoryBuffer(byte[] data) => new MemoryBuffer(data);
 
         public static MemoryBuffer operator >>(MemoryBuffer mb, int skip)
         {
@@ -50,6 +50,11 @@ namespace Dalravik.Utils
         /// <summary>
         /// The cursor to offset pos from the start.
         /// </summary>
+        /// <summary>
+        /// As "&gt;&gt;": 0 rewinds, n skips n bytes from the cursor.
+        /// </summary>
+        public MemoryBuffer setRpos(int skip) => this >> skip;
+
         public MemoryBuffer PosChange(int pos)
         {
             ms.Position = pos;
@@ -76,7 +81,12 @@ namespace Dalravik.Utils
             return this;
         }
 
-        public MemoryBuffer AppendAscii(string text, System.Text.Encoding encoding) => Append(encoding.GetBytes(text));
+        /// <summary>
+        /// The text in encoding, ASCII by default.
+        /// </summary>
+        public MemoryBuffer AppendAscii(string text, System.Text.Encoding encoding = null) => Append((encoding ?? System.Text.Encoding.ASCII).GetBytes(text));
+
+        public MemoryBuffer Append(MemoryBuffer other) => Append(other.ToBytes);
 
         /// <summary>
         /// count bytes of value.
@@ -134,7 +144,7 @@ namespace Dalravik.Utils
         /// </summary>
         public byte[] ReadBytesRest() => ReadBytes(Length - Pos);
 
-        public ushort ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
+        public int ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
 
         public int ReadLeInt() => BitConverter.ToInt32(ReadBytes(4), 0);
 

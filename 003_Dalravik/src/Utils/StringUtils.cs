@@ -14,5 +14,14 @@ namespace Dalravik.Utils
             var to = source.IndexOf(end, from);
             return to < 0 ? string.Empty : source.Substring(from, to - from);
         }
+
+        /// <summary>
+        /// The text after the first marker, or empty without one: "5002.7/R" after "/" is "R".
+        /// </summary>
+        public static string SubstringAfter(this string source, string marker)
+        {
+            var at = source.IndexOf(marker);
+            return at < 0 ? string.Empty : source.Substring(at + marker.Length);
+        }
     }
 }

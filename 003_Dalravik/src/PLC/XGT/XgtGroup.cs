@@ -1,6 +1,6 @@
 using System;
 using Dalravik.LINQ;
-using static Dalravik.PLC.Model.FpcUtils;
+using static Dalravik.PLC.FpcUtils;
 using static Dalravik.LINQ.ArrayExt;
 
 namespace Dalravik.PLC.XGT {

@@ -30,7 +30,7 @@ namespace Dalravik.PLC.XGT {
         private const int MAX_WORD = 700;
         private const int MAX_BYTE = 1400;
         private readonly int T_Bit;
-        private static readonly byte[] HEADER_XGT = "TELLEDEX-XGT".bytesOf();
+        private static readonly byte[] HEADER_XGT = "TELLEDEX".bytesOf(); // the 8-byte id of the 20-byte header
         private static readonly byte[] READ = DalravikExt.bsOf(DalravikExt.shortOf(0x54));
         private static readonly byte[] WRITE = DalravikExt.bsOf(DalravikExt.shortOf(0x58));
 
@@ -105,7 +105,7 @@ namespace Dalravik.PLC.XGT {
                     // one-second wait keeps reconnect attempts from spinning.
                     _sp.CleanupIOEx(ex);
                     _OnDiscontd();
-                    wait(TimeSpan.FromSeconds(1));
+                    TimeSpan.FromSeconds(1).wait();
                 } catch (Exception ex) {
                     // Other errors are logged and the loop goes on, still connected.
                     logger.E(ex);

@@ -9,15 +9,15 @@ using Xunit;
 
 namespace Dalravik.Tests
 {
-    public class LightTcpTests
+    public class SimpleTcpTests
     {
         [Fact]
         public void ConnectsSendsReadsAndReportsRefusalsAndTimeouts()
         {
-            var server = new LightTcp();
+            var server = new SimpleTcp();
             var states = new ConcurrentQueue<string>();
             var accepted = Task.Factory.StartNew(() => server.Listen(17841), TaskCreationOptions.LongRunning);
-            var client = new LightTcp();
+            var client = new SimpleTcp();
             client.StateChanged += states.Enqueue;
             Assert.True(SpinWait.SpinUntil(() => { client.Connect("127.0.0.1", 17841, TimeSpan.FromSeconds(2)); return client.Connected; }, 10000));
             Assert.True(accepted.Wait(10000));
@@ -35,7 +35,7 @@ namespace Dalravik.Tests
             server.Close();
 
             // Nobody listens: the connect reports the refusal and stays unconnected.
-            var lone = new LightTcp();
+            var lone = new SimpleTcp();
             var refused = new ConcurrentQueue<string>();
             lone.StateChanged += refused.Enqueue;
             lone.Connect("127.0.0.1", 17842, TimeSpan.FromSeconds(2));

@@ -14,7 +14,7 @@ namespace Dalravik.Net
     /// <summary>
     /// overly simple TCP/IP connection wrapper
     /// </summary>
-    public class LightTcp
+    public class SimpleTcp
     {
         static readonly Logger logger = Logger.GetLogger();
         static readonly TimeSpan _5second = TimeSpan.FromSeconds(5);
@@ -281,6 +281,26 @@ namespace Dalravik.Net
             try { _reader?.Dispose(); } catch (Exception) { }
             try { _writer?.Dispose(); } catch (Exception) { }
         }
+
+
+        /// <summary>
+        /// The link is given up on purpose.
+        /// </summary>
+        public void Disconnect() => Close();
+
+        /// <summary>
+        /// The link broke with ex: reported, then closed, so the next Connect makes a new one.
+        /// </summary>
+        public void CleanupIOEx(IOException ex)
+        {
+            StateChanged.call(ExDetail(ex));
+            Close();
+        }
+
+        /// <summary>
+        /// The worker stops: the link is closed.
+        /// </summary>
+        public void CleanupCore() => Close();
 
         #endregion
     }
