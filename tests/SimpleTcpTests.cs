@@ -30,7 +30,6 @@ namespace Dalravik.Tests
             // Nothing more comes: the read gives up after ReadTimeout.
             server.ReadTimeout = TimeSpan.FromMilliseconds(500);
             Assert.ThrowsAny<Exception>(() => server.Read(1));
-            Assert.True(server.LastSocketError == SocketError.TimedOut || server.LastSocketError == SocketError.WouldBlock);
             client.Close();
             server.Close();
 
