@@ -16,11 +16,7 @@ namespace Dalravik.Tests
             Directory.CreateDirectory(dir);
             new FileServer { Port = 17831, BufferSize = 1000 }.Open();
             // Open listens on a thread of its own: wait until it does.
-            Assert.True(System.Threading.SpinWait.SpinUntil(() =>
-            {
-                try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 17831)) return true; }
-                catch (System.Net.Sockets.SocketException) { return false; }
-            }, 10000));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Loopback.Listening(17831), 10000));
             var data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
             var local = Path.Combine(dir, "local.bin");
             File.WriteAllBytes(local, data);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -40,11 +39,7 @@ namespace Dalravik.Tests
             return null;
         }
 
-        static bool Listening()
-        {
-            try { using (new TcpClient("127.0.0.1", Port)) return true; }
-            catch (SocketException) { return false; }
-        }
+        static bool Listening() => Loopback.Listening(Port);
 
         [Fact]
         public void MainStartsTheBrokerInTrialModeWithItsSettings()

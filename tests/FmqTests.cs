@@ -9,6 +9,18 @@ using Xunit;
 
 namespace Dalravik.Tests
 {
+    static class Loopback
+    {
+        /// <summary>
+        /// Something accepts connections on the loopback port.
+        /// </summary>
+        public static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
+        }
+    }
+
     /// <summary>
     /// The broker stand-in (stubs/fmqserver) as a process on a loopback port.
     /// </summary>

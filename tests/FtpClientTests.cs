@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using Dalravik.FTP;
 using Xunit;
@@ -27,7 +26,7 @@ namespace Dalravik.Tests
             server.BeginErrorReadLine();
             try
             {
-                Assert.True(SpinWait.SpinUntil(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch (SocketException) { return false; } }, 10000));
+                Assert.True(SpinWait.SpinUntil(() => Loopback.Listening(Port), 10000));
                 var ftp = new FTPClient { IpAddress = "127.0.0.1", Port = Port, User = "tester", Password = "secret" };
                 ftp.Connect();
 

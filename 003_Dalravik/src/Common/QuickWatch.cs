@@ -18,6 +18,12 @@ namespace Dalravik.Common
 
         public double Seconds => Elapsed.TotalSeconds;
 
-        public override string ToString() => Millis < 1000 ? $"{Millis:0.###}ms" : $"{Seconds:0.###}s";
+        public override string ToString() => Text(Elapsed);
+
+        /// <summary>
+        /// "12.345ms" under a second, else "1.234s".
+        /// </summary>
+        internal static string Text(System.TimeSpan elapsed)
+            => elapsed.TotalMilliseconds < 1000 ? $"{elapsed.TotalMilliseconds:0.###}ms" : $"{elapsed.TotalSeconds:0.###}s";
     }
 }

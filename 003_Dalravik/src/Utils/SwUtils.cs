@@ -13,9 +13,6 @@ namespace Dalravik.Utils
         /// The time since the timestamp as text: "12.345ms" or "1.234s".
         /// </summary>
         public static string F(long since)
-        {
-            var ms = (Stopwatch.GetTimestamp() - since) * 1000.0 / Stopwatch.Frequency;
-            return ms < 1000 ? $"{ms:0.###}ms" : $"{ms / 1000:0.###}s";
-        }
+            => Common.QuickWatch.Text(System.TimeSpan.FromTicks((Stopwatch.GetTimestamp() - since) * System.TimeSpan.TicksPerSecond / Stopwatch.Frequency));
     }
 }
