@@ -64,6 +64,11 @@ namespace Dalravik.Utils
         public byte[] ToBytes => ms.ToArray();
 
         /// <summary>
+        /// All bytes as hex text, e.g. "0A1B".
+        /// </summary>
+        public string ToHex => Dalravik.LINQ.ArrayExt.hex(ToBytes);
+
+        /// <summary>
         /// The stream under the buffer, e.g. to WriteTo another stream.
         /// </summary>
         public MemoryStream MemStream => ms;
@@ -78,6 +83,12 @@ namespace Dalravik.Utils
         public MemoryBuffer Append(byte[] data)
         {
             if (data != null) ms.Write(data, 0, data.Length);
+            return this;
+        }
+
+        public MemoryBuffer Append(byte[] data, int offset, int count)
+        {
+            ms.Write(data, offset, count);
             return this;
         }
 
@@ -99,7 +110,14 @@ namespace Dalravik.Utils
 
         public MemoryBuffer AppendLeUshort(int value) => Append(BitConverter.GetBytes((ushort)value));
 
+        public MemoryBuffer AppendLeShort(int value) => Append(BitConverter.GetBytes((short)value));
+
         public MemoryBuffer AppendLeInt(int value) => Append(BitConverter.GetBytes(value));
+
+        /// <summary>
+        /// The low three bytes of value, least significant first.
+        /// </summary>
+        public MemoryBuffer AppendLeInt3(int value) => Append(value).Append(value >> 8).Append(value >> 16);
 
         public MemoryBuffer AppendBeUshort(int value) => Append(Be(BitConverter.GetBytes((ushort)value)));
 
@@ -137,7 +155,7 @@ namespace Dalravik.Utils
             return bs;
         }
 
-        public string ReadAscii(int count, System.Text.Encoding encoding) => encoding.GetString(ReadBytes(count));
+        public string ReadAscii(int count, System.Text.Encoding encoding = null) => (encoding ?? System.Text.Encoding.ASCII).GetString(ReadBytes(count));
 
         /// <summary>
         /// The bytes from the cursor to the end.
@@ -145,6 +163,8 @@ namespace Dalravik.Utils
         public byte[] ReadBytesRest() => ReadBytes(Length - Pos);
 
         public int ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
+
+        public short ReadLeShort() => BitConverter.ToInt16(ReadBytes(2), 0);
 
         public int ReadLeInt() => BitConverter.ToInt32(ReadBytes(4), 0);
 

@@ -2,11 +2,9 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Dalravik.Auto;
 using Dalravik.Callback;
 using Dalravik.Common;
 using Dalravik.LINQ;
-using Dalravik.Log;
 using Dalravik.PLC.Model;
 using Dalravik.Utils;
 

@@ -215,7 +215,7 @@ namespace Dalravik.PLC.SLMP
                 var addrMargin = sap.Address - grp.FromAddress - mb.Length;
                 mb.Append(new byte[addrMargin]);
                 var sap1 = ReadPkB(grp.Device.asSlmp(), sap.Address, sap.Point);
-                mb.Append(makeBCD(sap1));
+                mb.Append(sap1.makeBCD());
             }
 
             var srcBuf = mb.ToBytes;

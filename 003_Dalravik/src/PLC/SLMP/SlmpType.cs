@@ -29,7 +29,15 @@ namespace Dalravik.PLC.SLMP
         /// <summary>
         /// 控机PLC暂停
         /// </summary>
-        PAUSE = 0x1003
+        PAUSE = 0x1003,
+        /// <summary>
+        /// Control takes no action for this mode
+        /// </summary>
+        SX7_RESET,
+        /// <summary>
+        /// Control takes no action for this mode
+        /// </summary>
+        PlcExCtrl
     }
 
     /// <summary>
