@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
-using Dalravik.PLC;
+using System.Linq;
 using Dalravik.PLC.SLMP;
 using Xunit;
 
@@ -16,46 +13,18 @@ namespace Dalravik.Tests
     /// 1E frames (FX Ethernet adapter), otherwise 3E binary frames with 3-byte or, for
     /// subcommands 2 and 3, 4-byte addresses.
     /// </summary>
-    sealed class MelsecResponder : IDisposable
+    sealed class MelsecResponder : LoopbackPlc
     {
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly bool fx;
         public readonly ConcurrentDictionary<int, byte[]> Memory = new ConcurrentDictionary<int, byte[]>();
-        public readonly BlockingCollection<string> Writes = new BlockingCollection<string>();
-        volatile TcpClient client;
 
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-        public MelsecResponder(bool fx = false)
-        {
-            this.fx = fx;
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
+        public MelsecResponder(bool fx = false) { this.fx = fx; }
 
         public byte[] Mem(int code) => Memory.GetOrAdd(code, _ => new byte[65536]);
 
-        public void Drop() => client?.Close();
-
         static readonly int[] FxCodes = { 0x5820, 0x9C, 0x5920, 0x9D, 0x4D20, 0x90, 0x4420, 0xA8, 0x5220, 0xAF };
 
-        void Serve()
-        {
-            while (true)
-            {
-                try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
-                try
-                {
-                    var r = new BinaryReader(client.GetStream());
-                    while (true)
-                    {
-                        var reply = fx ? ServeFx(r) : Serve3E(r);
-                        client.GetStream().Write(reply, 0, reply.Length);
-                    }
-                }
-                catch (Exception) { client.Close(); }
-            }
-        }
+        protected override byte[] Answer(BinaryReader r) => fx ? ServeFx(r) : Serve3E(r);
 
         byte[] Serve3E(BinaryReader r)
         {
@@ -103,7 +72,7 @@ namespace Dalravik.Tests
         byte[] Read(int code, int addr, int points, bool bitUnits)
         {
             var mem = Mem(code);
-            if (!bitUnits && Array.IndexOf(BitDevices, code) < 0) return mem.Skip(addr * 2, points * 2);
+            if (!bitUnits && Array.IndexOf(BitDevices, code) < 0) return mem.Skip(addr * 2).Take(points * 2).ToArray();
             var bs = new byte[bitUnits ? (points + 1) / 2 : points * 2];
             for (int i = 0; i < (bitUnits ? points : points * 16); i++)
                 bs[bitUnits ? i / 2 : i / 8] |= (byte)(mem[addr + i] << (bitUnits ? (i % 2 == 0 ? 4 : 0) : i % 8));
@@ -121,70 +90,11 @@ namespace Dalravik.Tests
             return new byte[0];
         }
 
-        public void Dispose() => listener.Stop();
-    }
-
-    static class ArrayTestExt
-    {
-        public static byte[] Skip(this byte[] source, int from, int count)
-        {
-            var bs = new byte[count];
-            Array.Copy(source, from, bs, 0, count);
-            return bs;
-        }
     }
 
     public class PlcSlmpTests
     {
-        /// <summary>
-        /// Connects mgr to the responder with bit tags RUN and ALARM and the word tag SPEED, and
-        /// runs the family's jobs: change events, writes by tag name, a wait that times out and a
-        /// dropped link made again.
-        /// </summary>
-        static void RunFamily(FpcManager mgr, FpcConfig config, MelsecResponder plc, SlmpGroup bits, int runAt, string alarmWrite, string speedWrite)
-        {
-            config.IpAddress = "127.0.0.1";
-            config.Port = plc.Port;
-            config.MonitorInterval = 50;
-            var words = new SlmpGroup { Name = "words", Device = SlmpDevice.D };
-            words.AddWordBlock("SPEED", 200, 1, "N", true);
-            mgr.AddGroup(bits);
-            mgr.AddGroup(words);
-
-            var events = new BlockingCollection<string>();
-            mgr.OnConnect += id => events.Add("connect");
-            mgr.OnDisconnect += id => events.Add("disconnect");
-            mgr.OnBitChanged += b => events.Add($"{b.Name}={b.IsBitOn}");
-            mgr.OnWordChanged += w => events.Add($"{w.Name}={w.Value}");
-            string Next(string prefix)
-            {
-                while (events.TryTake(out var e, 10000)) if (e.StartsWith(prefix)) return e;
-                return "none";
-            }
-            mgr.Connect();
-            Assert.Equal("connect", Next("connect"));
-            Assert.Equal("RUN=False", Next("RUN"));
-            Assert.Equal("SPEED=0", Next("SPEED"));
-
-            plc.Mem(bits.Device.Code)[runAt] = 1;
-            Assert.Equal("RUN=True", Next("RUN"));
-            plc.Mem(0xA8)[400] = 0xD2;
-            plc.Mem(0xA8)[401] = 0x04;
-            Assert.Equal("SPEED=1234", Next("SPEED"));
-
-            mgr.WriteBit("ALARM", true);
-            Assert.Equal(alarmWrite, plc.Writes.Take());
-            Assert.Equal("ALARM=True", Next("ALARM"));
-            mgr.WriteWord("SPEED", "77");
-            Assert.Equal(speedWrite, plc.Writes.Take());
-
-            Assert.False(mgr.WaitChgBit(TimeSpan.FromMilliseconds(300), "RUN", false));
-
-            plc.Drop();
-            Assert.Equal("disconnect", Next("disconnect"));
-            Assert.Equal("connect", Next("connect"));
-            mgr.Disconnect();
-        }
+        static SlmpGroup DWords() => new SlmpGroup { Name = "words", Device = SlmpDevice.D };
 
         static SlmpGroup MBits()
         {
@@ -200,7 +110,7 @@ namespace Dalravik.Tests
             using (var plc = new MelsecResponder())
             {
                 var mgr = new SlmpManager();
-                RunFamily(mgr, mgr.Config, plc, MBits(), 100, "90:103=10", "A8:200=4D-00");
+                PlcFamilyTests.RunFamily(mgr, mgr.Config, plc, MBits(), DWords(), () => plc.Mem(0x90)[100] = 1, bs => bs.CopyTo(plc.Mem(0xA8), 400), "90:103=10", "A8:200=4D-00");
             }
         }
 
@@ -210,7 +120,7 @@ namespace Dalravik.Tests
             using (var plc = new MelsecResponder())
             {
                 var mgr = new SlmpConnector();
-                RunFamily(mgr, mgr.Config, plc, MBits(), 100, "90:103=10", "A8:200=4D-00");
+                PlcFamilyTests.RunFamily(mgr, mgr.Config, plc, MBits(), DWords(), () => plc.Mem(0x90)[100] = 1, bs => bs.CopyTo(plc.Mem(0xA8), 400), "90:103=10", "A8:200=4D-00");
             }
         }
 
@@ -224,7 +134,7 @@ namespace Dalravik.Tests
                 bits.AddBitBlock(new SlmpBitBlock { Name = "RUN", Address = 12 });
                 bits.AddBitBlock(new SlmpBitBlock { Name = "ALARM", Address = 17 });
                 var mgr = new FxManager();
-                RunFamily(mgr, mgr.Config, plc, bits, 10, "9D:15=01", "A8:200=4D-00");
+                PlcFamilyTests.RunFamily(mgr, mgr.Config, plc, bits, DWords(), () => plc.Mem(0x9D)[10] = 1, bs => bs.CopyTo(plc.Mem(0xA8), 400), "9D:15=01", "A8:200=4D-00");
             }
         }
     }

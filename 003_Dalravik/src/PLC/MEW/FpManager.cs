@@ -64,6 +64,8 @@ namespace Dalravik.PLC.MEW
             for (int i = 0; i < (point * 2); i++) {
                 bytes[i] = (byte)rt.ReadAscii(2).intOf(true);
             }
+            // The 2-character BCC and the CR end the reply, as in RspNak's 9 bytes.
+            _sp.Read(3);
 
             return (MemoryBuffer)bytes;
         }
