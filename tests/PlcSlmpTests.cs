@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Dalravik.PLC.SLMP;
 using Xunit;
 
@@ -136,6 +137,58 @@ namespace Dalravik.Tests
                 var mgr = new FxManager();
                 PlcFamilyTests.RunFamily(mgr, mgr.Config, plc, bits, DWords(), () => plc.Mem(0x9D)[10] = 1, bs => bs.CopyTo(plc.Mem(0xA8), 400), "9D:15=01", "A8:200=4D-00");
             }
+        }
+
+        // The other side of the board's link memory: the driver stand-in that CclManager calls.
+        [DllImport("libmdfunc32.so")] static extern int mdSendEx(int path, int network, int station, int device, int addr, ref int size, byte[] buf);
+        [DllImport("libmdfunc32.so")] static extern int mdReceiveEx(int path, int network, int station, int device, int addr, ref int size, byte[] buf);
+        [DllImport("libmdfunc32.so")] static extern int mdDevSetEx(int path, int network, int station, int device, int addr);
+
+        [Fact]
+        public void CclManagerReadsAndWritesTheBoardLinkMemory()
+        {
+            const int M = 0x04, D = 0x0D;
+            var mgr = new CclManager { Interval = 50 };
+            var bits = MBits();
+            var words = DWords();
+            words.AddWordBlock("SPEED", 200, 1, "N", true);
+            mgr.AddGroup(bits);
+            mgr.AddGroup(words);
+            var events = new BlockingCollection<string>();
+            mgr.OnConnect += id => events.Add("connect");
+            mgr.OnBitChanged += b => events.Add($"{b.Name}={b.IsBitOn}");
+            mgr.OnWordChanged += w => events.Add($"{w.Name}={w.Value}");
+            string Next(string prefix)
+            {
+                while (events.TryTake(out var e, 10000)) if (e.StartsWith(prefix)) return e;
+                return "none";
+            }
+            byte[] Link(int device, int addr, int size)
+            {
+                var bs = new byte[size];
+                mdReceiveEx(1, 0, 255, device, addr, ref size, bs);
+                return bs;
+            }
+
+            mgr.Connect();
+            Assert.Equal("connect", Next("connect"));
+            Assert.Equal("RUN=False", Next("RUN"));
+            Assert.Equal("SPEED=0", Next("SPEED"));
+            mdDevSetEx(1, 0, 255, M, 100);
+            Assert.Equal("RUN=True", Next("RUN"));
+            int two = 2;
+            mdSendEx(1, 0, 255, D, 200, ref two, new byte[] { 0xD2, 0x04 });
+            Assert.Equal("SPEED=1234", Next("SPEED"));
+
+            mgr.WriteBit("ALARM", true);
+            Assert.Equal("ALARM=True", Next("ALARM"));
+            Assert.Equal(0x80, Link(M, 96, 1)[0] & 0x80);
+            mgr.WriteWord("SPEED", "77");
+            Assert.Equal("SPEED=77", Next("SPEED"));
+            Assert.Equal(new byte[] { 0x4D, 0 }, Link(D, 200, 2));
+
+            Assert.False(mgr.WaitChgBit(TimeSpan.FromMilliseconds(300), "RUN", false));
+            mgr.Disconnect();
         }
     }
 }

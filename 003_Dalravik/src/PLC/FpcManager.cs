@@ -61,6 +61,9 @@ namespace Dalravik.PLC
         #region Connection
         public virtual void Connect()
         {
+            // Managers that set the flag themselves have done so already; for the others the scan
+            // runs from here.
+            _ = _commFlag.TrySetTrue;
             ThreadContext.Default.start(_ThEvent);
             ThreadContext.Default.start(ScanLoop);
         }
@@ -70,6 +73,7 @@ namespace Dalravik.PLC
         /// </summary>
         public virtual void Disconnect()
         {
+            _ = _commFlag.TrySetFalse;
             _qSend.Enqueue(new QoStop());
             _qEvent.Enqueue(new QoStop());
         }
