@@ -17,7 +17,7 @@ namespace Zaldalor.RalveTro {
         public void InitTCP(MainForm mf, TcpClient tcpclient) {
             Logger.GetLogger();
             _sp.StateChanged += logger.I;
-            _sp.AssignSocket(tcpclient, isUseMonitor: false);
+            _sp.AssignSocket(tcpclient, false);
             mf._TcpContd();
             while (true) {
                 try {

@@ -16,6 +16,10 @@ namespace Zaldalor.RalveTro {
                     return XgtDevice.L;
                 case "M":
                     return XgtDevice.M;
+                case "R":
+                    return XgtDevice.R;
+                case "Z":
+                    return XgtDevice.Z;
             }
             Assert.Fail("Unknown Device {0}", deviceName);
             return null;
