@@ -1,9 +1,6 @@
 using Dalravik;
-using Dalravik.Extension;
-using Dalravik.IO;
 using Dalravik.Logging;
 using Dalravik.LINQ;
-using Dalravik.LINQ.IO;
 using Dalravik.PLC;
 using Dalravik.PLC.Model;
 using Dalravik.PLC.SLMP;
