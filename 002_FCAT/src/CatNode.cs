@@ -277,7 +277,7 @@ namespace FCAT
             var mb = MbxObjList(OdListT.Count);
             // 01 ,00, 01,02, 21 
             var li = Int16us(mb);
-            Ztring txt = new Ztring(32);
+            Ztring txt = 32;
             txt.Add("{0,-15}", "--#Count(dec) ");
             txt.Add("({0:d2}) ", li.Count);
             li.ForEach(x => txt.Add("{0:d2},", x));
@@ -290,7 +290,7 @@ namespace FCAT
         {
             var mb = MbxObjList(OdListT.AllObjs);
             var li = Int16us(mb);
-            Ztring txt = new Ztring(256);
+            Ztring txt = 256;
             txt.Add("{0,-15}", "--#All(hex) ");
             txt.Add("({0:d2}) ", li.Count);
             li.ForEach(x => txt.Add("{0:X4},", x));
@@ -301,7 +301,7 @@ namespace FCAT
         {
             var mb = MbxObjList(OdListT.AbleRxPDO);
             var li = Int16us(mb);
-            Ztring txt = new Ztring(256);
+            Ztring txt = 256;
             txt.Add("{0,-15}", "--#RxPDO(hex) ");
             txt.Add("({0:d2}) ", li.Count);
             li.ForEach(x => txt.Add("{0:X4}:{1,-20},", x, MbxObjTxt(x)));
@@ -311,7 +311,7 @@ namespace FCAT
         {
             var mb = MbxObjList(OdListT.AbleTxPDO);
             var li = Int16us(mb);
-            Ztring txt = new Ztring(256);
+            Ztring txt = 256;
             txt.Add("{0,-15}", "--#TxPDO(hex) ");
             txt.Add("({0:d2}) ", li.Count);
             li.ForEach(x => txt.Add("{0:X4}:{1,-20},", x, MbxObjTxt(x)));
@@ -322,7 +322,7 @@ namespace FCAT
         {
             var mb = MbxObjList(OdListT.Stored);
             var li = Int16us(mb);
-            Ztring txt = new Ztring(512);
+            Ztring txt = 512;
             txt.Add("{0,-15}", "--#Stored(hex) ");
             txt.Add("({0:d2}) ", li.Count);
             li.ForEach(x => txt.Add("{0:X4}:{1},", x, MbxObjTxt(x)));
@@ -486,7 +486,7 @@ namespace FCAT
                     var state = MbxObjTxt(mapidx);
                     bits += submap;
                     logger.I("---------- 0x{0:x4} {1:x}.{2} {3:x}.{4},{5:d2} {6}", sm23, pdoIdx, sub, mapidx, mapsub, submap, state);
-                    detail?.Add(format("{0:x4}.{1} [{2:d2}]{3}", mapidx, mapsub, submap, state));
+                    detail?.Add(StringExt.format("{0:x4}.{1} [{2:d2}]{3}", mapidx, mapsub, submap, state));
                 }
             }
             // Returns the total mapped bits in bytes, truncated. For example, 3 entries of 8, 16

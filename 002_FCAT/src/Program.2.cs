@@ -10,7 +10,6 @@ using System.Threading;
 using System.Net.Sockets;
 using System.ServiceProcess;
 
-using static FCAT.ECAT.IcssMDP4;
 
 using Dalravik.Utils;
 using Dalravik.Net;
@@ -54,7 +53,7 @@ namespace FCAT
             Affinity.Change(coremask);
             logger.I("CPU {0} core affinity {1}", Environment.ProcessorCount, coremask);
 
-            LockUtils.ClockResOn();
+            LockUtils.ClockResOn(1);
             Gcp.priority(ProcessPriorityClass.RealTime);
             Gcp.PriorityBoostEnabled = true;
 

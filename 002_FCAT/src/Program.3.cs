@@ -12,7 +12,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.ServiceProcess;
 
-using static FCAT.ECAT.IcssMDP4;
 
 namespace FCAT
 {

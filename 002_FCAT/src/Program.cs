@@ -15,7 +15,6 @@ using System.Reflection;
 using System.Runtime;
 using System.ServiceProcess;
 
-using static FCAT.ECAT.IcssMDP4;
 
 namespace FCAT
 {
@@ -134,7 +133,7 @@ namespace FCAT
             //운영 정책
             logger.I("{0}{3}{2}{3}", GCSettings.LatencyMode, GCSettings.IsServerGC, Build, string.Empty.PadRight(20, '+'));
             // The EOE log is synchronous, unlike the other file sinks.
-            if (ECAT.Channel.optEoeType > EoeType.None)
+            if (ECAT.Channel.optEoeType > EoeType.NotUse)
             {
                 aname = "EOE";
                 a = new FileAppender() { File = StringExt.format("LOG/{0}-{1}.log", lanName, aname), Pattern = "%d{MM-dd HH:mm:ss.ffffff} %-2.2t %-5p %m%n", BackupDays = 3 };

@@ -120,7 +120,7 @@ namespace FCAT
                 case MotorCmd.SvoOn: deq.Motor.ServoON(); break;
 
                 case MotorCmd.JogOff:
-                    wait(1);
+                    MonitorExt.wait(1);
                     deq.Motor.Jog(0); break;
 
                 case MotorCmd.MoveStop:
@@ -172,13 +172,13 @@ namespace FCAT
             byte cd = mb.ReadByte();           //  Addr   Cnt  읽기 시작 주소  읽기 개수
             int offset = mb.ReadLeInt(); int length = mb.ReadLeInt();// => 요청의 출력 수
             var m = new byte[length * 2];
-            if (cd == ((Device)CatDevice.M).Code)
+            if (cd == CatDevice.M.Code)
                 m = M.copy(offset * 2, length * 2);
 
-            else if (cd == ((Device)CatDevice.X).Code)
+            else if (cd == CatDevice.X.Code)
                 m = Xc.copy(offset * 2, length * 2);
 
-            else if (cd == ((Device)CatDevice.Y).Code)
+            else if (cd == CatDevice.Y.Code)
                 m = Yc.copy(offset * 2, length * 2);
 
             else
@@ -192,7 +192,7 @@ namespace FCAT
             byte cd = mb.ReadByte();
             int offs = mb.ReadLeInt();
 
-            if (cd == ((Device)CatDevice.X).Code)
+            if (cd == CatDevice.X.Code)
             {
                 logger.W("Memory X readonly, WriteBlock ignore");
                 return;
@@ -204,12 +204,12 @@ namespace FCAT
                     var bitIdx = mb.ReadByte();
                     var bOn = mb.ReadByte() == 1;
                     int idx = offs * 2 + (bitIdx > 7 ? 1 : 0);
-                    if (cd == ((Device)CatDevice.M).Code)
+                    if (cd == CatDevice.M.Code)
                     {
                         if (bOn)  M[idx] |= CatNode.ONs[bitIdx];
                         else      M[idx] &= CatNode.OFFs[bitIdx];
                     }
-                    else if (cd == ((Device)CatDevice.Y).Code)
+                    else if (cd == CatDevice.Y.Code)
                     {
                         var sl = GetCatNode(offs / optMapSzW);
                         if (sl is Motor && offs.div0(optMapSzW))
@@ -228,11 +228,11 @@ namespace FCAT
                  case CatSubCmd.WORD_LE:
                 {
                     var lo = mb.ReadByte(); var hi = mb.ReadByte();
-                    if (cd == ((Device)CatDevice.M).Code)
+                    if (cd == CatDevice.M.Code)
                     {
                         M[offs * 2 + lo] = hi;
                     }
-                    else if (cd == ((Device)CatDevice.Y).Code)
+                    else if (cd == CatDevice.Y.Code)
                     {
                         Yc[offs * 2 + lo] = hi;
                     }
@@ -241,10 +241,10 @@ namespace FCAT
 
                  case CatSubCmd.BLK_WW:
                 {
-                    if (cd == ((Device)CatDevice.M).Code)
+                    if (cd == CatDevice.M.Code)
                         mb.ReadBytesRest().copyTo(M, offs * 2);
 
-                    else if (cd == ((Device)CatDevice.Y).Code)
+                    else if (cd == CatDevice.Y.Code)
                         mb.ReadBytesRest().copyTo(Yc, offs * 2);
                     break;
                  }

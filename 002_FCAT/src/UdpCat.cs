@@ -84,10 +84,10 @@ namespace FCAT
                 byte[] returnValue = frame.BodyRd;
                 switch ((SdoType)returnValue[8])
                 {
-                    case SdoType.UP_1B: returnValue.copy(12, 1).copyTo(bin); break;
-                    case SdoType.UP_2B: returnValue.copy(12, 2).copyTo(bin); break;
-                    case SdoType.UP_3B: returnValue.copy(12, 3).copyTo(bin); break;
-                    case SdoType.UP_4B: returnValue.copy(12, 4).copyTo(bin); break;
+                    case SdoType.UP_1B: returnValue.copy(12, 1).copyTo(bin, 0); break;
+                    case SdoType.UP_2B: returnValue.copy(12, 2).copyTo(bin, 0); break;
+                    case SdoType.UP_3B: returnValue.copy(12, 3).copyTo(bin, 0); break;
+                    case SdoType.UP_4B: returnValue.copy(12, 4).copyTo(bin, 0); break;
                 }
             }
 
@@ -149,7 +149,7 @@ namespace FCAT
 
                 case CatCmd.UdpErr_Rq:
                     var errS = ch.LanDiagnose().ToString();
-                    dp5.Send(deq.From, zip(errS, 1)); break;
+                    dp5.Send(deq.From, CompressExt.zip(errS, 1)); break;
 
                 case CatCmd.UdpErr_Rst:
                     ch.LanErrRst();
@@ -173,13 +173,13 @@ namespace FCAT
                         sb.Line(1);
                     }
 
-                    dp5.Send(deq.From, zip(sb.ToString(), 1)); break;
+                    dp5.Send(deq.From, CompressExt.zip(sb.ToString(), 1)); break;
 
                 case CatCmd.LanDetail:
                     {
                         var slNo = mb.ReadLeUshort();
                         var node = GetCatNode(slNo);
-                        dp5.Send(deq.From, zip(node.NetDetail, 1)); break;
+                        dp5.Send(deq.From, CompressExt.zip(node.NetDetail, 1)); break;
                     }
 
                 case CatCmd.Status:

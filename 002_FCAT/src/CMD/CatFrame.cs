@@ -36,7 +36,7 @@ namespace FCAT.CMD
                     mb.Fill(Length - BodyWr.Length);
                 }
                 else
-                    mb.Append(BodyWr, 0, BodyWr.Length - Length);
+                    mb.Append(BodyWr, 0, Length);
 
                 mb.AppendLeUshort(WorkCount);
                 return mb.ToBytes;
@@ -76,7 +76,7 @@ namespace FCAT.CMD
                     mb.Fill(Length - BodyWr.Length);
                 }
                 else
-                    mb.Append(BodyWr, 0, BodyWr.Length - Length);
+                    mb.Append(BodyWr, 0, Length);
 
                 mb.AppendLeUshort(WorkCount);
                 return mb.ToBytes;

@@ -10,7 +10,6 @@ using System.Threading;
 using Dalravik.Common;
 using Dalravik.LINQ;
 using Dalravik.Logging;
-using Dalravik.Win32;
 using Dalravik.Utils;
 
 using Microsoft.Win32;

@@ -9,8 +9,6 @@ using Dalravik.Logging;
 using Dalravik.PLC.CAT;
 using Dalravik.LINQ;
 using Dalravik.Utils;
-using Dalravik.LWIP;
-using Dalravik.UI;
 using log4net;
 using static FCAT.LINQ;
 using static Dalravik.LINQ.MonitorExt;
@@ -24,7 +22,7 @@ namespace FCAT.ECAT {
             public int ErrCode { get; set; }
             public CatState State { get; set; }
             public override string ToString() {
-                return "0x{0:x2},{1},{2}".format(Adp, State, errText(ErrCode));
+                return "0x{0:x2},{1},{2}".format(Adp, State, LINQ.errText(ErrCode));
             }
         }
         /// <summary>
@@ -75,33 +73,33 @@ namespace FCAT.ECAT {
         }
 
         #region Pre Operational CoE default PDO mapping
-        Frame info(CatNode cd) { return zFprD(REG._000_INFO, 10, cd.Adp); }
-        Frame hwAdrOff() { return zBwrB(REG._103_DL_ADR2, new byte[1]); }  // 2byte count
-        Frame isLanLink(int adp) { return zFprD(REG._110_ALC_WDLSP, 1, adp); }               //8 lan port status
-        Frame irqEvent(int v) { return zBwrB(REG._200_IRQ, v.bs2()); }
-        Frame lanErr0() { return zBwrL(REG._300_RX_ERR, 20); }
+        Frame info(CatNode cd) { return LINQ.zFprD(REG._000_INFO, 10, cd.Adp); }
+        Frame hwAdrOff() { return LINQ.zBwrB(REG._103_DL_ADR2, new byte[1]); }  // 2byte count
+        Frame isLanLink(int adp) { return LINQ.zFprD(REG._110_ALC_WDLSP, 1, adp); }               //8 lan port status
+        Frame irqEvent(int v) { return LINQ.zBwrB(REG._200_IRQ, v.bs2()); }
+        Frame lanErr0() { return LINQ.zBwrL(REG._300_RX_ERR, 20); }
         /// <summary>
         /// Watchdog register counts in units set so that 10 counts equal 1 ms; 100 ms writes 1000.
         /// </summary>
-        Frame wdogSM(int ms) { var b = 10 * ms; return zBwrB(REG._420_WD_SM, b.bs2u()); }     // ms*10 = 1count
-        public Frame wdogSM(int adp, int ms) { var b = 10 * ms; return zFpwR(REG._420_WD_SM, adp, b.bs2u()); }     // ms*10 = 1count
-        public Frame romOwner(byte b) { return zBwrB(REG._500_EPROM, new byte[] { b }); }         // 0[ROM],1[PDI]-(pd)=x
-        Frame romOwner(int adp, byte b) { return zFpwR(REG._500_EPROM, adp, new byte[] { b }); }         // 0[ROM],1[PDI]-(pd)=x
-        Frame clearFM3() { return zBwrL(REG._600_FMMU0, 48); }
-        Frame clearSM4() { return zBwrL(REG._800_SM0, 32); }
-        Frame dcTimeClear() { return zBwrL(REG._900_DC_TIME0, 36); }
+        Frame wdogSM(int ms) { var b = 10 * ms; return LINQ.zBwrB(REG._420_WD_SM, b.bs2u()); }     // ms*10 = 1count
+        public Frame wdogSM(int adp, int ms) { var b = 10 * ms; return LINQ.zFpwR(REG._420_WD_SM, adp, b.bs2u()); }     // ms*10 = 1count
+        public Frame romOwner(byte b) { return LINQ.zBwrB(REG._500_EPROM, new byte[] { b }); }         // 0[ROM],1[PDI]-(pd)=x
+        Frame romOwner(int adp, byte b) { return LINQ.zFpwR(REG._500_EPROM, adp, new byte[] { b }); }         // 0[ROM],1[PDI]-(pd)=x
+        Frame clearFM3() { return LINQ.zBwrL(REG._600_FMMU0, 48); }
+        Frame clearSM4() { return LINQ.zBwrL(REG._800_SM0, 32); }
+        Frame dcTimeClear() { return LINQ.zBwrL(REG._900_DC_TIME0, 36); }
         
-        void DcStatus(int adp) { logger.I("DC status {0}", SendWait(zFprD(REG._984_DC_ACT_STATUS, 2, adp)).BodyRd.hex()); }  //00-not active(comm_en=0)|01-active|10-
+        void DcStatus(int adp) { logger.I("DC status {0}", SendWait(LINQ.zFprD(REG._984_DC_ACT_STATUS, 2, adp)).BodyRd.hex()); }  //00-not active(comm_en=0)|01-active|10-
         
-        Frame dcFreeRun() { return zBwrB(REG._980_DC_CUC, new byte[2]); }  // Free run, disable cyclic & sync for reprogramming +2byte act_status
+        Frame dcFreeRun() { return LINQ.zBwrB(REG._980_DC_CUC, new byte[2]); }  // Free run, disable cyclic & sync for reprogramming +2byte act_status
         
         void DcOnSMEvent() {
-            SendWait(zBwrB(REG._930_DC_SPEED_CNT, 4096.bs2u()), zBwrL(REG._932_DC_SPEED_DIFF, 2)); // precise adjust
-            SendWait(zBwrB(REG._9A0_DC_CYCLE0, DC_CYCL_TIME.bs4()),
-                          zBwrB(REG._9A4_DC_CYCLE1, 0.bs4()),
-                          zBwrB(REG._9A8_DC_LATCH, new byte[2]),
-                          zBwrB(REG._980_DC_CUC, new byte[] { 1 }),
-                          zBwrB(REG._981_DC_SYNC_ACT, new byte[1]));
+            SendWait(LINQ.zBwrB(REG._930_DC_SPEED_CNT, 4096.bs2u()), LINQ.zBwrL(REG._932_DC_SPEED_DIFF, 2)); // precise adjust
+            SendWait(LINQ.zBwrB(REG._9A0_DC_CYCLE0, DC_CYCL_TIME.bs4()),
+                          LINQ.zBwrB(REG._9A4_DC_CYCLE1, 0.bs4()),
+                          LINQ.zBwrB(REG._9A8_DC_LATCH, new byte[2]),
+                          LINQ.zBwrB(REG._980_DC_CUC, new byte[] { 1 }),
+                          LINQ.zBwrB(REG._981_DC_SYNC_ACT, new byte[1]));
         }
         public void DcSync0(int adp, uint delay) {
             var systimeAf0 = (ulong)SendWait(dcSystime(8)).BodyRd.longu();
@@ -110,22 +108,22 @@ namespace FCAT.ECAT {
             // 1000000000: 1100000000 / 4000000 = 275, times 4000000 is 1100000000, plus 4000000
             // gives 1104000000.
             var timeStart = DC_CYCL_TIME <= 0 ? systimeAf0 + DC_SYNC_DELAY : ((systimeAf0 + DC_SYNC_DELAY) / DC_CYCL_TIME) * DC_CYCL_TIME + DC_CYCL_TIME;
-            SendWait(zFprD(REG._140_PDI, 2, adp), zFpwR(REG._990_DC_START0, adp, timeStart.bs8()), zFpwR(REG._9A0_DC_CYCLE0, adp, DC_CYCL_TIME.bs4(), 0.bs4()),
-                         zFpwR(REG._980_DC_CUC, adp, new byte[] { 1 }), zFpwR(REG._981_DC_SYNC_ACT, adp, new byte[] { 3 }));
+            SendWait(LINQ.zFprD(REG._140_PDI, 2, adp), LINQ.zFpwR(REG._990_DC_START0, adp, timeStart.bs8()), LINQ.zFpwR(REG._9A0_DC_CYCLE0, adp, DC_CYCL_TIME.bs4(), 0.bs4()),
+                         LINQ.zFpwR(REG._980_DC_CUC, adp, new byte[] { 1 }), LINQ.zFpwR(REG._981_DC_SYNC_ACT, adp, new byte[] { 3 }));
         }
         void DcOnSync0() {
-            SendWait(zBwrL(REG._980_DC_CUC, 8));  // GhostClock - need initializing
+            SendWait(LINQ.zBwrL(REG._980_DC_CUC, 8));  // GhostClock - need initializing
             var systimeAf0 = (ulong)SendWait(dcSystime(8)).BodyRd.longu();
             // Same cycle-aligned start as DcSync0; each node then gets this start plus its own
             // port-0 delay so all SYNC0 pulses land together.
             var timeStart = DC_CYCL_TIME <= 0 ? systimeAf0 + DC_SYNC_DELAY : ((systimeAf0 + DC_SYNC_DELAY) / DC_CYCL_TIME) * DC_CYCL_TIME + DC_CYCL_TIME;
             // Groups of 70 keep each auto-increment write of 8-byte start times within one send.
-            loop(LinkedCnt).chunk(70).ToList().ForEach(x => {
+            LINQ.loop(LinkedCnt).chunk(70).ToList().ForEach(x => {
                 var li = x.Select(i => (timeStart + NodeAll[i].DcDelayNanoSecP0).bs8()).ToList();
                 // Auto-increment address is the negated position of the first node in the chunk.
-                SendWait(zApwR(REG._990_DC_START0, -x.First(), li));  //nano plus count
+                SendWait(LINQ.zApwR(REG._990_DC_START0, -x.First(), li));  //nano plus count
             });
-            SendWait(zBwrB(REG._981_DC_SYNC_ACT, new byte[] { 3 }), zBwrB(REG._9A0_DC_CYCLE0, DC_CYCL_TIME.bs4()), zBwrB(REG._9A4_DC_CYCLE1, 0.bs4()));
+            SendWait(LINQ.zBwrB(REG._981_DC_SYNC_ACT, new byte[] { 3 }), LINQ.zBwrB(REG._9A0_DC_CYCLE0, DC_CYCL_TIME.bs4()), LINQ.zBwrB(REG._9A4_DC_CYCLE1, 0.bs4()));
         }
         private Frame dcSystime(int length = 4) { return new CMD.FRMW { Adp = Channel.IID, Ado = REG._910_DC_SYS_TIME.intOf(), Length = length, BodyWr = new byte[length] }; }
         void DcDelayMeasure() {
@@ -157,10 +155,10 @@ namespace FCAT.ECAT {
             // Chunk index times 80 gives the auto-increment start position of each chunk, so the
             // chunk size and the negated offset must stay equal.
             NodeAll.Values.Select(x => x.DcDelayNanoSecP0.bs4()).ToList().chunk(siz).ToList().each((x, idx) =>
-                SendWait(zApwR(REG._920_DC_SYS_OFFSET, -siz * idx, x))
+                SendWait(LINQ.zApwR(REG._920_DC_SYS_OFFSET, -siz * idx, x))
             );
         }
-        void DcSystimeDelay() { SendWait(zBwrL(REG._928_DC_SYS_DELAY, 4)); }
+        void DcSystimeDelay() { SendWait(LINQ.zBwrL(REG._928_DC_SYS_DELAY, 4)); }
         #endregion  Pre Operational default PDO mapping
         
         private void AddSlave(int idx) {
@@ -389,7 +387,7 @@ namespace FCAT.ECAT {
         }
         void WaitAllState(int slcnt, CatState exp) {
             if (exp == CatState.OP) return;
-            wait(10);
+            MonitorExt.wait(10);
             for (int z = 0; z < 100; z++) {
                 // Polls every 10 ms and fails after 50 rounds.
                 assertFalse(z > 50, "WaitAllState change [{0}] fail", exp);
@@ -403,35 +401,35 @@ namespace FCAT.ECAT {
                     // During INIT an error triggers a reinit request and another poll instead of
                     // failing.
                     if (exp == CatState.INIT) {// redo init
-                        SendWait(zBwrB(REG._120_ALC, CatState.REINIT.intOf().bs2()));
-                        wait(50);
+                        SendWait(LINQ.zBwrB(REG._120_ALC, CatState.REINIT.intOf().bs2()));
+                        MonitorExt.wait(50);
                     }
                     else { state.Where(x => x.ErrCode > 0).each(x => logger.W("WaitAllState err {0}", x)); assertTrue(false, "WaitAllState [{0}] fail", exp); }
                 }
                 else if (state.All(x => x.State == exp)) { logger.I("All slave[{0}] {1} change complete", slcnt, exp); return; }
-                wait(10);
+                MonitorExt.wait(10);
             }
         }
         private void ChgStateWait(CatState e) {
-            var wkc = SendWait(zBwrB(REG._120_ALC, e.intOf().bs2()));
+            var wkc = SendWait(LINQ.zBwrB(REG._120_ALC, e.intOf().bs2()));
             WaitAllState(wkc.WorkCount, e);
         }
-        public void ChgState(int adp, CatState e) { SendWait(zFpwR(REG._120_ALC, adp, e.intOf().bs2())); }
-        public CatState CurrState(CatNode cd) { var b = SendWait(zFprD(REG._130_AL_STAT, 2, cd.Adp)).BodyRd; return (CatState)b.int16(); }
-        public int ErrCode(CatNode cd) { var b = SendWait(zFprD(REG._134_AL_STAT_CODE, 2, cd.Adp)).BodyRd; return b.int16(); }
+        public void ChgState(int adp, CatState e) { SendWait(LINQ.zFpwR(REG._120_ALC, adp, e.intOf().bs2())); }
+        public CatState CurrState(CatNode cd) { var b = SendWait(LINQ.zFprD(REG._130_AL_STAT, 2, cd.Adp)).BodyRd; return (CatState)b.int16(); }
+        public int ErrCode(CatNode cd) { var b = SendWait(LINQ.zFprD(REG._134_AL_STAT_CODE, 2, cd.Adp)).BodyRd; return b.int16(); }
         public MemoryBuffer RomRead(int adp, int wdr, int bsize) {
             var rs = (MemoryBuffer)bsize;
             // EEPROM is read 4 bytes per request; the word address advances by half the bytes
             // already read.
             while (rs.Length < bsize) {
-                SendWait(zFpwR(REG._502_EEP_CTL, adp, RomMtd.Read.intOf().bs2(), (wdr + rs.Length / 2).bs4()));  // words 
-                wait(10);
+                SendWait(LINQ.zFpwR(REG._502_EEP_CTL, adp, RomMtd.Read.intOf().bs2(), (wdr + rs.Length / 2).bs4()));  // words 
+                MonitorExt.wait(10);
                 // Bit 7 of the control high byte is busy; polling gives up after 100 tries of 10
                 // ms and reads data anyway.
-                for (int i = 0; i < 100; i++) { if (!SendWait(zFprD(REG._502_EEP_CTL, 2, adp)).BodyRd[1].bitAndEq(1 << 7)) break; wait(10); }
+                for (int i = 0; i < 100; i++) { if (!SendWait(LINQ.zFprD(REG._502_EEP_CTL, 2, adp)).BodyRd[1].bitAndEq(1 << 7)) break; MonitorExt.wait(10); }
 
                 var r = bsize - rs.Length >= 4 ? 4 : bsize - rs.Length;
-                rs.Append(SendWait(zFprD(REG._508_EEP_DAT, r, adp)).BodyRd);
+                rs.Append(SendWait(LINQ.zFprD(REG._508_EEP_DAT, r, adp)).BodyRd);
             }
             // Rewinds the buffer so the caller reads from the start.
             return rs >> 0;
@@ -441,30 +439,30 @@ namespace FCAT.ECAT {
             // Writes one 16-bit word per request, data register first and then the write command
             // for that word address.
             for (int i = 0; i < ws.Length;) {
-                SendWait(zFpwR(REG._508_EEP_DAT, adp, ws.ReadBytes(2)));
-                SendWait(zFpwR(REG._502_EEP_CTL, adp, RomMtd.Write.intOf().bs2(), (wdr + i / 2).bs4()));  // words 
+                SendWait(LINQ.zFpwR(REG._508_EEP_DAT, adp, ws.ReadBytes(2)));
+                SendWait(LINQ.zFpwR(REG._502_EEP_CTL, adp, RomMtd.Write.intOf().bs2(), (wdr + i / 2).bs4()));  // words 
                 i += 2;
-                wait(10);
+                MonitorExt.wait(10);
             }
         }
         private void RomReload(int adp) {  // Reloads EEPROM->ESC@WD/Checksum
-            SendWait(zFpwR(REG._502_EEP_CTL, adp, RomMtd.Reload.intOf().bs2()));
+            SendWait(LINQ.zFpwR(REG._502_EEP_CTL, adp, RomMtd.Reload.intOf().bs2()));
         }
         public bool MbxWaitFull(CatNode cd, int loop = 100, int ms = 5) {
             var sw = QuickWatch.StartNew();
             // Single & evaluates wait on every pass even after the count runs out; a full mailbox
             // returns true, otherwise the assert throws.
-            while (loop-- > 0 & !wait(ms)) {
+            while (loop-- > 0 & !MonitorExt.wait(ms)) {
                 if (MbxFulled(cd)) return true;
             }
             assertTrue(false, $"MbxWaitFull fail {sw} elapsed");
             return false;
         }
         public bool MbxFulled(CatNode cd) {
-            return SendWait(zFprD(REG._80d_SM1_STAT, 1, cd.Adp)).BodyRd[0].bitAndEq(0x8);
+            return SendWait(LINQ.zFprD(REG._80d_SM1_STAT, 1, cd.Adp)).BodyRd[0].bitAndEq(0x8);
         }
         public Frame MbxResponse(CatNode cd, bool chkAbort = true) {
-            var rs = SendWait(zFprD(cd.MbxAddrTx, cd.MbxSizeTx, cd.Adp));
+            var rs = SendWait(LINQ.zFprD(cd.MbxAddrTx, cd.MbxSizeTx, cd.Adp));
             if (rs.WorkCount == 0) logger.E($"MbxResponse WKC=0 {cd}");
             else if (chkAbort) {
                 var ms = (MemoryBuffer)rs.BodyRd;
@@ -489,7 +487,7 @@ namespace FCAT.ECAT {
         }
         public string MbxRspText(CatNode cd) {
             var txt = string.Empty;
-            var rs = SendWait(zFprD(cd.MbxAddrTx, cd.MbxSizeTx, cd.Adp));
+            var rs = SendWait(LINQ.zFprD(cd.MbxAddrTx, cd.MbxSizeTx, cd.Adp));
             if (rs.WorkCount == 0) logger.E($"MbxRspText WKC=0 {cd}");
             else {
                 var ms = (MemoryBuffer)rs.BodyRd;
@@ -520,15 +518,15 @@ namespace FCAT.ECAT {
             return txt;
         }
         private Frame LoopOn() { var cmd = (byte)optKF;
-            var d = zBwrB(REG._100_DLC, new byte[] { cmd, 0 });
+            var d = LINQ.zBwrB(REG._100_DLC, new byte[] { cmd, 0 });
             return SendWait(d) ?? d; }  // BWR
-        private Frame TplALS() { var d = zBrD(REG._130_AL_STAT, 2);
+        private Frame TplALS() { var d = LINQ.zBrD(REG._130_AL_STAT, 2);
             return SendWait(d) ?? d; }  // BRD +2 byte=(0x02~0x08)'twisted pair 17 disconnected' whenever cable connect changed
         private List<Frame> AprD(int slcnt, REG cmd, int szData) {
             // Datagrams per frame are limited so that data plus 12 bytes of header per datagram
             // fits within 1400 bytes; 6-byte reads give 77 per frame.
             var siz = (MTU_SIZE / (szData + 12));
-            return loop(slcnt).chunk(siz).Select(x => zAprD(cmd, -x.First(), x.Count, szData)).SelectMany(x => SendWait(x)).ToList();
+            return LINQ.loop(slcnt).chunk(siz).Select(x => LINQ.zAprD(cmd, -x.First(), x.Count, szData)).SelectMany(x => SendWait(x)).ToList();
         }
         private List<Frame> AprdALS(int slcnt) { return AprD(slcnt, REG._130_AL_STAT, 6); }  // APRD 9-1Dh
         private List<Frame> AprdOption(int slcnt) { return AprD(slcnt, REG._008_OPT, 2); }
@@ -553,7 +551,7 @@ namespace FCAT.ECAT {
             logger.I("Linked slave count ({0})", LinkedCnt);
             // With no devices the adaptor is reopened and initialisation is retried on the next
             // ChkHotComm call.
-            if (LinkedCnt == 0) { adap.Close(); wait(1000); adap.Open(); return; }
+            if (LinkedCnt == 0) { adap.Close(); MonitorExt.wait(1000); adap.Open(); return; }
             var stats = AprdStNo(LinkedCnt).Select(x => x.BodyRd.int16u()).ToList();
             logger.I("Adr list:" + stats.Select(x => "0x{0:x2}".format(x)).logOf());
             // Station addresses outside 1..LinkedCnt count as unknown and are reported through the
@@ -565,10 +563,10 @@ namespace FCAT.ECAT {
             SendWait(irqEvent(optIRQ.intOf()),
                 wdogSM(CatNode.optWatchdog == 0 ? 0 : optWdTime),
              hwAdrOff(), romOwner(0));
-            loop(LinkedCnt).chunk(100).ToList().ForEach(x => {
+            LINQ.loop(LinkedCnt).chunk(100).ToList().ForEach(x => {
                 // Station address is position plus 1, matching adp = IID + idx in AddSlave.
                 var li = x.Select(y => (y + IID).bs2u()).ToList();
-                SendWait(zApwR(REG._010_ST_ADR_SET, -x.First(), li));
+                SendWait(LINQ.zApwR(REG._010_ST_ADR_SET, -x.First(), li));
             });
             for (int idx = 0; idx < LinkedCnt; idx++) AddSlave(idx);
             NodeHubX = NodeAll.Values.Where(x => !x.HubNode).ToList();  // hubless
@@ -685,7 +683,7 @@ namespace FCAT.ECAT {
                 logger.W($"WKC {LinkedCnt}->{wkc} changed, Hot connect");
                 InitECAT(); return;
             }
-            wait(10);
+            MonitorExt.wait(10);
             var ns = AprdALS(LinkedCnt).Cast<CMD.APRD>().Select(x => new ChkState {
                 State = (CatState)x.BodyRd.copy(0, 2).int16(), ErrCode = x.BodyRd.copy(4, 2).int16u()
             }).ToList().each((x, idx) => x.Adp = NodeAll[idx].Adp).ToList();
@@ -710,7 +708,7 @@ namespace FCAT.ECAT {
                 var ofaTx = grp[0].FmTxAddr;
                 // Third frame reads the system time so each cycle also serves as a clock reference
                 // read; fr[1] is the logical read result.
-                var fr = SendWait(zLwR(ofaRx, MapYe.copy(ofaRx, szRx)), zLrD(ofaTx, szTx), dcSystime());
+                var fr = SendWait(LINQ.zLwR(ofaRx, MapYe.copy(ofaRx, szRx)), LINQ.zLrD(ofaTx, szTx), dcSystime());
                 // A failed send or a working counter mismatch leaves the input image and working
                 // counter unchanged for this cycle.
                 if (fr.Count == 0) return;
@@ -734,7 +732,7 @@ namespace FCAT.ECAT {
             // Last IP octet is the node's HybridNo, so it must fit in a byte.
             var ip4 = optIP4.copy(0, 4); ip4[3] = (byte)cd.HybridNo;
             var eoe = new EOE { MbxSize = cd.MbxSizeRx }.IpAdr(ip4, optSM, optGW);
-            SendWait(zFpwR(cd.MbxAddrRx, cd.Adp, eoe));
+            SendWait(LINQ.zFpwR(cd.MbxAddrRx, cd.Adp, eoe));
             MbxWaitFull(cd); MbxResponse(cd, false);
         }
     }

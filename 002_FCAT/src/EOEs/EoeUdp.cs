@@ -33,7 +33,7 @@ namespace FCAT.EOEs {
         /// Raw UDP socket used only to send reply IPv4 packets back to the host sender with their
         /// original headers.
         /// </summary>
-        Socket L = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp);
+        Socket L = new Socket(AddressFamily.InterNetwork, SocketType.Raw, System.Net.Sockets.ProtocolType.Udp);
         /// <summary>
         /// Unbounded in practice; Udp5001 never waits on enqueue, so a slow node lets the queue
         /// grow.
@@ -147,7 +147,7 @@ namespace FCAT.EOEs {
                     arr[5] = ip4;
                     var paS = new PhysicalAddress(arr);
 
-                    var eth = new EthernetPacket(Channel.adap.MacAdr, paS, EthernetPacketType.IPv4);
+                    var eth = new EthernetPacket(Channel.adap.MacAdr, paS, EthernetType.IPv4);
                     Packet ipd = eth.PayloadPacket = new IPv4Packet(q1.From.Address, q1.To.Address);
                     Packet udp = ipd.PayloadPacket = new UdpPacket((ushort)q1.From.Port, portNo) {
                         PayloadData = q1.Payload
@@ -156,7 +156,7 @@ namespace FCAT.EOEs {
                     // receives invalid headers.
                     eth.UpdateCalculatedValues();
                     (ipd as IPv4Packet).UpdateIPChecksum();
-                    (udp as UdpPacket).UpdateUDPChecksum();
+                    (udp as UdpPacket).UpdateUdpChecksum();
 
                     // Still running here means the previous EoeFgmt threw before Stop, so its
                     // reply never arrived.
@@ -207,8 +207,8 @@ namespace FCAT.EOEs {
         /// </summary>
         void ArpUdp(Qdata qd, CatNode cd, byte[] ethd) {
             var ept1 = Packet.ParsePacket(LinkLayers.Ethernet, ethd);
-            if (ept1.PayloadPacket is ARPPacket) {
-                ArpReply(ept1.PayloadPacket as ARPPacket, cd);
+            if (ept1.PayloadPacket is ArpPacket) {
+                ArpReply(ept1.PayloadPacket as ArpPacket, cd);
                 return;
             }
             if (ept1.PayloadPacket is IPv4Packet) {
@@ -219,7 +219,7 @@ namespace FCAT.EOEs {
 
                 if (ipr1.PayloadPacket is UdpPacket) {
                     var udp1 = ipr1.PayloadPacket as UdpPacket;
-                    if (!udp1.ValidChecksum || !udp1.ValidUDPChecksum) {
+                    if (!udp1.ValidChecksum || !udp1.ValidUdpChecksum) {
                         logger.W("EOE UDP malformed message {0}", udp1.Bytes.hex(8, 10));
                     }
                     var bs1 = udp1.PayloadData;
@@ -233,10 +233,10 @@ namespace FCAT.EOEs {
         /// Answers with the adapter's MAC for any requested address, so the node routes all host
         /// traffic through this bridge.
         /// </summary>
-        void ArpReply(ARPPacket rd, CatNode cd) {
-            var eth1 = new EthernetPacket(Channel.adap.MacAdr, rd.SenderHardwareAddress, EthernetPacketType.Arp);
-            var arp1 = new ARPPacket(
-                ARPOperation.Response, rd.SenderHardwareAddress, rd.SenderProtocolAddress, Channel.adap.MacAdr, rd.TargetProtocolAddress);
+        void ArpReply(ArpPacket rd, CatNode cd) {
+            var eth1 = new EthernetPacket(Channel.adap.MacAdr, rd.SenderHardwareAddress, EthernetType.Arp);
+            var arp1 = new ArpPacket(
+                ArpOperation.Response, rd.SenderHardwareAddress, rd.SenderProtocolAddress, Channel.adap.MacAdr, rd.TargetProtocolAddress);
             eth1.PayloadPacket = arp1;
             EoeFgmt(cd, eth1.Bytes).assertNotNull("EOE ArpReply Fragment null, MbxFull fail");
         }

@@ -19,6 +19,8 @@ namespace Dalravik.LINQ
         /// </summary>
         public static Thread thread(bool background, Action action) => Thread4.GoEx(action, background);
 
+        public static Thread thread(Action action) => thread(true, action);
+
         /// <summary>
         /// The work on the pool; longRunning gives it a thread of its own.
         /// </summary>
@@ -28,6 +30,8 @@ namespace Dalravik.LINQ
                 try { action(); }
                 catch (Exception ex) { logger.E(ex); }
             }, longRunning ? TaskCreationOptions.LongRunning : TaskCreationOptions.None);
+
+        public static Task pool(Action action) => pool(false, action);
 
         public static Thread start(this ThreadContext._Default _, Action action) => thread(true, action);
 

@@ -48,6 +48,11 @@ namespace Dalravik.Utils
         public MemoryBuffer PosBegin() => this >> 0;
 
         /// <summary>
+        /// The cursor to the end, where Append adds.
+        /// </summary>
+        public MemoryBuffer PosEnd() => PosChange(Length);
+
+        /// <summary>
         /// The cursor to offset pos from the start.
         /// </summary>
         /// <summary>
@@ -161,6 +166,11 @@ namespace Dalravik.Utils
         /// The bytes from the cursor to the end.
         /// </summary>
         public byte[] ReadBytesRest() => ReadBytes(Length - Pos);
+
+        /// <summary>
+        /// Reads count bytes from the cursor into dst from dstIdx on.
+        /// </summary>
+        public void CopyTo(byte[] dst, int dstIdx, int count) => Buffer.BlockCopy(ReadBytes(count), 0, dst, dstIdx, count);
 
         public int ReadLeUshort() => BitConverter.ToUInt16(ReadBytes(2), 0);
 

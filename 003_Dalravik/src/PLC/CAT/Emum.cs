@@ -63,7 +63,11 @@ namespace Dalravik.PLC.CAT
         HomeMethodList = 0x60E3,   // Index(HEX): 60E3, Length(byte): 1 搭配UNIT8 & 讀寫
         DigitalInput = 0x60FD,  // Index(HEX): 60FD, Length(byte): 4 搭配UNIT32 & 僅可讀
         DigitalOutput = 0x60FE, // Index(HEX): 60FE, Length(byte): 4 搭配UNIT32 & 僅可讀
-        SuptDrvMode = 0x6502    // Index(HEX): 6502, Length(byte): 4 搭配UNIT32 & 僅可讀
+        SuptDrvMode = 0x6502,    // Index(HEX): 6502, Length(byte): 4 搭配UNIT32 & 僅可讀
+
+        // The same objects by their hex index, as FCAT names them
+        _0x603F = 0x603F, _0x6040 = 0x6040, _0x6041 = 0x6041, _0x6060 = 0x6060, _0x6061 = 0x6061, _0x6071 = 0x6071,
+        _0x6077 = 0x6077, _0x607E = 0x607E, _0x6098 = 0x6098, _0x60B2 = 0x60B2, _0x60FE = 0x60FE, _0x6502 = 0x6502
     }
 
     /// <summary>
@@ -79,6 +83,8 @@ namespace Dalravik.PLC.CAT
         CSP = 8, // cyclic synchronous position mode
         CSV = 9,
         CST = 10,
+
+        PP = 1, PV = 3, HM = 6, // the same modes as FCAT names them
     }
 
     /// <summary>
@@ -101,6 +107,10 @@ namespace Dalravik.PLC.CAT
         Network = 0x1F, // Check State of Master(Lan)
         NetDetail = 0x20, // Check State of Node(Lan)
         NetState = 0x21,
+
+        // The same commands as FCAT's UDP and TCP server names them
+        CatRead = 0x0B, CatWrite = 0x0C, CatState = 0x01, Mbx_Get = 0x10, Mbx_Set = 0x0F, sdo_eprom = 0x02,
+        UdpErr_Rq = 0x15, UdpErr_Rst = 0x16, LanList = 0x1F, LanDetail = 0x20, Status = 0x21,
 
         [System.Obsolete("deprecated")]
         Shutdown = 0xFF
@@ -128,6 +138,10 @@ namespace Dalravik.PLC.CAT
 
         OP = 0x08,
         OP_Err = 0x18,
+
+        // The same states as FCAT names them; REINIT is written to AL control to acknowledge an error
+        // and go back to Init
+        INIT = 0x01, PREOP = 0x02, SAFEOP = 0x04, Err_I1 = 0x11, Err_P2 = 0x12, Err_S4 = 0x14, REINIT = 0x11,
     }
 
     /// <summary>
@@ -140,7 +154,9 @@ namespace Dalravik.PLC.CAT
         /// (0x1011), so map them explicitly instead of adding them to a base index.
         /// </summary>
         Restore = 0x01,
-        Store = 0x02
+        Store = 0x02,
+
+        Load = 0x01, Save = 0x02, STORE = 0x02, // the same actions as FCAT names them
     }
 
     /// <summary>
@@ -152,6 +168,8 @@ namespace Dalravik.PLC.CAT
         COMM = 0x02,  // Index: 1000~1FFF (for access Index[1010])
         Application = 0x03,
         Vendor = 0x04,
+
+        NONE = 0x00, // no type given
     }
 
     /// <summary>
@@ -165,5 +183,7 @@ namespace Dalravik.PLC.CAT
         BIT = 0x01, //Index/Address: bit
         WORD = 0x02,    //Index/Address: bit
         BYTE = 0x03, //Index/Address: bit
+
+        BIT_RW = 0x01, BLK_WW = 0x02, WORD_LE = 0x03, // the same codes as FCAT names them
     }
 }
