@@ -14,7 +14,7 @@ namespace Dalravik.Concurrent {
     /// </summary>
     public static class Affinity {
         static private Logger logger = Logger.GetLogger();
-        static private ManagementEventWatcher pse = new ManagementEventWatcher("SELECT * FROM Win32_ProcessStartTrace");
+        static private ManagementEventWatcher pse;
         static private Process cp = Process.GetCurrentProcess();
         /// <summary>
         /// Nonzero after the first ChangeWatch, which makes later calls return early. A usage mask
@@ -50,6 +50,7 @@ namespace Dalravik.Concurrent {
 
             // Existing processes are handled first, then the watcher catches processes started
             // afterwards.
+            pse = new ManagementEventWatcher("SELECT * FROM Win32_ProcessStartTrace");
             pse.EventArrived += NewProcStarted;
             pse.Start();
         }
