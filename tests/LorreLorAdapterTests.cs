@@ -16,7 +16,9 @@ namespace Dalravik.Tests
     [Collection("fmq")]
     public class LorreLorAdapterTests
     {
-        const string Db = "Server=127.0.0.1;Port=3306;Database=lorrelor;User ID=lorrelor;Password=lorrelor;SslMode=None;";
+        // AutoEnlist=false: the test's own statements commit at once, whatever ambient transaction
+        // an earlier test left on the thread (it would hold the rows the adapter writes).
+        const string Db = "Server=127.0.0.1;Port=3306;Database=lorrelor;User ID=lorrelor;Password=lorrelor;SslMode=None;AutoEnlist=false;";
 
         static List<string> BinRows()
         {
