@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 
 using Dalravik.Archive;
+using Dalravik.LINQ;
 
 namespace Dalravik.Archive
 {
