@@ -91,6 +91,15 @@ namespace Dalravik.Utils
             return this;
         }
 
+        /// <summary>
+        /// One byte per value, e.g. Append(13, 10) for CR LF.
+        /// </summary>
+        public MemoryBuffer Append(params int[] values)
+        {
+            foreach (var v in values) Append(v);
+            return this;
+        }
+
         public MemoryBuffer Append(byte[] data, int offset, int count)
         {
             ms.Write(data, offset, count);
@@ -101,6 +110,17 @@ namespace Dalravik.Utils
         /// The text in encoding, ASCII by default.
         /// </summary>
         public MemoryBuffer AppendAscii(string text, System.Text.Encoding encoding = null) => Append((encoding ?? System.Text.Encoding.ASCII).GetBytes(text));
+
+        /// <summary>
+        /// Exactly count bytes of the ASCII text: cut after count, or zero bytes after the text.
+        /// </summary>
+        public MemoryBuffer AppendAscii(int count, string text)
+        {
+            var bs = new byte[count];
+            var ascii = System.Text.Encoding.ASCII.GetBytes(text ?? string.Empty);
+            Array.Copy(ascii, bs, Math.Min(count, ascii.Length));
+            return Append(bs);
+        }
 
         public MemoryBuffer Append(MemoryBuffer other) => Append(other.ToBytes);
 
