@@ -1,0 +1,206 @@
+#!/usr/bin/env python3
+"""Stand-in for an EtherCAT slave segment (the line of slaves that 002_FCAT drives): a hub
+(vendor 2, product 0x044C2C52), a 2-byte output node (2, 0x0B492852) and a 2-byte input node
+(2, 0x07612852) wired output to input, and a 2-in/2-out I/O node (vendor 0xBF7) whose inputs
+follow its outputs. Not a rebuilt device: only the public EtherCAT slave behaviour the master uses
+(datagrams and working counters, station addresses, AL control/status, SII EEPROM over
+0x0502-0x050F, FMMU 0x0600, SM 0x0800, process memory).
+
+Run on the far end of a veth pair, as root: python3 ecatseg.py IFNAME [hub,y,x,io ...]
+It answers every frame of EtherType 0x88A4 on IFNAME and sends it back processed.
+"""
+import socket, struct, sys
+
+ETH_P_ECAT = 0x88A4
+PACKET_OUTGOING = 4
+
+# (vendor, product, name, SII SM category entries (start, length, control, enable, type))
+KINDS = {
+    "hub": (2, 0x044C2C52, "EK1100", []),
+    "y": (2, 0x0B492852, "EL2xx2 2Out", [(0x0F00, 1, 0x44, 1, 3), (0x0F01, 1, 0x44, 1, 3)]),
+    "x": (2, 0x07612852, "EL1xx2 2In", [(0x1000, 1, 0x00, 1, 4), (0x1001, 1, 0x00, 1, 4)]),
+    "io": (0xBF7, 0x1, "D16 2Out2In", [(0x0F02, 2, 0x64, 1, 3), (0x1000, 2, 0x20, 1, 4), (0x1800, 0, 0x00, 0, 0)]),
+}
+# Bytes the master cannot write (ESC type/features, DL status, AL status and code).
+READ_ONLY = [(0x0000, 0x0010), (0x0110, 0x0112), (0x0130, 0x0136)]
+
+
+def sii_image(vendor, product, name, sms, alias=0):
+    w = bytearray(0x80)                      # words 0x00-0x3F: config area and identity
+    struct.pack_into("<H", w, 0x04 * 2, alias)
+    struct.pack_into("<III", w, 0x08 * 2, vendor, product, 1)
+    struct.pack_into("<HH", w, 0x3E * 2, 1, 1)          # EEPROM size, version
+    cats = bytearray()
+    s = bytes([1, len(name)]) + name.encode()
+    s += b"\0" * (len(s) % 2)
+    cats += struct.pack("<HH", 10, len(s) // 2) + s         # STRINGS
+    if sms:
+        d = b"".join(struct.pack("<HHBBBB", a, n, c, 0, e, t) for a, n, c, e, t in sms)
+        cats += struct.pack("<HH", 41, len(d) // 2) + d     # SM
+    cats += struct.pack("<HH", 0xFFFF, 0)                   # END
+    return w + cats + b"\xff" * 16
+
+
+class Slave:
+    def __init__(self, kind, pos):
+        vendor, product, name, sms = KINDS[kind]
+        self.kind, self.pos, self.name = kind, pos, name
+        self.mem = bytearray(0x10000)
+        self.sii = bytearray(sii_image(vendor, product, name, sms))
+        self.mem[0x0000] = 0x11                  # ESC type
+        self.mem[0x0008] = 0x04                  # features: DC, LRW supported
+        self.mem[0x0110] = 0x10                  # DL status: link on port 0
+        struct.pack_into("<H", self.mem, 0x0012, 0)
+        self.mem[0x0130] = 1                     # AL status INIT
+        self.peer = None                         # slave whose inputs this one's outputs drive
+
+    # -- register memory ------------------------------------------------------------------
+    def read(self, ado, n):
+        return bytes(self.mem[ado:ado + n]) + b"\0" * max(0, ado + n - 0x10000)
+
+    def write(self, ado, data):
+        n = min(len(data), 0x10000 - ado)
+        for i in range(n):
+            a = ado + i
+            if not any(lo <= a < hi for lo, hi in READ_ONLY):
+                self.mem[a] = data[i]
+        self.after_write(ado, n)
+
+    def after_write(self, ado, n):
+        end = ado + n
+        if ado <= 0x0120 < end:
+            self.al_control(self.mem[0x0120])
+        if ado <= 0x0503 < end:
+            self.eeprom(self.mem[0x0503] & 0x07)
+        self.outputs_changed()
+
+    def al_control(self, v):
+        state = v & 0x0F
+        if state in (1, 2, 3, 4, 8):
+            self.mem[0x0130] = state             # error flag (bit 4) cleared
+            struct.pack_into("<H", self.mem, 0x0134, 0)
+
+    def eeprom(self, cmd):
+        addr = struct.unpack_from("<I", self.mem, 0x0504)[0] * 2
+        if cmd == 1:                             # read: 4 words into 0x0508
+            chunk = self.sii[addr:addr + 8]
+            self.mem[0x0508:0x0510] = chunk + b"\xff" * (8 - len(chunk))
+        elif cmd == 2 and addr + 2 <= len(self.sii):   # write one word
+            self.sii[addr:addr + 2] = self.mem[0x0508:0x050A]
+        self.mem[0x0503] &= 0x78                 # command done, not busy, no error
+
+    def outputs_changed(self):
+        if self.kind == "io":                    # inputs follow outputs
+            self.mem[0x1000:0x1002] = self.mem[0x0F02:0x0F04]
+        if self.peer is not None:                # output node wired to an input node
+            self.peer.mem[0x1000:0x1002] = self.mem[0x0F00:0x0F02]
+
+    # -- FMMU: logical <-> physical ------------------------------------------------------
+    def fmmus(self):
+        for i in range(16):
+            e = self.mem[0x0600 + 16 * i:0x0610 + 16 * i]
+            lstart, ln, _, _, pstart, _, ftype, act = struct.unpack_from("<IHBBHBBB", e)
+            if act & 1 and ln:
+                yield lstart, ln, pstart, ftype
+
+    def logical(self, addr, data, rd, wr):
+        """Reads into / writes from data (bytearray) for the logical window at addr; returns
+        the working-counter increment."""
+        inc, n = 0, len(data)
+        for lstart, ln, pstart, ftype in self.fmmus():
+            lo, hi = max(addr, lstart), min(addr + n, lstart + ln)
+            if lo >= hi:
+                continue
+            p, d = pstart + lo - lstart, lo - addr
+            if rd and ftype & 1:
+                data[d:d + hi - lo] = self.mem[p:p + hi - lo]
+                inc |= 1
+            if wr and ftype & 2:
+                self.write(p, data[d:d + hi - lo])
+                inc |= 2
+        return inc
+
+    def station(self):
+        return struct.unpack_from("<H", self.mem, 0x0010)[0]
+
+
+def process(slaves, frame):
+    """Walks the datagrams of one EtherCAT frame through every slave in order."""
+    buf = bytearray(frame)
+    hdr = struct.unpack_from("<H", buf, 14)[0]
+    if hdr >> 12 != 1:
+        return None
+    dgrams, pos, end = [], 16, 16 + (hdr & 0x7FF)
+    while pos + 12 <= min(end, len(buf)):
+        ln = struct.unpack_from("<H", buf, pos + 6)[0]
+        dgrams.append((pos, ln & 0x7FF))
+        pos += 12 + (ln & 0x7FF)
+        if not ln & 0x8000:
+            break
+    for s in slaves:
+        for pos, n in dgrams:
+            cmd = buf[pos]
+            adp, ado = struct.unpack_from("<HH", buf, pos + 2)
+            data = memoryview(buf)[pos + 10:pos + 10 + n]
+            wkc = struct.unpack_from("<H", buf, pos + 10 + n)[0]
+            inc = 0
+            if cmd in (1, 2, 3, 13):             # auto-increment: addressed at ADP 0
+                me = adp == 0
+                struct.pack_into("<H", buf, pos + 2, (adp + 1) & 0xFFFF)
+            elif cmd in (4, 5, 6, 14):           # configured station address
+                me = adp == s.station()
+            elif cmd in (7, 8, 9):               # broadcast
+                me = True
+                struct.pack_into("<H", buf, pos + 2, (adp + 1) & 0xFFFF)
+            else:
+                me = None
+            if cmd in (1, 4) and me:             # xPRD
+                data[:] = s.read(ado, n); inc = 1
+            elif cmd in (2, 5, 8) and me:        # xPWR, BWR
+                s.write(ado, bytes(data)); inc = 1
+            elif cmd in (3, 6) and me:           # xPRW
+                old = s.read(ado, n); s.write(ado, bytes(data)); data[:] = old; inc = 3
+            elif cmd == 7:                       # BRD: ORed
+                data[:] = bytes(a | b for a, b in zip(data, s.read(ado, n))); inc = 1
+            elif cmd == 9:                       # BRW
+                old = s.read(ado, n); s.write(ado, bytes(data))
+                data[:] = bytes(a | b for a, b in zip(data, old)); inc = 3
+            elif cmd in (13, 14):                # ARMW/FRMW: addressed reads, others write
+                if me:
+                    data[:] = s.read(ado, n)
+                else:
+                    s.write(ado, bytes(data))
+                inc = 1
+            elif cmd in (10, 11, 12):            # LRD, LWR, LRW
+                addr = struct.unpack_from("<I", buf, pos + 2)[0]
+                tmp = bytearray(data)
+                got = s.logical(addr, tmp, cmd != 11, cmd != 10)
+                data[:] = tmp
+                inc = (1 if got & 1 else 0) + (2 if got & 2 and cmd == 12 else 1 if got & 2 else 0)
+            del data
+            struct.pack_into("<H", buf, pos + 10 + n, (wkc + inc) & 0xFFFF)
+    buf[6] |= 0x02                               # source MAC: processed by a slave
+    return bytes(buf)
+
+
+def main():
+    ifname = sys.argv[1] if len(sys.argv) > 1 else "fcatpeer"
+    kinds = (sys.argv[2] if len(sys.argv) > 2 else "hub,y,x,io").split(",")
+    slaves = [Slave(k, i) for i, k in enumerate(kinds)]
+    for a, b in zip(slaves, slaves[1:]):
+        if a.kind == "y" and b.kind == "x":
+            a.peer = b
+    sck = socket.socket(socket.AF_PACKET, socket.SOCK_RAW, socket.htons(ETH_P_ECAT))
+    sck.bind((ifname, ETH_P_ECAT))
+    print("ecatseg on %s: %s" % (ifname, ", ".join("%d %s" % (s.pos, s.name) for s in slaves)), flush=True)
+    while True:
+        frame, addr = sck.recvfrom(65536)
+        if addr[2] == PACKET_OUTGOING or len(frame) < 16 + 12:
+            continue
+        reply = process(slaves, frame)
+        if reply:
+            sck.send(reply)
+
+
+if __name__ == "__main__":
+    main()
