@@ -1,12 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for an EtherCAT slave segment (the line of slaves that 002_FCAT drives): a hub
 (vendor 2, product 0x044C2C52), a 2-byte output node (2, 0x0B492852) and a 2-byte input node
-(2, 0x07612852) wired output to input, and a 2-in/2-out I/O node (vendor 0xBF7) whose inputs
-follow its outputs. Not a rebuilt device: only the public EtherCAT slave behaviour the master uses
+(2, 0x07612852) wired output to input, a 2-in/2-out I/O node (vendor 0xBF7) whose inputs
+follow its outputs, and a CiA-402 drive (vendor 0x9A, fixed PDOs of 27 output and 17 input bytes)
+with a CoE mailbox SDO server and the 6040/6041 state machine. Not a rebuilt device: only the public EtherCAT slave behaviour the master uses
 (datagrams and working counters, station addresses, AL control/status, SII EEPROM over
-0x0502-0x050F, FMMU 0x0600, SM 0x0800, process memory).
+0x0502-0x050F, FMMU 0x0600, SM 0x0800, mailbox, process memory).
 
-Run on the far end of a veth pair, as root: python3 ecatseg.py IFNAME [hub,y,x,io ...]
+Run on the far end of a veth pair, as root: python3 ecatseg.py IFNAME [hub,y,x,io,drive]
 It answers every frame of EtherType 0x88A4 on IFNAME and sends it back processed.
 """
 import socket, struct, sys
@@ -20,7 +21,19 @@ KINDS = {
     "y": (2, 0x0B492852, "EL2xx2 2Out", [(0x0F00, 1, 0x44, 1, 3), (0x0F01, 1, 0x44, 1, 3)]),
     "x": (2, 0x07612852, "EL1xx2 2In", [(0x1000, 1, 0x00, 1, 4), (0x1001, 1, 0x00, 1, 4)]),
     "io": (0xBF7, 0x1, "D16 2Out2In", [(0x0F02, 2, 0x64, 1, 3), (0x1000, 2, 0x20, 1, 4), (0x1800, 0, 0x00, 0, 0)]),
+    "drive": (0x9A, 0x30924, "Servo 402", [(0x1000, 0x80, 0x26, 1, 1), (0x1080, 0x80, 0x22, 1, 2),
+                                           (0x1100, 27, 0x64, 1, 3), (0x1180, 17, 0x20, 1, 4)]),
 }
+MBX_OUT, MBX_IN, MBX_SIZE, PD_OUT, PD_IN = 0x1000, 0x1080, 0x80, 0x1100, 0x1180
+# The drive's object dictionary: (index, sub) -> (value, size in bytes)
+OBJECTS = {(0x6502, 0): (0xA5, 4), (0x1C32, 1): (2, 2), (0x1C32, 4): (0x0007, 2), (0x603F, 0): (0, 2),
+           (0x6098, 0): (35, 1), (0x6099, 1): (10000, 4), (0x6099, 2): (1000, 4), (0x609A, 0): (100000, 4),
+           (0x607E, 0): (0, 1), (0x605D, 0): (1, 2), (0x607D, 1): (-(1 << 30), 4), (0x607D, 2): (1 << 30, 4),
+           (0x6091, 1): (1, 4), (0x6091, 2): (1, 4), (0x607F, 0): (5000000, 4), (0x608F, 1): (1 << 17, 4),
+           (0x608F, 2): (1, 4), (0x60C5, 0): (10000000, 4), (0x60C6, 0): (10000000, 4), (0x6072, 0): (3000, 2),
+           (0x6080, 0): (3000, 4), (0x6087, 0): (10000, 4), (0x60E3, 0): (3, 1), (0x60E3, 1): (35, 1),
+           (0x60E3, 2): (37, 1), (0x60E3, 3): (1, 1), (0x1010, 1): (0, 4), (0x1011, 1): (0, 4)}
+STEP = 1000                                      # drive: counts moved per process-data cycle
 # Bytes the master cannot write (ESC type/features, DL status, AL status and code).
 READ_ONLY = [(0x0000, 0x0010), (0x0110, 0x0112), (0x0130, 0x0136)]
 
@@ -53,6 +66,11 @@ class Slave:
         struct.pack_into("<H", self.mem, 0x0012, 0)
         self.mem[0x0130] = 1                     # AL status INIT
         self.peer = None                         # slave whose inputs this one's outputs drive
+        if kind == "drive":
+            struct.pack_into("<HHHHB", self.sii, 0x18 * 2, MBX_OUT, MBX_SIZE, MBX_IN, MBX_SIZE, 0x04)
+            self.od = dict(OBJECTS)
+            self.state, self.cw, self.act, self.target, self.moving = "sod", 0, 0, 0, False
+            self.status()
 
     # -- register memory ------------------------------------------------------------------
     def read(self, ado, n):
@@ -72,7 +90,97 @@ class Slave:
             self.al_control(self.mem[0x0120])
         if ado <= 0x0503 < end:
             self.eeprom(self.mem[0x0503] & 0x07)
+        if self.kind == "drive":
+            if ado < MBX_OUT + MBX_SIZE <= end:  # last byte of the receive mailbox: a request
+                self.mailbox()
+            if ado < PD_OUT + 27 and end > PD_OUT:
+                self.drive_cycle()
         self.outputs_changed()
+
+    def after_read(self, ado, n):
+        if self.kind == "drive" and ado < MBX_IN + MBX_SIZE <= ado + n:
+            self.mem[0x080D] &= ~0x08 & 0xFF     # send mailbox read: empty again
+
+    # -- drive: CoE SDO server ------------------------------------------------------------
+    def mailbox(self):
+        m = self.mem
+        ln, _, _, mtype = struct.unpack_from("<HHBB", m, MBX_OUT)
+        coe = struct.unpack_from("<H", m, MBX_OUT + 6)[0]
+        if mtype & 0x0F != 3 or coe >> 12 != 2:
+            return
+        cmd, idx, sub = struct.unpack_from("<BHB", m, MBX_OUT + 8)
+        key, data = (idx, sub), bytes(m[MBX_OUT + 12:MBX_OUT + 16])
+        if cmd >> 5 == 1:                        # download (expedited)
+            n = 4 - ((cmd >> 2) & 3) if cmd & 2 else 4
+            if key in self.live():
+                reply = struct.pack("<BHBI", 0x80, idx, sub, 0x06010002)   # read-only
+            else:
+                self.od[key] = (int.from_bytes(data[:n], "little", signed=True), n)
+                reply = struct.pack("<BHBI", 0x60, idx, sub, 0)
+        elif cmd >> 5 == 2:                      # upload
+            live = self.live()
+            if key in live or key in self.od:
+                v, n = live.get(key) or self.od[key]
+                reply = struct.pack("<BHB", 0x43 | ((4 - n) << 2), idx, sub) + (v & 0xFFFFFFFF).to_bytes(4, "little")
+            else:
+                reply = struct.pack("<BHBI", 0x80, idx, sub, 0x06020000)   # no such object
+        else:
+            reply = struct.pack("<BHBI", 0x80, idx, sub, 0x05040001)       # command unknown
+        body = struct.pack("<H", (3 << 12)) + reply
+        out = struct.pack("<HHBB", len(body), 0, 0, 3) + body
+        m[MBX_IN:MBX_IN + MBX_SIZE] = out + bytes(MBX_SIZE - len(out))
+        m[0x080D] |= 0x08                        # send mailbox full
+
+    def live(self):
+        return {(0x6041, 0): (self.sw, 2), (0x6064, 0): (self.act, 4), (0x6061, 0): (self.mem[PD_OUT + 26], 1)}
+
+    # -- drive: CiA-402 state machine and a plain motion ------------------------------------
+    def drive_cycle(self):
+        cw, prev = struct.unpack_from("<H", self.mem, PD_OUT)[0], self.cw
+        self.cw, rise = cw, cw & ~prev
+        target, mode = struct.unpack_from("<i", self.mem, PD_OUT + 6)[0], self.mem[PD_OUT + 26]
+        st = self.state
+        if st == "fault":
+            if rise & 0x80:
+                st = "sod"
+        elif not cw & 0x02 or not cw & 0x04:     # disable voltage, quick stop
+            st = "sod"
+        elif cw & 0x8F == 0x06:                  # shutdown
+            st = "rts"
+        elif cw & 0x8F == 0x07 and st in ("rts", "so", "oe"):
+            st = "so"
+        elif cw & 0x8F == 0x0F and st in ("rts", "so", "oe"):
+            st = "oe"
+        if st != "oe":
+            self.moving = False
+        elif mode == 6 and rise & 0x10:          # homing: this position becomes 0
+            self.act, self.target, self.moving = 0, 0, False
+        elif mode == 1 and rise & 0x10:          # profile position: new set-point
+            self.target = self.act + target if cw & 0x40 else target
+            self.moving = True
+        halted = bool(cw & 0x100)
+        vel = 0
+        if self.moving and not halted:
+            d = max(-STEP, min(STEP, self.target - self.act))
+            self.act += d
+            vel = d
+            self.moving = self.act != self.target
+        if cw != prev or st != self.state:
+            print("slave %d: control word 0x%04x mode %d, %s -> %s" % (self.pos, cw, mode, self.state, st), flush=True)
+        self.state, self.vel = st, vel
+        self.status()
+
+    def status(self):
+        sw = {"sod": 0x40, "rts": 0x31, "so": 0x33, "oe": 0x37, "fault": 0x08}[self.state]
+        cw = self.cw
+        if self.state == "oe":
+            if not self.moving or cw & 0x100:
+                sw |= 0x400                      # target reached (or halted)
+            if cw & 0x10:
+                sw |= 0x1000                     # set-point acknowledge / homing attained
+        self.sw = sw
+        struct.pack_into("<HiiihB", self.mem, PD_IN, sw, 0, self.act, getattr(self, "vel", 0) * 500,
+                         0, self.mem[PD_OUT + 26])
 
     def al_control(self, v):
         state = v & 0x0F
@@ -155,7 +263,7 @@ def process(slaves, frame):
             else:
                 me = None
             if cmd in (1, 4) and me:             # xPRD
-                data[:] = s.read(ado, n); inc = 1
+                data[:] = s.read(ado, n); s.after_read(ado, n); inc = 1
             elif cmd in (2, 5, 8) and me:        # xPWR, BWR
                 s.write(ado, bytes(data)); inc = 1
             elif cmd in (3, 6) and me:           # xPRW
@@ -185,7 +293,7 @@ def process(slaves, frame):
 
 def main():
     ifname = sys.argv[1] if len(sys.argv) > 1 else "fcatpeer"
-    kinds = (sys.argv[2] if len(sys.argv) > 2 else "hub,y,x,io").split(",")
+    kinds = (sys.argv[2] if len(sys.argv) > 2 else "hub,y,x,io,drive").split(",")
     slaves = [Slave(k, i) for i, k in enumerate(kinds)]
     for a, b in zip(slaves, slaves[1:]):
         if a.kind == "y" and b.kind == "x":

@@ -2,7 +2,7 @@
 # Starts the EtherCAT slave-segment stand-in (ecatseg.py) for 002_FCAT, as root: a veth pair whose
 # end "fcat" stays here for FCAT (LanName) and whose peer end sits in a network namespace of its own,
 # where the stand-in answers FCAT's frames. Runs in the foreground; Ctrl+C or a kill ends it.
-#   run-segment.sh [SLAVES]   SLAVES: comma list of hub,y,x,io (default hub,y,x,io)
+#   run-segment.sh [SLAVES]   SLAVES: comma list of hub,y,x,io,drive (default all five)
 #   run-segment.sh down       removes the namespace and the pair
 # LAN, PEER and NS name the card, its peer and the namespace (fcat, fcatpeer, fcatseg).
 LAN=${LAN:-fcat}; PEER=${PEER:-fcatpeer}; NS=${NS:-fcatseg}
@@ -15,4 +15,4 @@ if ! ip netns exec "$NS" ip link show "$PEER" >/dev/null 2>&1; then
     ip link set "$PEER" netns "$NS" || exit 1
 fi
 ip link set "$LAN" up && ip netns exec "$NS" ip link set "$PEER" up || exit 1
-exec ip netns exec "$NS" python3 -u "$(dirname "$0")/ecatseg.py" "$PEER" ${1:-hub,y,x,io}
+exec ip netns exec "$NS" python3 -u "$(dirname "$0")/ecatseg.py" "$PEER" ${1:-hub,y,x,io,drive}
