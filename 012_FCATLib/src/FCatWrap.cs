@@ -81,7 +81,6 @@ namespace FCATLib
             REQ_HOME = 3,
             REQ_ALARM_RESET = 4,
             REQ_HALT_OFF = 5,
-            REQ_QUICK_STOP = 6,
             REQ_SVO_ON = 8,
             REQ_JOG_P = 9,
             REQ_JOG_M = 10,
@@ -651,7 +650,8 @@ namespace FCATLib
 
         public static void AxmMoveEStop(int axis)
         {
-			catmgr.WriteBit(MotorBitY.REQ_QUICK_STOP.bitNameMotorY(axis), true);
+			// FCAT has one stop command, the halt (bit 2); bit 6 would start its MoveOne.
+			catmgr.WriteBit(MotorBitY.REQ_MOVE_STOP.bitNameMotorY(axis), true);
 			mapPpInMotionLatch[axis] = false;
         }
 

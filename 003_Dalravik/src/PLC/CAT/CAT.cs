@@ -413,7 +413,7 @@ namespace Dalravik.PLC.CAT
             set { this.cfg.MonitorInterval = value; }
         }
 
-        private readonly Udp5 dp5 = new Udp5() { DontFragment = true, BufSize = 4096, Timeout = 1000 };
+        private protected readonly Udp5 dp5 = new Udp5() { DontFragment = true, BufSize = 4096, Timeout = 1000 };
         private readonly FpcConfig cfg = new FpcConfig() { Port = 12004 };
 
         public CatConnector()
@@ -426,7 +426,7 @@ namespace Dalravik.PLC.CAT
             this.DelayAutoOff = 100;
         }
 
-        private System.Net.IPEndPoint ipe;
+        private protected System.Net.IPEndPoint ipe;
 
         public override void Connect()
         {

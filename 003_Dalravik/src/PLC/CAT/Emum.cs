@@ -67,7 +67,9 @@ namespace Dalravik.PLC.CAT
 
         // The same objects by their hex index, as FCAT names them
         _0x603F = 0x603F, _0x6040 = 0x6040, _0x6041 = 0x6041, _0x6060 = 0x6060, _0x6061 = 0x6061, _0x6071 = 0x6071,
-        _0x6077 = 0x6077, _0x607E = 0x607E, _0x6098 = 0x6098, _0x60B2 = 0x60B2, _0x60FE = 0x60FE, _0x6502 = 0x6502
+        _0x6077 = 0x6077, _0x607E = 0x607E, _0x6098 = 0x6098, _0x60B2 = 0x60B2, _0x60FE = 0x60FE, _0x6502 = 0x6502,
+
+        Homing_method_list = 0x60E3, // as NetFCAT names it
     }
 
     /// <summary>
@@ -85,6 +87,7 @@ namespace Dalravik.PLC.CAT
         CST = 10,
 
         PP = 1, PV = 3, HM = 6, // the same modes as FCAT names them
+        ProfilePositionMode = 1, ProfileVelocityMode = 3, // as FCATLib names them
     }
 
     /// <summary>
@@ -111,6 +114,10 @@ namespace Dalravik.PLC.CAT
         // The same commands as FCAT's UDP and TCP server names them
         CatRead = 0x0B, CatWrite = 0x0C, CatState = 0x01, Mbx_Get = 0x10, Mbx_Set = 0x0F, sdo_eprom = 0x02,
         UdpErr_Rq = 0x15, UdpErr_Rst = 0x16, LanList = 0x1F, LanDetail = 0x20, Status = 0x21,
+
+        // The same commands as FCATLib and NetFCAT name them
+        GET_NetInfo = 0x1F, GET_IOInfo = 0x20, EOR_GetMailInt = 0x10, EOR_SetMailInt = 0x0F,
+        ReadSDO2 = 0x10, WriteSDO2 = 0x0F, WriteControl = 0x02,
 
         [System.Obsolete("deprecated")]
         Shutdown = 0xFF
