@@ -280,7 +280,9 @@ namespace FCAT.MT {
       On__6040(1);
       On__6040(2);
       Off_6040(6);
-      WaitLWRD(1);
+      // Two cycle ends: the cycle running now may have taken the outputs before the shutdown
+      // pattern was set, so only the next one surely carries it.
+      WaitLWRD(2);
     
       // Enable-operation bits are set one cycle after the shutdown pattern, because the drive must
       // pass through its intermediate state first.
