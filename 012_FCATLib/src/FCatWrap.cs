@@ -38,6 +38,7 @@ namespace FCATLib
         {
 			Def = 0x0000,
             MY_CTL_ = 0x6040, // (2) CTL, enum MotorBitY input
+            MY_DO_ = 0x60fe, // (2) 4 digital outputs
             MY_POS_ = 0x607a, // (2) 4 PP
             MY_PPV_ = 0x6081, // (2) 4 PP 
             MY_PPA_ = 0x6083, // (2) 4 PP
@@ -54,6 +55,7 @@ namespace FCATLib
             MX_CTOQ_ = 0x6077, // (2) Actual Torque
 			MX_ERCD_ = 0x603f, // (2)  Error code
             MX_DI_ = 0x60fd, // (2)
+            MX_OPM_ = 0x6061, // (1) mode display
 		}
         enum MotorBitX
         {
@@ -205,7 +207,7 @@ namespace FCATLib
             _iocount++;
             byte[] bs = SendReply(CatCmd.GET_IOInfo, dio.AdpOrNumHW.toUshortBytes());
             var str = $@"{bs.asciiOf(20127)}".unzip();
-            string[] poList = str.split("#");
+            string[] poList = str.Split('#');
             // Digital I/O bits are packed from the station's first word, 16 to a word. Bit 17 of
             // station 2 lands at word 41, bit 1.
             var wordidx = dio.AdpOrNumHW*WDR_SPACE;
@@ -302,6 +304,7 @@ namespace FCATLib
                     case MotorY.MY_PPV_: // 24705(6081), 2
                     case MotorY.MY_PPA_: // 24707(6083), 2
                     case MotorY.MY_PPD_: // 24708(6084), 2
+                    case MotorY.MY_DO_: // 24830(60fe), 2
                     case MotorY.MY_PVV_: // 24831(60ff), 2
                         grpWrdY.AddWordBlock(new CatWordBlock { Name = $"{pdorU32[i]}{motorindex}", Address = word, Point = 2 });
                         ppbit += 2;
@@ -339,6 +342,7 @@ namespace FCATLib
 					    break;
                     case MotorX.MX_ERCD_: // 24639(603f), 2
                     case MotorX.MX_CTOQ_: // 24695(6077), 2
+                    case MotorX.MX_OPM_: // 24673(6061), 1
                         grpWrdX.AddWordBlock(new CatWordBlock { Name = $"{pdotU32[i]}{motorindex}", Address = word, Point = 1 });
 						pdobit++;
 					    break;
