@@ -1,116 +1,191 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Dalravik.PLC.CAT;
+using FCATLib;
 using NetFCAT;
 using Xunit;
 
 namespace Dalravik.Tests
 {
     /// <summary>
-    /// 002_FCAT started as its README starts it, in a child process, on a veth pair of its own (as
-    /// root) with no slaves, serving its process image on a free port: a copy of its build whose
-    /// FCAT.exe.config names that card and port.
+    /// The segment stand-in (stubs/ecatseg/run-segment.sh, its own card fc12, peer and namespace) and
+    /// 002_FCAT on it, on UDP/TCP 12004, the port FcatWrap talks to; a copy of FCAT's build whose
+    /// config names the card. Needs root, iproute2, python3 and libpcap0.8, and 12004 free.
     /// </summary>
-    public sealed class FcatProcess : IDisposable
+    public sealed class FcatLibLine : IDisposable
     {
-        public readonly int Port;
-        readonly string lan = "fc" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        readonly string dir = Path.Combine(Path.GetTempPath(), "fcat-" + Guid.NewGuid().ToString("N"));
-        readonly Process fcat;
+        const int Port = 12004;
+        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "fcat-fc12");
+        readonly Process _seg, _fcat;
 
-        static void Run(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }).WaitForExit();
-
-        public FcatProcess()
+        public FcatLibLine()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            Run("/sbin/ip", $"link add {lan} type veth peer name {lan}p");
-            Run("/sbin/ip", $"link set {lan} up");
-            Run("/sbin/ip", $"link set {lan}p up");
-
-            var bin = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "../../../../002_FCAT/bin/Debug/net48");
-            Directory.CreateDirectory(dir);
-            foreach (var f in Directory.GetFiles(bin)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-            var config = Path.Combine(dir, "FCAT.exe.config");
-            File.WriteAllText(config, File.ReadAllText(config)
-                .Replace("key=\"LanName\" value=\"FCAT\"", $"key=\"LanName\" value=\"{lan.ToUpper()}\"")
-                .Replace("key=\"PortNo\" value=\"12004\"", $"key=\"PortNo\" value=\"{Port}\""));
-            var psi = new ProcessStartInfo("mono", "FCAT.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            fcat = Process.Start(psi);
-            fcat.OutputDataReceived += (s, e) => { };
-            fcat.BeginOutputReadLine();
-            Assert.True(SpinWait.SpinUntil(() => Loopback.Listening(Port), 30000));
+            Assert.False(Loopback.Listening(Port), "something listens on 12004");
+            new UdpClient(Port).Close();
+            Sh("down").WaitForExit(10000);
+            _seg = Sh("");
+            Directory.CreateDirectory(_dir);
+            foreach (var f in Directory.GetFiles(Path.Combine(Root, "002_FCAT/bin/Debug/net48")))
+                File.Copy(f, Path.Combine(_dir, Path.GetFileName(f)), true);
+            var cfg = Path.Combine(_dir, "FCAT.exe.config");
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("key=\"LanName\" value=\"FCAT\"", "key=\"LanName\" value=\"fc12\""));
+            Assert.True(SpinWait.SpinUntil(() => Directory.Exists("/sys/class/net/fc12"), 5000));
+            _fcat = Start("mono", "FCAT.exe", _dir);
+            // Booted: the drive (node 4) reports OP (8) to FCAT's state request.
+            var ipe = new IPEndPoint(IPAddress.Loopback, Port);
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(500);
+                using (var u = new UdpClient { Client = { ReceiveTimeout = 1000 } })
+                    try
+                    {
+                        u.Send(new byte[] { 4, 0, 0, 0, 0x21, 0, 4, 0 }, 8, ipe);
+                        return u.Receive(ref ipe)[0] == 8;
+                    }
+                    catch (SocketException) { return false; }
+            }, 40000), "FCAT did not boot the segment to OP");
         }
+
+        static Process Start(string exe, string args, string dir)
+        {
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardInput = true };
+            psi.EnvironmentVariables["LAN"] = "fc12";
+            psi.EnvironmentVariables["PEER"] = "fc12p";
+            psi.EnvironmentVariables["NS"] = "fc12ns";
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            return p;
+        }
+
+        static Process Sh(string arg) => Start("sh", $"\"{Path.Combine(Root, "stubs/ecatseg/run-segment.sh")}\" {arg}", Root);
 
         public void Dispose()
         {
-            fcat.Kill();
-            fcat.WaitForExit(5000);
-            Run("/sbin/ip", $"link del {lan}");
-            Directory.Delete(dir, true);
+            foreach (var p in new[] { _fcat, _seg })
+                try { if (p != null && !p.HasExited) p.Kill(); p?.WaitForExit(5000); } catch (InvalidOperationException) { }
+            Sh("down").WaitForExit(10000);
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
     }
 
-    public class FcatLibTests : IClassFixture<FcatProcess>
+    [CollectionDefinition("fcatlib")]
+    public class FcatLibCollection : ICollectionFixture<FcatLibLine> { }
+
+    /// <summary>FcatWrap as a host calls it (README), against the drive at node 4 and the I/O node 3.</summary>
+    [Collection("fcatlib")]
+    public class FcatLibWrapTests
     {
-        readonly FcatProcess fcat;
-
-        public FcatLibTests(FcatProcess fcat) => this.fcat = fcat;
-
-        [Fact]
-        public void CatManagerWritesAWordAndABitOfFcatsImageAndReadsThemBack()
+        public FcatLibWrapTests()
         {
-            var words = new CatGroup { Device = CatDevice.Y, IsBit = false };
-            words.AddWordBlock(new CatWordBlock { Name = "POS", Address = 41, Point = 2 });
-            var bits = new CatGroup { Device = CatDevice.M, IsBit = true };
-            bits.AddBitBlock(new CatBitBlock { Name = "M10.9", Address = 10, BitIndex = 9 });
-            var mgr = new CatManager { IpAddress = "127.0.0.1", PortNo = fcat.Port };
-            mgr.AddGroup(words);
-            mgr.AddGroup(bits);
-            mgr.Connect();
-            try
-            {
-                Assert.True(SpinWait.SpinUntil(() => mgr.IsConnected, 10000));
-                mgr.WriteWord("POS", 123456);
-                mgr.WriteBit("M10.9", true);
-                Assert.True(mgr.WaitChgWord(TimeSpan.FromSeconds(5), "POS", "123456"));
-                Assert.True(mgr.WaitChgBit(TimeSpan.FromSeconds(5), "M10.9", true));
-            }
-            finally
-            {
-                mgr.Disconnect();
-            }
+            FcatWrap.AxlOpen();
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.IsMasterConnected, 10000));
+        }
+
+        static void ServoOn()
+        {
+            FcatWrap.AxmSignalServoOn(0, true);
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxmOpEnabled(0), 5000));
         }
 
         [Fact]
-        public void FormMainListsFcatsNodes()
+        public void AxlOpenFindsTheDriveAndTheIoNodes()
         {
-            // No slaves: FCAT answers the list "000"; an unanswered request would stop the window's
-            // Load at its error box, before it is shown.
-            FormMain.ipe = new IPEndPoint(IPAddress.Loopback, fcat.Port);
-            FormMain form = null;
+            Assert.Equal(1, FcatWrap.AxmInfoGetAxisCount());
+            Assert.Equal(3, FcatWrap.AxdInfoGetModuleCount());
+        }
+
+        [Fact]
+        public void AnOutputBitWrittenComesBackOnTheIoNodesInput()
+        {
+            FcatWrap.AxdoWriteOutportBit(0, true);
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxdiReadInportBit(0), 5000));
+            Assert.True(FcatWrap.AxdoReadOutportBit(0));
+        }
+
+        [Fact]
+        public void ServoOnAndAMoveBringTheDriveToItsTarget()
+        {
+            ServoOn();
+            int target = FcatWrap.AxmStatusGetActPos(0) + 50000;
+            Assert.Equal("", FcatWrap.AxmMoveStartPosAbs(0, target, 5000, 20000, 20000));
+            Assert.True(SpinWait.SpinUntil(() => !FcatWrap.AxmStatusReadInMotion(0), 10000));
+            Assert.Equal(target, FcatWrap.AxmStatusGetActPos(0));
+        }
+
+        [Fact]
+        public void EStopStopsAMove()
+        {
+            ServoOn();
+            int start = FcatWrap.AxmStatusGetActPos(0);
+            FcatWrap.AxmMoveStartPosAbs(0, start + 100000000, 5000, 20000, 20000);
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxmStatusGetActPos(0) != start, 5000));
+            FcatWrap.AxmMoveEStop(0);
+            // Stopped: the position stays put for 300 ms, long before the target (200 s away).
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                int pos = FcatWrap.AxmStatusGetActPos(0);
+                Thread.Sleep(300);
+                return pos == FcatWrap.AxmStatusGetActPos(0);
+            }, 5000));
+        }
+    }
+
+    /// <summary>013_NetFCAT's windows on a UI thread of their own.</summary>
+    [Collection("fcatlib")]
+    public class FcatLibFormTests
+    {
+        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        static T Shown<T>(Func<T> make) where T : Form
+        {
+            FormMain.ipe = new IPEndPoint(IPAddress.Loopback, 12004);
+            T form = null;
             var shown = new ManualResetEventSlim();
             var ui = new Thread(() =>
             {
-                form = new FormMain();
+                form = make();
                 form.Shown += (s, e) => shown.Set();
                 Application.Run(form);
-            });
+            }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
             ui.Start();
             Assert.True(shown.Wait(15000));
-            var tree = (TreeView)typeof(FormMain).GetField("tvNodes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            Assert.Equal(0, (int)form.Invoke((Func<int>)(() => tree.Nodes.Count)));
+            return form;
+        }
+
+        [Fact]
+        public void FormMainListsTheSegmentsNodes()
+        {
+            var form = Shown(() => new FormMain());
+            var tree = Field<TreeView>(form, "tvNodes");
+            var nodes = (TvNode[])form.Invoke((Func<TvNode[]>)(() => tree.Nodes.Cast<TvNode>().ToArray()));
+            form.Invoke((Action)form.Close);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, nodes.Select(n => n.HybridNo));
+            Assert.IsType<NodeMT>(nodes[4]);
+        }
+
+        [Fact]
+        public void FormMbxWritesAnSdoAndReadsItBack()
+        {
+            var form = Shown(() => new FormMbx { HybridNo = 4 });
+            form.Invoke((Action)(() =>
+            {
+                Field<NumericUpDown>(form, "numMbxId").Value = 0x6099;
+                Field<NumericUpDown>(form, "numMbxSubid").Value = 2;
+                Field<NumericUpDown>(form, "numMbxSet").Value = 1234;
+                Field<Button>(form, "bSet").PerformClick();
+            }));
+            var get = Field<NumericUpDown>(form, "numMbxGet");
+            Assert.True(SpinWait.SpinUntil(() => (decimal)form.Invoke((Func<decimal>)(() => get.Value)) == 1234, 5000));
             form.Invoke((Action)form.Close);
         }
     }
