@@ -218,6 +218,7 @@ namespace FCAT.ECAT {
             return data;
         }
         public void CapSend(MemoryBuffer catd) {
+            AssertExt.assertTrue(opened != IntPtr.Zero, "CapSend adaptor closed");
             if (catd.Length > 0) {
                 // Capacity is the 14-byte Ethernet II header (ethII) plus the 2-byte EtherCAT
                 // header. For example, a 40-byte payload gives a 56-byte frame.

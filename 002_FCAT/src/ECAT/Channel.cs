@@ -551,7 +551,8 @@ namespace FCAT.ECAT {
             logger.I("Linked slave count ({0})", LinkedCnt);
             // With no devices the adaptor is reopened and initialisation is retried on the next
             // ChkHotComm call.
-            if (LinkedCnt == 0) { adap.Close(); MonitorExt.wait(1000); adap.Open(); return; }
+            // The close waits for a send in progress (the static SendWait locks the type).
+            if (LinkedCnt == 0) { lock (typeof(Channel)) adap.Close(); MonitorExt.wait(1000); adap.Open(); return; }
             var stats = AprdStNo(LinkedCnt).Select(x => x.BodyRd.int16u()).ToList();
             logger.I("Adr list:" + stats.Select(x => "0x{0:x2}".format(x)).logOf());
             // Station addresses outside 1..LinkedCnt count as unknown and are reported through the
