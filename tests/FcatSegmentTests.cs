@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -16,17 +18,20 @@ namespace Dalravik.Tests
     /// </summary>
     public sealed class FcatLine : IDisposable
     {
-        const string Lan = "fcatt", Peer = "fcattp", Ns = "fcattest";
+        // Card, peer and namespace named after the port: other runs may hold segments of their own.
+        readonly string Lan, Peer, Ns;
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        readonly Process _seg, _fcat;
+        Process _seg;
+        readonly Process _fcat;
         readonly string _dir;
         public readonly int Port;
 
         public FcatLine()
         {
             Port = FreePort();
+            Lan = "fct" + Port; Peer = Lan + "p"; Ns = Lan + "ns";
             Sh("down");
-            _seg = Start("sh", $"\"{Path.Combine(Root, "stubs/ecatseg/run-segment.sh")}\"", Root);
+            StartSegment();
             _dir = Path.Combine(Path.GetTempPath(), "fcat-" + Port);
             var bin = Path.Combine(Root, "002_FCAT/bin/Debug/net48");
             Directory.CreateDirectory(_dir);
@@ -37,21 +42,36 @@ namespace Dalravik.Tests
                 .Replace("key=\"PortNo\" value=\"12004\"", $"key=\"PortNo\" value=\"{Port}\""));
             for (var i = 0; i < 50 && !Directory.Exists("/sys/class/net/" + Lan); i++) Thread.Sleep(100);
             _fcat = Start("mono", "FCAT.exe", _dir);
-            // Booted and cycling: every node in OP and the inputs read with a working counter.
-            var until = DateTime.Now.AddSeconds(40);
+            if (InOp(40)) return;
+            Dispose();
+            throw new TimeoutException("FCAT did not boot the segment to OP");
+        }
+
+        /// <summary>Booted and cycling: every node in OP and the inputs read with a working counter.</summary>
+        public bool InOp(int seconds)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < until)
             {
                 try
                 {
                     if (Enumerable.Range(0, 5).All(n => Udp(0x21, 0, BitConverter.GetBytes((ushort)n))[0] == 8)
-                        && Read(11, 1)[0] > 0) return;
+                        && Read(11, 1)[0] > 0) return true;
                 }
                 catch (SocketException) { }
                 catch (IndexOutOfRangeException) { }
                 Thread.Sleep(500);
             }
-            Dispose();
-            throw new TimeoutException("FCAT did not boot the segment to OP");
+            return false;
+        }
+
+        public void StartSegment() => _seg = Start("sh", $"\"{Path.Combine(Root, "stubs/ecatseg/run-segment.sh")}\"", Root);
+
+        /// <summary>Ends the stand-in (the shell execs into the netns and python3); the pair stays.</summary>
+        public void StopSegment()
+        {
+            if (!_seg.HasExited) _seg.Kill();
+            _seg.WaitForExit(5000);
         }
 
         static int FreePort()
@@ -63,7 +83,7 @@ namespace Dalravik.Tests
             return p;
         }
 
-        static Process Start(string exe, string args, string dir)
+        Process Start(string exe, string args, string dir)
         {
             var psi = new ProcessStartInfo(exe, args)
             {
@@ -81,28 +101,28 @@ namespace Dalravik.Tests
             return p;
         }
 
-        static void Sh(string arg)
+        void Sh(string arg)
         {
             using (var p = Start("sh", $"\"{Path.Combine(Root, "stubs/ecatseg/run-segment.sh")}\" {arg}", Root))
                 p.WaitForExit(10000);
         }
 
         /// <summary>One UDP command to FCAT: int32 length, command, sub-command, payload.</summary>
-        public byte[] Udp(byte cmd, byte sub, byte[] payload)
+        public byte[] Udp(byte cmd, byte sub, byte[] payload, int lengthSkew = 0)
         {
             using (var u = new UdpClient())
             {
                 u.Client.ReceiveTimeout = 3000;
-                var req = BitConverter.GetBytes(2 + payload.Length).Concat(new[] { cmd, sub }).Concat(payload).ToArray();
+                var req = BitConverter.GetBytes(2 + payload.Length + lengthSkew).Concat(new[] { cmd, sub }).Concat(payload).ToArray();
                 u.Send(req, req.Length, new IPEndPoint(IPAddress.Loopback, Port));
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 return u.Receive(ref from);
             }
         }
 
-        /// <summary>CatRead of one word of a device (X 1, Y 2, M 11).</summary>
-        public byte[] Read(byte dev, int word)
-            => Udp(0x0B, 0, new[] { dev }.Concat(BitConverter.GetBytes(word)).Concat(BitConverter.GetBytes(1)).ToArray());
+        /// <summary>CatRead of words of a device (X 1, Y 2, M 11).</summary>
+        public byte[] Read(byte dev, int word, int count = 1)
+            => Udp(0x0B, 0, new[] { dev }.Concat(BitConverter.GetBytes(word)).Concat(BitConverter.GetBytes(count)).ToArray());
 
         public void Dispose()
         {
@@ -160,6 +180,86 @@ namespace Dalravik.Tests
             // Mbx_Set: slave u16, index u16, sub, int32; Mbx_Get: slave, index, sub -> 4 bytes.
             Assert.Equal(new byte[] { 1 }, _line.Udp(0x0F, 0, new byte[] { 4, 0, 0x98, 0x60, 0 }.Concat(BitConverter.GetBytes(17)).ToArray()));
             Assert.Equal(17, BitConverter.ToInt32(_line.Udp(0x10, 0, new byte[] { 4, 0, 0x98, 0x60, 0 }), 0));
+        }
+
+        [Fact]
+        public void TheNodeListNamesEveryNodeWithItsKindAndNumber()
+        {
+            var zipped = Convert.FromBase64String(Encoding.ASCII.GetString(_line.Udp(0x1F, 0, new byte[0])));
+            using (var z = new StreamReader(new GZipStream(new MemoryStream(zipped), CompressionMode.Decompress)))
+                Assert.Equal("005HEK1100 (0)\nIEL2xx2 2Out (1)\nIEL1xx2 2In (2)\nID16 2Out2In (3)\nMServo 402 (4)\n".Replace("\n", Environment.NewLine), z.ReadToEnd());
+        }
+
+        [Fact]
+        public void AJogMovesTheDriveUntilItIsReleased()
+        {
+            // Y word 80 bits: 8 servo on, 9 jog +. X words 83-84 are 6064 (actual position).
+            Func<byte, bool, byte[]> bit = (b, on) => _line.Udp(0x0C, 1, new byte[] { 0, 0, 2 }.Concat(BitConverter.GetBytes(80)).Concat(new byte[] { b, (byte)(on ? 1 : 0) }).ToArray());
+            Func<int> pos = () => BitConverter.ToInt32(_line.Read(1, 83, 2), 0);
+            bit(8, true);
+            Assert.Equal(0x27, Until(() => _line.Read(1, 80)[0] & 0x6F, sw => sw == 0x27, 5000));
+            var start = pos();
+            bit(9, true);
+            Assert.True(Until(pos, p => p > start + 100000) > start + 100000);
+            Assert.Equal(0, _line.Read(1, 80)[1] & 0x04);        // 6041 bit 10: target not reached
+            bit(9, false);
+            Assert.Equal(0x04, Until(() => _line.Read(1, 80)[1] & 0x04, b => b != 0));
+            var stopped = pos();
+            Thread.Sleep(200);
+            Assert.Equal(stopped, pos());
+        }
+
+        [Fact]
+        public void AnUnknownUdpCommandGetsNoAnswer()
+        {
+            Assert.Throws<SocketException>(() => _line.Udp(0x7E, 0, new byte[] { 1, 2 }));
+            Assert.Equal(2, _line.Read(1, 0).Length);
+        }
+
+        [Fact]
+        public void AUdpCommandWithAWrongLengthGetsNoAnswer()
+        {
+            Assert.Throws<SocketException>(() => _line.Udp(0x0B, 0, new byte[] { 1, 0, 0, 0, 0, 1, 0, 0, 0 }, 1));
+            Assert.Equal(2, _line.Read(1, 0).Length);
+        }
+
+        [Fact]
+        public void ATcpClientWritesYAndReadsXButCannotWriteX()
+        {
+            using (var c = new TcpClient("127.0.0.1", _line.Port))
+            {
+                var s = c.GetStream();
+                s.ReadTimeout = 3000;
+                Action<byte, byte, byte[]> send = (cmd, sub, payload) =>
+                {
+                    var req = BitConverter.GetBytes(2 + payload.Length).Concat(new[] { cmd, sub }).Concat(payload).ToArray();
+                    s.Write(req, 0, req.Length);
+                };
+                Func<int, byte[]> readX = word =>
+                {
+                    send(0x0B, 0, new byte[] { 1 }.Concat(BitConverter.GetBytes(word)).Concat(BitConverter.GetBytes(1)).ToArray());
+                    var b = new byte[2];
+                    for (var n = 0; n < 2; ) n += s.Read(b, n, 2 - n);
+                    return b;
+                };
+                // CatWrite block: slave u16, device (Y 2, X 1), word int32, bytes; no answer on TCP.
+                send(0x0C, 2, new byte[] { 0, 0, 2 }.Concat(BitConverter.GetBytes(60)).Concat(new byte[] { 0x22, 0x11 }).ToArray());
+                Assert.Equal(new byte[] { 0x22, 0x11 }, Until(() => readX(60), b => b[1] == 0x11));
+                send(0x0C, 2, new byte[] { 0, 0, 1 }.Concat(BitConverter.GetBytes(1000)).Concat(new byte[] { 0x5A, 0x5A }).ToArray());
+                Assert.Equal(new byte[2], readX(1000));
+            }
+        }
+
+        [Fact]
+        public void TheLineIsReinitialisedAfterTheSegmentDrops()
+        {
+            // M word 1 is the cycle's input working counter; FCAT zeroes it when it finds no slave.
+            _line.StopSegment();
+            Assert.Equal(0, Until(() => _line.Read(11, 1)[0], w => w == 0, 20000));
+            _line.StartSegment();
+            Assert.True(_line.InOp(40));
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x0C, 2, new byte[] { 0, 0, 2 }.Concat(BitConverter.GetBytes(60)).Concat(new byte[] { 0x78, 0x56 }).ToArray()));
+            Assert.Equal(new byte[] { 0x78, 0x56 }, Until(() => _line.Read(1, 60), b => b[1] == 0x56));
         }
     }
 }
