@@ -251,6 +251,18 @@ namespace Dalravik.Tests
         }
 
         [Fact]
+        public void ATcpRequestWithALengthOutOfRangeClosesTheConnection()
+        {
+            using (var c = new TcpClient("127.0.0.1", _line.Port))
+            {
+                var s = c.GetStream();
+                s.ReadTimeout = 3000;
+                s.Write(BitConverter.GetBytes(0), 0, 4);
+                Assert.Equal(0, s.Read(new byte[2], 0, 2));
+            }
+        }
+
+        [Fact]
         public void TheLineIsReinitialisedAfterTheSegmentDrops()
         {
             // M word 1 is the cycle's input working counter; FCAT zeroes it when it finds no slave.
