@@ -39,7 +39,8 @@ namespace Dalravik.Tests
             var cfg = Path.Combine(_dir, "FCAT.exe.config");
             File.WriteAllText(cfg, File.ReadAllText(cfg)
                 .Replace("key=\"LanName\" value=\"FCAT\"", $"key=\"LanName\" value=\"{Lan}\"")
-                .Replace("key=\"PortNo\" value=\"12004\"", $"key=\"PortNo\" value=\"{Port}\""));
+                .Replace("key=\"PortNo\" value=\"12004\"", $"key=\"PortNo\" value=\"{Port}\"")
+                .Replace("key=\"Forwards\" value=\"\"", "key=\"Forwards\" value=\"M100,M110,1,50\""));
             for (var i = 0; i < 50 && !Directory.Exists("/sys/class/net/" + Lan); i++) Thread.Sleep(100);
             _fcat = Start("mono", "FCAT.exe", _dir);
             if (InOp(40)) return;
@@ -123,6 +124,26 @@ namespace Dalravik.Tests
         /// <summary>CatRead of words of a device (X 1, Y 2, M 11).</summary>
         public byte[] Read(byte dev, int word, int count = 1)
             => Udp(0x0B, 0, new[] { dev }.Concat(BitConverter.GetBytes(word)).Concat(BitConverter.GetBytes(count)).ToArray());
+
+        /// <summary>CatWrite bit (sub 1) of a Y word; bit n of a drive's first word is command n.</summary>
+        public byte[] Bit(int word, byte bit, bool on)
+            => Udp(0x0C, 1, new byte[] { 0, 0, 2 }.Concat(BitConverter.GetBytes(word)).Concat(new byte[] { bit, (byte)(on ? 1 : 0) }).ToArray());
+
+        /// <summary>CatWrite block (sub 2) of a device (Y 2, M 11).</summary>
+        public byte[] Write(byte dev, int word, byte[] bytes)
+            => Udp(0x0C, 2, new byte[] { 0, 0, dev }.Concat(BitConverter.GetBytes(word)).Concat(bytes).ToArray());
+
+        /// <summary>Mbx_Get of the drive (node 4): 4 bytes LE.</summary>
+        public int Sdo(ushort index, byte sub)
+            => BitConverter.ToInt32(Udp(0x10, 0, BitConverter.GetBytes((ushort)4).Concat(BitConverter.GetBytes(index)).Concat(new[] { sub }).ToArray()), 0);
+
+        /// <summary>Text of a base64(gzip) answer.</summary>
+        public static string Unzip(byte[] answer)
+        {
+            var zipped = Convert.FromBase64String(Encoding.ASCII.GetString(answer));
+            using (var z = new StreamReader(new GZipStream(new MemoryStream(zipped), CompressionMode.Decompress)))
+                return z.ReadToEnd();
+        }
 
         public void Dispose()
         {
@@ -260,6 +281,116 @@ namespace Dalravik.Tests
                 s.Write(BitConverter.GetBytes(0), 0, 4);
                 Assert.Equal(0, s.Read(new byte[2], 0, 2));
             }
+        }
+
+        // The drive is node 4: Y word 80 takes the command bits, Y words 83-84 are 607A (target);
+        // X word 80 is 6041, X words 83-84 are 6064 (actual position).
+        int Pos() => BitConverter.ToInt32(_line.Read(1, 83, 2), 0);
+        int Status() => BitConverter.ToUInt16(_line.Read(1, 80), 0);
+        void ServoOn()
+        {
+            _line.Bit(80, 8, true);
+            Assert.Equal(0x27, Until(() => Status() & 0x6F, sw => sw == 0x27, 5000));
+        }
+
+        [Fact]
+        public void AMoveTakesTheDriveToTheTarget()
+        {
+            ServoOn();
+            var target = Pos() + 50000;
+            _line.Write(2, 83, BitConverter.GetBytes(target));
+            _line.Bit(80, 0, true);
+            Assert.Equal(target, Until(Pos, p => p == target, 5000));
+            Assert.Equal(0x400, Until(Status, sw => (sw & 0x400) != 0) & 0x400);   // target reached
+        }
+
+        [Fact]
+        public void AStopHaltsAMoveAndContinueFinishesIt()
+        {
+            ServoOn();
+            var start = Pos();
+            var target = start + 1000000;
+            _line.Write(2, 83, BitConverter.GetBytes(target));
+            _line.Bit(80, 0, true);
+            Until(Pos, p => p > start + 10000);
+            _line.Bit(80, 2, true);                              // MoveStop: halt
+            Until(Status, sw => (sw & 0x400) != 0);
+            var halted = Pos();
+            Thread.Sleep(200);
+            Assert.Equal(halted, Pos());
+            Assert.True(halted < target);
+            _line.Bit(80, 5, true);                              // Continue: halt off
+            Assert.Equal(target, Until(Pos, p => p == target, 10000));
+        }
+
+        [Fact]
+        public void HomingSetsThePositionToTheHomeOffset()
+        {
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x0F, 0, new byte[] { 4, 0, 0x7C, 0x60, 0 }.Concat(BitConverter.GetBytes(4321)).ToArray()));
+            ServoOn();
+            _line.Bit(80, 3, true);
+            Assert.Equal(4321, Until(Pos, p => p == 4321));
+        }
+
+        [Fact]
+        public void AFaultResetClearsAFault()
+        {
+            // A target past the software position limit (607D:2 = 2^30) faults the drive (603F 0x8612).
+            ServoOn();
+            _line.Write(2, 83, BitConverter.GetBytes((1 << 30) + 1));
+            _line.Bit(80, 0, true);
+            Assert.Equal(0x08, Until(Status, sw => (sw & 0x4F) == 0x08) & 0x4F);
+            Assert.Equal(0x8612, _line.Sdo(0x603F, 0));
+            _line.Bit(80, 4, true);
+            Assert.Equal(0x40, Until(Status, sw => (sw & 0x4F) == 0x40) & 0x4F);   // switch on disabled
+            Assert.Equal(0, _line.Sdo(0x603F, 0));
+        }
+
+        [Fact]
+        public void StoreAndRestoreParametersAreAnswered()
+        {
+            // sdo_eprom: slave u16, action (1 restore defaults, 2 store), type (1 all) -> 0x1010/0x1011 sub 1.
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x0F, 0, new byte[] { 4, 0, 0x99, 0x60, 2 }.Concat(BitConverter.GetBytes(777)).ToArray()));
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x02, 0, new byte[] { 4, 0, 2, 1 }));
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x02, 0, new byte[] { 4, 0, 1, 1 }));
+            Assert.Equal(1000, _line.Sdo(0x6099, 2));
+        }
+
+        [Fact]
+        public void ANodeChangesStateOnRequest()
+        {
+            // CatState: slave u16, AL state; Status: slave u16 -> AL state.
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x01, 0, new byte[] { 1, 0, 2 }));
+            Assert.Equal(2, Until(() => _line.Udp(0x21, 0, new byte[] { 1, 0 })[0], s => s == 2));
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x01, 0, new byte[] { 1, 0, 8 }));
+            Assert.Equal(8, Until(() => _line.Udp(0x21, 0, new byte[] { 1, 0 })[0], s => s == 8));
+        }
+
+        [Fact]
+        public void TheNodeDetailListsTheDrivesPdos()
+        {
+            Assert.Equal("6040,60FE,607A,6081,6083,6084,60FF,6060#6041,60FD,6064,606C,6077,6061",
+                FcatLine.Unzip(_line.Udp(0x20, 0, new byte[] { 4, 0 })));
+        }
+
+        [Fact]
+        public void DiagnosticsShowTheLinkCountersUntilReset()
+        {
+            // Every stand-in node starts with one lost link on port 0 (ESC 0x0310).
+            Func<string> diag = () => FcatLine.Unzip(_line.Udp(0x15, 0, new byte[0]));
+            Assert.Contains("|  1,  0,  0,  0 ", diag());
+            Assert.Equal(new byte[] { 1 }, _line.Udp(0x16, 0, new byte[0]));
+            var rows = diag().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(6, rows.Length);
+            Assert.DoesNotContain(rows.Skip(1), r => r.Contains("  1,"));
+        }
+
+        [Fact]
+        public void AForwardRuleCopiesAndScalesAWordEachCycle()
+        {
+            // Forwards "M100,M110,1,50": M word 100 to M word 110 at 50 %.
+            Assert.Equal(new byte[] { 1 }, _line.Write(11, 100, BitConverter.GetBytes((short)-300)));
+            Assert.Equal(-150, Until(() => BitConverter.ToInt16(_line.Read(11, 110), 0), v => v == -150));
         }
 
         [Fact]

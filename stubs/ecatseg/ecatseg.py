@@ -32,7 +32,9 @@ OBJECTS = {(0x6502, 0): (0xA5, 4), (0x1C32, 1): (2, 2), (0x1C32, 4): (0x0007, 2)
            (0x6091, 1): (1, 4), (0x6091, 2): (1, 4), (0x607F, 0): (5000000, 4), (0x608F, 1): (1 << 17, 4),
            (0x608F, 2): (1, 4), (0x60C5, 0): (10000000, 4), (0x60C6, 0): (10000000, 4), (0x6072, 0): (3000, 2),
            (0x6080, 0): (3000, 4), (0x6087, 0): (10000, 4), (0x60E3, 0): (3, 1), (0x60E3, 1): (35, 1),
-           (0x60E3, 2): (37, 1), (0x60E3, 3): (1, 1), (0x1010, 1): (0, 4), (0x1011, 1): (0, 4)}
+           (0x60E3, 2): (37, 1), (0x60E3, 3): (1, 1), (0x607C, 0): (0, 4), (0x1010, 1): (1, 4), (0x1011, 1): (1, 4)}
+# CiA 301 store (0x1010) / restore-defaults (0x1011) parameters: sub 1-4 take these signatures.
+SAVE, LOAD = int.from_bytes(b"save", "little"), int.from_bytes(b"load", "little")
 STEP = 1000                                      # drive: counts moved per process-data cycle
 # Bytes the master cannot write (ESC type/features, DL status, AL status and code).
 READ_ONLY = [(0x0000, 0x0010), (0x0110, 0x0112), (0x0130, 0x0136)]
@@ -65,6 +67,7 @@ class Slave:
         self.mem[0x0110] = 0x10                  # DL status: link on port 0
         struct.pack_into("<H", self.mem, 0x0012, 0)
         self.mem[0x0130] = 1                     # AL status INIT
+        self.mem[0x0310] = 1                     # lost link counter port 0: the pair came up once
         self.peer = None                         # slave whose inputs this one's outputs drive
         if kind == "drive":
             struct.pack_into("<HHHHB", self.sii, 0x18 * 2, MBX_OUT, MBX_SIZE, MBX_IN, MBX_SIZE, 0x04)
@@ -112,10 +115,18 @@ class Slave:
         key, data = (idx, sub), bytes(m[MBX_OUT + 12:MBX_OUT + 16])
         if cmd >> 5 == 1:                        # download (expedited)
             n = 4 - ((cmd >> 2) & 3) if cmd & 2 else 4
+            v = int.from_bytes(data[:n], "little", signed=True)
             if key in self.live():
                 reply = struct.pack("<BHBI", 0x80, idx, sub, 0x06010002)   # read-only
+            elif idx in (0x1010, 0x1011) and 1 <= sub <= 4:
+                if v != (SAVE if idx == 0x1010 else LOAD):
+                    reply = struct.pack("<BHBI", 0x80, idx, sub, 0x08000020)   # cannot be stored
+                else:                            # nothing outlives the stand-in, so a store is only acknowledged;
+                    if idx == 0x1011:            # restored defaults apply at once, not at the next reset
+                        self.od = dict(OBJECTS)
+                    reply = struct.pack("<BHBI", 0x60, idx, sub, 0)
             else:
-                self.od[key] = (int.from_bytes(data[:n], "little", signed=True), n)
+                self.od[key] = (v, n)
                 reply = struct.pack("<BHBI", 0x60, idx, sub, 0)
         elif cmd >> 5 == 2:                      # upload
             live = self.live()
@@ -143,6 +154,7 @@ class Slave:
         if st == "fault":
             if rise & 0x80:
                 st = "sod"
+                self.od[(0x603F, 0)] = (0, 2)
         elif not cw & 0x02 or not cw & 0x04:     # disable voltage, quick stop
             st = "sod"
         elif cw & 0x8F == 0x06:                  # shutdown
@@ -153,11 +165,15 @@ class Slave:
             st = "oe"
         if st != "oe":
             self.moving = False
-        elif mode == 6 and rise & 0x10:          # homing: this position becomes 0
-            self.act, self.target, self.moving = 0, 0, False
+        elif mode == 6 and rise & 0x10:          # homing (method 35): this position becomes the home offset
+            self.act = self.target = self.od[(0x607C, 0)][0]
+            self.moving = False
         elif mode == 1 and rise & 0x10:          # profile position: new set-point
             self.target = self.act + target if cw & 0x40 else target
             self.moving = True
+            if not self.od[(0x607D, 1)][0] <= self.target <= self.od[(0x607D, 2)][0]:
+                st, self.moving = "fault", False # past a software position limit
+                self.od[(0x603F, 0)] = (0x8612, 2)   # reference limit
         halted = bool(cw & 0x100)
         vel = 0
         if self.moving and not halted:
