@@ -299,7 +299,7 @@ namespace FCAT.MT {
     public void FaultRst() {
       //6040 = 128(7)
       On__6040(7);
-      WaitLWRD(1);
+      WaitLWRD(2);
       Off_6040(7);
     }
     
