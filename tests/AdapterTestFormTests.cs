@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Adapter.Test;
 using Dalravik.MQ;
 using Xunit;
+using static Dalravik.Tests.Ui;
 
 namespace Dalravik.Tests
 {
@@ -17,25 +18,6 @@ namespace Dalravik.Tests
     [Collection("fmq")]
     public class AdapterTestFormTests
     {
-        static T Field<T>(Form form, string name) => (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
-        static Form StartForm()
-        {
-            Form form = null;
-            var shown = new ManualResetEventSlim();
-            var ui = new Thread(() =>
-            {
-                form = (Form)Activator.CreateInstance(typeof(SampleData).Assembly.GetType("Adapter.Test.Form1"));
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            Assert.True(shown.Wait(15000));
-            return form;
-        }
-
         static void Click(Form form, string button) => form.Invoke((Action)(() => Field<Button>(form, button).PerformClick()));
 
         static Color BackColor(Form form) => (Color)form.Invoke((Func<Color>)(() => form.BackColor));
@@ -51,7 +33,7 @@ namespace Dalravik.Tests
             var got = new BlockingCollection<MQMessage>();
             adapter.OnMQRecd += got.Add;
             var broker = new Broker(7542);
-            var form = StartForm();
+            var form = Show(() => (Form)Activator.CreateInstance(typeof(SampleData).Assembly.GetType("Adapter.Test.Form1")));
             try
             {
                 adapter.Init();

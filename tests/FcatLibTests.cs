@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using FCATLib;
 using NetFCAT;
 using Xunit;
+using static Dalravik.Tests.Ui;
 
 namespace Dalravik.Tests
 {
@@ -143,23 +144,10 @@ namespace Dalravik.Tests
     [Collection("fcatlib")]
     public class FcatLibFormTests
     {
-        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
         static T Shown<T>(Func<T> make) where T : Form
         {
             FormMain.ipe = new IPEndPoint(IPAddress.Loopback, 12004);
-            T form = null;
-            var shown = new ManualResetEventSlim();
-            var ui = new Thread(() =>
-            {
-                form = make();
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            Assert.True(shown.Wait(15000));
-            return form;
+            return Show(make);
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Dalravik.PLC;
 using Dalravik.PLC.SLMP;
 using Xunit;
+using static Dalravik.Tests.Ui;
 using Zaldalor.MelsecTester;
 
 namespace Dalravik.Tests
@@ -37,29 +38,12 @@ namespace Dalravik.Tests
             return port;
         }
 
-        static T Field<T>(Form form, string name) => (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
         static void Call(Form form, string handler, params object[] args)
             => form.Invoke((Action)(() => form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args)));
 
         static T OnUi<T>(Form form, Func<T> f) => (T)form.Invoke(f);
 
-        static MainForm StartForm(string mpd)
-        {
-            MainForm form = null;
-            var shown = new ManualResetEventSlim();
-            var ui = new Thread(() =>
-            {
-                form = new MainForm { MpdPath = mpd };
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            Assert.True(shown.Wait(15000));
-            return form;
-        }
+        static MainForm StartForm(string mpd) => Show(() => new MainForm { MpdPath = mpd });
 
         /// <summary>
         /// Listen (SLMP) or Fx Binary, started from the menu on port; ready once a probe

@@ -16,72 +16,41 @@ namespace Dalravik.Tests
     /// letter: after the 20-byte header, 'T' reads and 'X' writes, "%" + device + B|X + 7 digits
     /// of byte or bit address + a little-endian count.
     /// </summary>
-    sealed class XgtResponder : IDisposable
+    sealed class XgtResponder : LoopbackPlc
     {
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly ConcurrentDictionary<char, byte[]> Memory = new ConcurrentDictionary<char, byte[]>();
-        public readonly BlockingCollection<string> Writes = new BlockingCollection<string>();
-        volatile TcpClient client;
-
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-        public XgtResponder()
-        {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
 
         byte[] Mem(char device) => Memory.GetOrAdd(device, _ => new byte[65536]);
 
-        /// <summary>
-        /// Closes the current link; the next client is served.
-        /// </summary>
-        public void Drop() => client?.Close();
-
-        void Serve()
+        protected override byte[] Answer(BinaryReader r)
         {
-            while (true)
+            r.ReadBytes(20);
+            var isRead = r.ReadByte() == 'T';
+            r.ReadBytes(10);
+            var name = Encoding.ASCII.GetString(r.ReadBytes(9));
+            int count = r.ReadUInt16();
+            var mem = Mem(name[0]);
+            var addr = int.Parse(name.Substring(2));
+            var reply = new byte[isRead ? 32 + count : 30];
+            if (isRead)
             {
-                try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
-                try
-                {
-                    var r = new BinaryReader(client.GetStream());
-                    var w = client.GetStream();
-                    while (true)
-                    {
-                        r.ReadBytes(20);
-                        var isRead = r.ReadByte() == 'T';
-                        r.ReadBytes(10);
-                        var name = Encoding.ASCII.GetString(r.ReadBytes(9));
-                        int count = r.ReadUInt16();
-                        var mem = Mem(name[0]);
-                        var addr = int.Parse(name.Substring(2));
-                        var reply = new byte[isRead ? 32 + count : 30];
-                        if (isRead)
-                        {
-                            BitConverter.GetBytes((ushort)(count + 12)).CopyTo(reply, 16);
-                            Array.Copy(mem, addr, reply, 32, count);
-                        }
-                        else
-                        {
-                            var data = r.ReadBytes(count);
-                            if (name[1] == 'X')
-                            {
-                                if (data[0] != 0) mem[addr / 8] |= (byte)(1 << addr % 8);
-                                else mem[addr / 8] &= (byte)~(1 << addr % 8);
-                            }
-                            else Array.Copy(data, 0, mem, addr, count);
-                            reply[16] = 0x0A;
-                            Writes.Add(name + "=" + BitConverter.ToString(data));
-                        }
-                        w.Write(reply, 0, reply.Length);
-                    }
-                }
-                catch (Exception) { client.Close(); }
+                BitConverter.GetBytes((ushort)(count + 12)).CopyTo(reply, 16);
+                Array.Copy(mem, addr, reply, 32, count);
             }
+            else
+            {
+                var data = r.ReadBytes(count);
+                if (name[1] == 'X')
+                {
+                    if (data[0] != 0) mem[addr / 8] |= (byte)(1 << addr % 8);
+                    else mem[addr / 8] &= (byte)~(1 << addr % 8);
+                }
+                else Array.Copy(data, 0, mem, addr, count);
+                reply[16] = 0x0A;
+                Writes.Add(name + "=" + BitConverter.ToString(data));
+            }
+            return reply;
         }
-
-        public void Dispose() => listener.Stop();
     }
 
     public class PlcXgtTests

@@ -12,6 +12,7 @@ using Dalravik.Logging;
 using Dalravik.PLC.XGT;
 using log4net.Appender;
 using Xunit;
+using static Dalravik.Tests.Ui;
 using Zaldalor.RalveTro;
 
 namespace Dalravik.Tests
@@ -24,8 +25,6 @@ namespace Dalravik.Tests
     {
         const string MAP = "[M/B/BITS]\nRUN=100.3\nALARM=100.C\n[D/W/WORDS]\nSPEED=200/1/N\n[R/W/RWORDS]\nTEMP=10/1/N\n";
 
-        static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
         static T OnUi<T>(MainForm form, Func<T> f) => (T)form.Invoke(f);
 
         static DataGridViewCell Cell(MainForm form, string grid, string name)
@@ -33,13 +32,7 @@ namespace Dalravik.Tests
 
         static MainForm Start(out int port)
         {
-            MainForm form = null;
-            var shown = new ManualResetEventSlim();
-            var ui = new Thread(() => { form = new MainForm(""); form.Shown += (s, e) => shown.Set(); Application.Run(form); });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            Assert.True(shown.Wait(15000));
+            var form = Show(() => new MainForm(""));
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             port = ((IPEndPoint)free.LocalEndpoint).Port;

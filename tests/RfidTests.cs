@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Dalravik.RFID;
 using Dalravik.RFID.CEYON;
 using Xunit;
@@ -12,58 +9,32 @@ using Xunit;
 namespace Dalravik.Tests
 {
     /// <summary>
-    /// A stand-in CEYON reader with one 256-byte tag on a loopback port, one request per connection:
+    /// A stand-in CEYON reader with one 256-byte tag on a loopback port, answering each request:
     /// ENQ, reader id, channel (0x80 read, 0x90 write), address, size[, data], sum; in binary, or
     /// in ASCII with each of those bytes as two hex characters. Replies STX/ACK (or NAK with error
     /// 0x12 past the tag's end), reader id, channel, the data read, ETX, sum.
     /// </summary>
-    sealed class CeyonTag : IDisposable
+    sealed class CeyonTag : LoopbackPlc
     {
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly bool ascii;
         public readonly byte[] Memory = new byte[256];
 
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        public CeyonTag(bool ascii) { this.ascii = ascii; }
 
-        public CeyonTag(bool ascii)
+        protected override byte[] Answer(BinaryReader r)
         {
-            this.ascii = ascii;
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            int Next() => ascii ? Convert.ToInt32(Encoding.ASCII.GetString(r.ReadBytes(2)), 16) : r.ReadByte();
+            r.ReadByte();
+            int rid = Next(), ch = Next(), addr = Next(), size = Next();
+            var write = ch == 0x90;
+            var data = write ? Enumerable.Range(0, size).Select(_ => (byte)Next()).ToArray() : null;
+            Next();
+            var fits = addr + size <= Memory.Length;
+            byte lead = !fits ? (byte)0x15 : write ? (byte)0x06 : (byte)0x02;
+            var body = new byte[] { (byte)rid, (byte)ch }.Concat(!fits ? new byte[] { 0x12 } : write ? new byte[0] : Memory.Skip(addr).Take(size)).ToArray();
+            if (write && fits) data.CopyTo(Memory, addr);
+            return new[] { lead }.Concat(ascii ? Encoding.ASCII.GetBytes(string.Concat(body.Select(b => b.ToString("X2")))) : body).Concat(new byte[] { 0x03, 0 }).ToArray();
         }
-
-        void Serve()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
-                using (client)
-                {
-                    try
-                    {
-                        var s = client.GetStream();
-                        var r = new BinaryReader(s);
-                        int Next() => ascii ? Convert.ToInt32(Encoding.ASCII.GetString(r.ReadBytes(2)), 16) : r.ReadByte();
-                        r.ReadByte();
-                        int rid = Next(), ch = Next(), addr = Next(), size = Next();
-                        var write = ch == 0x90;
-                        var data = write ? Enumerable.Range(0, size).Select(_ => (byte)Next()).ToArray() : null;
-                        Next();
-                        var fits = addr + size <= Memory.Length;
-                        byte lead = !fits ? (byte)0x15 : write ? (byte)0x06 : (byte)0x02;
-                        var body = new byte[] { (byte)rid, (byte)ch }.Concat(!fits ? new byte[] { 0x12 } : write ? new byte[0] : Memory.Skip(addr).Take(size)).ToArray();
-                        if (write && fits) data.CopyTo(Memory, addr);
-                        var reply = new[] { lead }.Concat(ascii ? Encoding.ASCII.GetBytes(string.Concat(body.Select(b => b.ToString("X2")))) : body).Concat(new byte[] { 0x03, 0 }).ToArray();
-                        s.Write(reply, 0, reply.Length);
-                        Thread.Sleep(100);
-                    }
-                    catch (Exception) { }
-                }
-            }
-        }
-
-        public void Dispose() => listener.Stop();
     }
 
     public class RfidTests

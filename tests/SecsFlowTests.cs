@@ -8,6 +8,7 @@ using System.Xml;
 using Dalravik.HSMS;
 using Dalravik.SECSFlow.Core.Object;
 using Xunit;
+using static Dalravik.Tests.Ui;
 using Zaldalor.SECSFlow;
 using Zaldalor.SECSFlow.Tree;
 
@@ -36,8 +37,6 @@ namespace Dalravik.Tests
   </S2F41_Command>
 </messages>";
 
-        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
         static void OnUi(Form form, Action action) => form.Invoke(action);
 
         [Fact]
@@ -45,13 +44,7 @@ namespace Dalravik.Tests
         {
             var path = Path.Combine(Path.GetTempPath(), "secsflow-" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(path, Defs);
-            MainForm form = null;
-            var shown = new ManualResetEventSlim();
-            var ui = new Thread(() => { form = new MainForm(path); form.Shown += (s, e) => shown.Set(); Application.Run(form); });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            Assert.True(shown.Wait(15000));
+            var form = Show(() => new MainForm(path));
             try
             {
                 var tree = Field<TreeView>(form, "tree");
