@@ -11,6 +11,7 @@ namespace Dalravik.RAG.Plus
     [ServiceContract]
     public interface IPlusRagChannel : IRagChannel
     {
+        [OperationContract]
         [WebInvoke(UriTemplate = "/{collection}/plus/files/pdf")]
         OpResult DocPdfTrain(string collection, PdfTrainRequest req);
     }

@@ -1,3 +1,5 @@
+using System.Linq;
+
 using Newtonsoft.Json;
 
 using Dalravik.Callback;
@@ -5,7 +7,7 @@ using Dalravik.LINQ;
 
 namespace Dalravik.RAG.Plus;
 
-public class PdfTrainRequest {
+public partial class PdfTrainRequest {
     /// <summary>
     /// These defaults remain when the deserialized request leaves chunk_size or chunk_overlap out.
     /// </summary>
@@ -13,5 +15,6 @@ public class PdfTrainRequest {
     public int chunk_overlap { get; set; } = 200;
     public string pdf_path { get; set; }
     public string workspace {get; set;}
-    public override string ToString() => "PdfTrainRequest path=" + pdf_path + " workspace=" + workspace + " " + string.Format("chunk size={0} overlap={1}", chunk_size, chunk_overlap);
+    public override string ToString() => "PdfTrainRequest path=" + pdf_path + " workspace=" + workspace + " " + string.Format("chunk size={0} overlap={1}", chunk_size, chunk_overlap)
+        + " payload=" + payload.Select(x => x.Key + ":" + x.Value).logOf(",");
 }
