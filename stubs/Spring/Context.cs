@@ -15,9 +15,8 @@ using Spring.Data.Common;
 
 namespace Spring.Context
 {
-    public interface IApplicationContext : IDisposable
+    public interface IApplicationContext : Spring.Objects.Factory.IObjectFactory, IDisposable
     {
-        object this[string name] { get; }
         object GetObject(string name);
         IDictionary GetObjectsOfType(Type type);
         bool IsSingleton(string name);
@@ -31,6 +30,11 @@ namespace Spring.Context
 
 namespace Spring.Objects.Factory
 {
+    public interface IObjectFactory
+    {
+        object this[string name] { get; }
+    }
+
     public interface IInitializingObject
     {
         void AfterPropertiesSet();

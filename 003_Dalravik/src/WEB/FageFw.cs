@@ -46,6 +46,6 @@ namespace Dalravik.WEB {
         protected bool IsFirstLoad { get => !IsPostBack; }
 
         [Obsolete("Use Dalravik.WEB bindInlineTag 확장함수")]
-        protected void ScriptUseCode() => WEB.LINQ.bindInlineTag(this, useCode: true);
+        protected void ScriptUseCode() => WEB.LINQ.bindInlineTag(this, header: true);
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using Spring.Context;
-using Dalravik.AOP;
 using Dalravik.LINQ;
 using Dalravik.Logging;
 using Dalravik.MODEL;

@@ -16,7 +16,7 @@ namespace Dalravik.WEB {
         NativeSqlSupport Nss { //null off!
             get {
                 if (IsNssNull == false) return _nss;
-                return _nss = AppContext.GetObjectsOfType(typeof(NativeSqlSupport)).Cast<NativeSqlSupport>().First(); //LINQ implicit conversion of ctx
+                return _nss = AppContext.GetObjectsOfType(typeof(NativeSqlSupport)).Values.Cast<NativeSqlSupport>().First(); //the objects of that type in ctx
             }
             set {
                 if (value != null) {
@@ -89,33 +89,5 @@ namespace Dalravik.WEB {
 
         private static readonly object safeQuery = new object();
 
-    }
-
-    /// <summary>
-    /// Framework Master Extend, WEB(=FormsAuthentication) 가 필요한 경우 FageFw 상속
-    /// Spring.Web::Spring.Web.Support::IWebApplicationContext
-    /// </summary>
-    public class MasterFageFw : Spring.Web.UI.MasterPage {
-        protected T GetObject<T>(string objid) => (T)ApplicationContext[objid];
-
-        protected void LogOn(string id, bool addCookie) => FormsAuthentication.SetAuthCookie(id, addCookie);
-        protected bool LoggedOn { get => Request.IsAuthenticated; }
-
-        protected string AuthID {
-            get {
-                var u = HttpContext.Current.User;
-                if (!u.Identity.IsAuthenticated) return string.Empty;
-                return u.Identity.Name;
-            }
-        }
-        protected virtual void LogOff() {
-            try {
-                FormsAuthentication.SignOut();
-                Session.Abandon();
-                Response.Redirect("/");
-            } catch { //not use logger.
-            }
-        }
-        protected bool IsFirstLoad { get => !IsPostBack; }
     }
 }
