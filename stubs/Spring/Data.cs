@@ -92,3 +92,18 @@ namespace Spring.Data.Core
         public IDbProvider DbProvider { get; set; }
     }
 }
+
+namespace Spring.Data.Generic
+{
+    using Spring.Data.Common;
+
+    /// <summary>
+    /// Data access over one provider.
+    /// </summary>
+    public class AdoTemplate
+    {
+        public AdoTemplate(IDbProvider dbProvider) => DbProvider = dbProvider;
+
+        public IDbProvider DbProvider { get; }
+    }
+}
