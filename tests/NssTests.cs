@@ -89,6 +89,7 @@ namespace Dalravik.Tests
             Assert.Equal(new[] { "L'2", "L4" }, lots.Where(x => x.Qty > min && !x.Hold).OrderByDescending(x => x.Qty).ToList().Select(x => x.LotId));
             Assert.Equal(3, lots.Where(x => x.LotId != "L'2" || x.Hold).Count());
             Assert.Equal(1, lots.Count(x => x.LotId == "L'2"));
+            Assert.Throws<NotSupportedException>(() => lots.Skip(1).ToList());
         }
 
         [Fact]

@@ -12,14 +12,12 @@ namespace Dalravik.SQL
     /// </summary>
     public class NssQueryableProvider<T> : IQueryProvider
     {
-        readonly NssQueryable<T> source;
         internal NativeSqlSupport Nss { get; }
 
-        public NssQueryableProvider(NativeSqlSupport nss, NssQueryable<T> source)
-        {
-            Nss = nss;
-            this.source = source;
-        }
+        /// <summary>
+        /// source, the queryable of this provider, is the root of its expression.
+        /// </summary>
+        public NssQueryableProvider(NativeSqlSupport nss, NssQueryable<T> source) => Nss = nss;
 
         public IQueryable<TE> CreateQuery<TE>(Expression e) => new NssQueryable<TE>(Nss, e);
 
