@@ -51,6 +51,19 @@ namespace Dalravik.Tests
     }
 
     /// <summary>
+    /// A host site's page: it signs the user named in the query in and shows who is signed in and a
+    /// Spring object's setting.
+    /// </summary>
+    public class SignInPage : FageFw
+    {
+        protected override void OnLoad(EventArgs e)
+        {
+            if (Request["user"] != null) LogOn(Request["user"], false);
+            Response.Write(AuthID + "|" + GetObject<MQConfig>("mqcfg").MyName);
+        }
+    }
+
+    /// <summary>
     /// Mono's System.Web hosting (an ASP.NET application domain over a folder) taking its requests from
     /// an HttpListener on loopback; a response streams out as it is flushed.
     /// </summary>
@@ -75,9 +88,11 @@ namespace Dalravik.Tests
 
         class Worker : SimpleWorkerRequest
         {
+            readonly HttpListenerRequest _q;
             readonly HttpListenerResponse _r;
             bool _gone;
-            public Worker(HttpListenerContext c) : base(c.Request.Url.AbsolutePath.TrimStart('/'), c.Request.Url.Query.TrimStart('?'), TextWriter.Null) { _r = c.Response; _r.SendChunked = true; }
+            public Worker(HttpListenerContext c) : base(c.Request.Url.AbsolutePath.TrimStart('/'), c.Request.Url.Query.TrimStart('?'), TextWriter.Null) { _q = c.Request; _r = c.Response; _r.SendChunked = true; }
+            public override string GetKnownRequestHeader(int index) => _q.Headers[GetKnownRequestHeaderName(index)];
             public override void SendStatus(int code, string text) => _r.StatusCode = code;
             public override void SendKnownResponseHeader(int index, string value) => SendUnknownResponseHeader(GetKnownResponseHeaderName(index), value);
             public override void SendUnknownResponseHeader(string name, string value) { if (name == "Content-Type") _r.ContentType = value; else if (!WebHeaderCollection.IsRestricted(name, true)) _r.Headers[name] = value; }
@@ -159,12 +174,13 @@ namespace Dalravik.Tests
             var root = Path.Combine(Path.GetTempPath(), "website-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             Process.Start("ln", $"-s \"{AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')}\" \"{root}/bin\"").WaitForExit(5000);
-            File.WriteAllText(Path.Combine(root, "web.config"), @"<configuration><system.web><httpHandlers>
+            File.WriteAllText(Path.Combine(root, "web.config"), @"<configuration><system.web><authentication mode=""Forms"" /><httpHandlers>
   <add verb=""*"" path=""push.sse"" type=""Dalravik.Tests.SseHandler, Tests"" />
   <add verb=""*"" path=""push.mq"" type=""Dalravik.WEB.PushMQ, Selvirel"" />
 </httpHandlers></system.web></configuration>");
             File.WriteAllText(Path.Combine(root, "Global.asax"), @"<%@ Application Inherits=""Dalravik.Tests.WebApp"" Language=""C#"" %>");
             File.WriteAllText(Path.Combine(root, "index.html"), "<html>line 1</html>");
+            File.WriteAllText(Path.Combine(root, "signin.aspx"), @"<%@ Page Language=""C#"" Inherits=""Dalravik.Tests.SignInPage"" %>");
             var xml = SpringContext.Xml.BuildDbConfigXml("MySql", Db);
             xml.DocumentElement.InnerXml += $@"<object id=""mq"" type=""Dalravik.MQ.MQClient, Selvirel"" init-method=""Init"" xmlns=""http://www.springframework.net""><property name=""Config"" ref=""mqcfg"" /></object>
 <object id=""mqcfg"" type=""Dalravik.MQ.MQConfig, Selvirel"" xmlns=""http://www.springframework.net""><property name=""Port"" value=""{MqPort}"" /><property name=""MyName"" value=""WEB.PUSH"" /></object>";
@@ -183,10 +199,11 @@ namespace Dalravik.Tests
             }
         }
 
-        static string Get(string path, out HttpStatusCode status)
+        static string Get(string path, out HttpStatusCode status, CookieContainer cookies = null)
         {
             var req = (HttpWebRequest)WebRequest.Create(Site + path);
             req.Timeout = req.ReadWriteTimeout = 30000;
+            req.CookieContainer = cookies;
             try
             {
                 using (var res = (HttpWebResponse)req.GetResponse()) { status = res.StatusCode; return new StreamReader(res.GetResponseStream()).ReadToEnd(); }
@@ -228,6 +245,17 @@ namespace Dalravik.Tests
             Assert.Equal(HttpStatusCode.NotFound, missing);
             Assert.Equal(2, Convert.ToInt32(Scalar("SELECT HitCount FROM WebPageHit WHERE Url=@u", ("@u", "/index.html"))));
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT HitCount FROM WebPageHit WHERE Url=@u", ("@u", "/none.html"))));
+        }
+
+        [Fact]
+        public void PageSignsInAndKnowsTheUserByTheCookieOnly()
+        {
+            Assert.NotNull(Host.Value);
+            var browser = new CookieContainer();
+            Assert.Equal("|WEB.PUSH", Get("signin.aspx?user=op1", out var ok, browser));
+            Assert.Equal(HttpStatusCode.OK, ok);
+            Assert.Equal("op1|WEB.PUSH", Get("signin.aspx", out _, browser));
+            Assert.Equal("|WEB.PUSH", Get("signin.aspx", out _));
         }
 
         [Fact]
