@@ -158,6 +158,18 @@ namespace Dalravik.Tests
             plus.Close();
         }
 
+        public class Lot { public string LotId { get; set; } public int Qty { get; set; } }
+
+        [Fact]
+        public void MongoBuilderAndsItsConditionsAndRefusesOneTheDriverCannotTranslate()
+        {
+            var registry = MongoDB.Bson.Serialization.BsonSerializer.SerializerRegistry;
+            var q = new Dalravik.NoSQL.MongoBuilder<Lot>().Where(x => x.LotId == "L1").Where(x => x.Qty > 2).QueryAnd;
+            Assert.Equal("{ \"LotId\" : \"L1\", \"Qty\" : { \"$gt\" : 2 } }", q.Render(registry.GetSerializer<Lot>(), registry).ToString());
+            var bad = new Dalravik.NoSQL.MongoBuilder<Lot>().Where(x => x.LotId.GetHashCode() == 1).QueryAnd;
+            Assert.ThrowsAny<Exception>(() => bad.Render(registry.GetSerializer<Lot>(), registry));
+        }
+
         const string Db = "Server=127.0.0.1;Port=3306;Database=webtest;User ID=webtest;Password=webtest;SslMode=None;AutoEnlist=false;";
         const string Site = "http://127.0.0.1:24110/";
         const int MqPort = 24120;

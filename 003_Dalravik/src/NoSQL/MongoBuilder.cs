@@ -1,5 +1,4 @@
 using MongoDB.Driver;
-using MongoDB.Driver.Builders;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
@@ -11,11 +10,11 @@ namespace Dalravik.NoSQL
     /// </summary>
     public class MongoBuilder<T>
     {
-        List<IMongoQuery> ll = new List<IMongoQuery>(8);
+        List<FilterDefinition<T>> ll = new List<FilterDefinition<T>>(8);
         
         public MongoBuilder<T> Where(Expression<Func<T, bool>> exp)
         {
-            ll.Add(Query<T>.Where(exp));
+            ll.Add(Builders<T>.Filter.Where(exp));
             // Returns itself so calls can be chained.
             return this;
         }
@@ -23,6 +22,6 @@ namespace Dalravik.NoSQL
         /// <summary>
         /// Built again from every condition added so far on each access.
         /// </summary>
-        public IMongoQuery QueryAnd { get { return Query.And(ll); } }
+        public FilterDefinition<T> QueryAnd { get { return Builders<T>.Filter.And(ll); } }
     }
 }
