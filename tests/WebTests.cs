@@ -104,7 +104,8 @@ namespace Dalravik.Tests
     }
 
     /// <summary>
-    /// Dalravik's web parts on loopback: the RAG client contracts through RESTServer and RESTClient.
+    /// Issue 14's parts on loopback: the RAG client contracts through RESTServer and RESTClient; a site in
+    /// Mono's System.Web hosting (page hits, a page, SSE, PushMQ) on MariaDB and the FMQ broker; MongoBuilder.
     /// </summary>
     public class WebTests
     {
