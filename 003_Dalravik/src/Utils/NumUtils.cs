@@ -11,5 +11,10 @@ namespace Dalravik.Utils
         /// part of whole in %, e.g. Percent(1, 4) = 25.
         /// </summary>
         public static double Percent(int part, int whole) => part * 100.0 / whole;
+
+        /// <summary>
+        /// Whether value is a whole number of units, e.g. IsMultiple(16, 4) is true.
+        /// </summary>
+        public static bool IsMultiple(int value, int unit) => value % unit == 0;
     }
 }
