@@ -106,6 +106,12 @@ namespace Dalravik.Tests
                 using (new Pty(23101, tag.Port)) reader.Read(pastEnd);
                 Assert.Equal(0x12, pastEnd.ErrCode);
             }
+            using (var tag = new CeyonTag(ascii: true))
+            {
+                Encoding.ASCII.GetBytes("LOT-42  ").CopyTo(tag.Memory, 0x10);
+                var reader = new AscCommReader { PortNo = 23101 };
+                using (new Pty(23101, tag.Port)) Assert.Equal("LOT-42  ", reader.Read(0x10, 8));
+            }
         }
 
         [Fact]

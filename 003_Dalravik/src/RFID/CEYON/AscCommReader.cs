@@ -1,6 +1,7 @@
 using System;
 using Dalravik;
 using Dalravik.IO;
+using Dalravik.LINQ;
 using Dalravik.Utils;
 using System.IO.Ports;
 
@@ -74,9 +75,8 @@ namespace Dalravik.RFID.CEYON {
                 var stx =  r.ReadByte();
                 var chno = r.ReadAscii(2);
                 var addr = r.ReadAscii(2);
-                // ReadV comes from a further read on the port after the ETX-terminated reply, not
-                // from r.
-                iff.ReadV = h.ReadAscii(iff.Size);
+                // The data follows in r as Size * 2 hex characters, up to the ETX.
+                iff.ReadV = r.ReadAscii(iff.Size * 2).FromFF().asciiOf(20127);
                 #endregion
             } catch (Exception ex) {
                 // This path only logs, so ErrCode and ErrText keep their earlier values.
