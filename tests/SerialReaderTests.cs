@@ -162,8 +162,9 @@ namespace Dalravik.Tests
         {
             var peer = new TcpListener(IPAddress.Loopback, 0);
             peer.Start();
+            var accept = peer.AcceptTcpClientAsync();
             using (var pty = new Pty(23104, ((IPEndPoint)peer.LocalEndpoint).Port))
-            using (var link = peer.AcceptTcpClientAsync().Result)
+            using (var link = accept.Wait(5000) ? accept.Result : null)
             {
                 var reader = new SickReader { PortName = pty.Path, ReadTimeout = 1000 };
                 reader.Open();
