@@ -176,5 +176,30 @@ namespace Dalravik.Tests
             Assert.True(SpinWait.SpinUntil(() => (decimal)form.Invoke((Func<decimal>)(() => get.Value)) == 1234, 5000));
             form.Invoke((Action)form.Close);
         }
+
+        [Fact]
+        public void FormChartAChartsTheVelocityOfAMovingDrive()
+        {
+            FcatWrap.AxlOpen();
+            FcatWrap.AxmSignalServoOn(0, true);
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxmOpEnabled(0), 5000));
+            FcatWrap.AxmMoveStartPosAbs(0, FcatWrap.AxmStatusGetActPos(0) + 100000000, 5000, 20000, 20000);
+            // The drive selected in the node list, then its Velocity chart started (F5's button).
+            var main = Shown(() => new FormMain());
+            var chart = (Form)main.Invoke((Func<Form>)(() =>
+            {
+                var tree = Field<TreeView>(main, "tvNodes");
+                tree.SelectedNode = tree.Nodes[4];
+                Field<Button>(main, "bVelocity").PerformClick();
+                var f = main.OwnedForms[0];
+                Field<Button>(f, "bChVw").PerformClick();
+                return f;
+            }));
+            var points = Field<System.Windows.Forms.DataVisualization.Charting.Chart>(chart, "ch1").Series[0].Points;
+            // The stand-in drive moves 1000 counts a 2 ms cycle: 500000 counts/s, 5000 at multiple 100.
+            Assert.True(SpinWait.SpinUntil(() => (bool)main.Invoke((Func<bool>)(() => points.Any(p => p.YValues[0] == 5000))), 5000));
+            FcatWrap.AxmMoveEStop(0);
+            main.Invoke((Action)main.Close);
+        }
     }
 }

@@ -79,6 +79,9 @@ namespace NetFCAT
     private void bChVw_Click(object sender, EventArgs e)
     {
       ch1.Series[0].Points.Clear();
+      // The extremes start over with the points, from the first value read.
+      min = double.MaxValue;
+      max = double.MinValue;
       chd0Time = DateTime.Now;
       chk1.Checked = false;
 
@@ -172,7 +175,12 @@ namespace NetFCAT
     {
       if (!Directory.Exists(IMG_FOLDER))
         Directory.CreateDirectory(IMG_FOLDER);
-      Process.Start(IMG_FOLDER);
+      // Mono's shell execute opens no folder ("Cannot find the specified file"); on Linux the
+      // folder goes to the desktop's opener.
+      if (Environment.OSVersion.Platform == PlatformID.Unix)
+        Process.Start("xdg-open", IMG_FOLDER);
+      else
+        Process.Start(IMG_FOLDER);
     }
 
     private void FormCurrVel_FormClosing(object sender, FormClosingEventArgs e)
