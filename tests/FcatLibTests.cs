@@ -108,8 +108,9 @@ namespace Dalravik.Tests
         public void AnOutputBitWrittenComesBackOnTheIoNodesInput()
         {
             FcatWrap.AxdoWriteOutportBit(0, true);
+            // Y and X are polled apart: each is waited for.
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxdoReadOutportBit(0), 5000));
             Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxdiReadInportBit(0), 5000));
-            Assert.True(FcatWrap.AxdoReadOutportBit(0));
         }
 
         [Fact]
@@ -119,7 +120,51 @@ namespace Dalravik.Tests
             int target = FcatWrap.AxmStatusGetActPos(0) + 50000;
             Assert.Equal("", FcatWrap.AxmMoveStartPosAbs(0, target, 5000, 20000, 20000));
             Assert.True(SpinWait.SpinUntil(() => !FcatWrap.AxmStatusReadInMotion(0), 10000));
-            Assert.Equal(target, FcatWrap.AxmStatusGetActPos(0));
+            Assert.True(At(target));
+        }
+
+        /// <summary>A move waited for the way the README's host waits for it.</summary>
+        static void MoveRel(int dist)
+        {
+            Assert.Equal("", FcatWrap.AxmMoveStartPosRel(0, dist, 5000, 20000, 20000));
+            Assert.True(SpinWait.SpinUntil(() => !FcatWrap.AxmStatusReadInMotion(0), 10000));
+        }
+
+        /// <summary>
+        /// The position, within a poll round (the status bits and the position words are read apart):
+        /// far less than the stand-in takes for a 100000-count move or a homing run (100 cycles).
+        /// </summary>
+        static bool At(int pos) => SpinWait.SpinUntil(() => FcatWrap.AxmStatusGetActPos(0) == pos, 100);
+
+        [Fact]
+        public void ARelativeMoveAfterAVelocityMoveEndsAtItsTarget()
+        {
+            ServoOn();
+            int start = FcatWrap.AxmStatusGetActPos(0);
+            Assert.Equal("", FcatWrap.AxmMoveVel(0, 300000, 20000, 20000));
+            Assert.True(SpinWait.SpinUntil(() => FcatWrap.AxmStatusReadVel(0) == 300000, 5000));
+            FcatWrap.AxmMoveStop(0, 20000);
+            // Stopped: the position stays put for 100 ms.
+            int pos = 0;
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                pos = FcatWrap.AxmStatusGetActPos(0);
+                Thread.Sleep(100);
+                return pos == FcatWrap.AxmStatusGetActPos(0);
+            }, 5000));
+            Assert.NotEqual(start, pos);
+            // The drive is still in velocity mode when the move is sent.
+            MoveRel(100000);
+            Assert.True(At(pos + 100000));
+        }
+
+        [Fact]
+        public void HomeSyncReturnsWithTheDriveAtItsHomeOffset()
+        {
+            ServoOn();
+            MoveRel(20000);
+            Assert.True(FcatWrap.AxmHomeSync(0, TimeSpan.FromSeconds(5)));
+            Assert.True(At(0));                                        // the stand-in's home offset 607C
         }
 
         [Fact]

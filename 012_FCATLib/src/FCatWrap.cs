@@ -473,11 +473,13 @@ namespace FCATLib
         public static bool AxmStatusReadInMotion(int axis)
         {
 			bool reached = AxmTargetReached(axis);
-            // In profile-position mode the latch set by a move and cleared by the watcher decides
-            // the result. This covers the time before TARGET_REACHED drops. In other modes the
-            // axis also counts as moving while |velocity| > 10,000 pulses/s, even with the target
-            // reached.
-            bool inMotion = CmdModePP(axis) ? mapPpInMotionLatch.GetOrAdd(axis, k => false) : !reached || Math.Abs(AxmStatusReadVel(axis)) > PVEL_IDLE;
+            // A position move's latch, set by the move and cleared by the watcher, covers the time
+            // before TARGET_REACHED drops, and before the mode read back turns to profile position
+            // (FCAT sets it when it takes the move, so after boot or a velocity move it is not yet).
+            // In profile-position mode the latch alone decides. In other modes the axis also
+            // counts as moving while |velocity| > 10,000 pulses/s, even with the target reached.
+            bool latched = mapPpInMotionLatch.GetOrAdd(axis, k => false);
+            bool inMotion = latched || (!CmdModePP(axis) && (!reached || Math.Abs(AxmStatusReadVel(axis)) > PVEL_IDLE));
             // The previous state is kept only so that changes get logged. The first read for an
             // axis always logs, because null differs from both values.
             bool? old = mapInMotLog.GetOrAdd(axis, _ => default(bool?));
@@ -550,7 +552,9 @@ namespace FCATLib
             string word = MotorBitX.TARGET_REACHED.bitNameMotorX(axis);
 			// A default timeout means 1 minute.
 			TimeSpan to = timeout == default ? TimeSpan.FromMinutes(1) : timeout;
-            // Returns whether TARGET_REACHED came on within the timeout.
+            // As for a move, TARGET_REACHED first drops (within 1 s) when the drive takes the
+            // homing; then returns whether it came on again within the timeout.
+            catmgr.WaitChgBit(TimeSpan.FromSeconds(1), word, false);
             return catmgr.WaitChgBit(to, word, true);
 		}
 

@@ -73,6 +73,7 @@ class Slave:
             struct.pack_into("<HHHHB", self.sii, 0x18 * 2, MBX_OUT, MBX_SIZE, MBX_IN, MBX_SIZE, 0x04)
             self.od = dict(OBJECTS)
             self.state, self.cw, self.act, self.target, self.moving = "sod", 0, 0, 0, False
+            self.homing = 0                      # cycles left of a homing run
             self.status()
 
     # -- register memory ------------------------------------------------------------------
@@ -164,16 +165,21 @@ class Slave:
         elif cw & 0x8F == 0x0F and st in ("rts", "so", "oe"):
             st = "oe"
         if st != "oe":
-            self.moving = False
-        elif mode == 6 and rise & 0x10:          # homing (method 35): this position becomes the home offset
-            self.act = self.target = self.od[(0x607C, 0)][0]
-            self.moving = False
+            self.moving, self.homing = False, 0
+        elif mode == 6 and rise & 0x10:          # homing (method 35): after a run of 100 cycles (target
+            self.homing, self.moving = 100, False # reached off) this position becomes the home offset
+        elif self.homing:
+            self.homing -= 1
+            if not self.homing:
+                self.act = self.target = self.od[(0x607C, 0)][0]
         elif mode == 1 and rise & 0x10:          # profile position: new set-point
             self.target = self.act + target if cw & 0x40 else target
             self.moving = True
             if not self.od[(0x607D, 1)][0] <= self.target <= self.od[(0x607D, 2)][0]:
                 st, self.moving = "fault", False # past a software position limit
                 self.od[(0x603F, 0)] = (0x8612, 2)   # reference limit
+        if mode != 1:                            # a position move ends with its mode
+            self.moving = False
         halted = bool(cw & 0x100)
         vel = 0
         if self.moving and not halted:
@@ -181,6 +187,9 @@ class Slave:
             self.act += d
             vel = d
             self.moving = self.act != self.target
+        elif st == "oe" and mode == 3 and not halted:   # profile velocity: 60FF in counts/s, a cycle taken as 2 ms
+            vel = struct.unpack_from("<i", self.mem, PD_OUT + 22)[0] // 500
+            self.act += vel
         if cw != prev or st != self.state:
             print("slave %d: control word 0x%04x mode %d, %s -> %s" % (self.pos, cw, mode, self.state, st), flush=True)
         self.state, self.vel = st, vel
@@ -190,7 +199,7 @@ class Slave:
         sw = {"sod": 0x40, "rts": 0x31, "so": 0x33, "oe": 0x37, "fault": 0x08}[self.state]
         cw = self.cw
         if self.state == "oe":
-            if not self.moving or cw & 0x100:
+            if not (self.moving or self.homing) or cw & 0x100:
                 sw |= 0x400                      # target reached (or halted)
             if cw & 0x10:
                 sw |= 0x1000                     # set-point acknowledge / homing attained
