@@ -188,8 +188,8 @@ namespace Dalravik.Tests
             mgr.AddGroup(words);
 
             var events = new BlockingCollection<string>();
-            mgr.OnConnect += id => events.Add("connect");
-            mgr.OnDisconnect += id => events.Add("disconnect");
+            mgr.OnConnect += id => events.Add("connect " + id);
+            mgr.OnDisconnect += id => events.Add("disconnect " + id);
             mgr.OnBitChanged += b => events.Add($"{b.Name}={b.IsBitOn}");
             mgr.OnWordChanged += w => events.Add($"{w.Name}={w.Value}");
             string Next(string prefix)
@@ -198,7 +198,7 @@ namespace Dalravik.Tests
                 return "none";
             }
             mgr.Connect();
-            Assert.Equal("connect", Next("connect"));
+            Assert.Equal("connect " + config.Id, Next("connect"));
             Assert.Equal("RUN=False", Next("RUN"));
             Assert.Equal("SPEED=0", Next("SPEED"));
 
@@ -216,8 +216,8 @@ namespace Dalravik.Tests
             Assert.False(mgr.WaitChgBit(TimeSpan.FromMilliseconds(300), "RUN", false));
 
             plc.Drop();
-            Assert.Equal("disconnect", Next("disconnect"));
-            Assert.Equal("connect", Next("connect"));
+            Assert.Equal("disconnect " + config.Id, Next("disconnect"));
+            Assert.Equal("connect " + config.Id, Next("connect"));
             mgr.Disconnect();
         }
 

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using Dalravik.PLC.Model;
 using Dalravik.PLC.XGT;
 using Xunit;
 
@@ -79,52 +75,14 @@ namespace Dalravik.Tests
             using (var plc = new XgtResponder())
             {
                 var mgr = new XgtManager();
-                mgr.Config.IpAddress = "127.0.0.1";
-                mgr.Config.Port = plc.Port;
-                mgr.Config.MonitorInterval = 50;
+                Assert.Equal("XGT", mgr.Config.Id);
                 var bits = new XgtGroup { Name = "bits", IsBit = true, Device = XgtDevice.M };
                 bits.AddBitBlock(new XgtBitBlock { Name = "RUN", Address = 100, BitIndex = 3 });
                 bits.AddBitBlock(new XgtBitBlock { Name = "ALARM", Address = 100, BitIndex = 12 });
-                var words = new XgtGroup { Name = "words", Device = XgtDevice.D };
-                words.AddWordBlock("SPEED", 200, 1, "N", true);
-                mgr.AddGroup(bits);
-                mgr.AddGroup(words);
-
-                var events = new BlockingCollection<string>();
-                mgr.OnConnect += id => events.Add("connect " + id);
-                mgr.OnDisconnect += id => events.Add("disconnect " + id);
-                mgr.OnBitChanged += b => events.Add($"{b.Name}={b.IsBitOn}");
-                mgr.OnWordChanged += w => events.Add($"{w.Name}={w.Value}");
-                string Next(string prefix)
-                {
-                    while (events.TryTake(out var e, 10000)) if (e.StartsWith(prefix)) return e;
-                    return "none";
-                }
-                mgr.Connect();
-                Assert.Equal("connect XGT", Next("connect"));
-                Assert.Equal("RUN=False", Next("RUN"));
-                Assert.Equal("SPEED=0", Next("SPEED"));
-
-                // The PLC changes: word 100 bit 3 (byte 200 bit 3) and word 200 (bytes 400-401).
-                plc.Memory['M'][200] |= 1 << 3;
-                Assert.Equal("RUN=True", Next("RUN"));
-                plc.Memory['D'][400] = 0xD2;
-                plc.Memory['D'][401] = 0x04;
-                Assert.Equal("SPEED=1234", Next("SPEED"));
-
-                // Writes by tag name reach the PLC: a bit by bit address, a word by byte address.
-                mgr.WriteBit("ALARM", true);
-                Assert.Equal("MX0001612=01", plc.Writes.Take());
-                mgr.WriteWord("SPEED", "77");
-                Assert.Equal("DB0000400=4D-00", plc.Writes.Take());
-                Assert.Equal("ALARM=True", Next("ALARM"));
-
-                Assert.False(mgr.WaitChgBit(TimeSpan.FromMilliseconds(300), "RUN", false));
-
-                plc.Drop();
-                Assert.Equal("disconnect XGT", Next("disconnect"));
-                Assert.Equal("connect XGT", Next("connect"));
-                mgr.Disconnect();
+                // The PLC changes word 100 bit 3 (byte 200 bit 3) and word 200 (bytes 400-401); writes
+                // by tag name reach it, a bit by bit address, a word by byte address.
+                PlcFamilyTests.RunFamily(mgr, mgr.Config, plc, bits, new XgtGroup { Name = "words", Device = XgtDevice.D },
+                    () => plc.Memory['M'][200] |= 1 << 3, bs => bs.CopyTo(plc.Memory['D'], 400), "MX0001612=01", "DB0000400=4D-00");
             }
         }
     }
