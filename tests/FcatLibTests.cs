@@ -244,6 +244,8 @@ namespace Dalravik.Tests
             // The stand-in drive moves 1000 counts a 2 ms cycle: 500000 counts/s, 5000 at multiple 100.
             Assert.True(SpinWait.SpinUntil(() => (bool)main.Invoke((Func<bool>)(() => points.Any(p => p.YValues[0] == 5000))), 5000));
             FcatWrap.AxmMoveEStop(0);
+            // Under Mono an owned window stays open when its owner closes.
+            chart.Invoke((Action)chart.Close);
             main.Invoke((Action)main.Close);
         }
     }

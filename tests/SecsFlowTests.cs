@@ -108,9 +108,11 @@ namespace Dalravik.Tests
                     Field<TextBox>(bad, "textValue").Text = "ZZ";
                 });
                 form.BeginInvoke((Action)(() => Field<Button>(bad, "btnOK").PerformClick()));
+                // The box is the window shown on this editor's thread: windows other tests left open
+                // in this process run on threads of their own.
                 Form box = null;
                 Assert.True(SpinWait.SpinUntil(() => (box = (Form)form.Invoke((Func<Form>)(() =>
-                    Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f != bad)))) != null, 10000));
+                    Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f != bad && f.Visible && !f.InvokeRequired)))) != null, 10000));
                 box.Invoke((Action)box.Close);
                 OnUi(form, () =>
                 {

@@ -71,6 +71,10 @@ namespace Dalravik.Tests
     {
         public static WebHost Start(string dir, int port)
         {
+            // An event stream holds its pool thread while its client is connected, as under IIS; the
+            // pool's floor is raised, as a host configures it, so that in this one test process the
+            // other parts' pool work (WCF, HttpListener reads, FcatWrap's watchers) is not starved.
+            ThreadPool.SetMinThreads(32, 32);
             var h = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", dir);
             h.Listen(port);
             return h;
