@@ -109,11 +109,6 @@ namespace Dalravik.Tests
     /// </summary>
     public class WebTests
     {
-        // An event stream holds its pool thread while its client is connected, as under IIS; the
-        // pool's floor is raised, as a host configures it, so that the other parts' pool work in this
-        // one test process does not wait for the pool to grow.
-        static WebTests() => ThreadPool.SetMinThreads(32, 32);
-
         /// <summary>
         /// A RAG service as the far end: documents kept by id, a search that matches the text.
         /// </summary>
