@@ -32,10 +32,13 @@ namespace Dalravik.Tests
             adapter.Config.RcvMode = MQConfig.Mode.Monitor;
             var got = new BlockingCollection<MQMessage>();
             adapter.OnMQRecd += got.Add;
-            var broker = new Broker(7542);
+            Broker broker = null;
             var form = Show(() => (Form)Activator.CreateInstance(typeof(SampleData).Assembly.GetType("Adapter.Test.Form1")));
             try
             {
+                // Started with no broker, the window turns red.
+                Assert.True(SpinWait.SpinUntil(() => BackColor(form) == Color.Red, 10000));
+                broker = new Broker(7542);
                 adapter.Init();
                 Assert.True(SpinWait.SpinUntil(() => adapter.Connected && Field<MQClient>(form, "mqc").Connected, 15000));
 
@@ -73,7 +76,7 @@ namespace Dalravik.Tests
             finally
             {
                 form.Invoke((Action)form.Close);
-                broker.Dispose();
+                broker?.Dispose();
             }
         }
     }

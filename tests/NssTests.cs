@@ -15,6 +15,7 @@ namespace Dalravik.Tests
         [NssLength(Length = 20)] public string LotId { get; set; }
         [NssIndex] public int Qty { get; set; }
         public bool Hold { get; set; }
+        public int Range { get; set; }
     }
 
     /// <summary>
@@ -84,9 +85,10 @@ namespace Dalravik.Tests
             lots.sqlAdd(new NssLot { LotId = "L1", Qty = 5 });
             lots.sqlAdd(new NssLot { LotId = "L'2", Qty = 9 });
             lots.sqlAdd(new NssLot { LotId = "L3", Qty = 7, Hold = true });
-            lots.sqlAdd(new NssLot { LotId = "L4", Qty = 8 });
+            lots.sqlAdd(new NssLot { LotId = "L4", Qty = 8, Range = 1 });
             var min = 6;
             Assert.Equal(new[] { "L'2", "L4" }, lots.Where(x => x.Qty > min && !x.Hold).OrderByDescending(x => x.Qty).ToList().Select(x => x.LotId));
+            Assert.Equal("L4", lots.OrderByDescending(x => x.Range).ToList().First().LotId);
             Assert.Equal(3, lots.Where(x => x.LotId != "L'2" || x.Hold).Count());
             Assert.Equal(1, lots.Count(x => x.LotId == "L'2"));
             Assert.Throws<NotSupportedException>(() => lots.Skip(1).ToList());

@@ -29,7 +29,7 @@ namespace Dalravik.Tests
             public QueryVehiclesAck OnQueryVehicles() => new QueryVehiclesAck();
         }
 
-        static (HttpStatusCode, string) Call(string method, string url, string json)
+        internal static (HttpStatusCode, string) Call(string method, string url, string json)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = method;

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Net;
+using System.ServiceModel;
+using System.ServiceModel.Web;
 using Dalravik.WEB;
 using Protocol.V1;
+using Protocol.V1.Host;
 using Xunit;
 
 namespace Dalravik.Tests
@@ -13,6 +17,36 @@ namespace Dalravik.Tests
     /// </summary>
     public class RestTests
     {
+        [ServiceContract]
+        public interface IEcho
+        {
+            [OperationContract]
+            [WebInvoke(Method = "POST", UriTemplate = "echo", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]
+            BaseProtoAck Echo(HostTscControl control);
+        }
+
+        [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+        public class EchoHost : RESTHostBase, IEcho
+        {
+            public int Errors;
+            public BaseProtoAck Echo(HostTscControl control) => new BaseProtoAck { AckCode = control.State };
+            public override bool HandleError(Exception e) { Errors++; return base.HandleError(e); }
+        }
+
+        [Fact]
+        public void HostBaseHandlesABodyItCannotReadAndGoesOn()
+        {
+            var url = "http://127.0.0.1:17852/rest/";
+            var host = new EchoHost();
+            new RESTServer { HttpAdr = url }.Open<IEcho>(host);
+            // The host's HandleError takes the error; Mono then closes the request with no body.
+            Assert.Equal((HttpStatusCode.OK, ""), ProtocolV1Tests.Call("POST", url + "echo", "Id=1"));
+            Assert.True(host.Errors > 0);
+            var (status, ack) = ProtocolV1Tests.Call("POST", url + "echo", "{\"State\":3}");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("\"AckCode\":3", ack);
+        }
+
         [Fact]
         public void ServerFromSpringAnswersTheClientProxyAndAClientWithoutServerFails()
         {

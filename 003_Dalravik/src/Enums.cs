@@ -53,6 +53,7 @@ namespace Dalravik
         IgnoreCase = BindingFlags.IgnoreCase,
         Static = BindingFlags.Static,
         Public = BindingFlags.Public | BindingFlags.Instance,
-        Private = BindingFlags.NonPublic | BindingFlags.Instance,
+        // Public as well: a method is looked up under this flag whether public or not.
+        Private = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
     }
 }

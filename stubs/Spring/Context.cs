@@ -3,7 +3,8 @@
 // order (depends-on first); each gets its property values and refs, then, with
 // default-autowire="byType", every writable property still unset whose type exactly one object
 // fits; then ApplicationContext (IApplicationContextAware), AfterPropertiesSet
-// (IInitializingObject) and its init-method. <db:provider> makes an IDbProvider.
+// (IInitializingObject) and its init-method, in the order the objects were made, so an object's
+// depends-on and refs come first. <db:provider> makes an IDbProvider.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -63,6 +64,7 @@ namespace Spring.Context.Support
         readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
         readonly Dictionary<string, XmlElement> _defs = new Dictionary<string, XmlElement>();
         readonly HashSet<string> _making = new HashSet<string>();
+        readonly List<string> _made = new List<string>();
         bool _byType;
         int _anonymous;
 
@@ -86,7 +88,7 @@ namespace Spring.Context.Support
             ContextRegistry.Register(this);
             foreach (var id in order) Make(id);
             if (_byType) foreach (var id in order) Autowire(_objects[id], _defs[id]);
-            foreach (var id in order) Initialize(id);
+            foreach (var id in _made) Initialize(id);
         }
 
         public object this[string name] => GetObject(name);
@@ -131,6 +133,7 @@ namespace Spring.Context.Support
                 }
             }
             _objects[id] = o;
+            _made.Add(id);
             _making.Remove(id);
             return o;
         }

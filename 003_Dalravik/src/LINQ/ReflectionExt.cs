@@ -117,7 +117,7 @@ namespace Dalravik.LINQ {
             return pmi.ParameterType.IsAssignableFrom(type);
         }
         /// <summary>
-        /// Private static methods only, with the name matched ignoring case. GetMethod throws
+        /// Instance and static methods, public or not, with the name matched ignoring case. GetMethod throws
         /// AmbiguousMatchException when several overloads share the name.
         /// </summary>
         public static bool hasMethod(this IMethod source, string method) => source.GetType().GetMethod(method, _flagPSI) != null;

@@ -51,6 +51,7 @@ namespace Dalravik.MQ
         readonly object _writeLock = new object();
         volatile TcpClient _tcp;
         int _received;
+        bool _reported;
 
         public MQConfig Config { get; set; } = new MQConfig();
 
@@ -173,8 +174,10 @@ namespace Dalravik.MQ
                 IsMaster = false;
                 Raise(OnMQActiveChgd, Config.MyName, false);
             }
-            if (!Connected) return;
+            // A link lost, or the first connect that fails: reported once until the next connect.
+            if (!Connected && _reported) return;
             Connected = false;
+            _reported = true;
             Raise(OnMQDiscontd, Config);
             Raise(OnMQCommChgd, Config.MyName, false);
         }
@@ -246,6 +249,7 @@ namespace Dalravik.MQ
         void Registered(TcpClient tcp, int heartbeat)
         {
             Connected = true;
+            _reported = false;
             logger.I($"FMQ connected {Config}");
             Raise(OnMQContd, Config);
             Raise(OnMQCommChgd, Config.MyName, true);

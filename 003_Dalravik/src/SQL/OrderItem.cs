@@ -5,8 +5,8 @@ namespace Dalravik.SQL
         public string Column { get; set; }
         public bool IsAsc { get; set; }
         /// <summary>
-        /// IsAsc false yields DESC; Column is emitted unquoted, e.g. "Name" becomes "Name DESC".
+        /// IsAsc false yields DESC; Column is quoted as NSS quotes every column, e.g. "Name" becomes "`Name` DESC".
         /// </summary>
-        public string SqlCmdOrder { get { return Column + (IsAsc ? " ASC" : " DESC"); } }
+        public string SqlCmdOrder { get { return "`" + Column + "`" + (IsAsc ? " ASC" : " DESC"); } }
     }
 }

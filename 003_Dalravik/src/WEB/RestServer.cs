@@ -37,6 +37,8 @@ namespace Dalravik.WEB {
             BehaviorOptions();
             BindingOptions();
             host = new ServiceHost(singletonInstance, new Uri(HttpAdr));
+            // .NET's host takes a singleton that is a service behaviour as its own (Mono's does not).
+            if (singletonInstance is IServiceBehavior sb && !Host.Description.Behaviors.Contains(sb.GetType())) Host.Description.Behaviors.Add(sb);
 
             //Contract & Behavior을 바인딩
             Host.AddServiceEndpoint(typeof(T), Binding, "").Behaviors.Add(Behavior);
