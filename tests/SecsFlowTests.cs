@@ -30,14 +30,66 @@ namespace Dalravik.Tests
   </S6F11_Report>
   <Z1_AreYouThere stream=""1"" function=""1"" wbit=""true"" autoreply=""true"" />
   <S2F41_Command stream=""2"" function=""41"" wbit=""true"" autoreply=""false"">
-    <L name=""CMD"" fixed=""true"" length=""2"">
+    <L name=""CMD"" fixed=""true"" length=""3"">
       <A name=""RCMD"" fixed=""false"" length=""5"">START</A>
       <B name=""FLAGS"" fixed=""true"" length=""2"">1 2</B>
+      <L name=""PARAMS"" fixed=""false"" length=""1"">
+        <A name=""CPNAME"" fixed=""false"" length=""4"">PPID</A>
+      </L>
     </L>
   </S2F41_Command>
 </messages>";
 
         static void OnUi(Form form, Action action) => form.Invoke(action);
+
+        /// <summary>
+        /// MainForm on a fresh copy of Defs; act gets the form, its tree and the file.
+        /// </summary>
+        static void WithEditor(Action<MainForm, TreeView, string> act)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "secsflow-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(path, Defs);
+            var form = Show(() => new MainForm(path));
+            try { act(form, Field<TreeView>(form, "tree"), path); }
+            finally
+            {
+                form.Invoke((Action)form.Close);
+                File.Delete(path);
+            }
+        }
+
+        /// <summary>
+        /// Selects node and clicks the command of the tree's menus named item, as a right-click and a pick do.
+        /// </summary>
+        static void Command(MainForm form, TreeNode node, string item)
+        {
+            Field<TreeView>(form, "tree").SelectedNode = node;
+            new[] { "formatMenu", "messageMenu" }.SelectMany(m => Field<ContextMenuStrip>(form, m).Items.Cast<ToolStripItem>()).First(i => i.Text == item).PerformClick();
+        }
+
+        /// <summary>
+        /// Clicks the button of window owned by form and closes the message box that refuses it, shown on
+        /// form's thread (windows other tests left open in this process run on threads of their own).
+        /// </summary>
+        static void Refused(Form form, Form window, string button)
+        {
+            form.BeginInvoke((Action)(() => Field<Button>(window, button).PerformClick()));
+            Form box = null;
+            Assert.True(SpinWait.SpinUntil(() => (box = (Form)form.Invoke((Func<Form>)(() =>
+                Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f != window && f.Visible && !f.InvokeRequired)))) != null, 10000));
+            box.Invoke((Action)box.Close);
+        }
+
+        static string Shown(TreeNodeCollection nodes) => string.Concat(nodes.Cast<TreeNode>().Select(n => n.Text + "(" + Shown(n.Nodes) + ")"));
+
+        /// <summary>
+        /// Each node's nodes stand on its item's own items, in order, at every depth.
+        /// </summary>
+        static void NodesAreItems(TreeFormat node)
+        {
+            Assert.Equal(((IFormatGroup)node.SxFormat).Children, node.Nodes.Cast<TreeFormat>().Select(n => n.SxFormat));
+            foreach (TreeFormat child in node.Nodes) NodesAreItems(child);
+        }
 
         [Fact]
         public void EditorOpensEditsRestructuresSortsAndSaves()
@@ -97,7 +149,7 @@ namespace Dalravik.Tests
                 });
 
                 // A binary value that does not parse is refused with a message box; the item keeps
-                // its value and the dialog stays open.
+                // its name and value and the dialog stays open.
                 EditFormat bad = null;
                 TreeFormat flags = null;
                 OnUi(form, () =>
@@ -105,18 +157,14 @@ namespace Dalravik.Tests
                     flags = (TreeFormat)Msg(0).Nodes[0].Nodes[1];
                     bad = new EditFormat();
                     bad.ShowWithFormat(form, flags);
+                    Field<TextBox>(bad, "textName").Text = "BITS";
                     Field<TextBox>(bad, "textValue").Text = "ZZ";
                 });
-                form.BeginInvoke((Action)(() => Field<Button>(bad, "btnOK").PerformClick()));
-                // The box is the window shown on this editor's thread: windows other tests left open
-                // in this process run on threads of their own.
-                Form box = null;
-                Assert.True(SpinWait.SpinUntil(() => (box = (Form)form.Invoke((Func<Form>)(() =>
-                    Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f != bad && f.Visible && !f.InvokeRequired)))) != null, 10000));
-                box.Invoke((Action)box.Close);
+                Refused(form, bad, "btnOK");
                 OnUi(form, () =>
                 {
                     Assert.False(bad.IsDisposed);
+                    Assert.Equal("FLAGS", flags.SxFormat.Name);
                     Assert.Equal("1 2", flags.SxFormat.Value);
                     bad.Close();
                 });
@@ -137,6 +185,98 @@ namespace Dalravik.Tests
                 form.Invoke((Action)form.Close);
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void CopyInsertAndDuplicateOfAListShowEveryItemTheFileGets()
+        {
+            WithEditor((form, tree, path) => OnUi(form, () =>
+            {
+                var report = (TreeFormat)tree.Nodes[0].Nodes[0];
+                Command(form, tree.Nodes[2].Nodes[0], "Copy"); // CMD, which holds the list PARAMS
+                Command(form, report, "Insert");
+                Command(form, report.Nodes[0], "Duplicate");
+                Assert.Equal(new[] { 3, 3 }, new[] { report.Nodes[0], report.Nodes[1] }.Select(n => n.Nodes.Count));
+                NodesAreItems(report);
+                var shown = Shown(tree.Nodes);
+                form.Save(path);
+                form.Open(path);
+                Assert.Equal(shown, Shown(tree.Nodes));
+            }));
+        }
+
+        [Fact]
+        public void RefusedOkThenCancelLeavesTheItem()
+        {
+            WithEditor((form, tree, path) =>
+            {
+                EditFormat edit = null;
+                TreeFormat parameters = null;
+                OnUi(form, () =>
+                {
+                    parameters = (TreeFormat)tree.Nodes[2].Nodes[0].Nodes[2];
+                    Command(form, parameters, "Edit");
+                    edit = form.OwnedForms.OfType<EditFormat>().Single();
+                    Field<TextBox>(edit, "textName").Text = "";
+                    Field<CheckBox>(edit, "chkStrictValue").Checked = true;
+                });
+                Refused(form, edit, "btnOK"); // "List variable need name"
+                OnUi(form, () =>
+                {
+                    Field<Button>(edit, "btnCancel").PerformClick();
+                    Assert.Equal("PARAMS", parameters.SxFormat.Name);
+                    Assert.False(parameters.SxFormat.StrictValue);
+                });
+            });
+        }
+
+        [Fact]
+        public void ClosedEditorLeavesNodeAndCodeShowingTheItem()
+        {
+            WithEditor((form, tree, path) => OnUi(form, () =>
+            {
+                var cmd = (TreeFormat)tree.Nodes[2].Nodes[0];
+                Command(form, cmd, "Edit");
+                var edit = form.OwnedForms.OfType<EditFormat>().Single();
+                Field<RadioButton>(edit, "radioInt4").Checked = true; // replaces the list at once
+                Field<Button>(edit, "btnCancel").PerformClick();
+                var msg = ((TreeMessage)tree.Nodes[2]).Message;
+                Assert.Same(msg.Children[0], cmd.SxFormat);
+                Assert.Equal("I4 [1] '0'", cmd.Text);
+                Assert.Empty(cmd.Nodes);
+                Assert.Equal(MainForm.Code(msg), Field<TextBox>(form, "codeText").Text);
+            }));
+        }
+
+        [Fact]
+        public void AddChildIsOfferedOnListsOnly()
+        {
+            WithEditor((form, tree, path) => OnUi(form, () =>
+            {
+                var addChild = Field<ContextMenuStrip>(form, "formatMenu").Items[1];
+                tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0]; // DATAID
+                Assert.False(addChild.Enabled);
+                tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                Assert.True(addChild.Enabled);
+            }));
+        }
+
+        [Fact]
+        public void CodeFollowsEachStructureCommand()
+        {
+            WithEditor((form, tree, path) => OnUi(form, () =>
+            {
+                var report = (TreeFormat)tree.Nodes[0].Nodes[0];
+                var msg = ((TreeMessage)tree.Nodes[0]).Message;
+                var code = Field<TextBox>(form, "codeText");
+                foreach (var (node, item) in new[] { (report, "Add child"), (report, "Insert"), (report.Nodes[0], "Duplicate"), (tree.Nodes[0], "Add list") })
+                {
+                    tree.SelectedNode = node;
+                    code.Text = string.Empty; // so only the command can have filled it
+                    Command(form, node, item);
+                    Assert.Equal(MainForm.Code(msg), code.Text);
+                }
+            }));
         }
 
         [Fact]

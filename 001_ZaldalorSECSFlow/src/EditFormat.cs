@@ -575,20 +575,14 @@ namespace Zaldalor.SECSFlow
 
 		private void btnOK_Click(object sender, EventArgs e)
 		{
-			format.Name = textName.Text.Trim();
-			format.StrictValue = chkStrictValue.Checked;
-
 			try
 			{
 				if (radioL.Checked)
 				{
-					format.IsFixedLength = chkFixedLength.Checked;
 					// A list that is not fixed length needs a name and a length of at least 1.
-					// Returning here keeps the dialog open, but Name, StrictValue and
-					// IsFixedLength are already written.
-					if (format.IsListFormat && !format.IsFixedLength)
+					if (!chkFixedLength.Checked)
 					{
-						if (format.Name.Trim().Length < 1)
+						if (textName.Text.Trim().Length < 1)
 						{
 							MessageBox.Show("List variable need name");
 							return;
@@ -601,6 +595,7 @@ namespace Zaldalor.SECSFlow
 						}
 					}
 
+					format.IsFixedLength = chkFixedLength.Checked;
 					format.Length = (int)numLength.Value;
 				}
 				else if (radioA.Checked)
@@ -611,8 +606,6 @@ namespace Zaldalor.SECSFlow
 				}
 				else if (radioBinary.Checked)
 				{
-					format.Length = (int)numLength.Value;
-
 					string _val = textValue.Text.Trim();
 
 					if (_val.Length > 0)
@@ -622,8 +615,7 @@ namespace Zaldalor.SECSFlow
 						// Each space-separated token is parsed as one byte in base 16 or 10 and
 						// stored in decimal. Example: "0A FF" with HEX checked is stored as "10
 						// 255". A token that does not parse throws; the catch below reports it and
-						// the dialog stays open, with Name, StrictValue and Length already
-						// written.
+						// the dialog stays open.
 						int _radix = chkHexValue.Checked ? 16 : 10;
 						foreach (var x in _av)
 							_bin += Convert.ToByte(x, _radix).ToString() + " ";
@@ -632,6 +624,8 @@ namespace Zaldalor.SECSFlow
 					}
 					else
 						format.Value = string.Empty;
+
+					format.Length = (int)numLength.Value;
 				}
 				else
 				{
@@ -639,6 +633,10 @@ namespace Zaldalor.SECSFlow
 
 					format.Value = textValue.Text.Trim();
 				}
+
+				// Written only once no check above has refused the OK.
+				format.Name = textName.Text.Trim();
+				format.StrictValue = chkStrictValue.Checked;
 
 				treeFormat.Refresh();
 

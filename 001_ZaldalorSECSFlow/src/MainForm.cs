@@ -28,6 +28,7 @@ namespace Zaldalor.SECSFlow
         readonly DataGridView valueAliasGrid = AliasGrid(nameof(AliasFormatValueModel.AliasValue));
         readonly DataGridView nameAliasGrid = AliasGrid(nameof(AliasMessageNameModel.AliasName));
         readonly TextBox linkText = new TextBox { Dock = DockStyle.Top };
+        readonly ToolStripItem addChild;
         TreeFormat copied;
         bool filling;
 
@@ -51,11 +52,11 @@ namespace Zaldalor.SECSFlow
             menu.Items.Add(sort);
 
             formatMenu.Items.Add("Edit", null, (s, e) => EditSelected());
-            formatMenu.Items.Add("Add child", null, (s, e) => Selected<TreeFormat>()?.AddChild());
-            formatMenu.Items.Add("Insert", null, (s, e) => InsertSelected());
-            formatMenu.Items.Add("Duplicate", null, (s, e) => Selected<TreeFormat>()?.Duplicate());
+            addChild = formatMenu.Items.Add("Add child", null, (s, e) => { Selected<TreeFormat>()?.AddChild(); ShowSelected(); });
+            formatMenu.Items.Add("Insert", null, (s, e) => { InsertSelected(); ShowSelected(); });
+            formatMenu.Items.Add("Duplicate", null, (s, e) => { Selected<TreeFormat>()?.Duplicate(); ShowSelected(); });
             formatMenu.Items.Add("Copy", null, (s, e) => copied = Selected<TreeFormat>());
-            messageMenu.Items.Add("Add list", null, (s, e) => AddList());
+            messageMenu.Items.Add("Add list", null, (s, e) => { AddList(); ShowSelected(); });
 
             tree.NodeMouseClick += (s, e) => tree.SelectedNode = e.Node;
             tree.NodeMouseDoubleClick += (s, e) => EditSelected();
@@ -153,7 +154,18 @@ namespace Zaldalor.SECSFlow
         void EditSelected()
         {
             var node = Selected<TreeFormat>();
-            if (node != null) new EditFormat().ShowWithFormat(this, node);
+            if (node == null) return;
+            var edit = new EditFormat();
+            var format = node.SxFormat;
+            // Closed by OK or Cancel, the node and the code show the item as it now is. A type radio
+            // replaces the item at once, with an item that holds no items yet.
+            edit.Disposed += (s, e) =>
+            {
+                if (node.SxFormat != format) node.Nodes.Clear();
+                node.Refresh();
+                ShowSelected();
+            };
+            edit.ShowWithFormat(this, node);
         }
 
         /// <summary>
@@ -202,6 +214,8 @@ namespace Zaldalor.SECSFlow
 
         void ShowSelected()
         {
+            // Only a list takes items, as TreeFormat.Insert holds too.
+            addChild.Enabled = Selected<TreeFormat>()?.SxFormat.IsListFormat == true;
             var msgNode = SelectedMessage();
             if (msgNode == null) return;
             codeText.Text = Code(msgNode.Message);

@@ -48,15 +48,13 @@ namespace Zaldalor.SECSFlow.Tree {
       return child;
     }
 
-    public TreeFormat Copy() {
-      TreeFormat treeFormat = new TreeFormat(SxFormat.Clone(SxFormat.Message));
+    /// <summary>
+    /// A node on a clone of this item, or on format when given, with a node for each of its items at every depth.
+    /// </summary>
+    public TreeFormat Copy(IFormat format = null) {
+      TreeFormat treeFormat = new TreeFormat(format ?? SxFormat.Clone(SxFormat.Message));
       treeFormat.ContextMenuStrip = ContextMenuStrip;
-      // Only the first model child, if any, gets a tree node in the copy.
-      if (((IFormatGroup)SxFormat).Children.Count > 0) {
-        TreeFormat treeChild = new TreeFormat(((IFormatGroup)SxFormat).Children[0]);
-        treeChild.ContextMenuStrip = ContextMenuStrip;
-        treeFormat.Nodes.Add(treeChild);
-      }
+      foreach (IFormat child in ((IFormatGroup)treeFormat.SxFormat).Children) treeFormat.Nodes.Add(Copy(child));
       return treeFormat;
     }
 
