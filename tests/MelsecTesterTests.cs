@@ -29,7 +29,7 @@ namespace Dalravik.Tests
             return path;
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -232,6 +232,33 @@ namespace Dalravik.Tests
                         Assert.Equal(new byte[] { 0xD0, 0, 0, 0xFF, 0xFF, 0x03, 0, 4, 0, 0, 0, 0x01, 0x02 }, Ask(Read(0xA8), 13));
                     }
                 }
+            }
+            finally
+            {
+                form.Invoke((Action)form.Close);
+            }
+        }
+
+        [Fact]
+        public void BadLineInADefinitionIsShownAndTheWindowStays()
+        {
+            var form = StartForm(null);
+            var mpd = Mpd(1500);
+            File.AppendAllText(mpd, "BAD=7\n");
+            try
+            {
+                // What File > Open does with the file chosen.
+                form.BeginInvoke((Action)(() =>
+                {
+                    form.MpdPath = mpd;
+                    form.GetType().GetMethod("LoadPlcMessageDefinition", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                }));
+                Form box = null;
+                Assert.True(SpinWait.SpinUntil(() => (box = OnUi(form, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == mpd))) != null, 10000));
+                box.Invoke((Action)box.Close);
+                // Nothing is loaded, and File > Open is still there.
+                Assert.Equal(0, OnUi(form, () => Field<DataGridView>(form, "dgvB").Rows.Count));
+                Assert.True(OnUi(form, () => Field<ToolStripMenuItem>(form, "mnuOpen").Enabled));
             }
             finally
             {

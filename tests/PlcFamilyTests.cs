@@ -26,6 +26,11 @@ namespace Dalravik.Tests
         public readonly BlockingCollection<string> Writes = new BlockingCollection<string>();
         volatile TcpClient client;
 
+        /// <summary>
+        /// While set, requests are read and left unanswered.
+        /// </summary>
+        public volatile bool Silent;
+
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         protected LoopbackPlc()
@@ -37,9 +42,13 @@ namespace Dalravik.Tests
         protected abstract byte[] Answer(BinaryReader r);
 
         /// <summary>
-        /// Closes the current link; the next client is served.
+        /// Resets the current link; the next client is served.
         /// </summary>
-        public void Drop() => client?.Close();
+        public void Drop()
+        {
+            client.LingerState = new LingerOption(true, 0);
+            client.Close();
+        }
 
         void Serve()
         {
@@ -52,7 +61,7 @@ namespace Dalravik.Tests
                     while (true)
                     {
                         var reply = Answer(r);
-                        client.GetStream().Write(reply, 0, reply.Length);
+                        if (!Silent) client.GetStream().Write(reply, 0, reply.Length);
                     }
                 }
                 catch (Exception) { client.Close(); }
@@ -175,7 +184,7 @@ namespace Dalravik.Tests
         /// <summary>
         /// Connects mgr to the stand-in with the bit tags RUN and ALARM of bits and the word tag
         /// SPEED (word 200) of words, and runs the family's jobs: change events, writes by tag name
-        /// seen by the PLC, a wait that times out and a dropped link reported and made again.
+        /// seen by the PLC, a wait that times out and a reset link reported and made again.
         /// </summary>
         internal static void RunFamily(FpcManager mgr, FpcConfig config, LoopbackPlc plc, Group bits, Group words,
             Action setRun, Action<byte[]> setSpeed, string alarmWrite, string speedWrite)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Dalravik.PLC.XGT;
 using Xunit;
 
@@ -84,6 +85,56 @@ namespace Dalravik.Tests
                 PlcFamilyTests.RunFamily(mgr, mgr.Config, plc, bits, new XgtGroup { Name = "words", Device = XgtDevice.D },
                     () => plc.Memory['M'][200] |= 1 << 3, bs => bs.CopyTo(plc.Memory['D'], 400), "MX0001612=01", "DB0000400=4D-00");
             }
+        }
+
+        [Fact]
+        public void XgtManagerReportsAPeerSilentPastItsTimeoutAsALostLink()
+        {
+            using (var plc = new XgtResponder())
+            {
+                var mgr = new XgtManager();
+                mgr.Config.IpAddress = "127.0.0.1";
+                mgr.Config.Port = plc.Port;
+                mgr.Config.MonitorInterval = 50;
+                var words = new XgtGroup { Name = "words", Device = XgtDevice.D };
+                words.AddWordBlock("SPEED", 200, 1, "N", true);
+                mgr.AddGroup(words);
+                var events = new BlockingCollection<string>();
+                mgr.OnConnect += id => events.Add("connect");
+                mgr.OnDisconnect += id => events.Add("disconnect");
+                mgr.OnWordChanged += w => events.Add($"{w.Name}={w.Value}");
+                string Next(string prefix)
+                {
+                    while (events.TryTake(out var e, 15000)) if (e.StartsWith(prefix)) return e;
+                    return "none";
+                }
+                mgr.Connect();
+                Assert.Equal("connect", Next("connect"));
+                Assert.Equal("SPEED=0", Next("SPEED=0"));
+
+                // The manager reads with a 5 s timeout; replies after the silence are in step.
+                plc.Silent = true;
+                Assert.Equal("disconnect", Next("disconnect"));
+                plc.Silent = false;
+                Assert.Equal("connect", Next("connect"));
+                plc.Memory['D'][400] = 7;
+                Assert.Equal("SPEED=7", Next("SPEED=7"));
+                mgr.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void XgtManagerTriesARefusingPeerAboutOnceASecond()
+        {
+            var mgr = new XgtManager();
+            mgr.Config.IpAddress = "127.0.0.1";
+            mgr.Config.Port = MelsecTesterTests.FreePort();
+            var tries = 0;
+            mgr.OnLog += s => { if (s.EndsWith("CONNECTING")) Interlocked.Increment(ref tries); };
+            mgr.Connect();
+            Thread.Sleep(3000);
+            mgr.Disconnect();
+            Assert.InRange(tries, 2, 5);
         }
     }
 }

@@ -130,5 +130,27 @@ namespace Dalravik.Tests
                 form.Invoke((Action)form.Close);
             }
         }
+
+        [Fact]
+        public void MapWithABitLineWithoutItsBitIsRefusedWithItsMessageAndTheWindowServesOn()
+        {
+            var form = Start(out var port);
+            var bad = Path.GetTempFileName();
+            File.WriteAllText(bad, "[M/B/BITS]\nRUN=100\n");
+            try
+            {
+                form.BeginInvoke((Action)(() => form.Open(bad)));
+                Form box = null;
+                Assert.True(SpinWait.SpinUntil(() => (box = OnUi(form, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == bad))) != null, 10000));
+                box.Invoke((Action)box.Close);
+                // The grids keep the map opened before: RUN and ALARM, SPEED and TEMP.
+                Assert.Equal(4, OnUi(form, () => Field<DataGridView>(form, "dgvB").Rows.Count + Field<DataGridView>(form, "dgvW").Rows.Count));
+                Assert.True(Loopback.Listening(port));
+            }
+            finally
+            {
+                form.Invoke((Action)form.Close);
+            }
+        }
     }
 }

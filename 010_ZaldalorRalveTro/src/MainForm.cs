@@ -4,6 +4,7 @@ using Dalravik.PLC.Model;
 using Dalravik.PLC.XGT;
 using Dalravik.Utils;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -85,9 +86,17 @@ namespace Zaldalor.RalveTro
         /// </summary>
         public void Open(string path)
         {
+            List<Group> groups;
+            try { groups = new XgtLoader().ReadFile(path); }
+            catch (AssertException ex)
+            {
+                // A line the loader refuses is shown, and the grids keep the map they had.
+                MessageBox.Show(this, ex.Message, path);
+                return;
+            }
             dgvB.Rows.Clear();
             dgvW.Rows.Clear();
-            foreach (var x in new XgtLoader().ReadFile(path).SelectMany(g => g.BlockList))
+            foreach (var x in groups.SelectMany(g => g.BlockList))
             {
                 var grid = x.IsBit ? dgvB : dgvW;
                 var row = grid.Rows[grid.Rows.Add(x.Name, x.Device, x.IsBit ? $"{x.Address:D4}.{x.BitIndex:X}" : $"{x.Address:D4}")];

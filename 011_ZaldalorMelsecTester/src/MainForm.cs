@@ -46,7 +46,14 @@ namespace Zaldalor.MelsecTester
         #region Procedures
         void LoadPlcMessageDefinition()
         {
-            var xs = new MpdLoader().ReadFile(MpdPath);
+            List<Group> xs;
+            try { xs = new MpdLoader().ReadFile(MpdPath); }
+            catch (AssertException ex)
+            {
+                // A line the loader refuses is shown, and the window stays as it was.
+                MessageBox.Show(this, ex.Message, MpdPath);
+                return;
+            }
 
             // Auto-off is cleared on every bit block before the groups are handed to plc.
             xs.SelectMany(x => x.BlockList).OfType<BitBlock>().each(x => x.IsAutoOff = false);
@@ -211,7 +218,7 @@ namespace Zaldalor.MelsecTester
             DspConnCnt();
 
             var port = txtTcpPort.Text.Trim().intOf(0);
-            ThreadExt.thread(false, () =>
+            ThreadExt.thread(true, () =>
             {
                 for (; ; )
                 {

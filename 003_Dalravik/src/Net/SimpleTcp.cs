@@ -67,10 +67,10 @@ namespace Dalravik.Net
             }
             catch (IOException ex) when (ex.InnerException as SocketException is SocketException se)
             {
-                // An IOException wrapping a SocketException is rethrown as that SocketException,
-                // so callers see the socket error code and LastSocketError is updated.
+                // The socket error code is reported and kept in LastSocketError; the IOException
+                // goes on, so callers take a reset or a read timeout as a lost link.
                 StateChanged.call(ExDetail(se));
-                throw se;
+                throw;
             }
             catch (IOException ex)
             {
@@ -100,7 +100,7 @@ namespace Dalravik.Net
             catch (IOException ex) when (ex.InnerException as SocketException is SocketException se)
             {
                 StateChanged.call(ExDetail(se));
-                throw se;
+                throw;
             }
             catch (IOException ex)
             {

@@ -75,6 +75,7 @@ namespace Dalravik.PLC.KNC
 
                         if (IsConnected)
                             _OnContd();
+                        else MonitorExt.wait(TimeSpan.FromSeconds(1));
 
                         continue;
                     }

@@ -64,6 +64,7 @@ namespace Dalravik.PLC.MEW
                         _sp.ReadTimeout = Timeout;
                         if (IsConnected)
                             _OnContd();
+                        else MonitorExt.wait(TimeSpan.FromSeconds(1));
                         continue;
                     }
 

@@ -111,6 +111,7 @@ namespace Dalravik.PLC.SLMP
                             logger.I("PLC Model {0}/{1}", ModelName(), Config.IpAddress);
                             _OnContd();
                         }
+                        else TimeSpan.FromSeconds(1).wait();
                         // The loop re-checks _commFlag and the connection before it consumes the
                         // queue.
                         continue;

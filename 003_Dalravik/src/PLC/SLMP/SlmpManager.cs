@@ -56,6 +56,7 @@ namespace Dalravik.PLC.SLMP
 						_sp.Connect(Config.IpAddress, _ccTcpPort.Next);
 						_sp.ReadTimeout = Timeout;
 						if (IsConnected) _OnContd();
+						else MonitorExt.wait(TimeSpan.FromSeconds(1));
 						continue;
 					}
 

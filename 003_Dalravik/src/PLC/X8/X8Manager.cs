@@ -63,6 +63,7 @@ namespace Dalravik.PLC.X8 {
                         _sp.ReadTimeout = Timeout;
                         if (IsConnected)
                             _OnContd();
+                        else MonitorExt.wait(TimeSpan.FromSeconds(1));
                     }
                     else {
                         foreach (var lo in _qSend.Consume()) {

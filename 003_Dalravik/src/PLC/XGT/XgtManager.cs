@@ -71,9 +71,10 @@ namespace Dalravik.PLC.XGT {
                     if (!IsConnected) {
                         _sp.Connect(Config.IpAddress, Config.Port);
                         _sp.ReadTimeout = Timeout;
-                        // _OnContd fires only when the connect succeeded. A failed attempt is
-                        // retried on the next pass.
+                        // _OnContd fires only when the connect succeeded. A failed attempt waits a
+                        // second, as a lost link does, and is retried on the next pass.
                         if (IsConnected) _OnContd();
+                        else TimeSpan.FromSeconds(1).wait();
                     }
                     else
                         foreach (var item in _qSend.Consume())
