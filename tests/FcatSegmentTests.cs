@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -19,15 +20,19 @@ namespace Dalravik.Tests
     public sealed class FcatLine : IDisposable
     {
         // Card, peer and namespace named after the port: other runs may hold segments of their own.
-        readonly string Lan, Peer, Ns;
+        readonly string Lan, Peer, Ns, _slaves;
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         Process _seg;
         readonly Process _fcat;
         readonly string _dir;
         public readonly int Port;
 
-        public FcatLine()
+        public FcatLine() : this("hub,y,x,io,drive", "Forwards", "M100,M110,1,50") { }
+
+        /// <summary>A line of the stand-in's nodes; settings are FCAT.exe.config keys and values in pairs.</summary>
+        internal FcatLine(string slaves, params string[] settings)
         {
+            _slaves = slaves;
             Port = FreePort();
             Lan = "fct" + Port; Peer = Lan + "p"; Ns = Lan + "ns";
             Sh("down");
@@ -37,10 +42,12 @@ namespace Dalravik.Tests
             Directory.CreateDirectory(_dir);
             foreach (var f in Directory.GetFiles(bin)) File.Copy(f, Path.Combine(_dir, Path.GetFileName(f)), true);
             var cfg = Path.Combine(_dir, "FCAT.exe.config");
-            File.WriteAllText(cfg, File.ReadAllText(cfg)
+            var text = File.ReadAllText(cfg)
                 .Replace("key=\"LanName\" value=\"FCAT\"", $"key=\"LanName\" value=\"{Lan}\"")
-                .Replace("key=\"PortNo\" value=\"12004\"", $"key=\"PortNo\" value=\"{Port}\"")
-                .Replace("key=\"Forwards\" value=\"\"", "key=\"Forwards\" value=\"M100,M110,1,50\""));
+                .Replace("key=\"PortNo\" value=\"12004\"", $"key=\"PortNo\" value=\"{Port}\"");
+            for (var i = 0; i < settings.Length; i += 2)
+                text = Regex.Replace(text, $"(key=\"{settings[i]}\" value=\")[^\"]*", "${1}" + settings[i + 1]);
+            File.WriteAllText(cfg, text);
             for (var i = 0; i < 50 && !Directory.Exists("/sys/class/net/" + Lan); i++) Thread.Sleep(100);
             _fcat = Start("mono", "FCAT.exe", _dir);
             if (InOp(40)) return;
@@ -56,7 +63,7 @@ namespace Dalravik.Tests
             {
                 try
                 {
-                    if (Enumerable.Range(0, 5).All(n => Udp(0x21, 0, BitConverter.GetBytes((ushort)n))[0] == 8)
+                    if (Enumerable.Range(0, _slaves.Split(',').Length).All(n => Udp(0x21, 0, BitConverter.GetBytes((ushort)n))[0] == 8)
                         && Read(11, 1)[0] > 0) return true;
                 }
                 catch (SocketException) { }
@@ -66,7 +73,7 @@ namespace Dalravik.Tests
             return false;
         }
 
-        public void StartSegment() => _seg = Start("sh", $"\"{Path.Combine(Root, "stubs/ecatseg/run-segment.sh")}\"", Root);
+        public void StartSegment() => _seg = Start("sh", $"\"{Path.Combine(Root, "stubs/ecatseg/run-segment.sh")}\" {_slaves}", Root);
 
         /// <summary>Ends the stand-in (the shell execs into the netns and python3); the pair stays.</summary>
         public void StopSegment()
@@ -75,7 +82,7 @@ namespace Dalravik.Tests
             _seg.WaitForExit(5000);
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -136,6 +143,9 @@ namespace Dalravik.Tests
         /// <summary>Mbx_Get of the drive (node 4): 4 bytes LE.</summary>
         public int Sdo(ushort index, byte sub)
             => BitConverter.ToInt32(Udp(0x10, 0, BitConverter.GetBytes((ushort)4).Concat(BitConverter.GetBytes(index)).Concat(new[] { sub }).ToArray()), 0);
+
+        /// <summary>FCAT's log LOG/&lt;LanName&gt;&lt;suffix&gt;.log so far.</summary>
+        public string Log(string suffix) => File.ReadAllText(Path.Combine(_dir, "LOG", Lan.ToUpper() + suffix + ".log"));
 
         /// <summary>Text of a base64(gzip) answer.</summary>
         public static string Unzip(byte[] answer)
@@ -403,6 +413,40 @@ namespace Dalravik.Tests
             Assert.True(_line.InOp(40));
             Assert.Equal(new byte[] { 1 }, _line.Udp(0x0C, 2, new byte[] { 0, 0, 2 }.Concat(BitConverter.GetBytes(60)).Concat(new byte[] { 0x78, 0x56 }).ToArray()));
             Assert.Equal(new byte[] { 0x78, 0x56 }, Until(() => _line.Read(1, 60), b => b[1] == 0x56));
+        }
+    }
+
+    /// <summary>
+    /// FCAT's EoE bridge (EoeType 1) on a hub and the stand-in's EoE node (node 1). The nodes' net
+    /// (EoeIP) is one of the loopback's, which this machine takes as its own.
+    /// </summary>
+    public class FcatEoeBridgeTests
+    {
+        [Fact]
+        public void DatagramsToTheEoeNodeAreAnsweredAndOneOutsideItsNetIsDropped()
+        {
+            var eoePort = FcatLine.FreePort();
+            using (var line = new FcatLine("hub,eoe", "EoeType", "1", "EoeIP", "127.100.100.0", "EoePort", eoePort.ToString()))
+            using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                u.Client.ReceiveTimeout = 5000;
+                var node = new IPEndPoint(IPAddress.Parse("127.100.100.1"), eoePort);
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                foreach (var text in new[] { "ping", "a second datagram, longer than the first" })
+                {
+                    u.Send(Encoding.ASCII.GetBytes(text), text.Length, node);
+                    Assert.Equal(text, Encoding.ASCII.GetString(u.Receive(ref from)));
+                    Assert.Equal(node, from);
+                }
+                // Outside the net: no answer, no line in the EoE log; nor does the bridge log an
+                // exception while nothing comes.
+                string eoeLog = line.Log("-EOE"), log = line.Log("");
+                u.Client.ReceiveTimeout = 2000;
+                u.Send(new byte[] { 1, 2, 3 }, 3, new IPEndPoint(IPAddress.Loopback, eoePort));
+                Assert.Throws<SocketException>(() => u.Receive(ref from));
+                Assert.Equal(eoeLog, line.Log("-EOE"));
+                Assert.DoesNotContain("Exception", line.Log("").Substring(log.Length));
+            }
         }
     }
 }

@@ -3,11 +3,14 @@
 (vendor 2, product 0x044C2C52), a 2-byte output node (2, 0x0B492852) and a 2-byte input node
 (2, 0x07612852) wired output to input, a 2-in/2-out I/O node (vendor 0xBF7) whose inputs
 follow its outputs, and a CiA-402 drive (vendor 0x9A, fixed PDOs of 27 output and 17 input bytes)
-with a CoE mailbox SDO server and the 6040/6041 state machine. Not a rebuilt device: only the public EtherCAT slave behaviour the master uses
+with a CoE mailbox SDO server and the 6040/6041 state machine; on request, an I/O node (vendor
+0x15, product 0x332) whose mailbox speaks EoE (and CoE for its PDO assignment): it takes the IP
+address the master sets and answers each UDP datagram sent to that address with the datagram
+back. Not a rebuilt device: only the public EtherCAT slave behaviour the master uses
 (datagrams and working counters, station addresses, AL control/status, SII EEPROM over
 0x0502-0x050F, FMMU 0x0600, SM 0x0800, mailbox, process memory).
 
-Run on the far end of a veth pair, as root: python3 ecatseg.py IFNAME [hub,y,x,io,drive]
+Run on the far end of a veth pair, as root: python3 ecatseg.py IFNAME [hub,y,x,io,drive[,eoe]]
 It answers every frame of EtherType 0x88A4 on IFNAME and sends it back processed.
 """
 import socket, struct, sys
@@ -23,6 +26,8 @@ KINDS = {
     "io": (0xBF7, 0x1, "D16 2Out2In", [(0x0F02, 2, 0x64, 1, 3), (0x1000, 2, 0x20, 1, 4), (0x1800, 0, 0x00, 0, 0)]),
     "drive": (0x9A, 0x30924, "Servo 402", [(0x1000, 0x80, 0x26, 1, 1), (0x1080, 0x80, 0x22, 1, 2),
                                            (0x1100, 27, 0x64, 1, 3), (0x1180, 17, 0x20, 1, 4)]),
+    "eoe": (0x15, 0x332, "D16 EoE", [(0x1000, 0x80, 0x26, 1, 1), (0x1080, 0x80, 0x22, 1, 2),
+                                     (0x1100, 2, 0x64, 1, 3), (0x1180, 2, 0x20, 1, 4)]),
 }
 MBX_OUT, MBX_IN, MBX_SIZE, PD_OUT, PD_IN = 0x1000, 0x1080, 0x80, 0x1100, 0x1180
 # The drive's object dictionary: (index, sub) -> (value, size in bytes)
@@ -33,6 +38,9 @@ OBJECTS = {(0x6502, 0): (0xA5, 4), (0x1C32, 1): (2, 2), (0x1C32, 4): (0x0007, 2)
            (0x608F, 2): (1, 4), (0x60C5, 0): (10000000, 4), (0x60C6, 0): (10000000, 4), (0x6072, 0): (3000, 2),
            (0x6080, 0): (3000, 4), (0x6087, 0): (10000, 4), (0x60E3, 0): (3, 1), (0x60E3, 1): (35, 1),
            (0x60E3, 2): (37, 1), (0x60E3, 3): (1, 1), (0x607C, 0): (0, 4), (0x1010, 1): (1, 4), (0x1011, 1): (1, 4)}
+# The EoE node's PDO assignment and mapping: 16 output bits (7000:1), 16 input bits (6000:1).
+EOE_OBJECTS = {(0x1C12, 0): (1, 1), (0x1C12, 1): (0x1600, 2), (0x1600, 0): (1, 1), (0x1600, 1): (0x70000110, 4),
+               (0x1C13, 0): (1, 1), (0x1C13, 1): (0x1A00, 2), (0x1A00, 0): (1, 1), (0x1A00, 1): (0x60000110, 4)}
 # CiA 301 store (0x1010) / restore-defaults (0x1011) parameters: sub 1-4 take these signatures.
 SAVE, LOAD = int.from_bytes(b"save", "little"), int.from_bytes(b"load", "little")
 STEP = 1000                                      # drive: counts moved per process-data cycle
@@ -69,9 +77,13 @@ class Slave:
         self.mem[0x0130] = 1                     # AL status INIT
         self.mem[0x0310] = 1                     # lost link counter port 0: the pair came up once
         self.peer = None                         # slave whose inputs this one's outputs drive
+        self.mbx = kind in ("drive", "eoe")
+        if self.mbx:                             # mailbox protocols: CoE, or EoE and CoE
+            struct.pack_into("<HHHHB", self.sii, 0x18 * 2, MBX_OUT, MBX_SIZE, MBX_IN, MBX_SIZE, 0x04 if kind == "drive" else 0x06)
+            self.od0 = OBJECTS if kind == "drive" else EOE_OBJECTS
+            self.od = dict(self.od0)
+            self.ip, self.frame, self.outbox = None, b"", []
         if kind == "drive":
-            struct.pack_into("<HHHHB", self.sii, 0x18 * 2, MBX_OUT, MBX_SIZE, MBX_IN, MBX_SIZE, 0x04)
-            self.od = dict(OBJECTS)
             self.state, self.cw, self.act, self.target, self.moving = "sod", 0, 0, 0, False
             self.homing = 0                      # cycles left of a homing run
             self.status()
@@ -94,21 +106,24 @@ class Slave:
             self.al_control(self.mem[0x0120])
         if ado <= 0x0503 < end:
             self.eeprom(self.mem[0x0503] & 0x07)
-        if self.kind == "drive":
-            if ado < MBX_OUT + MBX_SIZE <= end:  # last byte of the receive mailbox: a request
-                self.mailbox()
-            if ado < PD_OUT + 27 and end > PD_OUT:
-                self.drive_cycle()
+        if self.mbx and ado < MBX_OUT + MBX_SIZE <= end:   # last byte of the receive mailbox: a request
+            self.mailbox()
+        if self.kind == "drive" and ado < PD_OUT + 27 and end > PD_OUT:
+            self.drive_cycle()
         self.outputs_changed()
 
     def after_read(self, ado, n):
-        if self.kind == "drive" and ado < MBX_IN + MBX_SIZE <= ado + n:
+        if self.mbx and ado < MBX_IN + MBX_SIZE <= ado + n:
             self.mem[0x080D] &= ~0x08 & 0xFF     # send mailbox read: empty again
+            if self.outbox:                      # the next fragment of an EoE answer
+                self.post(2, self.outbox.pop(0))
 
-    # -- drive: CoE SDO server ------------------------------------------------------------
+    # -- mailbox: CoE SDO server (the drive, the EoE node) ---------------------------------
     def mailbox(self):
         m = self.mem
         ln, _, _, mtype = struct.unpack_from("<HHBB", m, MBX_OUT)
+        if mtype & 0x0F == 2:
+            return self.eoe(bytes(m[MBX_OUT + 6:MBX_OUT + 6 + ln]))
         coe = struct.unpack_from("<H", m, MBX_OUT + 6)[0]
         if mtype & 0x0F != 3 or coe >> 12 != 2:
             return
@@ -124,7 +139,7 @@ class Slave:
                     reply = struct.pack("<BHBI", 0x80, idx, sub, 0x08000020)   # cannot be stored
                 else:                            # nothing outlives the stand-in, so a store is only acknowledged;
                     if idx == 0x1011:            # restored defaults apply at once, not at the next reset
-                        self.od = dict(OBJECTS)
+                        self.od = dict(self.od0)
                     reply = struct.pack("<BHBI", 0x60, idx, sub, 0)
             else:
                 self.od[key] = (v, n)
@@ -138,12 +153,38 @@ class Slave:
                 reply = struct.pack("<BHBI", 0x80, idx, sub, 0x06020000)   # no such object
         else:
             reply = struct.pack("<BHBI", 0x80, idx, sub, 0x05040001)       # command unknown
-        body = struct.pack("<H", (3 << 12)) + reply
-        out = struct.pack("<HHBB", len(body), 0, 0, 3) + body
-        m[MBX_IN:MBX_IN + MBX_SIZE] = out + bytes(MBX_SIZE - len(out))
-        m[0x080D] |= 0x08                        # send mailbox full
+        self.post(3, struct.pack("<H", (3 << 12)) + reply)
+
+    def post(self, mtype, body):
+        out = struct.pack("<HHBB", len(body), 0, 0, mtype) + body
+        self.mem[MBX_IN:MBX_IN + MBX_SIZE] = out + bytes(MBX_SIZE - len(out))
+        self.mem[0x080D] |= 0x08                 # send mailbox full
+
+    # -- EoE node: IP parameters, Ethernet frames in fragments, a UDP echo -------------------
+    def eoe(self, d):
+        if d[0] & 0x0F == 2:                     # set IP parameter request: flags, MAC, then the
+            self.ip = d[14:18][::-1]             # IP address, its bytes reversed
+            self.post(2, struct.pack("<BBH", 3, 0, 0))    # response, result 0
+        elif d[0] & 0x0F == 0:                   # a fragment of a frame; the last one ends it
+            self.frame = (b"" if d[2] & 0x3F == 0 else self.frame) + d[4:]
+            if d[1] & 1:
+                self.answer(self.frame)
+
+    def answer(self, f):
+        """An IPv4 UDP datagram sent to this node goes back with the MAC and IP addresses and the
+        ports swapped (so its checksums still hold), in fragments of whole 32-byte blocks."""
+        if f[12:14] != b"\x08\x00" or f[23] != 17 or f[30:34] != self.ip:
+            return
+        h = 14 + (f[14] & 0x0F) * 4
+        r = f[6:12] + f[0:6] + f[12:26] + f[30:34] + f[26:30] + f[34:h] + f[h + 2:h + 4] + f[h:h + 2] + f[h + 4:]
+        n = (MBX_SIZE - 10) // 32 * 32
+        self.outbox = [struct.pack("<BBH", 0, i + n >= len(r), i // n | ((len(r) + 31) // 32 if i == 0 else i // 32) << 6)
+                       + r[i:i + n] for i in range(0, len(r), n)]
+        self.post(2, self.outbox.pop(0))
 
     def live(self):
+        if self.kind != "drive":
+            return {}
         return {(0x6041, 0): (self.sw, 2), (0x6064, 0): (self.act, 4), (0x6061, 0): (self.mem[PD_OUT + 26], 1)}
 
     # -- drive: CiA-402 state machine and a plain motion ------------------------------------

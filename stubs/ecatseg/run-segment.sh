@@ -2,7 +2,7 @@
 # Starts the EtherCAT slave-segment stand-in (ecatseg.py) for 002_FCAT, as root: a veth pair whose
 # end "fcat" stays here for FCAT (LanName) and whose peer end sits in a network namespace of its own,
 # where the stand-in answers FCAT's frames. Runs in the foreground; Ctrl+C or a kill ends it.
-#   run-segment.sh [SLAVES]   SLAVES: comma list of hub,y,x,io,drive (default all five)
+#   run-segment.sh [SLAVES]   SLAVES: comma list of hub,y,x,io,drive,eoe (default the first five)
 #   run-segment.sh down       removes the namespace and the pair
 # LAN, PEER and NS name the card, its peer and the namespace (fcat, fcatpeer, fcatseg).
 LAN=${LAN:-fcat}; PEER=${PEER:-fcatpeer}; NS=${NS:-fcatseg}

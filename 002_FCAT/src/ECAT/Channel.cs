@@ -307,8 +307,10 @@ namespace FCAT.ECAT {
                 strpos += z;
                 if (d == RomCategory.END) break;
             }
-            cd.PhyAddrEprom();
+            // The mailbox protocols come first: PhyAddrEprom takes the EoE addresses only from a
+            // node that supports EoE.
             cd.MbxInfo(RomRead(cd.Adp, 24, 12));
+            cd.PhyAddrEprom();
             #endregion  Slave information from EEPROM
         }
 
