@@ -439,7 +439,8 @@ namespace Dalravik.Tests
                     Assert.Equal(node, from);
                 }
                 // Outside the net: no answer, no line in the EoE log; nor does the bridge log an
-                // exception while nothing comes.
+                // exception while nothing comes. The bridge logs each answer just after it sends it.
+                Assert.True(SpinWait.SpinUntil(() => line.Log("-EOE").Split(new[] { "<<<<" }, StringSplitOptions.None).Length == 3, 5000));
                 string eoeLog = line.Log("-EOE"), log = line.Log("");
                 u.Client.ReceiveTimeout = 2000;
                 u.Send(new byte[] { 1, 2, 3 }, 3, new IPEndPoint(IPAddress.Loopback, eoePort));
