@@ -33,7 +33,7 @@ namespace Dalravik.Tests
         internal FcatLine(string slaves, params string[] settings)
         {
             _slaves = slaves;
-            Port = FreePort();
+            Port = Loopback.FreePort();
             Lan = "fct" + Port; Peer = Lan + "p"; Ns = Lan + "ns";
             Sh("down");
             StartSegment();
@@ -80,15 +80,6 @@ namespace Dalravik.Tests
         {
             if (!_seg.HasExited) _seg.Kill();
             _seg.WaitForExit(5000);
-        }
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var p = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return p;
         }
 
         Process Start(string exe, string args, string dir)
@@ -425,7 +416,7 @@ namespace Dalravik.Tests
         [Fact]
         public void DatagramsToTheEoeNodeAreAnsweredAndOneOutsideItsNetIsDropped()
         {
-            var eoePort = FcatLine.FreePort();
+            var eoePort = Loopback.FreePort();
             using (var line = new FcatLine("hub,eoe", "EoeType", "1", "EoeIP", "127.100.100.0", "EoePort", eoePort.ToString()))
             using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {

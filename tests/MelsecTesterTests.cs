@@ -29,15 +29,6 @@ namespace Dalravik.Tests
             return path;
         }
 
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static void Call(Form form, string handler, params object[] args)
             => form.Invoke((Action)(() => form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args)));
 
@@ -116,7 +107,7 @@ namespace Dalravik.Tests
             var form = StartForm(Mpd(at));
             try
             {
-                var port = FreePort();
+                var port = Loopback.FreePort();
                 Serve(form, menu, port);
                 ToggleBit(form, "RUN");
                 TypeWord(form, "SPEED", "1234");
@@ -163,13 +154,12 @@ namespace Dalravik.Tests
             var monitor = OnUi(plc, () => { var f = new MainForm { MpdPath = mpd }; f.Show(); return f; });
             try
             {
-                var port = FreePort();
+                var port = Loopback.FreePort();
                 Serve(plc, "toolListen_Click", port);
 
                 // Tool > Monitor opens the dialog; OK in it starts polling the listening window.
                 monitor.BeginInvoke((Action)(() => Call(monitor, "toolMonitor_Click", monitor, EventArgs.Empty)));
-                MonitorComm dlg = null;
-                Assert.True(SpinWait.SpinUntil(() => (dlg = OnUi(monitor, () => Application.OpenForms.OfType<MonitorComm>().FirstOrDefault())) != null, 10000));
+                var dlg = Window(monitor, f => f is MonitorComm);
                 dlg.Invoke((Action)(() =>
                 {
                     Field<TextBox>(dlg, "txtPort").Text = port.ToString();
@@ -204,7 +194,7 @@ namespace Dalravik.Tests
             var form = StartForm(Mpd(1400));
             try
             {
-                var port = FreePort();
+                var port = Loopback.FreePort();
                 Serve(form, menu, port);
                 TypeWord(form, "SPEED", "513");
                 using (var cli = new TcpClient("127.0.0.1", port))
@@ -253,8 +243,7 @@ namespace Dalravik.Tests
                     form.MpdPath = mpd;
                     form.GetType().GetMethod("LoadPlcMessageDefinition", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
                 }));
-                Form box = null;
-                Assert.True(SpinWait.SpinUntil(() => (box = OnUi(form, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == mpd))) != null, 10000));
+                var box = Window(form, f => f.Text == mpd);
                 box.Invoke((Action)box.Close);
                 // Nothing is loaded, and File > Open is still there.
                 Assert.Equal(0, OnUi(form, () => Field<DataGridView>(form, "dgvB").Rows.Count));

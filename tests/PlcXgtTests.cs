@@ -128,7 +128,7 @@ namespace Dalravik.Tests
         {
             var mgr = new XgtManager();
             mgr.Config.IpAddress = "127.0.0.1";
-            mgr.Config.Port = MelsecTesterTests.FreePort();
+            mgr.Config.Port = Loopback.FreePort();
             var tries = 0;
             mgr.OnLog += s => { if (s.EndsWith("CONNECTING")) Interlocked.Increment(ref tries); };
             mgr.Connect();

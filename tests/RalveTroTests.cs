@@ -140,8 +140,7 @@ namespace Dalravik.Tests
             try
             {
                 form.BeginInvoke((Action)(() => form.Open(bad)));
-                Form box = null;
-                Assert.True(SpinWait.SpinUntil(() => (box = OnUi(form, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == bad))) != null, 10000));
+                var box = Window(form, f => f.Text == bad);
                 box.Invoke((Action)box.Close);
                 // The grids keep the map opened before: RUN and ALARM, SPEED and TEMP.
                 Assert.Equal(4, OnUi(form, () => Field<DataGridView>(form, "dgvB").Rows.Count + Field<DataGridView>(form, "dgvW").Rows.Count));

@@ -74,9 +74,7 @@ namespace Dalravik.Tests
         static void Refused(Form form, Form window, string button)
         {
             form.BeginInvoke((Action)(() => Field<Button>(window, button).PerformClick()));
-            Form box = null;
-            Assert.True(SpinWait.SpinUntil(() => (box = (Form)form.Invoke((Func<Form>)(() =>
-                Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f != window && f.Visible && !f.InvokeRequired)))) != null, 10000));
+            var box = Window(form, f => f != form && f != window && f.Visible && !f.InvokeRequired);
             box.Invoke((Action)box.Close);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -29,6 +30,17 @@ namespace Dalravik.Tests
             ui.Start();
             Assert.True(shown.Wait(15000));
             return form;
+        }
+
+        /// <summary>
+        /// The first open window that match takes, looked for on form's thread, once there is one.
+        /// </summary>
+        public static Form Window(Form form, Func<Form, bool> match)
+        {
+            Form found = null;
+            Assert.True(SpinWait.SpinUntil(() => (found = (Form)form.Invoke((Func<Form>)(() =>
+                Application.OpenForms.Cast<Form>().FirstOrDefault(match)))) != null, 10000));
+            return found;
         }
 
         public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
