@@ -39,8 +39,9 @@ namespace Dalravik.Tests
             var url = "http://127.0.0.1:17852/rest/";
             var host = new EchoHost();
             new RESTServer { HttpAdr = url }.Open<IEcho>(host);
-            // The host's HandleError takes the error; Mono then closes the request with no body.
-            Assert.Equal((HttpStatusCode.OK, ""), ProtocolV1Tests.Call("POST", url + "echo", "Id=1"));
+            // The host's error handler answers the bad body with an error status.
+            var bad = Assert.Throws<WebException>(() => ProtocolV1Tests.Call("POST", url + "echo", "Id=1"));
+            Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)bad.Response).StatusCode);
             Assert.True(host.Errors > 0);
             var (status, ack) = ProtocolV1Tests.Call("POST", url + "echo", "{\"State\":3}");
             Assert.Equal(HttpStatusCode.OK, status);

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -65,14 +67,14 @@ namespace Dalravik.WEB {
 
         /// <summary>
         ///     Returns true if able to handle the exception.
-        ///     Defined by the level of implementation the service should stop by returning true in most cases.
+        ///     Returns false, so that the dispatcher takes the answer from ProvideFault (Mono's asks for it only then).
         ///     If false is returned, and the caller's condition is Session or Instance, and InstanceContextMode is not set to Single,
         ///     then the caller may continue to send messages to the service.
         /// </summary>
         public virtual bool HandleError(Exception e) {
             logger.E(e);
 
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -81,7 +83,14 @@ namespace Dalravik.WEB {
         /// <param name="e">Service Exception</param>
         /// <param name="version">SOAP Version</param>
         /// <param name="fault">Message to return to the client</param>
-        public virtual void ProvideFault(Exception e, MessageVersion version, ref Message fault) { }
+        public virtual void ProvideFault(Exception e, MessageVersion version, ref Message fault) {
+            if (fault != null) return;
+            //plain HTTP error: a body that cannot be read is the caller's, anything else the service's
+            fault = Message.CreateMessage(version, null);
+            fault.Properties[HttpResponseMessageProperty.Name] = new HttpResponseMessageProperty {
+                StatusCode = e is SerializationException ? HttpStatusCode.BadRequest : HttpStatusCode.InternalServerError
+            };
+        }
 
         /// <summary>
         /// Defined all service instances, it returns as a string List
