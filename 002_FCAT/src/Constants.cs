@@ -69,7 +69,7 @@ namespace FCAT
 		/// </summary>
 		Read = 0x0100,
 		Write = 0x0201,
-		Reload = 0x0300
+		Reload = 0x0400
 	}
 	//Ref,IEC61158-6-12_Ed2.3_J_2014 5.2
 	public enum RomCategory
