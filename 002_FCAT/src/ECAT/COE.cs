@@ -26,14 +26,15 @@ namespace FCAT.ECAT
 
 			//COE Header		0x2000 SDOrequest
 			MB.Append(new byte[] { 0, 0x20 });
-			// Only lengths 1 to 4 set a command byte; any other length leaves it out, and every
-			// later byte shifts by one.
+			// Only lengths 1 to 4 set a command byte; any other length is rejected, since the
+			// expedited frame cannot carry it.
 			switch (data.Length)
 			{
 			case 1: MB.Append(EnumExt.intOf(SdoType.DOWN_1B)); break;
 			case 2: MB.Append(EnumExt.intOf(SdoType.DOWN_2B)); break;
 			case 3: MB.Append(EnumExt.intOf(SdoType.DOWN_3B)); break;
 			case 4: MB.Append(EnumExt.intOf(SdoType.DOWN_4B)); break;
+			default: throw new ArgumentOutOfRangeException(nameof(data));
 			}
 
 			//mailboxSDOIndex
