@@ -560,7 +560,7 @@ namespace FCAT.ECAT {
             // Station addresses outside 1..LinkedCnt count as unknown and are reported through the
             // power-off marker.
             var unkcnt = stats.Count(x => !(x.btw(1, 1 + LinkedCnt - 1)));  // 1~
-            if (unkcnt > 0) MapM[M_IDX_PWR_OFF] = (byte)unkcnt;
+            MapM[M_IDX_PWR_OFF] = (byte)unkcnt;
 
             ChgStateWait(CatState.INIT);
             SendWait(irqEvent(optIRQ.intOf()),
