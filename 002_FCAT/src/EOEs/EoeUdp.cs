@@ -176,12 +176,12 @@ namespace FCAT.EOEs {
         }
 
         /// <summary>
-        /// Picks up frames the node sends after its first reply, recursing while the mailbox keeps
+        /// Picks up frames the node sends after its first reply, looping while the mailbox keeps
         /// filling. The 10 is the wait before the first check.
         /// </summary>
         void Followed(Qdata qd, CatNode cd) {
             10.wait();
-            if (ch.MbxFulled(cd)) {
+            while (ch.MbxFulled(cd)) {
                 var bs1 = (MemoryBuffer)0x80;
                 while (ch.MbxWaitFull(cd, 100, 10)) {
                     var mb0 = (MemoryBuffer)RspEoeData(cd).BodyRd;
@@ -197,7 +197,7 @@ namespace FCAT.EOEs {
                     logE.I("EOE(F) fragment cont {0},{1}", be4.hex(), bs2.hex(14, 10));
                 }
                 ArpUdp(qd, cd, bs1.ToBytes);
-                Followed(qd, cd);
+                10.wait();
             }
         }
 
