@@ -27,7 +27,7 @@ namespace Dalravik.Tests
         readonly string _dir;
         public readonly int Port;
 
-        public FcatLine() : this("hub,y,x,io,drive", "Forwards", "M100,M110,1,50") { }
+        public FcatLine() : this("hub,y,x,io,drive", "Forwards", "M100,M110,1,50:M120,M130,2,50") { }
 
         /// <summary>A line of the stand-in's nodes; settings are FCAT.exe.config keys and values in pairs.</summary>
         internal FcatLine(string slaves, params string[] settings)
@@ -392,6 +392,9 @@ namespace Dalravik.Tests
             // Forwards "M100,M110,1,50": M word 100 to M word 110 at 50 %.
             Assert.Equal(new byte[] { 1 }, _line.Write(11, 100, BitConverter.GetBytes((short)-300)));
             Assert.Equal(-150, Until(() => BitConverter.ToInt16(_line.Read(11, 110), 0), v => v == -150));
+            // "M120,M130,2,50": a two-word value such as an encoder position, scaled without overflow.
+            Assert.Equal(new byte[] { 1 }, _line.Write(11, 120, BitConverter.GetBytes(100000000)));
+            Assert.Equal(50000000, Until(() => BitConverter.ToInt32(_line.Read(11, 130, 2), 0), v => v == 50000000));
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace FCAT
                 else if (x.SizeW == 1)
                     (x.Org.copy(x.OrgWdr * 2, length).int16() * x.Rate / 100).bs2().copyTo(x.Dst, x.DstWdr * 2);
                 else if (x.SizeW == 2)
-                    (x.Org.copy(x.OrgWdr * 2, length).int32() * x.Rate / 100).bs4().copyTo(x.Dst, x.DstWdr * 2);
+                    ((int)((long)x.Org.copy(x.OrgWdr * 2, length).int32() * x.Rate / 100)).bs4().copyTo(x.Dst, x.DstWdr * 2);
             });
         }
 
