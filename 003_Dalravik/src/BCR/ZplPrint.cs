@@ -96,8 +96,7 @@ namespace Dalravik.BCR
             {
                 logger.Ictx($"[{printerName}] Length [{zpl.Length}] Ready");
                 GetPrinterNames().Contains(printerName).assertTrue("Find Fail Printer '{0}'", printerName);
-                // No write result is returned, so true means the printer was listed and nothing
-                // threw.
+                // WritePrinter throws when any spooler step fails, so true means the data was written.
                 WritePrinter(printerName, unanagedBytes, zpl.Length);
                 return true;
             }
@@ -178,6 +177,7 @@ namespace Dalravik.BCR
         private static void WritePrinter(string printerName, IntPtr pBytes, int dataLength)
         {
             Int32 dwWritten = 0;
+            bool written = false;
             IntPtr hPrinter = new IntPtr(0);
             var pdoc = new DOCINFOA();
             pdoc.pDocName = "RAW Document";
@@ -194,9 +194,9 @@ namespace Dalravik.BCR
                     {
                         if (StartPagePrinter(hPrinter))
                         {
-                            WritePrinter(hPrinter, pBytes, dataLength, out dwWritten);
-                            // Each End call runs only when its matching Start succeeded; a failed
-                            // OpenPrinter skips everything without reporting it.
+                            written = WritePrinter(hPrinter, pBytes, dataLength, out dwWritten) && dwWritten == dataLength;
+                            // Each End call runs only when its matching Start succeeded; any failed
+                            // step is reported by the exception thrown below.
                             EndPagePrinter(hPrinter);
                         }
                         EndDocPrinter(hPrinter);
@@ -207,6 +207,8 @@ namespace Dalravik.BCR
                     ClosePrinter(hPrinter);
                 }
             }
+            if (!written)
+                throw new IOException($"Print Fail Printer '{printerName}'");
         }
     }
 }
