@@ -83,7 +83,8 @@ namespace Dalravik.Common {
             // hour crosses midnight.
             string hourConvert = NeedHourConvert(hours) ? ConvertHourField(hours) : hours;
 
-            return seconds + " " + minutes + " " + hourConvert + " " + dayOfMonth + " " + month + " " + dayOfWeek;
+            return seconds + " " + minutes + " " + hourConvert + " " + dayOfMonth + " " + month + " " + dayOfWeek
+                + (cronArr.Count() > 6 ? " " + cronArr[6] : string.Empty);
         }
 
         /// <summary>*, */n, 0/n, 0-23 형식의 hour는 변환 제외</summary>
