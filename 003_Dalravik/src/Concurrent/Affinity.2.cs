@@ -134,7 +134,7 @@ namespace Dalravik.Concurrent
 
         public static bool CurrentThreadAffinity(int affinity, bool only1core = true)
         {
-            int currentThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
+            int currentThreadId = Task4.ThreadId;
 
             ProcessThread ct = null;
 
