@@ -18,7 +18,6 @@ namespace Dalravik.Concurrent {
 
         protected int ThreadID { get => _ThID; }
         void ThreadProc() {
-            IsAlive = true;
             // Read on the worker thread itself, so it stays 0 until the thread has started.
             _ThID = ThreadUtils.GetCurrThreadID();
             logger.D($"Thread '{ThreadID}' {GetType().FullName} started");
@@ -26,7 +25,10 @@ namespace Dalravik.Concurrent {
             IsAlive = false;
         }
 
-        protected virtual void Start() => _T = ThreadUtils.Invoke(ThreadProc);
+        protected virtual void Start() {
+            IsAlive = true;
+            _T = ThreadUtils.Invoke(ThreadProc);
+        }
         internal virtual void _TStart() => Start();
         protected virtual void Stop() {
             IsAlive = false;
