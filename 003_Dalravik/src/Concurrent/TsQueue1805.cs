@@ -91,13 +91,15 @@ namespace Dalravik.Concurrent
             lock (lock1)
             {
                 if (Size > 0) logger.I("TsQueue ready to clear, count ({0})", Size);
-                while (sem.WaitOne(50)) ;
-                queue.Clear();
+                int drained = 0;
+                while (sem.WaitOne(50)) drained++;
+                // Only items whose permits were drained are removed; the rest belong to readers already woken.
+                while (drained-- > 0 && queue.Count > 0) queue.Dequeue();
             }
         }
 
         public int Size { get { return queue.Count; } }
-        public IEnumerator<T> GetEnumerator() { return queue.GetEnumerator(); }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return queue.GetEnumerator(); }
+        public IEnumerator<T> GetEnumerator() { lock (lock1) { return new List<T>(queue).GetEnumerator(); } }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }
