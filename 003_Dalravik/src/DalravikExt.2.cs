@@ -46,7 +46,7 @@ namespace Dalravik
         /// </summary>
         public static Object newInstance(this Type source)
         {
-            return _mapTypeNew.GetOrAdd(source, k => Expression.Lambda<Func<Object>>(Expression.New(k)).Compile()).Invoke();
+            return _mapTypeNew.GetOrAdd(source, k => Expression.Lambda<Func<Object>>(Expression.Convert(Expression.New(k), typeof(Object))).Compile()).Invoke();
         }
 
         private static Func<T> compiledNew<T>(this Type source)

@@ -34,7 +34,7 @@ namespace Dalravik
         /// Builds and compiles a "new T()" lambda once per type and reuses it on later calls. The
         /// type needs a public parameterless constructor, or the compile throws.
         /// </summary>
-        public static object newInstance(this Type source) => _mapTypeNew.GetOrAdd(source, k => Expression.Lambda<Func<object>>(Expression.New(k)).Compile())();
+        public static object newInstance(this Type source) => _mapTypeNew.GetOrAdd(source, k => Expression.Lambda<Func<object>>(Expression.Convert(Expression.New(k), typeof(object))).Compile())();
         private static Func<T> compiledNew<T>(this Type source) => Expression.Lambda<Func<T>>(Expression.New(source)).Compile();
 
         private static readonly TsMap<PropertyInfo, Action<object, object>> _mapSetter = new TsMap<PropertyInfo, Action<object, object>>();
