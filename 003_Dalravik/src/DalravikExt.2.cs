@@ -246,11 +246,11 @@ namespace Dalravik
         public static Byte[] bsOf(this Double source) { return BitConverter.GetBytes(source); }
 
         /// <summary>
-        /// The comparison is inclusive: 5.lessThan(5) is true.
+        /// The comparison is strict: 5.lessThan(5) is false.
         /// </summary>
         public static bool lessThan(this int source, int i)
         {
-            return source <= i;
+            return source < i;
         }
 
         /// <summary>

@@ -196,7 +196,7 @@ namespace Dalravik
         public static byte[] bsOf(this float source) => BitConverter.GetBytes(source);
         public static byte[] bsOf(this double source) => BitConverter.GetBytes(source);
 
-        public static bool lessThan(this int source, int i) => source <= i;
+        public static bool lessThan(this int source, int i) => source < i;
 
         public static byte[] middle(this byte[] source)
         {

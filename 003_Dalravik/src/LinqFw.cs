@@ -170,7 +170,7 @@ namespace Dalravik
 
 		public static bool lessThan(this int source, int i)
 		{
-			return source <= i;
+			return source < i;
 		}
 
 		public static byte[] middle(this byte[] source)
