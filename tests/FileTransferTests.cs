@@ -39,10 +39,9 @@ namespace Dalravik.Tests
             Assert.Equal(data, File.ReadAllBytes(back));
             Assert.Equal(new[] { "1000/2500 40", "2000/2500 80", "2500/2500 100" }, progress.ToArray());
 
-            // A missing remote file: the server answers nothing and the client gives up after its
-            // timeout without a file.
+            // A missing remote file: the server closes the link and DownloadSync throws, without a file.
             var none = Path.Combine(dir, "none.bin");
-            new FileClient { Port = 17831, Timeout = 1 }.DownloadSync(Path.Combine(dir, "missing.bin"), none);
+            Assert.ThrowsAny<IOException>(() => new FileClient { Port = 17831, Timeout = 1 }.DownloadSync(Path.Combine(dir, "missing.bin"), none));
             Assert.False(File.Exists(none) && new FileInfo(none).Length > 0);
             // No server: the client refuses.
             Assert.Throws<Dalravik.Utils.AssertException>(() => new FileClient { Port = 17832, Timeout = 1 }.UploadSync(remote, local));

@@ -22,6 +22,9 @@ namespace Dalravik.FFTP
 
 		public string IpAddress { get; set; }
 
+		[ThreadStatic]
+		private static bool rethrowErrors;
+
 		private readonly Tcp4 h = new Tcp4
 		{
 			MaxBufSize = ByteUnit.Mega.intOf(100)
@@ -54,7 +57,9 @@ namespace Dalravik.FFTP
 
 			DeleteFileIfExist(localpath);
 			TryTcp1();
-			_download(remotepath, localpath);
+			rethrowErrors = true;
+			try { _download(remotepath, localpath); }
+			finally { rethrowErrors = false; }
 		}
 
 		public void Upload(string remotepath, string localpath)
@@ -81,7 +86,9 @@ namespace Dalravik.FFTP
 				"UploadSync not support OnProgressChanged");
 
 			TryTcp1();
-			_upload(remotepath, localpath);
+			rethrowErrors = true;
+			try { _upload(remotepath, localpath); }
+			finally { rethrowErrors = false; }
 		}
 
 		private void TryTcp1()
@@ -140,17 +147,20 @@ namespace Dalravik.FFTP
 				h.Ignore(4);
 				DlgUtils.Invoke(OnCompleted, remote, local);
 			}
-			catch (TimeoutException)
+			catch (TimeoutException e)
 			{
-				logger.I("All complete");
+				logger.W("FileClient upload timeout {0}", e.Message);
+				if (rethrowErrors) throw;
 			}
 			catch (IOException e)
 			{
 				logger.W("FileClient upload IOException {0}", e.Message);
+				if (rethrowErrors) throw;
 			}
 			catch (Exception e)
 			{
 				logger.E(e);
+				if (rethrowErrors) throw;
 			}
 			finally
 			{
@@ -197,10 +207,12 @@ namespace Dalravik.FFTP
 			catch (IOException e)
 			{
 				logger.W("FileClient download IOException {0}", e.Message);
+				if (rethrowErrors) throw;
 			}
 			catch (Exception e)
 			{
 				logger.E(e);
+				if (rethrowErrors) throw;
 			}
 			finally
 			{
