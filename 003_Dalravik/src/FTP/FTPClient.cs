@@ -34,8 +34,8 @@ namespace Dalravik.FTP
         private ICredentials credentials;
 
         /// <summary>
-        /// Shared by DownloadFile, UploadFile and UploadFileAsync; WebClient allows one operation
-        /// at a time, and the Synchronized attribute serialises only the synchronous calls.
+        /// Shared by DownloadFile and UploadFile; WebClient allows one operation at a time, and the
+        /// Synchronized attribute serialises these calls. UploadFileAsync uses its own WebClient.
         /// </summary>
         private readonly WebClient h = new WebClient();
 
@@ -277,7 +277,9 @@ namespace Dalravik.FTP
                 var uri = GetRemoteUri(remotePath);
                 // Returns once the upload has started; the lock is released before the transfer
                 // ends, and completion or failure is not observed here.
-                h.UploadFileAsync(uri, localPath);
+                var client = new WebClient { Proxy = h.Proxy, Credentials = credentials, CachePolicy = h.CachePolicy };
+                client.UploadFileCompleted += (s, e) => client.Dispose();
+                client.UploadFileAsync(uri, localPath);
                 logger.I("FTP Upload FileAsync Request {0} > {1}", localPath, displayRemote);
             }
             catch (Exception e) { logger.E(e); }

@@ -266,9 +266,8 @@ namespace Dalravik.Net
         }
 
         /// <summary>
-        /// Returns once the upload has started. Completion and errors are reported only through
-        /// WebClient events. A call made while that upload is still running is rejected by
-        /// WebClient and logged here.
+        /// Returns once the upload has started, on a WebClient of its own, so later transfers are
+        /// not refused while it runs; completion and errors are not observed here.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void UploadFileAsync(string remotePath, string localPath)
@@ -280,7 +279,9 @@ namespace Dalravik.Net
                 remotePath = AdjustRemotePath(remotePath);
                 var logdir = LoggingRemotePath(remotePath);
                 var remoteUri = GetRemoteUri(remotePath);
-                h.UploadFileAsync(remoteUri, localPath);
+                var client = new WebClient { Proxy = h.Proxy, Credentials = credentials, CachePolicy = h.CachePolicy };
+                client.UploadFileCompleted += (s, e) => client.Dispose();
+                client.UploadFileAsync(remoteUri, localPath);
                 logger.I("FTP Upload FileAsync Request {0} > {1}", localPath, logdir);
             }
             catch (Exception e) { logger.E(e); }
