@@ -84,6 +84,7 @@ namespace Dalravik.FileSystem
                             if (!new FileInfo(fse.FullPath).isFullyAccessible())
                             {
                                 TimeSpan.FromSeconds(0.1).wait();
+                                if (!new FileInfo(fse.FullPath).IsReadOnly) _qFse.Enqueue(fse);
                             }
                             else
                             {

@@ -82,6 +82,8 @@ namespace Dalravik.FileSystem
                             if (!new FileInfo(fse.FullPath).isFullyAccessible())
                             {
                                 MonitorExt.wait(TimeSpan.FromSeconds(0.1));
+                                // A file still held by its writer is tried again; a read-only one never becomes accessible.
+                                if (!new FileInfo(fse.FullPath).IsReadOnly) _qFse.Enqueue(fse);
                                 continue;
                             }
                             OnFileChanged.callUiAction(fse);
