@@ -154,7 +154,7 @@ namespace Dalravik.LINQ
 
             // Stops before the item that pushes the running total over maxTotal. For values 3, 4,
             // 5 with maxTotal 8, the totals are 3, 7, 12, so 3 and 4 are yielded.
-            return source.TakeWhile(x => ((total += selector(x)) <= maxTotal));
+            return new[] { 0 }.SelectMany(_ => { total = 0; return source.TakeWhile(x => ((total += selector(x)) <= maxTotal)); });
         }
 
         public static string join<T>(this IEnumerable<T> source, string separator = ",")
@@ -355,14 +355,17 @@ namespace Dalravik.LINQ
                 foreach (var item in compare)
                 {
                     T found = source.FirstOrDefault(x => selector(x).Equals(item));
-                    if (found != null)
+                    if (source.Any(x => selector(x).Equals(item)))
                     {
                         yds.Add(found);
                         yield return found;
                     }
                 }
 
-                foreach (var item in source.Except(yds))
+                var rest = source.ToList();
+                foreach (var moved in yds) rest.Remove(moved);
+
+                foreach (var item in rest)
                 {
                     yield return item;
                 }
