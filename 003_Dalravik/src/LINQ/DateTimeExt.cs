@@ -21,13 +21,13 @@ namespace Dalravik.LINQ
 		public static string toString(this TimeSpan source)
 		{
 			// Custom TimeSpan formats never print a sign, so negative spans add an escaped '-'
-			// themselves. The day part is shown only for spans longer than one day.
+			// themselves. The day part is shown only for spans of one day or longer.
 			if (source < TimeSpan.Zero)
-				return source.Ticks < TimeSpan.TicksPerDay * (-1)
+				return source.Ticks <= TimeSpan.TicksPerDay * (-1)
 				    ? source.ToString(@"\-d\.hh\:mm\:ss")
 				    : source.ToString(@"\-hh\:mm\:ss");
 			else
-				return source.Ticks > TimeSpan.TicksPerDay
+				return source.Ticks >= TimeSpan.TicksPerDay
 				    ? source.ToString(@"d\.hh\:mm\:ss")
 				    : source.ToString(@"hh\:mm\:ss");
 		}
