@@ -238,8 +238,8 @@ namespace Dalravik.LINQ {
         // leading delimiter is ever written.
         if (StringExt.empty(ds, false)) {
           attrValue(source, name, value);
-        }else if (!ds.Contains(value + delimiter) && !ds.EndsWith(value)) {
-					// NOTE: contains([value][delimiter])  선행으로 EndsWith([value])
+        }else if (!StringExt.split(ds, delimiter).Any(x => value.Equals(x))) {
+					// NOTE: compares each [delimiter]-separated item with [value]
           attrValue(source, name, StringExt.format("{0}{1}{2}", ds, delimiter, value));
         }
       }
