@@ -118,7 +118,8 @@ namespace Dalravik.FTP
                 req.Method = WebRequestMethods.Ftp.PrintWorkingDirectory;
 
                 //257 "getInitDirectory" -> getInitDirectory
-                return ((FtpWebResponse)req.GetResponse()).StatusDescription.Substring("\"", "\"");
+                using (var res = (FtpWebResponse)req.GetResponse())
+                    return res.StatusDescription.Substring("\"", "\"");
             }
             catch (Exception e)
             {
@@ -197,7 +198,9 @@ namespace Dalravik.FTP
                 var req = (FtpWebRequest)WebRequest.Create(uri);
                 req.Credentials = credentials;
                 req.Method = WebRequestMethods.Ftp.DeleteFile;
-                new StreamReader(((FtpWebResponse)req.GetResponse()).GetResponseStream()).ReadToEnd();
+                using (var res = (FtpWebResponse)req.GetResponse())
+                using (var sr = new StreamReader(res.GetResponseStream()))
+                    sr.ReadToEnd();
 
                 logger.I("FTP Delete Success {0}", uri);
             }

@@ -112,10 +112,12 @@ namespace Dalravik.Net
                 var r = (FtpWebRequest)WebRequest.Create(GetRemoteUri(PATH_SEPARATOR));
                 r.Credentials = credentials;
                 r.Method = WebRequestMethods.Ftp.PrintWorkingDirectory;
-                FtpWebResponse response = (FtpWebResponse)r.GetResponse();
-                string desc = response.StatusDescription;
-                // The directory is taken from between the quotes in the PWD reply text.
-                return StringUtils.Substring(desc, "\"", "\"");
+                using (FtpWebResponse response = (FtpWebResponse)r.GetResponse())
+                {
+                    string desc = response.StatusDescription;
+                    // The directory is taken from between the quotes in the PWD reply text.
+                    return StringUtils.Substring(desc, "\"", "\"");
+                }
             }
             catch (Exception e)
             {
@@ -194,9 +196,9 @@ namespace Dalravik.Net
                 var r = (FtpWebRequest)WebRequest.Create(remoteUri);
                 r.Credentials = credentials;
                 r.Method = WebRequestMethods.Ftp.DeleteFile;
-                FtpWebResponse response = (FtpWebResponse)r.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream());
-                sr.ReadToEnd();
+                using (FtpWebResponse response = (FtpWebResponse)r.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                    sr.ReadToEnd();
                 logger.I("FTP Delete Success {0}", remoteUri);
             }
             catch (WebException fe) { logger.W("FTP Delete File [{0}] Fail:{1}", remote, fe.Message); }
