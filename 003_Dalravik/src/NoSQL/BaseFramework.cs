@@ -18,7 +18,7 @@ namespace Dalravik.NoSQL
 
         public static void readPreferIfUnset(this MongoClientSettings source, ReadPreference perfer)
         {
-            if (source.ReadPreference == null)
+            if (source.ReadPreference == null || source.ReadPreference.Equals(_mongodef.ReadPreference))
                 source.ReadPreference = perfer;
         }
 

@@ -21,7 +21,7 @@ namespace Dalravik.NoSQL
 
         public static void readPreferIfUnset(this MongoClientSettings source, ReadPreference perfer)
         {
-            if (source.ReadPreference == null)
+            if (source.ReadPreference == null || source.ReadPreference.Equals(_mongodef.ReadPreference))
             {//第一次才调用，因为后续不需要调用
                 source.ReadPreference = perfer;
             }
