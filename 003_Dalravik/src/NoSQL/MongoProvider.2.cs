@@ -70,9 +70,9 @@ namespace Dalravik.NoSQL
 			Table<T>().UpdateManyAsync(EmptyFilter<T>(), update);
 			logger.W("RenameColumn '{0}' > '{1}'", oldName, newName);
 		}
-		public void DropColumn(string column)
+		public void DropColumn<T>(string column)
 		{
-			Database.DropCollectionAsync(column);
+			Table<T>().UpdateMany(EmptyFilter<T>(), Builders<T>.Update.Unset(column));
 			logger.W("DropColumn '{0}'", column); 
 		}
 		public void ChgK<T>(string id, Expression<Func<T, bool>> props)
@@ -132,7 +132,7 @@ namespace Dalravik.NoSQL
 					if (pinfo.CanWrite) pinfo.setFastValue(ins, x.Value);
 				}
 			}
-			AddM<object>(ins);
+			AddM<T>((T)ins);
 		}
 		public async Task UpsertAsync<T>(T model, Func<T, ObjectId> idSelector)
 		{
@@ -175,13 +175,13 @@ namespace Dalravik.NoSQL
 		}
 		public void AddM<T>(T model)
 		{
-			Table<T>().InsertOneAsync(model);
+			Table<T>().InsertOne(model);
 		}
 		public void AddBatchM<T>(IEnumerable<T> models)
 		{
 			// An empty sequence is skipped because InsertMany rejects an empty batch.
 			if (!models.empty())
-				Table<T>().InsertManyAsync(models);
+				Table<T>().InsertMany(models);
 		}
 		public void DelK<T>(string id)
 		{

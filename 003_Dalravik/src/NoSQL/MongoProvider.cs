@@ -109,9 +109,9 @@ namespace Dalravik.NoSQL
 			logger.W("RenameColumn '{0}' > '{1}'", oldName, newName);
 		}
 
-		public void DropColumn(string column)
+		public void DropColumn<T>(string column)
 		{
-			Database.DropCollectionAsync(column);
+			Table<T>().UpdateMany(EmptyFilter<T>(), Builders<T>.Update.Unset(column));
 			logger.W("DropColumn '{0}'", column);
 		}
 
@@ -242,14 +242,14 @@ namespace Dalravik.NoSQL
 
 		public void AddM<T>(T model)
 		{
-			Table<T>().InsertOneAsync(model);
+			Table<T>().InsertOne(model);
 		}
 
 		public void AddBatchM<T>(IEnumerable<T> models)
 		{
 			if (!models.empty())
 			{
-				Table<T>().InsertManyAsync(models);
+				Table<T>().InsertMany(models);
 			}
 		}
 
