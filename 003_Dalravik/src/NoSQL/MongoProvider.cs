@@ -191,7 +191,7 @@ namespace Dalravik.NoSQL
 					pr.setCompiledValue(o, kv.Value);
 				}
 			}
-			AddM(o);
+			AddM((T)o);
 		}
 
 		public async Task UpsertAsync<T>(T model, Func<T, ObjectId> idSelector)
