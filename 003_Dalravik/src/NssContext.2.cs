@@ -147,7 +147,7 @@ namespace Dalravik
                 //獲取指定的工作表名
                 return dt.Rows.Cast<System.Data.DataRow>()
                     .Select(r => r["TABLE_NAME"].ToString())
-                    .Where(n => !n.empty() && n.EndsWith("$", StringComparison.Ordinal))
+                    .Where(n => !n.empty() && (n.EndsWith("$", StringComparison.Ordinal) || n.EndsWith("$'", StringComparison.Ordinal)))
                     .ToList();
             }
         }
