@@ -130,13 +130,13 @@ namespace Dalravik
             public List<string> SheetNames(NativeSqlSupport nss)
             {
                 // The cast only holds for a NativeSqlSupport built by Open. Worksheets are listed
-                // as table names ending in "$", which this filter keeps.
+                // as table names ending in "$" (or "$'" when quoted), which this filter keeps.
                 return ((OleDbConnection)nss.DbConn)
                     .GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null)
                     .Rows.Cast<DataRow>()
                     .Select(r => r["TABLE_NAME"].ToString())
                     .Where(n => n.empty() == false)
-                    .Where(n => n.EndsWith("$", StringComparison.Ordinal))
+                    .Where(n => n.EndsWith("$", StringComparison.Ordinal) || n.EndsWith("$'", StringComparison.Ordinal))
                     .ToList();
             }
         }
