@@ -180,6 +180,7 @@ namespace Dalravik.OPC.Interface
         bool bForce);
     }
 
+    [ComImport()]
     [Guid("39C13A51-011E-11D0-9675-0020AFD8ADB3")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComVisible(true)]
