@@ -43,8 +43,8 @@ namespace Dalravik.OPC {
         private OrderedDictionary mapBlock = new OrderedDictionary();
         private OpcServerList serverList = new OpcServerList();
         /// <summary>
-        /// Set when a connect task starts and cleared only by Disconnect. While it is set, further
-        /// connect requests start nothing.
+        /// Set when a connect task starts or Connect succeeds, and cleared by Disconnect or a server
+        /// shutdown. While it is set, further connect requests start nothing.
         /// </summary>
         private readonly AtomicBool _commFlag = AtomicBool.Create(); 
 
@@ -276,6 +276,7 @@ namespace Dalravik.OPC {
                 OpcGroup.OnDataChanged += _OnGroupDataChanged;
                 AddItems();
                 logger.I("{0} connect complete", Config); 
+                bool commSet = _commFlag.TrySetTrue;
                 _qEvt.Enqueue(new QoComm());
             }
             catch (Exception ex) {
@@ -297,6 +298,8 @@ namespace Dalravik.OPC {
             _qEvt.Enqueue(new QoError() { Arg0 = exceptionEvent });
 
             RemoveItems_UnlinkOnDataChgd_RemoveGrp_SvrDisReq();
+
+            bool commCleared = _commFlag.TrySetFalse;
 
             // short.MaxValue gives 32767 attempts, about 91 hours at 10 s apart.
             OnlyOneConnecting(short.MaxValue, false); 
