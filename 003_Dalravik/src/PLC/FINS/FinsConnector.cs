@@ -307,7 +307,7 @@ namespace Dalravik.PLC.FINS
             mb.AppendBeUshort(bs.Length == 1 ? 1 : bs.Length / 2);
             mb.Append(bs);
             dp5.Send(Dst, mb.ToBytes);
-            TrxId_Nak(dp5.Read()); // only error Nak will be responsed
+            AssertExt.assertTrue(TrxId_Nak(dp5.Read()), "Nak {0}{1},{2}", dcode, wdr, bitIdx); // only error Nak will be responsed
         }
 
         public void WriteArray(FinsDevice d, int addr, byte[] bytes)
