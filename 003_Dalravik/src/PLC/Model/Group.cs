@@ -365,6 +365,7 @@ namespace Dalravik.PLC.Model {
 			var g = this.MemberwiseClone() as Group;
 			g.BlockList = new List<Block>(BlockList.Count);
 			g.CallbackOrderList = new List<Block>(BlockList.Count);
+			g.PekenList = new List<Peken>(16);
 			foreach (var b in BlockList) {
 				if (b.IsBit) {
 					g.AddBitBlock(b.Clone<BitBlock>());
