@@ -124,6 +124,29 @@ namespace Dalravik.Tests
         }
 
         [Fact]
+        public void XgtManagerWritesAScaledFloatWordAsItReadsIt()
+        {
+            using (var plc = new XgtResponder())
+            {
+                var mgr = new XgtManager { Config = { IpAddress = "127.0.0.1", Port = plc.Port, MonitorInterval = 50 } };
+                var words = new XgtGroup { Name = "words", Device = XgtDevice.D };
+                // Raw 125.0 with Multiple 10 reads as 12.5; writing 12.5 back must store 125.0.
+                words.AddWordBlock(new Dalravik.PLC.XLS.XlsWordBlock { TagName = "TEMP", Addr = 300, Point = 2, Format = "F", MultipleV = 10, Watch = true });
+                mgr.AddGroup(words);
+                BitConverter.GetBytes(125f).CopyTo(plc.Memory.GetOrAdd('D', _ => new byte[65536]), 600);
+                var seen = new BlockingCollection<string>();
+                mgr.OnWordChanged += w => seen.Add(w.Value);
+                mgr.Connect();
+                Assert.True(seen.TryTake(out var read, 10000));
+                Assert.Equal("12.5", read);
+                mgr.WriteWord("TEMP", "12.5");
+                Assert.True(plc.Writes.TryTake(out var write, 10000));
+                Assert.Equal("DB0000600=" + BitConverter.ToString(BitConverter.GetBytes(125f)), write);
+                mgr.Disconnect();
+            }
+        }
+
+        [Fact]
         public void XgtManagerTriesARefusingPeerAboutOnceASecond()
         {
             var mgr = new XgtManager();

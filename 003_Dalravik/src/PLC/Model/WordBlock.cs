@@ -162,7 +162,7 @@ namespace Dalravik.PLC.Model {
       protected virtual byte[] Encode2Point() {
 
          if (IsFloat) {
-            return NM.floatOf(OrgValue).bsOf();
+            return ((float)(NM.floatOf(OrgValue) * Multiple)).bsOf();
          }
 
          if (UseMultiple) {
