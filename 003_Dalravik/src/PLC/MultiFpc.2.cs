@@ -11,6 +11,7 @@ namespace Dalravik.PLC
     Dictionary<string, FpcManager> kvBitMgr = new Dictionary<string, FpcManager>(1024);
     Dictionary<string, FpcManager> kvWordMgr = new Dictionary<string, FpcManager>(1024);
     List<FpcManager> fpcmgrs = new List<FpcManager>();
+    readonly HashSet<FpcManager> hooked = new HashSet<FpcManager>();
     readonly FpcConfig cfg = new FpcConfig();
     public MultiFpc()
       : base()
@@ -86,6 +87,8 @@ namespace Dalravik.PLC
     public override void Connect()
     {
       AssertExt.assertFalse(AddedList.empty(), "Add(FpcManager) first");
+      kvBitMgr.Clear();
+      kvWordMgr.Clear();
 
       foreach (var block in AddedBits)
       {
@@ -100,13 +103,14 @@ namespace Dalravik.PLC
 
       // Handlers are attached before any child connects, so events raised during a child's own
       // Connect already reach this queue.
-      fpcmgrs.ForEach(x => x.OnBitChanged += (block) => _qEvent.Enqueue(new QoChgdBit { Arg0 = block }));
-      fpcmgrs.ForEach(x => x.OnLog += _OnLogEnque);
-      fpcmgrs.ForEach(x => x.OnWordChanged += (block) => _qEvent.Enqueue(new QoChgdWord { Arg0 = block }));
-      fpcmgrs.ForEach(x => x.OnWriteComplete += (block) => _qEvent.Enqueue(new Callback.QoSent { Arg0 = block }));
-      fpcmgrs.ForEach(x => x.OnConnect += (id) => _qEvent.Enqueue(new Callback.QoComm { Arg0 = id }));
-      fpcmgrs.ForEach(x => x.OnDisconnect += (id) => _qEvent.Enqueue(new Callback.QoNotComm { Arg0 = id }));
-      fpcmgrs.ForEach(x => x.OnCollected += (mapscan) => _qEvent.Enqueue(new QoEveryScan { Arg0 = mapscan }));
+      var fresh = fpcmgrs.Where(x => hooked.Add(x)).ToList();
+      fresh.ForEach(x => x.OnBitChanged += (block) => _qEvent.Enqueue(new QoChgdBit { Arg0 = block }));
+      fresh.ForEach(x => x.OnLog += _OnLogEnque);
+      fresh.ForEach(x => x.OnWordChanged += (block) => _qEvent.Enqueue(new QoChgdWord { Arg0 = block }));
+      fresh.ForEach(x => x.OnWriteComplete += (block) => _qEvent.Enqueue(new Callback.QoSent { Arg0 = block }));
+      fresh.ForEach(x => x.OnConnect += (id) => _qEvent.Enqueue(new Callback.QoComm { Arg0 = id }));
+      fresh.ForEach(x => x.OnDisconnect += (id) => _qEvent.Enqueue(new Callback.QoNotComm { Arg0 = id }));
+      fresh.ForEach(x => x.OnCollected += (mapscan) => _qEvent.Enqueue(new QoEveryScan { Arg0 = mapscan }));
 
       // Base connects first, then each child in the order it was added.
       base.Connect();

@@ -22,6 +22,7 @@ public class MultiFpc : FpcManager {
     readonly Dictionary<string, FpcManager> kvBitMgr = new Dictionary<string, FpcManager>(1024);
     readonly Dictionary<string, FpcManager> kvWordMgr = new Dictionary<string, FpcManager>(1024);
     readonly List<FpcManager> fpcmgrs = new List<FpcManager>();
+    readonly HashSet<FpcManager> hooked = new HashSet<FpcManager>();
     readonly FpcConfig cfg = new FpcConfig();
 
     public MultiFpc() {
@@ -91,10 +92,11 @@ public class MultiFpc : FpcManager {
     }
     public override void Connect() {
         AddedList.empty().assertFalse("Add(FpcManager) first");
+        kvBitMgr.Clear();
+        kvWordMgr.Clear();
 
         foreach (var block in AddedBits) {
-            // Names must be unique across all managers. The tables are never cleared, so a second
-            // Connect fails on the first name.
+            // Names must be unique across all managers. The tables are rebuilt on each Connect.
             kvBitMgr.ContainsKey(block.Name).assertFalse("Duplicate bit name:{0}", block);
             kvBitMgr.Add(block.Name, block.Owner);
         }
@@ -105,15 +107,16 @@ public class MultiFpc : FpcManager {
 
 
 
-        // Child events are re-queued on this manager's own queue, and they are attached before any
-        // child connects so the first events are not lost.
-        fpcmgrs.ForEach(x => x.OnBitChanged += block => _qEvent.Enqueue(new QoChgdBit { Arg0 = block }));
-        fpcmgrs.ForEach(x => x.OnLog += _OnLogEnque);
-        fpcmgrs.ForEach(x => x.OnWordChanged += block => _qEvent.Enqueue(new QoChgdWord { Arg0 = block }));
-        fpcmgrs.ForEach(x => x.OnWriteComplete += block => _qEvent.Enqueue(new QoSent { Arg0 = block }));
-        fpcmgrs.ForEach(x => x.OnConnect += id => _qEvent.Enqueue(new QoComm { Arg0 = id }));
-        fpcmgrs.ForEach(x => x.OnDisconnect += id => _qEvent.Enqueue(new QoNotComm { Arg0 = id }));
-        fpcmgrs.ForEach(x => x.OnCollected += mapscan => _qEvent.Enqueue(new QoEveryScan { Arg0 = mapscan }));
+        // Child events are re-queued on this manager's own queue, and they are attached once per
+        // child, before any child connects, so the first events are not lost.
+        var fresh = fpcmgrs.Where(x => hooked.Add(x)).ToList();
+        fresh.ForEach(x => x.OnBitChanged += block => _qEvent.Enqueue(new QoChgdBit { Arg0 = block }));
+        fresh.ForEach(x => x.OnLog += _OnLogEnque);
+        fresh.ForEach(x => x.OnWordChanged += block => _qEvent.Enqueue(new QoChgdWord { Arg0 = block }));
+        fresh.ForEach(x => x.OnWriteComplete += block => _qEvent.Enqueue(new QoSent { Arg0 = block }));
+        fresh.ForEach(x => x.OnConnect += id => _qEvent.Enqueue(new QoComm { Arg0 = id }));
+        fresh.ForEach(x => x.OnDisconnect += id => _qEvent.Enqueue(new QoNotComm { Arg0 = id }));
+        fresh.ForEach(x => x.OnCollected += mapscan => _qEvent.Enqueue(new QoEveryScan { Arg0 = mapscan }));
 
         base.Connect();
         fpcmgrs.ForEach(x => x.Connect());
