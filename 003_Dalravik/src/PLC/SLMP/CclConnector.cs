@@ -94,6 +94,11 @@ namespace Dalravik.PLC.SLMP
             catch (Exception x)
             {
                 logger.E(x);
+                // Polling cannot run without the initial station bits: the board is closed and
+                // the worker only waits for the stop request, as a QoSleep ends it.
+                CloseBd();
+                while (!(qqW.Dequeue() is QoSleep)) { }
+                return;
             }
 
             while (true)
