@@ -91,11 +91,12 @@ namespace Dalravik.PLC.SLMP
 
         protected void OpenBd()
         {
-            // ChkCode only logs a nonzero code and never throws, so _OnContd is raised whatever
-            // mdOpen returned.
+            // ChkCode only logs a nonzero code and never throws, so _OnContd is raised only when
+            // mdOpen returned 0.
             int ret = mdOpen(DalravikExt.shortOf(Channel), DalravikExt.shortOf(Mode), ref _openedCode);
             ChkCode(ret);
-            _OnContd();
+            if (ret == 0)
+                _OnContd();
         }
 
         protected void CloseBd()
@@ -258,6 +259,8 @@ namespace Dalravik.PLC.SLMP
             // IndexOutOfRangeException at buf[0] before the driver is called.
             int ret = mdReceiveEx(_openedCode, network, station, device, addr, ref bsize, ref buf[0]);
             ChkCode(ret);
+            if (ret != 0)
+                throw new InvalidOperationException("Read failed, code " + ret);
             return buf;
         }
 
