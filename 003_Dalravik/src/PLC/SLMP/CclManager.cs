@@ -114,7 +114,8 @@ namespace Dalravik.PLC.SLMP
         {
             int r = mdOpen(Channel.shortOf(), Mode.shortOf(), ref _openedCode);
             ChkCode(r);
-            _OnContd();
+            if (IsConnected)
+                _OnContd();
         }
 
         /// <summary>
@@ -295,6 +296,8 @@ namespace Dalravik.PLC.SLMP
             byte[] buf = new byte[bsize];
             int r = mdReceiveEx(_openedCode, network, station, device, addr, ref bsize, ref buf[0]);
             ChkCode(r);
+            if (r != 0)
+                throw new InvalidOperationException("Receive failed, code:'{0}'".format(r));
             return buf;
         }
 
@@ -358,7 +361,7 @@ namespace Dalravik.PLC.SLMP
 
         /// <summary>
         /// A nonzero code is only logged as a warning. Nothing is thrown, so callers carry on after
-        /// a failed driver call.
+        /// a failed driver call unless they check the code themselves.
         /// </summary>
         private void ChkCode(int code)
         {
