@@ -294,7 +294,8 @@ namespace Dalravik.PLC.SLMP
                 mb.Append(Read1B(d, addr + i * MAX_B, MAX_B));
             }
             //remain
-            mb.Append(Read1B(d, addr + t * MAX_B, psize - mb.Length * 2));
+            if (psize > mb.Length * 2)
+                mb.Append(Read1B(d, addr + t * MAX_B, psize - mb.Length * 2));
             return mb >> 0;
         }
 
@@ -338,13 +339,14 @@ namespace Dalravik.PLC.SLMP
         private MemoryBuffer ReadPkW(SlmpDevice d, int addr, int bsize)
         {
             MemoryBuffer mb = bsize;
-            var t = bsize / MAX_BYTE;
+            var t = bsize / (MAX_W * 2);
             for (int i = 0; i < t; i++)
             {
                 mb.Append(Read1W(d, addr + i * MAX_W, MAX_W));
             }
             //remain
-            mb.Append(Read1W(d, addr + t * MAX_W, (bsize - mb.Length) / 2));
+            if (bsize > mb.Length)
+                mb.Append(Read1W(d, addr + t * MAX_W, (bsize - mb.Length) / 2));
             return mb >> 0;
         }
 
