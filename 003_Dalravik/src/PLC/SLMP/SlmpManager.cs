@@ -291,7 +291,8 @@ namespace Dalravik.PLC.SLMP
 				result.Append(Read1B(grp, addr + i * MAX_BIT, MAX_BIT));
 			// Bit data comes back two points per byte, so points done = result.Length*2; for 10000
 			// points, 7168 are read, then 10000 - 3584*2 = 2832.
-			result.Append(Read1B(grp, addr + round * MAX_BIT, point - result.Length * 2));
+			if (point - result.Length * 2 > 0)
+				result.Append(Read1B(grp, addr + round * MAX_BIT, point - result.Length * 2));
 			return result >> 0; //set default Little Big-End 
 		}
 
