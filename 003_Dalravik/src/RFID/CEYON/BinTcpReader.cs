@@ -30,9 +30,9 @@ namespace Dalravik.RFID.CEYON {
 
                 logger.I("CEYON RFID Binary(CAP1.3S) -> Ascii(CAP1.3) Try Change");
                 Buff req = new Buff(8);
-                // The trailing 0xB0 is the byte sum 0x05+0x01+0x18+0x0B+0x01+0x86 = 0xB0, which
-                // holds for ReaderID 1.
-                req.Append(0x05, (byte)ReaderID, 0x18, 0x0B, 0x01, 0x86, 0xB0);
+                // The trailing byte is the byte sum of the frame, computed for the current ReaderID.
+                req.Append(0x05, (byte)ReaderID, 0x18, 0x0B, 0x01, 0x86);
+                ChksumBin(req);
                 h.WriteFlush(req.ToBytes);
                 logger.I("CEYON RFID Binary(CAP1.3S) -> Ascii(CAP1.3) Change, {0}", req.ToHex);
             } catch (Exception ex) {
@@ -56,7 +56,7 @@ namespace Dalravik.RFID.CEYON {
                 req.AppendAscii("0B");
                 req.AppendAscii("01");
                 req.AppendAscii("DE");
-                req.AppendAscii("0B");
+                req.AppendAscii(((byte)req.ToBytes.Sum(x => x)).ToString("X2"));
                 h.WriteFlush(req.ToBytes);
                 logger.I("CEYON RFID Ascii(CAP1.3) -> Binary(CAP1.3S) Change, {0}", req.ToHex);
             } catch (Exception ex) {
