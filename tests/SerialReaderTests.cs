@@ -129,6 +129,11 @@ namespace Dalravik.Tests
                     reader.Read(iff);
                     Assert.Equal("LOT-42  ", iff.ReadV);
                     Assert.True(iff.NoError);
+                    // The same IffObject reads the next tag's data, not the last answer.
+                    Encoding.ASCII.GetBytes("LOT-43  ").CopyTo(tag.Memory, 0x20);
+                    iff.Addr = 0x20;
+                    reader.Read(iff);
+                    Assert.Equal("LOT-43  ", iff.ReadV);
 
                     if (ascii) continue;
                     var pastEnd = new IffObject { Addr = 0xFC, Size = 8 };

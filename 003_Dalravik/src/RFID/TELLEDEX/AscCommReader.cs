@@ -45,7 +45,8 @@ namespace Dalravik.RFID.TELLEDEX {
 
                 // Case of Success
 
-                Buff rsp = iff.Rsp;
+                Buff rsp = new Buff(15 + iff.Size);
+                iff.Rsp = rsp;
                 // Reads are fixed-length: 11 header bytes, Size data bytes and 4 trailing bytes.
                 // The data starts at position 11.
                 rsp.Append(ReadBytes(11)); // STX F0 00 08 F1 35 02
@@ -58,7 +59,8 @@ namespace Dalravik.RFID.TELLEDEX {
                 logger.I("<-RF {0} [{1}]", w, rsp.ToHex);
 
             } catch (Exception ex) {
-                // ErrCode is not set here, so a new IffObject keeps -1.
+                // ErrCode is set to -1, the value a new IffObject starts with.
+                iff.ErrCode = -1;
                 iff.ErrText = ex.Message;
                 logger.E(ex);
             } finally {
