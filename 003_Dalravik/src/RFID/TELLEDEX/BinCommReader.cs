@@ -21,9 +21,9 @@ namespace Dalravik.RFID.TELLEDEX {
 
                 Open();
 
-                // Bytes are appended onto iff.Req, so a reused IffObject would send its earlier
-                // frame in front.
-                Buff req = iff.Req;
+                // Req and Rsp are new for each read, so a reused IffObject sends and reads only
+                // this frame.
+                Buff req = iff.Req = new Buff(16);
                 req.Append(0xF0); // Read RF ReqCode=35, Write RF ReqCode=3F
                 req.Append(0x00);
                 req.Append(0x09);
@@ -40,7 +40,7 @@ namespace Dalravik.RFID.TELLEDEX {
 
                 // Case of Success
 
-                Buff rsp = iff.Rsp;
+                Buff rsp = iff.Rsp = new Buff(6 + iff.Size);
                 // Reads are fixed-length: 5 header bytes, Size data bytes, then 1 more. Position 5
                 // makes ReadV exactly the data.
                 rsp.Append(ReadBytes(5)); // F0 00 08 01 35, <02>(STX)
