@@ -209,19 +209,18 @@ namespace Dalravik.SECSFlow.Core.Object
 		private IFormat Detach(IFormat format) { format.Parent = null; return format; }
         
         /// <summary>
-        /// Which list is edited depends on this item's Parent, not origin's, and origin must be in
-        /// that list.
+        /// origin is swapped in the list that holds it: its Parent's, or the message's at the top.
         /// </summary>
         public void Replace(IFormat origin, IFormat newA) {
 			newA.Parent = origin.Parent;
-        	if(Parent ==null ) {
+        	if(origin.Parent ==null ) {
 				int i = Message.Children.IndexOf(origin);
 				Message.Children.RemoveAt(i);
 				Message.Children.Insert(i, newA);
 			} else {
-				int i = Parent.Children.IndexOf(origin);
-				Parent.Children.RemoveAt(i);
-				Parent.Children.Insert(i, newA);				
+				int i = origin.Parent.Children.IndexOf(origin);
+				origin.Parent.Children.RemoveAt(i);
+				origin.Parent.Children.Insert(i, newA);				
 			}
         }
 

@@ -250,14 +250,14 @@ namespace Dalravik.SECSFlow.Core.Object {
 
         public void Replace(IFormat origin,IFormat newA) {
             newA.Parent = origin.Parent;
-            if(Parent==null) {
+            if(origin.Parent==null) {
                 int idx = Message.Children.IndexOf(origin);
                 Message.Children.RemoveAt(idx);
                 Message.Children.Insert(idx, newA);
             } else {
-                int idx = Parent.Children.IndexOf(origin);
-                Parent.Children.RemoveAt(idx);
-                Parent.Children.Insert(idx, newA);
+                int idx = origin.Parent.Children.IndexOf(origin);
+                origin.Parent.Children.RemoveAt(idx);
+                origin.Parent.Children.Insert(idx, newA);
             }
         }
 
