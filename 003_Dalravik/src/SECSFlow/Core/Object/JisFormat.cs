@@ -18,7 +18,7 @@ namespace Dalravik.SECSFlow.Core.Object
         public new const int TYPE = 0x44;
         /// <summary>
         /// Reporting as ASCII lets text handling follow the AsciiFormat path. This class changes
-        /// only the log tag.
+        /// only the format code and the log tag.
         /// </summary>
         public override bool IsAsciiFormat
         {
