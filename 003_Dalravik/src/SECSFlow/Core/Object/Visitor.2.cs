@@ -22,6 +22,8 @@ namespace Dalravik.SECSFlow.Core.Object
 				Format formatF = FormatFactory.NewInstance(type) as Format;	//SECS2 Format 생성
 				if(formatF is XFormat) {
 					logger.W("Unk SECS Type '0x{0:X2}'", type);
+					int n = type & 0x3;		// its length bytes and data are skipped
+					mb.ReadBytes(n == 1 ? mb.ReadByte() : n == 2 ? mb.ReadBeUshort() : n == 3 ? mb.ReadBeInt3() : 0);
 					continue;
 				}
 				// The low two bits give 1 to 3 length bytes; 0 is logged and the item is dropped.

@@ -61,6 +61,9 @@ namespace Dalravik.SECSFlow.Core.Object {
                     }
                 } else {
                     logger.W("Unk SECS Type '0x{0:X2}'", header);
+                    int unkLenType = header & 3;
+                    int unkLen = unkLenType == 1 ? mb_all.ReadByte() : unkLenType == 2 ? mb_all.ReadBeUshort() : unkLenType == 3 ? mb_all.ReadBeInt3() : 0;
+                    mb_all.ReadBytes(unkLen);
                 }
             }
         }
