@@ -288,7 +288,7 @@ namespace Dalravik.Tests
                 (new AsciiFormat(), "LOT-1"), (new BinaryFormat(), "1 255"), (new BooleanFormat(), "1"),
                 (new Int1Format(), "-5"), (new Int2Format(), "-300"), (new Int4Format(), "70000"), (new Int8Format(), "-9000000000"),
                 (new Uint1Format(), "200"), (new Uint2Format(), "65000"), (new Uint4Format(), "4000000000"), (new Uint8Format(), "9000000000"),
-                (new Float4Format(), "1.5"), (new Float8Format(), "-2.25"), (new JisFormat(), "JIS"),
+                (new Float4Format(), "1.5"), (new Float8Format(), "-2.25"), (new JisFormat(), "JIS"), (new WideFormat(), "WIDE"),
             };
             list.Length = items.Length;
             foreach (var (item, value) in items)

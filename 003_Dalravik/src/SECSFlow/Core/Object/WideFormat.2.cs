@@ -44,11 +44,10 @@ namespace Dalravik.SECSFlow.Core.Object
 		}
 
 		/// <summary>
-		/// CodeSEMI is written before the item header, and the text bytes follow the same fixed or
-		/// variable length rules as AsciiFormat.
+		/// CodeSEMI leads the data as its first two bytes, inside the item length; the text bytes
+		/// follow the same fixed or variable length rules as AsciiFormat.
 		/// </summary>
 		internal override void Encode(MemoryBuffer mb) {
-			mb.AppendBeUshort(CodeSEMI);
 			if(Arrays.empty()) {
 				byte[] b = Value.bytesOf(CodePage);
 				if(IsFixedLength) {
@@ -59,10 +58,11 @@ namespace Dalravik.SECSFlow.Core.Object
 					Length = b.Length;
 					Arrays = b;
 				}
+				Arrays = new byte[] { (byte)(CodeSEMI >> 8), (byte)CodeSEMI }.append(Arrays);
 			}
 			AppendLengthAndArrays(mb);
 			mb.Append(Arrays);
-			if(!HasAlias) OriginValue = Arrays.asciiOf(CodePage);
+			if(!HasAlias) OriginValue = Arrays.copy(2).asciiOf(CodePage);
 		}
 
 		/// <summary>

@@ -50,7 +50,6 @@ namespace Dalravik.SECSFlow.Core.Object
 
 		internal override void Encode(MemoryBuffer mb)
 		{
-			mb.AppendBeUshort(CodeSEMI); // 2
 			// Arrays is built from Value only when empty. Preset Arrays are sent as they are and
 			// Value is ignored.
 			if(Arrays.empty())
@@ -69,11 +68,13 @@ namespace Dalravik.SECSFlow.Core.Object
 					Length = data.Length;
 					Arrays = data;
 				}
+				// The 2 code bytes lead the data, inside the counted length, as Decode reads them.
+				Arrays = new byte[] { (byte)(CodeSEMI >> 8), (byte)CodeSEMI }.Concat(Arrays).ToArray(); // 2
 			}
 			AppendLengthAndArrays(mb); // 1+valuelen  // X0
 			mb.Append(Arrays); // valuelen
 			// Refreshed from the bytes actually sent, unless an alias holds the original.
-			if(!HasAlias) OriginValue = Arrays.asciiOf(CodePage); // reset
+			if(!HasAlias) OriginValue = Arrays.copy(2).asciiOf(CodePage); // reset
 		}
 
 		internal override void Decode()
