@@ -64,10 +64,10 @@ namespace Dalravik
         /// <summary>
         /// Binds the argument into a closure and reuses the parameterless overload.
         /// </summary>
-        static Task<TResult> startFunc<T, TResult>(this TaskContext._Default a, System.Func<T, TResult> function, T arg)
+        public static Task<TResult> startFunc<T, TResult>(this TaskContext._Default a, System.Func<T, TResult> function, T arg)
             => a.startFunc(() => function.Invoke(arg));
 
-        static Task<TResult> startFunc<TResult>(this TaskContext._Default a, System.Func<TResult> function)
+        public static Task<TResult> startFunc<TResult>(this TaskContext._Default a, System.Func<TResult> function)
         {
             // The task runs on the thread pool, and a failing function faults the returned task.
             return Task.Run(() =>

@@ -59,10 +59,10 @@ namespace Dalravik
     {
         static readonly Logger logger = Logger.GetLogger();
 
-        static Task<TResult> startFunc<T, TResult>(this TaskContext._Default _, Func<T, TResult> function, T arg)
+        public static Task<TResult> startFunc<T, TResult>(this TaskContext._Default _, Func<T, TResult> function, T arg)
             => startFunc(_, () => function(arg));
 
-        static Task<TResult> startFunc<TResult>(this TaskContext._Default _, Func<TResult> function)
+        public static Task<TResult> startFunc<TResult>(this TaskContext._Default _, Func<TResult> function)
             => Task.Run(() =>
             {
                 try
