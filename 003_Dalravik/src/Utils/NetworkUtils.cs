@@ -40,6 +40,7 @@ namespace Dalravik.Utils {
             return _PingReply.Status.Equals(IPStatus.Success);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void PingLog(string ip, int ms) {
 			QuickWatch qw = QuickWatch.StartNew();
 			IPAddress _IPAddress = IPAddress.Parse(ip);
