@@ -75,6 +75,11 @@ namespace Dalravik.WEB
                 catch (ThreadAbortException e)
                 {
                     logger.E(e);
+                    // The abort is raised again when this block ends, so the code after the loop
+                    // does not run; this connection is counted out here instead.
+                    Interlocked.Decrement(ref acceptedCount);
+                    logger.I("PushSSE ended {0}", AcceptedCount);
+                    UpdateHitDB(nss);
                     break;
                 }
                 catch (Exception e)
