@@ -44,7 +44,7 @@ namespace Dalravik.WEB
 			R.AddHeader("Connection", "Keep-Alive");
 			// Buffering is off so each event reaches the browser as soon as it is flushed.
 			R.BufferOutput	=false;
-			while (true) { try {
+			try { while (true) { try {
 				var dat = _qSse.Dequeue(1000);
 				if (!R.IsClientConnected) break;
 				if (dat.empty(true)) continue;
@@ -57,11 +57,12 @@ namespace Dalravik.WEB
 				break;
 			} catch (Exception ex) {
 				logger.E(ex);
-			} }
+			} } } finally {
 			// Runs once the loop ends, by disconnect or abort, so the count drops back.
 			Interlocked.Decrement(ref acceptedCount);
 			logger.I("PushSSE ended {0}", AcceptedCount);
 			UpdateHitDB(nss);
+			}
 		}
 
 		private void UpdateHitDB(NativeSqlSupport nss)
