@@ -30,6 +30,7 @@ namespace Dalravik.WF.Activity
                             Element = x,
                             Condition = condition
                         }.AcceptNode(visitor);
+                        visitor.OnEnded(this);
                         return;
                     }
                 }
@@ -45,6 +46,7 @@ namespace Dalravik.WF.Activity
                     {
                         Element = x
                     }.AcceptNode(visitor);
+                    visitor.OnEnded(this);
                     return;
                 }
             }

@@ -21,6 +21,7 @@ namespace Dalravik.WF.Activity
 					// later conditions are not evaluated.
 					if (true.Equals(evalRet)) {
 						new Case {Element = caseNode, Condition = cond}.AcceptNode(visitor);
+						visitor.OnEnded(this);
 						return;
 					}
 				}
@@ -30,6 +31,7 @@ namespace Dalravik.WF.Activity
 			foreach (XmlNode node in lstCaseNodes) {
 				if (node.Name.Equals(Otherwise.NODE_NAME)) {
 					new Otherwise { Element = node }.AcceptNode(visitor);
+					visitor.OnEnded(this);
 					return;
 				}
 			}
