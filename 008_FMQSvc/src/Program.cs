@@ -18,6 +18,7 @@ namespace FMQSvc {
 		const string JOB_NAME = "mon10am";
 
 		private int procid = 0;
+		private string javaPath;
 		static void Main(string[] args) {
 			var svc = new Program();
 
@@ -25,7 +26,7 @@ namespace FMQSvc {
 			var java = kvs["Java"];
 			var defaultJava = "{0}jre\\bin\\java.exe".format(Wd);
 			if (java.empty() && File.Exists(defaultJava))
-				kvs.Set("Java", defaultJava);
+				svc.javaPath = defaultJava;
 
 			var ver = kvs["Version"];
 			// A non-empty config lacking Version is treated as licensed without calling
@@ -84,7 +85,7 @@ namespace FMQSvc {
 			var sb = new StringBuilder(256);
             var kvs = ConfigurationManager.AppSettings;
 
-            var java = kvs["Java"];
+            var java = javaPath ?? kvs["Java"];
 			var path = String.IsNullOrEmpty(java) ? "java" : java.Trim();
 
 
