@@ -27,6 +27,11 @@ namespace Adapter.Test
         /// </summary>
         bool IsStart = false;
 
+        /// <summary>
+        /// Id of the task that owns the current SendLoop; an older loop ends when it no longer matches.
+        /// </summary>
+        int loopTaskId = 0;
+
         public Form1()
         {
             InitializeComponent();
@@ -84,7 +89,9 @@ namespace Adapter.Test
             bStop.Enabled = true;
 
             // 백그라운드 스레드 시작
-            Task.Run(() => SendLoop(tps));
+            var loopTask = new Task(() => SendLoop(tps));
+            loopTaskId = loopTask.Id;
+            loopTask.Start();
         }
 
         private void bStop_Click(object sender, EventArgs e)
@@ -117,7 +124,7 @@ namespace Adapter.Test
                 
                 var wait = 1000 - sw.Elapsed.TotalMilliseconds.intOf();
                 if (wait > 0) wait.wait();
-            } while (IsStart);
+            } while (IsStart && Task.CurrentId == loopTaskId);
         }
 
         public enum TEST_MODE
