@@ -351,7 +351,7 @@ namespace Adapter.Test
 
 
         /// <summary>
-        /// Widest bin list, declared as L[32]. It starts with a 0, has a pair of 9 entries near the
+        /// Widest bin list, declared as L[33]. It starts with a 0, has a pair of 9 entries near the
         /// end and 1 everywhere else, and is followed by an index time of 5750.
         /// </summary>
         public static string FT4
@@ -371,7 +371,7 @@ namespace Adapter.Test
                           <U2 2000>     // RPTID
                           <L[3]
                             <A ""SAMPLE4"">     // Host Name
-                            <L[32]
+                            <L[33]
                               <I4 0>
                               <I4 1>
                               <I4 1>
