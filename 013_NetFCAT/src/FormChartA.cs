@@ -48,6 +48,7 @@ namespace NetFCAT
 
     Task pre = null; // Mon 직전 Task
     double min, max; // 최대값 최소값
+    volatile int gen; // 현재 Mon 루프 번호
 
     public FormChartA()
     {
@@ -101,8 +102,8 @@ namespace NetFCAT
       // The scale is captured once, so a change takes effect only when the view is restarted.
       double multiple = numMultiple.intOf();
 
-      // A running loop is stopped by unchecking, then given two intervals to see the flag before a
-      // new loop starts.
+      // A running loop is stopped by unchecking and by the new loop number; the new loop waits for
+      // it to end, and a value it read after the restart is not drawn.
       if (pre != null && !pre.IsCompleted)
       {
         chk1.Checked = false;
@@ -110,10 +111,13 @@ namespace NetFCAT
         wait.wait();
       }
 
+      int my = ++gen;
+      var prev = pre;
       chk1.Checked = true;
       pre =Task.Run(() =>
       {
-        while (!IsDisposed && chk1.Checked)
+        try { prev?.Wait(); } catch { }
+        while (!IsDisposed && chk1.Checked && my == gen)
         {
           dp5.Send(ipe, bs);
           var b = dp5.Read();
@@ -124,7 +128,7 @@ namespace NetFCAT
 
           var xy = new ChXY { Millis = (long)(DateTime.Now - chd0Time).TotalMilliseconds, V = v / multiple };
           // Chart and labels belong to the UI thread.
-          this.invoke(AddVelXY, xy);
+          this.invoke(() => { if (my == gen) AddVelXY(xy); });
           wait.wait();
         }
       });
