@@ -46,7 +46,7 @@ namespace Dalravik
         /// </summary>
         public static Object newInstance(this Type source)
         {
-            return _mapTypeNew.GetOrAdd(source, k => Expression.Lambda<Func<Object>>(Expression.New(k)).Compile()).Invoke();
+            return _mapTypeNew.GetOrAdd(source, k => Expression.Lambda<Func<Object>>(Expression.Convert(Expression.New(k), typeof(Object))).Compile()).Invoke();
         }
 
         private static Func<T> compiledNew<T>(this Type source)
@@ -246,11 +246,11 @@ namespace Dalravik
         public static Byte[] bsOf(this Double source) { return BitConverter.GetBytes(source); }
 
         /// <summary>
-        /// The comparison is inclusive: 5.lessThan(5) is true.
+        /// The comparison is strict: 5.lessThan(5) is false.
         /// </summary>
         public static bool lessThan(this int source, int i)
         {
-            return source <= i;
+            return source < i;
         }
 
         /// <summary>

@@ -112,10 +112,12 @@ namespace Dalravik.Net
                 var r = (FtpWebRequest)WebRequest.Create(GetRemoteUri(PATH_SEPARATOR));
                 r.Credentials = credentials;
                 r.Method = WebRequestMethods.Ftp.PrintWorkingDirectory;
-                FtpWebResponse response = (FtpWebResponse)r.GetResponse();
-                string desc = response.StatusDescription;
-                // The directory is taken from between the quotes in the PWD reply text.
-                return StringUtils.Substring(desc, "\"", "\"");
+                using (FtpWebResponse response = (FtpWebResponse)r.GetResponse())
+                {
+                    string desc = response.StatusDescription;
+                    // The directory is taken from between the quotes in the PWD reply text.
+                    return StringUtils.Substring(desc, "\"", "\"");
+                }
             }
             catch (Exception e)
             {
@@ -194,9 +196,9 @@ namespace Dalravik.Net
                 var r = (FtpWebRequest)WebRequest.Create(remoteUri);
                 r.Credentials = credentials;
                 r.Method = WebRequestMethods.Ftp.DeleteFile;
-                FtpWebResponse response = (FtpWebResponse)r.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream());
-                sr.ReadToEnd();
+                using (FtpWebResponse response = (FtpWebResponse)r.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                    sr.ReadToEnd();
                 logger.I("FTP Delete Success {0}", remoteUri);
             }
             catch (WebException fe) { logger.W("FTP Delete File [{0}] Fail:{1}", remote, fe.Message); }
@@ -266,9 +268,8 @@ namespace Dalravik.Net
         }
 
         /// <summary>
-        /// Returns once the upload has started. Completion and errors are reported only through
-        /// WebClient events. A call made while that upload is still running is rejected by
-        /// WebClient and logged here.
+        /// Returns once the upload has started, on a WebClient of its own, so later transfers are
+        /// not refused while it runs; completion and errors are not observed here.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void UploadFileAsync(string remotePath, string localPath)
@@ -280,7 +281,9 @@ namespace Dalravik.Net
                 remotePath = AdjustRemotePath(remotePath);
                 var logdir = LoggingRemotePath(remotePath);
                 var remoteUri = GetRemoteUri(remotePath);
-                h.UploadFileAsync(remoteUri, localPath);
+                var client = new WebClient { Proxy = h.Proxy, Credentials = credentials, CachePolicy = h.CachePolicy };
+                client.UploadFileCompleted += (s, e) => client.Dispose();
+                client.UploadFileAsync(remoteUri, localPath);
                 logger.I("FTP Upload FileAsync Request {0} > {1}", localPath, logdir);
             }
             catch (Exception e) { logger.E(e); }
