@@ -22,9 +22,6 @@ namespace Dalravik.FFTP
 
 		public string IpAddress { get; set; }
 
-		[ThreadStatic]
-		private static bool rethrowErrors;
-
 		private readonly Tcp4 h = new Tcp4
 		{
 			MaxBufSize = ByteUnit.Mega.intOf(100)
@@ -42,7 +39,7 @@ namespace Dalravik.FFTP
 
 			DeleteFileIfExist(localpath);
 			TryTcp1();
-			ThreadUtils.Invoke<string, string>(_download,
+			ThreadUtils.Invoke<string, string>((remote, local) => _download(remote, local, false),
 				remotepath, localpath);
 		}
 
@@ -57,9 +54,7 @@ namespace Dalravik.FFTP
 
 			DeleteFileIfExist(localpath);
 			TryTcp1();
-			rethrowErrors = true;
-			try { _download(remotepath, localpath); }
-			finally { rethrowErrors = false; }
+			_download(remotepath, localpath, true);
 		}
 
 		public void Upload(string remotepath, string localpath)
@@ -70,7 +65,7 @@ namespace Dalravik.FFTP
 				"Not exist localpath file [{0}]", localpath);
 
 			TryTcp1();
-			ThreadUtils.Invoke<string, string>(_upload,
+			ThreadUtils.Invoke<string, string>((remote, local) => _upload(remote, local, false),
 				remotepath, localpath);
 		}
 
@@ -86,9 +81,7 @@ namespace Dalravik.FFTP
 				"UploadSync not support OnProgressChanged");
 
 			TryTcp1();
-			rethrowErrors = true;
-			try { _upload(remotepath, localpath); }
-			finally { rethrowErrors = false; }
+			_upload(remotepath, localpath, true);
 		}
 
 		private void TryTcp1()
@@ -104,7 +97,7 @@ namespace Dalravik.FFTP
 				"FileClient [{0}/{1}] connect fail", IpAddress, Port);
 		}
 
-		private void _upload(string remote, string local)
+		private void _upload(string remote, string local, bool rethrow)
 		{
 			try
 			{
@@ -150,24 +143,24 @@ namespace Dalravik.FFTP
 			catch (TimeoutException e)
 			{
 				logger.W("FileClient upload timeout {0}", e.Message);
-				if (rethrowErrors) throw;
+				if (rethrow) throw;
 			}
 			catch (IOException e)
 			{
 				logger.W("FileClient upload IOException {0}", e.Message);
-				if (rethrowErrors) throw;
+				if (rethrow) throw;
 			}
 			catch (Exception e)
 			{
 				logger.E(e);
-				if (rethrowErrors) throw;
+				if (rethrow) throw;
 			}
 			finally
 			{
 			}
 		}
 
-		private void _download(string remote, string local)
+		private void _download(string remote, string local, bool rethrow)
 		{
 			try
 			{
@@ -207,12 +200,12 @@ namespace Dalravik.FFTP
 			catch (IOException e)
 			{
 				logger.W("FileClient download IOException {0}", e.Message);
-				if (rethrowErrors) throw;
+				if (rethrow) throw;
 			}
 			catch (Exception e)
 			{
 				logger.E(e);
-				if (rethrowErrors) throw;
+				if (rethrow) throw;
 			}
 			finally
 			{
