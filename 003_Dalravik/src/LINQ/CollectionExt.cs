@@ -154,7 +154,9 @@ namespace Dalravik.LINQ
 
             // Stops before the item that pushes the running total over maxTotal. For values 3, 4,
             // 5 with maxTotal 8, the totals are 3, 7, 12, so 3 and 4 are yielded.
-            return new[] { 0 }.SelectMany(_ => { total = 0; return source.TakeWhile(x => ((total += selector(x)) <= maxTotal)); });
+            // An iterator, so each enumeration starts again from a total of 0.
+            foreach (var item in source.TakeWhile(x => ((total += selector(x)) <= maxTotal)))
+                yield return item;
         }
 
         public static string join<T>(this IEnumerable<T> source, string separator = ",")
@@ -354,8 +356,7 @@ namespace Dalravik.LINQ
 
                 foreach (var item in compare)
                 {
-                    T found = source.FirstOrDefault(x => selector(x).Equals(item));
-                    if (source.Any(x => selector(x).Equals(item)))
+                    foreach (var found in source.Where(x => selector(x).Equals(item)).Take(1))
                     {
                         yds.Add(found);
                         yield return found;
