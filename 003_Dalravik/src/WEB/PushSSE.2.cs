@@ -55,7 +55,7 @@ namespace Dalravik.WEB
             // Unbuffered output lets each Flush reach the browser immediately.
             response.BufferOutput = false;
 
-            while (true)
+            try { while (true)
             {
                 try
                 {
@@ -75,23 +75,19 @@ namespace Dalravik.WEB
                 catch (ThreadAbortException e)
                 {
                     logger.E(e);
-                    // The abort is raised again when this block ends, so the code after the loop
-                    // does not run; this connection is counted out here instead.
-                    Interlocked.Decrement(ref acceptedCount);
-                    logger.I("PushSSE ended {0}", AcceptedCount);
-                    UpdateHitDB(nss);
                     break;
                 }
                 catch (Exception e)
                 {
                     logger.E(e);
                 }
-            }
-
-            // Decremented before the final write, so the row reflects this connection leaving.
+            } } finally {
+            // Runs once the loop ends, by disconnect or abort (re-raised after its catch). Decremented
+            // before the final write, so the row reflects this connection leaving.
             Interlocked.Decrement(ref acceptedCount);
             logger.I("PushSSE ended {0}", AcceptedCount);
             UpdateHitDB(nss);
+            }
         }
 
         private void UpdateHitDB(Dalravik.SQL.NativeSqlSupport nss)
