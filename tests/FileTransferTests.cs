@@ -14,7 +14,7 @@ namespace Dalravik.Tests
         {
             var dir = Path.Combine(Path.GetTempPath(), "fftp-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            new FileServer { Port = 17831, BufferSize = 1000 }.Open();
+            new FileServer { Port = 17831, BufferSize = 1000, Folder = dir }.Open();
             // Open listens on a thread of its own: wait until it does.
             Assert.True(System.Threading.SpinWait.SpinUntil(() => Loopback.Listening(17831), 10000));
             var data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
@@ -43,6 +43,13 @@ namespace Dalravik.Tests
             var none = Path.Combine(dir, "none.bin");
             Assert.ThrowsAny<IOException>(() => new FileClient { Port = 17831, Timeout = 1 }.DownloadSync(Path.Combine(dir, "missing.bin"), none));
             Assert.False(File.Exists(none) && new FileInfo(none).Length > 0);
+            // A path out of the server's folder is refused: nothing is written or read there.
+            var outside = dir + "-out.bin";
+            Assert.ThrowsAny<IOException>(() => client.UploadSync("../" + Path.GetFileName(outside), local));
+            Assert.False(File.Exists(outside));
+            File.WriteAllBytes(outside, data);
+            Assert.ThrowsAny<IOException>(() => client.DownloadSync(outside, none));
+            File.Delete(outside);
             // No server: the client refuses.
             Assert.Throws<Dalravik.Utils.AssertException>(() => new FileClient { Port = 17832, Timeout = 1 }.UploadSync(remote, local));
             Directory.Delete(dir, true);

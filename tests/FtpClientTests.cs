@@ -37,13 +37,14 @@ namespace Dalravik.Tests
                 Assert.Equal(new[] { "done", "lot.txt" }, ftp.ListDirectory("/").OrderBy(x => x));
                 Assert.True(ftp.ChangeFileName("lot.txt", "lot2.txt"));
                 var back = local + ".down";
-                ftp.DownloadFile("lot2.txt", back);
+                Assert.True(ftp.DownloadFile("lot2.txt", back));
                 Assert.Equal("lot data", File.ReadAllText(back));
                 ftp.DeleteFile("lot2.txt");
                 Assert.Equal(new[] { "done" }, ftp.ListDirectory("/"));
 
-                // Error paths: a rename of a missing file, and a wrong password.
+                // Error paths: a rename and a download of a missing file, and a wrong password.
                 Assert.False(ftp.ChangeFileName("missing.txt", "x.txt"));
+                Assert.False(ftp.DownloadFile("missing.txt", back + "2"));
                 var stranger = new FTPClient { IpAddress = "127.0.0.1", Port = Port, User = "tester", Password = "wrong" };
                 stranger.Connect();
                 Assert.False(stranger.UploadFile("x.txt", local));

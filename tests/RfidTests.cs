@@ -51,6 +51,11 @@ namespace Dalravik.Tests
             reader.Read(pastEnd);
             Assert.Equal(0x12, pastEnd.ErrCode);
 
+            // Reader id 3 is the ETX byte, and each reply echoes it.
+            reader.ReaderID = 3;
+            Assert.True(reader.Write(0x20, 4, "LOT3"));
+            Assert.Equal("LOT3", reader.Read(0x20, 4));
+
             tag.Dispose();
             var refused = new IffObject { Addr = 0x10, Size = 8 };
             reader.Read(refused);

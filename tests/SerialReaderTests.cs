@@ -105,6 +105,9 @@ namespace Dalravik.Tests
                 var pastEnd = new IffObject { Addr = 0xFC, Size = 8 };
                 using (new Pty(23101, tag.Port)) reader.Read(pastEnd);
                 Assert.Equal(0x12, pastEnd.ErrCode);
+
+                reader.ReaderID = 3; // the ETX byte, echoed in the reply
+                using (new Pty(23101, tag.Port)) Assert.Equal("LOT-42  ", reader.Read(0x10, 8));
             }
             using (var tag = new CeyonTag(ascii: true))
             {

@@ -20,6 +20,24 @@ namespace Dalravik.FFTP
 	{
 		private static readonly Logging.Logger logger = Logging.Logger.GetLogger();
 
+		/// <summary>
+		/// The folder whose files the server writes and reads: a client's path is taken within it,
+		/// and one that leads out of it is refused.
+		/// </summary>
+		public string Folder { get; set; } = Environment.CurrentDirectory;
+
+		/// <summary>
+		/// The full path of a client's path within Folder; one out of it throws, and the link closes.
+		/// </summary>
+		private string InFolder(string path)
+		{
+			string root = Path.GetFullPath(Folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			string full = Path.GetFullPath(Path.Combine(root, path.Replace('\\', Path.DirectorySeparatorChar)));
+			if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+				throw new IOException("FileServer refuses a path out of its folder [" + path + "]");
+			return full;
+		}
+
 		public void Open()
 		{
 			ThreadExt.thread(false, () =>
@@ -104,7 +122,7 @@ namespace Dalravik.FFTP
 			long t1 = SwUtils.T;
 
 			int pathlen = h.Read(4).ReadBeInt();
-			string path = h.Read(pathlen).ReadAscii(pathlen, PathEncoding);
+			string path = InFolder(h.Read(pathlen).ReadAscii(pathlen, PathEncoding));
 
 			if (File.Exists(path) &&
 				!File.GetAttributes(path).HasFlag(FileAttributes.Directory))
@@ -141,7 +159,7 @@ namespace Dalravik.FFTP
 			long t1 = SwUtils.T;
 
 			int pathlen = h.ReadInt(4);
-			string path = h.Read(pathlen).ReadAscii(pathlen, PathEncoding);
+			string path = InFolder(h.Read(pathlen).ReadAscii(pathlen, PathEncoding));
 
 			using (var fsr = FileUtils.OpenRead(path, BufferSize))
 			{

@@ -209,7 +209,7 @@ namespace Dalravik.FTP
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public void DownloadFile(string remotePath, string localPath)
+        public bool DownloadFile(string remotePath, string localPath)
         {
             CheckCredential();
             try
@@ -219,12 +219,16 @@ namespace Dalravik.FTP
                 logger.I("FTP Download Ready   [{0} > {1}]", displayRemote, localPath);
                 var watch = QuickWatch.StartNew();
                 var uri = GetRemoteUri(remotePath);
-                // Failures are only logged and the method returns normally, so the caller cannot
-                // tell a failed download.
+                // Failures are logged and return false, as in UploadFile.
                 h.DownloadFile(uri, localPath);
                 logger.I("FTP Download Success [{0} > {1}] {2}", displayRemote, localPath, watch);
+                return true;
             }
-            catch (Exception e) { logger.E(e); }
+            catch (Exception e)
+            {
+                logger.E(e);
+                return false;
+            }
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
         public bool UploadFile(string remotePath, string localPath)

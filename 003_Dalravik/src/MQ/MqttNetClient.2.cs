@@ -112,11 +112,12 @@ public class MqttNetClient
     {
         try
         {
-            // Clears the connect guard first, because a connection that dropped after a successful
-            // TryConnect still holds it set and every later attempt would return false.
-            _ = _connectStarted.TrySetFalse;
             while (!_client.IsConnected)
             {
+                // Clears the connect guard on each pass, because a connection that dropped after a
+                // successful TryConnect, also one of this loop, still holds it set and every later
+                // attempt would return false.
+                _ = _connectStarted.TrySetFalse;
                 try
                 {
                     MonitorExt.wait(_reconnectIdle);

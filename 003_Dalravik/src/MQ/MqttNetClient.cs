@@ -160,13 +160,15 @@ namespace Dalravik.MQ
         {
             try
             {
-                // Clears the flag left by the last successful connect. Otherwise _TryConnect would
-                // refuse every retry.
-                _ = _connectStarted.TrySetFalse;
                 while (true)
                 {
                     if (_client.IsConnected)
                         return;
+
+                    // Clears the flag left by the last successful connect, also one made by this
+                    // loop before the link dropped again. Otherwise _TryConnect would refuse every
+                    // retry.
+                    _ = _connectStarted.TrySetFalse;
 
                     try
                     {

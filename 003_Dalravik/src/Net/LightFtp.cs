@@ -206,7 +206,7 @@ namespace Dalravik.Net
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public void DownloadFile(string remotePath, string localPath)
+        public bool DownloadFile(string remotePath, string localPath)
         {
             CheckCredential();
 
@@ -219,8 +219,9 @@ namespace Dalravik.Net
                 var remoteUri = GetRemoteUri(remotePath);
                 h.DownloadFile(remoteUri, localPath);
                 logger.I("FTP Download Success [{0} > {1}] {2}", logCurr, localPath, w);
+                return true;
             }
-            catch (Exception e) { logger.E(e); }
+            catch (Exception e) { logger.E(e); return false; }
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -291,7 +292,7 @@ namespace Dalravik.Net
 
         public override string ToString()
         {
-            return string.Format("FTPClient '{0}/{1}' '{2}:{3}'", IpAddress, Port, User, Password);
+            return string.Format("FTPClient '{0}/{1}' '{2}:***'", IpAddress, Port, User);
         }
     }
 }

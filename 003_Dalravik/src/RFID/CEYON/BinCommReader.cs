@@ -39,8 +39,11 @@ namespace Dalravik.RFID.CEYON {
                 h.Write(req.ToBytes);
 
                 Buff rsp = iff.Rsp;
-                rsp.Append(h.ReadUntil(ETX));
-                rsp.Append(ETX);
+                // Read by length, since a header or data byte may be 0x03: 3 header bytes, Size data
+                // bytes (an error code on NAK), ETX.
+                byte[] head = h.ReadBytes(3);
+                rsp.Append(head);
+                rsp.Append(h.ReadBytes((STX == head[0] ? iff.Size : 1) + 1));
                 logger.I("<-RF Read {0} {1} {2}", w, h.PortName, rsp.ToHex);
                 rsp.PosBegin();
                 var stx = rsp.ReadByte();

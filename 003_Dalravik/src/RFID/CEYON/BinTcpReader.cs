@@ -125,8 +125,11 @@ namespace Dalravik.RFID.CEYON {
                 h.WriteFlush(req.ToBytes);
 
                 Buff rsp = iff.Rsp;
-                rsp.Append(h.ReadUntil(ETX));
-                rsp.Append(ETX);
+                // Lead, reader id and channel, [error code on NAK], ETX: read by length, since an
+                // echoed byte may be 0x03.
+                byte[] head = h.ReadBytes(3);
+                rsp.Append(head);
+                rsp.Append(h.ReadBytes(ACK == head[0] ? 1 : 2));
                 logger.I("<-RF Write {0} {1} [{2}]", w, h.IPClient, rsp.ToHex);
 
                 rsp.PosBegin();
@@ -175,8 +178,11 @@ namespace Dalravik.RFID.CEYON {
                 Buff rsp = iff.Rsp;
 
                 #region Read Slow
-                rsp.Append(h.ReadUntil(ETX));
-                rsp.Append(ETX);
+                // Lead, reader id and channel, Size data bytes (an error code on NAK), ETX: read by
+                // length, since a header or data byte may be 0x03.
+                byte[] head = h.ReadBytes(3);
+                rsp.Append(head);
+                rsp.Append(h.ReadBytes((STX == head[0] ? iff.Size : 1) + 1));
                 #endregion
 
                 logger.I("<-RF Read  {0} {1} [{2}]", w, h.IPClient, rsp.ToHex);
