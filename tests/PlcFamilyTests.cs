@@ -135,6 +135,7 @@ namespace Dalravik.Tests
                     var hex = frame.Substring(at + 1 + 2 * digits);
                     WriteWords(code, addr, Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray());
                 }
+                else if ((addr + points) * 2 > Mem(code).Length) return Encoding.ASCII.GetBytes("%01!61**\r");
                 else data = string.Concat(Mem(code).Skip(addr * 2).Take(points * 2).Select(b => b.ToString("X2")));
             }
             return Encoding.ASCII.GetBytes(head + data + "**\r");
@@ -271,6 +272,33 @@ namespace Dalravik.Tests
                 var mgr = new FpManager();
                 RunFamily(mgr, mgr.Config, plc, MewBits(), new MewGroup { Name = "words", Device = MewDevice.DT },
                     () => plc.SetBit(1, 10, 3, true), bs => bs.CopyTo(plc.Mem(9), 400), "1:10.12=1", "9:200=4D-00");
+            }
+        }
+
+        [Fact]
+        public void FpManagerReadsOnAfterAnErrorReply()
+        {
+            using (var plc = new WordPlc(WordPlc.Kind.MewAscii))
+            {
+                var mgr = new FpManager();
+                mgr.Config.IpAddress = "127.0.0.1";
+                mgr.Config.Port = plc.Port;
+                mgr.Config.MonitorInterval = 50;
+                var words = new MewGroup { Name = "words", Device = MewDevice.DT };
+                words.AddWordBlock("SPEED", 200, 1, "N", true);
+                var beyond = new MewGroup { Name = "beyond", Device = MewDevice.DT };
+                beyond.AddWordBlock("FAR", 40000, 1, "N", true);
+                mgr.AddGroup(words);
+                mgr.AddGroup(beyond);
+                var speeds = new BlockingCollection<string>();
+                mgr.OnWordChanged += w => { if (w.Name == "SPEED") speeds.Add(w.Value); };
+                mgr.Connect();
+                Assert.True(speeds.TryTake(out var first, 10000));
+                Assert.Equal("0", first);
+                new byte[] { 0xD2, 0x04 }.CopyTo(plc.Mem(9), 400);
+                Assert.True(speeds.TryTake(out var next, 10000));
+                Assert.Equal("1234", next);
+                mgr.Disconnect();
             }
         }
 

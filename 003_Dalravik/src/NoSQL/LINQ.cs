@@ -116,7 +116,7 @@ namespace Dalravik.NoSQL
             return source.getAttrs<MongoIndex>().empty() == false;
         }
 
-        static string getColName(this Type source)
+        internal static string getColName(this Type source)
         {
             // Cached per type; a non-blank MongoModel Name wins, trimmed, otherwise the class name
             // is used.

@@ -62,12 +62,12 @@ namespace Dalravik.NoSQL
 		public IMongoCollection<T> Table<T>(string collectionName = "") => LINQ.getTable<T>(Database, collectionName);
 		public void RenameCollection(string oldName, string newName)
 		{
-			Database.RenameCollectionAsync(oldName, newName);
+			Database.RenameCollection(oldName, newName);
 		}
 		public void RenameColumn<T>(string oldName, string newName)
 		{
 			var update = Builders<T>.Update.Rename(oldName, newName);
-			Table<T>().UpdateManyAsync(EmptyFilter<T>(), update);
+			Table<T>().UpdateMany(EmptyFilter<T>(), update);
 			logger.W("RenameColumn '{0}' > '{1}'", oldName, newName);
 		}
 		public void DropColumn<T>(string column)
@@ -197,9 +197,9 @@ namespace Dalravik.NoSQL
 		{
 			Table<T>().DeleteMany(where ?? EmptyExp<T>());
 		}
-		public void DeleteAsync<T>(Expression<Func<T, bool>> where, string collectionName = "")
+		public Task DeleteAsync<T>(Expression<Func<T, bool>> where, string collectionName = "")
 		{
-			Table<T>(collectionName).DeleteManyAsync(where ?? EmptyExp<T>());
+			return Table<T>(collectionName).DeleteManyAsync(where ?? EmptyExp<T>());
 		}
 
 		public string Stats
@@ -236,7 +236,7 @@ namespace Dalravik.NoSQL
 			// indexes after it.
 			try
 			{
-				var collection = LINQ.getTable(Database, type.Name);
+				var collection = LINQ.getTable(Database, type.getColName());
 				type.getCachedPubProps().Where(x => LINQ.hasIndexAttr(x)).each(prop =>
 				{
 					var midx  = prop.getAttrs<MongoIndex>(false).First();
@@ -269,7 +269,7 @@ namespace Dalravik.NoSQL
 							// A positive BackupDay on the attribute wins. Zero or a negative value
 							// falls back to the method argument, which defaults to 180.
 							var day = (attr.BackupDay > 0) ? attr.BackupDay : backupDay;
-							Clean(type.Name, propinfo.Name, day);
+							Clean(type.getColName(), propinfo.Name, day);
 						});
 				}
 				catch (Exception ex)
@@ -290,7 +290,7 @@ namespace Dalravik.NoSQL
 		public void DropTable(string table)
 		{
 			logger.W($"Drop Collection {table}");
-			Database.DropCollectionAsync(table);
+			Database.DropCollection(table);
 		}
 		private void DropDB(string dbName)
 		{

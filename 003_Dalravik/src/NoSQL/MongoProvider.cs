@@ -99,13 +99,13 @@ namespace Dalravik.NoSQL
 
 		public void RenameCollection(string oldName, string newName)
 		{
-			Database.RenameCollectionAsync(oldName, newName);
+			Database.RenameCollection(oldName, newName);
 		}
 
 		public void RenameColumn<T>(string oldName, string newName)
 		{
 			var upd = Builders<T>.Update.Rename(oldName, newName);
-			Table<T>().UpdateManyAsync(EmptyFilter<T>(), upd);
+			Table<T>().UpdateMany(EmptyFilter<T>(), upd);
 			logger.W("RenameColumn '{0}' > '{1}'", oldName, newName);
 		}
 
@@ -279,9 +279,9 @@ namespace Dalravik.NoSQL
 			Table<T>().DeleteMany(where ?? EmptyExp<T>());
 		}
 
-		public void DeleteAsync<T>(Expression<Func<T, bool>> where, string collectionName = "")
+		public Task DeleteAsync<T>(Expression<Func<T, bool>> where, string collectionName = "")
 		{
-			Table<T>(collectionName).DeleteManyAsync(where ?? EmptyExp<T>());
+			return Table<T>(collectionName).DeleteManyAsync(where ?? EmptyExp<T>());
 		}
 
 		public string Stats
@@ -333,8 +333,8 @@ namespace Dalravik.NoSQL
 			// An exception here is logged and skips the rest of this type's indexes.
 			try
 			{
-				// The collection is named after the type's simple name.
-				var collection = Database.getTable(type.Name);
+				// The collection is the one Table<T>() uses: MongoModel's Name, else the type's name.
+				var collection = Database.getTable(type.getColName());
 				type.getCachedPubProps().Where(x => LINQ.hasIndexAttr(x)).each(
 					 prop =>
 					 {
@@ -391,7 +391,7 @@ namespace Dalravik.NoSQL
 							// An attribute BackupDay of zero or less falls back to the argument.
 							// With the default, 0 gives 180 days and 30 gives 30 days.
 							var daycnt = clean.BackupDay <= 0 ? backupDay : clean.BackupDay;
-							Clean(type.Name, propinfo.Name, daycnt);
+							Clean(type.getColName(), propinfo.Name, daycnt);
 						}
 						);
 				}
@@ -421,7 +421,7 @@ namespace Dalravik.NoSQL
 		public void DropTable(string table)
 		{
 			logger.W("Drop Collection {0}", table);
-			Database.DropCollectionAsync(table);
+			Database.DropCollection(table);
 		}
 
 		private void DropDB(string dbName)

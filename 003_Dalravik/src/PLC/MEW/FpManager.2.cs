@@ -46,12 +46,16 @@ namespace Dalravik.PLC.MEW
             _sp.Send(tx.ToBytes);
 
             var rsphead = (MemoryBuffer)_sp.Read(6) >> 3;
-            AssertExt.assertTrue(rsphead.ReadAscii(1).Equals(ACK), "Read1BW error {0}", rsphead.ToHex);
+            var mark = rsphead.ReadAscii(1);
+            if (mark.Equals(NAK))
+                _sp.Read(3);
+            AssertExt.assertTrue(mark.Equals(ACK), "Read1BW error {0}", rsphead.ToHex);
 
             var memory = new byte[point * 2];
             var buffer = (MemoryBuffer) _sp.Read(point * 4);
             for (var i = 0; i < point * 2; i++)
                 memory[i] = (byte)buffer.ReadAscii(2).intOf(true);
+            _sp.Read(3);
 
             return (MemoryBuffer)memory;
         }

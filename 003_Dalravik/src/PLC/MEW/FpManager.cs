@@ -58,7 +58,10 @@ namespace Dalravik.PLC.MEW
             // characters per word, so 2 words read 8 characters into 4 bytes.
             var rpl = (MemoryBuffer)_sp.Read(6);
             rpl >>= 3;
-            AssertExt.assertTrue(rpl.ReadAscii(1).Equals(ACK), "Read1BW error {0}", rpl.ToHex);
+            var mark = rpl.ReadAscii(1);
+            // An error reply ends after its 2-character code with the BCC and CR.
+            if (mark.Equals(NAK)) _sp.Read(3);
+            AssertExt.assertTrue(mark.Equals(ACK), "Read1BW error {0}", rpl.ToHex);
             byte[] bytes = new byte[point * 2];
             var rt = (MemoryBuffer)_sp.Read(point * 4);
             for (int i = 0; i < (point * 2); i++) {
