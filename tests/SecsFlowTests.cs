@@ -306,6 +306,7 @@ namespace Dalravik.Tests
             var back = Decode(body);
             var decoded = ((IFormatGroup)back.Children[0]).Children;
             Assert.Equal(items.Select(x => x.item.Type), decoded.Select(x => x.Type));
+            Assert.Equal(items.Length, decoded.Select(x => x.Type).Distinct().Count()); // each with its own format code
             Assert.Equal(items.Select(x => x.value), decoded.Select(x => x.Value.Trim()));
 
             // Lengths past 255 and 65535 bytes take a 2- and a 3-byte length field.

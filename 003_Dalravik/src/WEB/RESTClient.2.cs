@@ -46,6 +46,8 @@ namespace Dalravik.WEB
             Binding.SendTimeout = Binding.ReceiveTimeout = Timeout;
 
             var cf = new ChannelFactory<T>(Binding, HttpAdr);
+            // The web behavior set by BehaviorOptions, as the server's endpoint has it.
+            cf.Endpoint.Behaviors.Add(Behavior);
             this._factory = cf;
 
             if (IsCredential)

@@ -14,10 +14,15 @@ namespace Dalravik.SECSFlow.Core.Object
     public class JisFormat : AsciiFormat
     {
         /// <summary>
-        /// Hides the base constant, so code naming JisFormat.TYPE gets 68; the Type property is not
-        /// overridden in this class.
+        /// Hides the base constant, so code naming JisFormat.TYPE gets 68; the Type property
+        /// reports it too.
         /// </summary>
         public new const int TYPE = 68;
+
+        public override int Type
+        {
+            get { return TYPE; }
+        }
 
         public override bool IsAsciiFormat
         {
