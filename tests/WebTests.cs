@@ -104,7 +104,7 @@ namespace Dalravik.Tests
     }
 
     /// <summary>
-    /// Issue 14's parts on loopback: the RAG client contracts through RESTServer and RESTClient; a site in
+    /// The web parts on loopback: the RAG client contracts through RESTServer and RESTClient; a site in
     /// Mono's System.Web hosting (page hits, a page, SSE, PushMQ) on MariaDB and the FMQ broker; MongoBuilder.
     /// </summary>
     public class WebTests
