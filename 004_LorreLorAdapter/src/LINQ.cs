@@ -37,7 +37,6 @@ public static class LINQ
 
     public static SecsNode ParseSecs(this MQMessage mqm)
     {
-        string data = mqm.GetField().ToString();
-        return SecsParser.Parse(data);
+        return SecsParser.Parse(mqm.GetField().ToString());
     }
 }

@@ -93,12 +93,12 @@ namespace fmqlisten
 
         static void mq_OnMQRecd(MQMessage mm)
         {
-            string id = string.Empty;
+            string text = string.Empty;
             // Messages that cannot be deserialized are logged as their raw content string instead.
-            if (mm.CanDeserialize) id = mm.ToString();
-            else id = mm.ContentString;
+            if (mm.CanDeserialize) text = mm.ToString();
+            else text = mm.ContentString;
 
-            logger.I(id);
+            logger.I(text);
         }
     }
 }

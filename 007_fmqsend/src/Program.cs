@@ -33,9 +33,9 @@ namespace fmqsend
                 }
 
                 var ip = args[0].Trim();
-                var tn = args[1];//ToName
+                var toName = args[1];
                           
-                Console.Title = string.Format("{0} {1}", tn, ip);
+                Console.Title = string.Format("{0} {1}", toName, ip);
 
                 LogUtils.Configure();
                 LogUtils.AddAppender(LogUtils.CreateConsoleAppender(string.Empty, LogUtils.CreateLayout("%d{HH:mm:ss.fff} %t %m%n")));
@@ -44,7 +44,7 @@ namespace fmqsend
                 // The config has to be filled in before Init is called.
                 mq.Config.IpAddress = ip;
                 mq.Config.MyName = "fmqsend";
-                mq.Config.ToName = tn;
+                mq.Config.ToName = toName;
 
                 mq.Init();
                 mq.OnMQSent += new DlgMsg(mq_OnMQSent);
@@ -81,8 +81,7 @@ namespace fmqsend
         /// </summary>
         static void mq_OnMQSent(MQMessage mm)
         {
-            var str = mm.GetValue();
-            logger.I(str);
+            logger.I(mm.GetValue());
         }
     }
 }

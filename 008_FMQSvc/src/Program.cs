@@ -122,8 +122,7 @@ namespace FMQSvc {
 		/// </summary>
 		private void Kill(){
 			try{
-				var proc = Process.GetProcessById(procid);
-				proc.Kill();
+				Process.GetProcessById(procid).Kill();
 			}catch(Exception){}
 		}
 		protected override void OnStop() {

@@ -67,20 +67,20 @@ namespace LorreLor.Adapter.Channel
 
 
 
-        protected void MqSendToCim(MQMessage fem, string toName)
+        protected void MqSendToCim(MQMessage mqm, string toName)
         {
-            fem.ToName = toName;
-            smqc.Send(fem);
+            mqm.ToName = toName;
+            smqc.Send(mqm);
         }
-        protected void MqSendToLorrelor(MQMessage fem, string toName)
+        protected void MqSendToLorrelor(MQMessage mqm, string toName)
         {
-            fem.ToName = toName;
-            smqc.Send(fem);
+            mqm.ToName = toName;
+            smqc.Send(mqm);
         }
-        protected void MqReply(MQMessage recd, MQMessage fem)
+        protected void MqReply(MQMessage recd, MQMessage mqm)
         {
 
-            smqc.Reply(recd, fem);
+            smqc.Reply(recd, mqm);
         }
 
 

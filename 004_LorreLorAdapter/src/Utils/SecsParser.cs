@@ -12,8 +12,7 @@ public class SecsParser
     public static SecsNode Parse(string text)
     {
         if (text == null) throw new ArgumentNullException(nameof(text));
-        var parser = new Parser(text);
-        return parser.Parse();
+        return new Parser(text).Parse();
     }
 
     private sealed class Parser

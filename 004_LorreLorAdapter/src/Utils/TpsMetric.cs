@@ -32,8 +32,7 @@ public sealed class TpsMetric
     /// </param>
     public TpsTimer Measure(string serviceName, string category)
     {
-        MetricData metric = GetMetric(serviceName, category);
-        return new TpsTimer(metric);
+        return new TpsTimer(GetMetric(serviceName, category));
     }
 
     /// <summary>
@@ -41,8 +40,7 @@ public sealed class TpsMetric
     /// </summary>
     public TpsSnapshot Get(string serviceName, string category, int seconds)
     {
-        MetricData metric = GetMetric(serviceName, category);
-        return metric.GetSnapshot(seconds);
+        return GetMetric(serviceName, category).GetSnapshot(seconds);
     }
 
     /// <summary>

@@ -115,8 +115,7 @@ public class BpelVisitor : ActivityVisitor
                 var fieldName = table.Columns.Cast<DataColumn>().FirstOrDefault(col => col.ColumnName.Equals(fname, StringComparison.OrdinalIgnoreCase))?.ColumnName;
                 if (table.Rows.Count > 0 && fieldName != null)
                 {
-                    object fieldValue = table.Rows[0][fieldName];
-                    return fieldValue;
+                    return table.Rows[0][fieldName];
                 }
                 // An empty table or an unknown column gives an empty string, not null.
                 return string.Empty;
