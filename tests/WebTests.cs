@@ -54,7 +54,7 @@ namespace Dalravik.Tests
     /// A host site's page: it signs the user named in the query in and shows who is signed in and a
     /// Spring object's setting.
     /// </summary>
-    public class SignInPage : FageFw
+    public class SignInPage : PageFw
     {
         protected override void OnLoad(EventArgs e)
         {

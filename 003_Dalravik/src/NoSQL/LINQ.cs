@@ -85,15 +85,12 @@ namespace Dalravik.NoSQL
         public static IMongoCollection<T> getTable<T>(this IMongoDatabase source, string name = "")
         {
             // An empty name falls back to the collection name derived from T.
-            bool empty = name.empty();
-            return source.GetCollection<T>(empty ? getColName(typeof(T)) : name);
+            return source.GetCollection<T>(name.empty() ? getColName(typeof(T)) : name);
         }
 
         public static FilterDefinition<T> filterEqId<T>(this ObjectId id)
         {
-            var builder = Builders<T>.Filter;
-            var filter = builder.Eq("_id", id);
-            return filter;
+            return Builders<T>.Filter.Eq("_id", id);
         }
 
         public static void createIndex<T>(this IMongoCollection<T> source)
@@ -122,10 +119,10 @@ namespace Dalravik.NoSQL
             // is used.
             return _cachedColName.GetOrAdd(source, type =>
             {
-                var ns = source.getAttrs<MongoModel>().FirstOrDefault();
-                if (ns != null && ns.Name.empty(true) == false)
+                var model = source.getAttrs<MongoModel>().FirstOrDefault();
+                if (model != null && model.Name.empty(true) == false)
                 {
-                    return ns.Name.Trim();
+                    return model.Name.Trim();
                 }
 
                 return type.Name;

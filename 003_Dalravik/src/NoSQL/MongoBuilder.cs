@@ -10,11 +10,11 @@ namespace Dalravik.NoSQL
     /// </summary>
     public class MongoBuilder<T>
     {
-        List<FilterDefinition<T>> ll = new List<FilterDefinition<T>>(8);
+        List<FilterDefinition<T>> filters = new List<FilterDefinition<T>>(8);
         
         public MongoBuilder<T> Where(Expression<Func<T, bool>> exp)
         {
-            ll.Add(Builders<T>.Filter.Where(exp));
+            filters.Add(Builders<T>.Filter.Where(exp));
             // Returns itself so calls can be chained.
             return this;
         }
@@ -22,6 +22,6 @@ namespace Dalravik.NoSQL
         /// <summary>
         /// Built again from every condition added so far on each access.
         /// </summary>
-        public FilterDefinition<T> QueryAnd { get { return Builders<T>.Filter.And(ll); } }
+        public FilterDefinition<T> QueryAnd { get { return Builders<T>.Filter.And(filters); } }
     }
 }

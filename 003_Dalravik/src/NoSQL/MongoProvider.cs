@@ -62,8 +62,7 @@ namespace Dalravik.NoSQL
 			{
 				Url = string.Format("mongodb://{0}:{1}/", IP, PortNo);
 			}
-			var settings = MongoClientSettings.FromConnectionString(Url);
-			InitWithSettings(settings);
+			InitWithSettings(MongoClientSettings.FromConnectionString(Url));
 		}
 
 		internal void InitWithSettings(MongoClientSettings mcs)
@@ -118,7 +117,7 @@ namespace Dalravik.NoSQL
 		public void ChgK<T>(string id, Expression<Func<T, bool>> props)
 		{
 			var v = new SQL.VisitorUpdate();
-			v.Visit((Expression)props);
+			v.Visit(props);
 			ChgK<T>(id, v.Added);
 		}
 
@@ -534,7 +533,7 @@ namespace Dalravik.NoSQL
 			var mcst = mgst.Select(x =>
 			{
 				var b = x.ToList();
-				var v = new MongoStats
+				return new MongoStats
 				{
 					Min = b[1].Value.getDouble(),
 					Max = b[2].Value.getDouble(),
@@ -542,7 +541,6 @@ namespace Dalravik.NoSQL
 					Sum = b[4].Value.getDouble(),
 					Count = b[5].Value.AsInt32
 				};
-				return v;
 			}).FirstOrDefault();
 			// When nothing matches there is no row, and a default MongoStats is returned instead
 			// of null.

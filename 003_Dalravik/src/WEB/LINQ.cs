@@ -33,19 +33,19 @@ namespace Dalravik.WEB
 		public static HttpCookie setCookie(this TemplateControl a, string key, object value, int expireDay = 100)
 		{
 			// Response.Cookies creates the cookie when the key is missing.
-			HttpCookie A = HttpContext.Current.Response.Cookies[key];
-			A.Value = value.ToString();
+			HttpCookie cookie = HttpContext.Current.Response.Cookies[key];
+			cookie.Value = value.ToString();
 			// Zero or less leaves a session cookie with no expiry date.
-			if (expireDay > 0) A.Expires=System.DateTime .Now .AddDays(expireDay);
-			return A;
+			if (expireDay > 0) cookie.Expires=System.DateTime .Now .AddDays(expireDay);
+			return cookie;
 		}
 
 		public static HttpCookie deleteCookie(this TemplateControl a, string key)
 		{
-			HttpCookie A	= HttpContext.Current.Response.Cookies[key];
+			HttpCookie cookie	= HttpContext.Current.Response.Cookies[key];
 			// A past expiry makes the browser drop the cookie.
-			A.Expires = DateTime.Now.AddDays(-1d);
-			return A;
+			cookie.Expires = DateTime.Now.AddDays(-1d);
+			return cookie;
 		}
 
 		public static void bindInlineTag(this TemplateControl source, bool header = true)

@@ -36,24 +36,24 @@ namespace Dalravik.WEB
 
 		protected void PushToClient(HttpContext ctx)
 		{
-			var R	= ctx.Response;
-			R.ContentType=("text/event-stream");
-			R.Cache.SetCacheability(HttpCacheability.NoCache);
+			var response	= ctx.Response;
+			response.ContentType=("text/event-stream");
+			response.Cache.SetCacheability(HttpCacheability.NoCache);
 			if (this.KeepAlive) {
-				R.AddHeader("Connection", "Keep-Alive");
+				response.AddHeader("Connection", "Keep-Alive");
 			}
 			while (true) { try {
 				var dat = qq.Dequeue(2000);
 				// Checked on every pass, even when nothing was dequeued, so the loop ends soon
 				// after the client leaves.
-				if (!R.IsClientConnected) break;
+				if (!response.IsClientConnected) break;
 				if (dat.empty(true)) continue;
 				if (this.IgnoreThis(ctx, dat)) continue;
 				if (Logging) logger.I(dat);
 				// Server-sent events frame: a data line followed by a blank line.
-				R.Write($"data: {dat}\n\n");
-				R.Flush();
-				if (!R.IsClientConnected) break;
+				response.Write($"data: {dat}\n\n");
+				response.Flush();
+				if (!response.IsClientConnected) break;
 			} catch (System.Threading.ThreadAbortException e) {
 				logger.E(e);
 				break;

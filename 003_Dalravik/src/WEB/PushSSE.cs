@@ -38,20 +38,20 @@ namespace Dalravik.WEB
 				UpdateHitDB(nss);
 			}
 			logger.I("PushSSE start {0}", AcceptedCount);
-			var R	= HttpCtx.Response;
-			R.ContentType	=("text/event-stream");
-			R.Cache.SetCacheability(HttpCacheability.NoCache);
-			R.AddHeader("Connection", "Keep-Alive");
+			var response	= HttpCtx.Response;
+			response.ContentType	=("text/event-stream");
+			response.Cache.SetCacheability(HttpCacheability.NoCache);
+			response.AddHeader("Connection", "Keep-Alive");
 			// Buffering is off so each event reaches the browser as soon as it is flushed.
-			R.BufferOutput	=false;
+			response.BufferOutput	=false;
 			try { while (true) { try {
 				var dat = _qSse.Dequeue(1000);
-				if (!R.IsClientConnected) break;
+				if (!response.IsClientConnected) break;
 				if (dat.empty(true)) continue;
 				if (Logging) logger.I(dat);
-				R.Write($"data: {dat}\n\n");
-				R.Flush();
-				if (!R.IsClientConnected) break;
+				response.Write($"data: {dat}\n\n");
+				response.Flush();
+				if (!response.IsClientConnected) break;
 			} catch (ThreadAbortException ex) {
 				logger.E(ex);
 				break;

@@ -52,10 +52,10 @@ namespace Dalravik.WEB
 			if (Https) {
 				Binding.Security.Mode = System.ServiceModel.WebHttpSecurityMode.Transport;
 			}
-			var R	= Factory.CreateChannel();
-			_channel = R as IClientChannel;
+			var proxy	= Factory.CreateChannel();
+			_channel = proxy as IClientChannel;
 			_channel.Open();
-			return R;
+			return proxy;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]

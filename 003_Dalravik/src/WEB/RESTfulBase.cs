@@ -53,12 +53,12 @@ namespace Dalravik.WEB
 
 		public RESTfulBase()
 		{
-			var A = new XmlDictionaryReaderQuotas();
+			var quotas = new XmlDictionaryReaderQuotas();
 			// String content and bytes per read are unlimited. Arrays are capped at 65535
 			// elements.
-			A.MaxStringContentLength = A.MaxBytesPerRead = int.MaxValue;
-			A.MaxArrayLength = UInt16.MaxValue;
-			binding.GetType().GetProperty("ReaderQuotas").SetValue(this.binding, A, null);
+			quotas.MaxStringContentLength = quotas.MaxBytesPerRead = int.MaxValue;
+			quotas.MaxArrayLength = UInt16.MaxValue;
+			binding.GetType().GetProperty("ReaderQuotas").SetValue(this.binding, quotas, null);
 		}
 
 		protected void BehaviorOptions()

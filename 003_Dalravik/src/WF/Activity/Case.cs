@@ -20,7 +20,7 @@ namespace Dalravik.WF.Activity
 			// text and comment nodes, are skipped silently.
 			foreach (XmlNode childNode in Element.ChildNodes)
 			{
-				if (childNode.Name.Equals("invoke"))
+				if (childNode.Name.Equals(Invoke.NODE_NAME))
 				{
 					new Invoke {Element = childNode}.AcceptNode(visitor);
 				}
@@ -28,15 +28,15 @@ namespace Dalravik.WF.Activity
 				{
 					new Expression {Element = childNode}.AcceptNode(visitor);
 				}
-				else if (childNode.Name.Equals("switch"))
+				else if (childNode.Name.Equals(Switch.NODE_NAME))
 				{
 					new Switch {Element = childNode}.AcceptNode(visitor);
 				}
-				else if (childNode.Name.Equals("sequence"))
+				else if (childNode.Name.Equals(Sequence.NODE_NAME))
 				{
 					new Sequence {Element = childNode}.AcceptNode(visitor);
 				}
-				else if (childNode.Name.Equals("invokeWF"))
+				else if (childNode.Name.Equals(InvokeWF.NODE_NAME))
 				{
 					new InvokeWF {Element = childNode}.AcceptNode(visitor);
 				}

@@ -11,8 +11,7 @@ namespace Dalravik.WF.Activity
 
 			// Children run in document order. Only invoke, expression, switch, sequence and
 			// invokeWF are run. Receive and any other node are ignored.
-			var lstNodes = base.Element.ChildNodes;
-			foreach (XmlNode node in lstNodes) {
+			foreach (XmlNode node in base.Element.ChildNodes) {
 				if (node.Name.Equals(Invoke.NODE_NAME)) {
 					new Invoke { Element = node }.AcceptNode(visitor);
 				} else if (node.Name.Equals(Expression.NODE_NAME)) {

@@ -11,8 +11,7 @@ namespace Dalravik.WF.Activity
 
 			// Only variables and sequence children run, in document order. Variables must
 			// therefore precede the sequence that uses them.
-			var lst = base.Element.ChildNodes;
-			foreach (XmlNode node in lst) {
+			foreach (XmlNode node in base.Element.ChildNodes) {
 				if (node.Name.Equals(Variables.NODE_NAME)) {
 					new Variables { Element = node }.AcceptNode(visitor);
 				} else if (node.Name.Equals(Sequence.NODE_NAME)) {

@@ -13,8 +13,7 @@ namespace Dalravik.WF.Activity
 
 			// Children run in document order. Nested sequences recurse, and unknown node names are
 			// skipped without error.
-			var lstNodes = base.Element.ChildNodes;
-			foreach (XmlNode node in lstNodes) {
+			foreach (XmlNode node in base.Element.ChildNodes) {
 				if (node.Name.Equals(Receive.NODE_NAME)) {
 					new Receive { Element = node }.AcceptNode(visitor);
 				} else if (node.Name.Equals(Expression.NODE_NAME)) {

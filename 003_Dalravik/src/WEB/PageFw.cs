@@ -9,7 +9,7 @@ namespace Dalravik.WEB {
     /// Framework Page Extend
     /// 조상 핵심 클래스 'Spring.Web, Control, Page'
     /// </summary>
-    public abstract class FageFw : Page { //org.springframework.context.support.ApplicationObjectSupport
+    public abstract class PageFw : Page { //org.springframework.context.support.ApplicationObjectSupport
         protected static Logger logger = Logger.GetLogger(); //상속 클래스 로그 통일을 위함 protected 
 
         protected T GetObject<T>(string objectid) => (T)ApplicationContext[objectid];

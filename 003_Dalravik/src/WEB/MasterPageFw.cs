@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
-using Spring.Objects.Factory;
 using Spring.Web.UI;
 
 namespace Dalravik.WEB
@@ -11,12 +10,12 @@ namespace Dalravik.WEB
     /// Master page base that resolves objects by id from the Spring application context and wraps
     /// forms sign-on.
     /// </summary>
-    public class MasterFageFw : Spring.Web.UI.MasterPage
+    public class MasterPageFw : Spring.Web.UI.MasterPage
     {
         protected T GetObject<T>(string objid)
         {
             // The cast to T throws if the configured object is of another type.
-            return (T) ((IObjectFactory) ApplicationContext)[objid];
+            return (T) ApplicationContext[objid];
         }
 
         protected void LogOn(String id, bool addCookie)
