@@ -338,7 +338,7 @@ namespace Dalravik.Tests
             Assert.Equal(new[] { "REPORT", "DATAID", "CEID", "LOTID" }, Names(again.Children));
             Assert.Equal("LOT-0001", again["LOTID"].Value);
             Assert.True(again.IsWbit);
-            Assert.Equal("S6F11", again.SxFx);
+            Assert.Equal("S6F11", again.SxFy);
         }
 
         static SFMessage Decode(byte[] body)

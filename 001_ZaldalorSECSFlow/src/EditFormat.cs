@@ -55,9 +55,9 @@ namespace Zaldalor.SECSFlow
 			}
 
 			List<int> _index = new List<int>() { };
-			BB(_index, treeFormat);
+			CollectIndexes(_index, treeFormat);
 			string _idx = string.Empty;
-			// BB collects indices from this node up to the root, so the loop skips the root's own
+			// CollectIndexes collects indices from this node up to the root, so the loop skips the root's own
 			// index and walks back to build a root-first path. Example: child 2 of child 0 under
 			// root index 5 gives [2,0,5], shown as "0,2".
 			for (int _i = _index.Count - 2; _i >= 0; _i--)
@@ -70,10 +70,10 @@ namespace Zaldalor.SECSFlow
 		/// <summary>
 		/// Adds this node's index first, then each ancestor's, ending with the root's.
 		/// </summary>
-		private void BB(List<int> ll, TreeNode f)
+		private void CollectIndexes(List<int> indexes, TreeNode node)
 		{
-			ll.Add(f.Index);
-			if (f.Parent != null) BB(ll, f.Parent);
+			indexes.Add(node.Index);
+			if (node.Parent != null) CollectIndexes(indexes, node.Parent);
 		}
 
 		private void FixedLengthUpdate()
@@ -92,7 +92,7 @@ namespace Zaldalor.SECSFlow
 				chkFixedLength.Checked = true;
 			}
 
-			if (format.IsListFormat && ((IFormatGroup)format).Children.Count > 1)
+			if (format.IsListFormat && format.Children.Count > 1)
 			{
 				chkFixedLength.Checked = true;
 				chkFixedLength.Enabled = false;
@@ -100,7 +100,7 @@ namespace Zaldalor.SECSFlow
 
 			if (!format.IsListFormat) return;
 
-			var list = (object)format as ListFormat;
+			var list = format as ListFormat;
 			// The list's own Length replaces the value set from the item before.
 			numLength.Value = list.Length;
 		}
@@ -553,7 +553,7 @@ namespace Zaldalor.SECSFlow
 
 		private void SelectRadioType()
 		{
-			switch ((treeFormat.SxFormat as Format).LogType)
+			switch (treeFormat.SxFormat.LogType)
 			{
 				case "L": radioL.Select(); break;
 				case "A": radioA.Select(); break;
@@ -689,67 +689,67 @@ namespace Zaldalor.SECSFlow
 		{
 			// Returns when the type is unchanged, so selecting the radio for the current type
 			// never rebuilds the item.
-			if ((format as Format).LogType.Equals("I1")) return;
+			if (format.LogType.Equals("I1")) return;
 			Replace(new Int1Format());
 		}
 
 		private void radioInt2_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("I2")) return;
+			if (format.LogType.Equals("I2")) return;
 			Replace(new Int2Format());
 		}
 
 		private void radioInt4_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("I4")) return;
+			if (format.LogType.Equals("I4")) return;
 			Replace(new Int4Format());
 		}
 
 		private void radioInt8_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("I8")) return;
+			if (format.LogType.Equals("I8")) return;
 			Replace(new Int8Format());
 		}
 
 		private void radioUint1_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("U1")) return;
+			if (format.LogType.Equals("U1")) return;
 			Replace(new Uint1Format());
 		}
 
 		private void radioUint2_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("U2")) return;
+			if (format.LogType.Equals("U2")) return;
 			Replace(new Uint2Format());
 		}
 
 		private void radioUint4_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("U4")) return;
+			if (format.LogType.Equals("U4")) return;
 			Replace(new Uint4Format());
 		}
 
 		private void radioUint8_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("U8")) return;
+			if (format.LogType.Equals("U8")) return;
 			Replace(new Uint8Format());
 		}
 
 		private void radioF4_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("F4")) return;
+			if (format.LogType.Equals("F4")) return;
 			Replace(new Float4Format());
 		}
 
 		private void radioF8_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("F8")) return;
+			if (format.LogType.Equals("F8")) return;
 			Replace(new Float8Format());
 		}
 
 		private void radioBool_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("BOOLEAN")) return;
+			if (format.LogType.Equals("BOOLEAN")) return;
 			Replace(new BooleanFormat());
 		}
 
@@ -761,7 +761,7 @@ namespace Zaldalor.SECSFlow
 
 		private void radioL_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("L")) return;
+			if (format.LogType.Equals("L")) return;
 			Replace(new ListFormat() { Length = 0 });
 		}
 
@@ -772,7 +772,7 @@ namespace Zaldalor.SECSFlow
 
 		private void radioBinary_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("B")) return;
+			if (format.LogType.Equals("B")) return;
 			Replace(new BinaryFormat());
 		}
 
@@ -791,21 +791,21 @@ namespace Zaldalor.SECSFlow
 			if (format.IsFixedLength && format.IsListFormat)
 			{
 				// A fixed-length list takes its child count as its length.
-				numLength.Value = ((IFormatGroup)format).Children.Count;
+				numLength.Value = format.Children.Count;
 			}
 		}
 
 		private void radioX_CheckedChanged(object sender, EventArgs e)
 		{
-			if ((format as Format).LogType.Equals("X")) return;
+			if (format.LogType.Equals("X")) return;
 			Replace(new XFormat());
 		}
 
 		private void numLength_ValueChanged(object sender, EventArgs e)
 		{
-			int _idx = (int)numLength.Value;
+			int _len = (int)numLength.Value;
 
-			if (_idx == 0)
+			if (_len == 0)
 			{
 				textValue.Text = string.Empty;
 				return;
@@ -815,13 +815,13 @@ namespace Zaldalor.SECSFlow
 
 			if (format.IsAsciiFormat)
 			{
-				if (_text.Length == _idx) return;
+				if (_text.Length == _len) return;
 
 				// Truncates or pads with spaces. Example: length 5 and "AB" become "AB   ".
-				if (_text.Length > _idx)
-					textValue.Text = _text.Substring(0, _idx);
+				if (_text.Length > _len)
+					textValue.Text = _text.Substring(0, _len);
 				else
-					textValue.Text = _text.PadRight(_idx);
+					textValue.Text = _text.PadRight(_len);
 
 			}
 			else if (format.IsListFormat)
@@ -833,7 +833,7 @@ namespace Zaldalor.SECSFlow
 				// Numeric types get one zero per element, overwriting the current value. Example:
 				// 3 gives "0 0 0".
 				System.Text.StringBuilder _sb = new StringBuilder(128);
-				for (int i = 0; i < _idx; i++)
+				for (int i = 0; i < _len; i++)
 					_sb.Append("0 ");
 				textValue.Text = _sb.ToString().Trim();
 			}

@@ -125,7 +125,7 @@ namespace Zaldalor.SECSFlow
         TreeFormat NewTree(IFormat format)
         {
             var node = new TreeFormat(format) { ContextMenuStrip = formatMenu };
-            foreach (IFormat child in ((IFormatGroup)format).Children) node.Nodes.Add(NewTree(child));
+            foreach (IFormat child in format.Children) node.Nodes.Add(NewTree(child));
             return node;
         }
 

@@ -41,8 +41,7 @@ namespace Zaldalor.SECSFlow.Codegen
 
             for (int idx = 0; idx < Children.Count; idx++)
             {
-                string sub_message = ((Format)Children[idx]).LogFormat();
-                ret = ret + sub_message + Environment.NewLine;
+                ret = ret + Children[idx].LogFormat() + Environment.NewLine;
             }
             return ret;
         }

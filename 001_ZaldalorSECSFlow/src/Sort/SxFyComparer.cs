@@ -8,7 +8,7 @@ namespace Zaldalor.SECSFlow.Sort {
 
     public int Compare(TreeMessage org, TreeMessage comp) {
       // Messages with the same code are ordered by name.
-      if (org.Message.SxFx.Equals(comp.Message.SxFx))
+      if (org.Message.SxFy.Equals(comp.Message.SxFy))
         return org.Message.Name.CompareTo(comp.Message.Name);
 
       // Compared as numbers, so stream 2 sorts before stream 10, unlike plain string order.

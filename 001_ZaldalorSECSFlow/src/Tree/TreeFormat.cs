@@ -23,14 +23,12 @@ namespace Zaldalor.SECSFlow.Tree {
     #region Methods ----------------------------------------------------
 
     public void Refresh() {
-      Format fmt = SxFormat as Format;
-      Text = fmt.TreeString().Trim();
+      Text = SxFormat.TreeString().Trim();
       ToolTipText = (SxFormat.HasName) ? SxFormat.Name : "-";
     }
 
     public TreeFormat AddChild() {
-      TreeFormat child = new TreeFormat(new AsciiFormat());
-      return AddChild(child);
+      return AddChild(new TreeFormat(new AsciiFormat()));
     }
 
     /// <summary>
@@ -40,7 +38,7 @@ namespace Zaldalor.SECSFlow.Tree {
     public TreeFormat AddChild(TreeFormat child) {
       SxFormat.IsFixedLength = true;
       SxFormat.Length++;
-      ((IFormatGroup)SxFormat).Add(child.SxFormat);
+      SxFormat.Add(child.SxFormat);
       // Children share this node's context menu.
       child.ContextMenuStrip = ContextMenuStrip;
       Nodes.Add(child);
@@ -54,7 +52,7 @@ namespace Zaldalor.SECSFlow.Tree {
     public TreeFormat Copy(IFormat format = null) {
       TreeFormat treeFormat = new TreeFormat(format ?? SxFormat.Clone(SxFormat.Message));
       treeFormat.ContextMenuStrip = ContextMenuStrip;
-      foreach (IFormat child in ((IFormatGroup)treeFormat.SxFormat).Children) treeFormat.Nodes.Add(Copy(child));
+      foreach (IFormat child in treeFormat.SxFormat.Children) treeFormat.Nodes.Add(Copy(child));
       return treeFormat;
     }
 
@@ -80,10 +78,10 @@ namespace Zaldalor.SECSFlow.Tree {
       parentSx.IsFixedLength = true;
       if (parentSx != null) parentSx.Length++;
       // Appends when this node is the last sibling, otherwise inserts right after it.
-      if (idx == ((IFormatGroup)parentSx).Children.Count) {
+      if (idx == parentSx.Children.Count) {
         Parent.Nodes.Add(treeFormat);
-        ((IFormatGroup)parentSx).Children.Add(treeFormat.SxFormat);
-        treeFormat.SxFormat.Parent = (IFormatGroup)parentSx;
+        parentSx.Children.Add(treeFormat.SxFormat);
+        treeFormat.SxFormat.Parent = parentSx;
       } else {
         Parent.Nodes.Insert(idx, treeFormat);
         parentSx.Insert(idx, treeFormat.SxFormat);

@@ -12,8 +12,7 @@ namespace Zaldalor.SECSFlow.Tree {
       Refresh();
     }
     public TreeFormat AddChild() {
-      TreeFormat child = new TreeFormat(new ListFormat());
-      return AddChild(child);
+      return AddChild(new TreeFormat(new ListFormat()));
     }
 
     public TreeFormat AddChild(TreeFormat child) {
@@ -24,7 +23,7 @@ namespace Zaldalor.SECSFlow.Tree {
 
     public void Refresh() {
       string txt = Message.Name;
-      string sxfx = Message.SxFx;
+      string sxfx = Message.SxFy;
       // The code is appended only when the name differs from it, so a message named "S1F1" shows
       // "S1F1" once.
       if (!txt.Equals(sxfx)) txt = txt + " " + sxfx;

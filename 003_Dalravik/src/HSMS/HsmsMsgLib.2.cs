@@ -83,14 +83,14 @@ namespace Dalravik.HSMS
             kvMsgName.Add(msg.Name, msg);
             streams.Add(msg.Stream);
 
-            if (!grpSxFy.ContainsKey(msg.SxFx))
-                grpSxFy.Add(msg.SxFx, new List<SFMessage>());
-            grpSxFy[msg.SxFx].Add(msg);
+            if (!grpSxFy.ContainsKey(msg.SxFy))
+                grpSxFy.Add(msg.SxFy, new List<SFMessage>());
+            grpSxFy[msg.SxFy].Add(msg);
 
             // The first non-primary auto-reply for an SxFy stays registered, and later ones never
             // replace it.
-            if (msg.IsAutoReply && !msg.IsPrimary && !kvAutoRep.ContainsKey(msg.SxFx))
-                kvAutoRep.Add(msg.SxFx, msg);            
+            if (msg.IsAutoReply && !msg.IsPrimary && !kvAutoRep.ContainsKey(msg.SxFy))
+                kvAutoRep.Add(msg.SxFy, msg);            
         }
 
         void ClassifyMsgs()
@@ -106,13 +106,13 @@ namespace Dalravik.HSMS
             kvMsgName = dict;
 
             streams = new HashSet<int>(AllMsgList.groupKey(x => x.Stream));
-            grpSxFy = AllMsgList.groupList(x => x.SxFx);
+            grpSxFy = AllMsgList.groupList(x => x.SxFy);
 
             // Only non-primary auto-reply messages qualify, and one is kept per SxFy.
             kvAutoRep = AllMsgList.
                         Where(x => x.IsAutoReply).
                         Where(x => !x.IsPrimary).
-                        groupList(x => x.SxFx).
+                        groupList(x => x.SxFy).
                         ToDictionary(x => x.Key, y => y.Value.First());            
         }
 
@@ -169,7 +169,7 @@ namespace Dalravik.HSMS
                 return sendList;
             }
 
-            string sxfy = recd.SxFx;
+            string sxfy = recd.SxFy;
             if (!grpSxFy.ContainsKey(sxfy))
             {
                 recd.UnkCode = 5;

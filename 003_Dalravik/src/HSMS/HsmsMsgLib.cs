@@ -61,15 +61,15 @@ public class HsmsMsgLib {
 
         streams.Add(msg.Stream);
 
-        if (!grpSxFy.ContainsKey(msg.SxFx)) {
-            grpSxFy.Add(msg.SxFx, new List<SFMessage>());
+        if (!grpSxFy.ContainsKey(msg.SxFy)) {
+            grpSxFy.Add(msg.SxFy, new List<SFMessage>());
         }
-        grpSxFy[msg.SxFx].Add(msg);
+        grpSxFy[msg.SxFy].Add(msg);
 
         // Only the first non-primary auto-reply per SxFy is kept, matching the First() choice in
         // ClassifyMsgs.
-        if (msg.IsAutoReply && !msg.IsPrimary && !kvAutoRep.ContainsKey(msg.SxFx)) {
-            kvAutoRep.Add(msg.SxFx, msg);
+        if (msg.IsAutoReply && !msg.IsPrimary && !kvAutoRep.ContainsKey(msg.SxFy)) {
+            kvAutoRep.Add(msg.SxFy, msg);
         }
     }
 
@@ -84,9 +84,9 @@ public class HsmsMsgLib {
         kvMsgName = kv;
 
         streams = new HashSet<int>(AllMsgList.groupKey(x => x.Stream));
-        grpSxFy = AllMsgList.groupList(x => x.SxFx);
+        grpSxFy = AllMsgList.groupList(x => x.SxFy);
         // When several non-primary auto-replies share an SxFy, the first in file order wins.
-        kvAutoRep = AllMsgList.Where(x => x.IsAutoReply).Where(x => !x.IsPrimary).groupList(x => x.SxFx).ToDictionary(x => x.Key, y => y.Value.First());
+        kvAutoRep = AllMsgList.Where(x => x.IsAutoReply).Where(x => !x.IsPrimary).groupList(x => x.SxFy).ToDictionary(x => x.Key, y => y.Value.First());
     }
 
     public bool HasMsg(string name) {
@@ -135,7 +135,7 @@ public class HsmsMsgLib {
             return result;
         }
 
-        var sxfy = recd.SxFx;
+        var sxfy = recd.SxFy;
         if (!grpSxFy.ContainsKey(sxfy)) {
             recd.UnkCode = 5;
             return result;

@@ -418,7 +418,7 @@ namespace Dalravik.SECSFlow.Core
 		#region Handled Recd Message send S9Fy
 		/// <summary>
 		/// Checks run in this order: device id (S9F1), stream (S9F3), function (S9F5). The first
-		/// failure sets UnkCode, queues the error and stops. An abort message whose SxFx is not
+		/// failure sets UnkCode, queues the error and stops. An abort message whose SxFy is not
 		/// defined skips the stream and function checks.
 		/// </summary>
 		void S9F135OrAbortMsg(SFMessage recd)
@@ -432,7 +432,7 @@ namespace Dalravik.SECSFlow.Core
 				_OnErrorMessage(MessageSupport.MakeS9FX(1, recd));
 				return;
 			}
-			if(recd.IsAbortMessage && HML.HasSxFy(recd.SxFx) == false)
+			if(recd.IsAbortMessage && HML.HasSxFy(recd.SxFy) == false)
 				return;
 			if(HML.HasStream(recd.Stream) == false)
 			{
@@ -444,7 +444,7 @@ namespace Dalravik.SECSFlow.Core
 				_OnErrorMessage(MessageSupport.MakeS9FX(3, recd));
 				return;
 			}
-			if(HML.HasSxFy(recd.SxFx) == false)
+			if(HML.HasSxFy(recd.SxFy) == false)
 			{
 				recd.UnkCode = 5;
 				string log = StringExt.format("Unknown Function {0}", recd.LogHeader);

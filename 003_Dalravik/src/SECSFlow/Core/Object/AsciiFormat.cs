@@ -47,10 +47,10 @@ namespace Dalravik.SECSFlow.Core.Object {
 
         protected override bool CheckStrictValue(IFormat recd) {
             // Trimmed on both sides so padding in fixed-length fields does not cause a mismatch.
-            var bo = recd.OriginValue.Trim().Equals(OriginValue.Trim());
-            if(!bo)
+            var matches = recd.OriginValue.Trim().Equals(OriginValue.Trim());
+            if(!matches)
                 Comment = "xxxxx StrictValue mismatch";
-            return bo;
+            return matches;
         }
 
         public override bool IsWellKnown(IFormat recdF) {
@@ -111,13 +111,13 @@ namespace Dalravik.SECSFlow.Core.Object {
             if(Arrays.empty()) {
                 // A fixed length keeps at most Length bytes of the text. For example, Length 6
                 // with "ABCDEFGH" sends only the first six bytes.
-                var null3 = Value.bytesOf(CharSet.CodePage);
+                var bytes = Value.bytesOf(CharSet.CodePage);
                 if(IsFixedLength) {
                     Arrays = new byte[Length].space();
-                    Array.Copy(null3, 0, Arrays, 0, Math.Min(Length, null3.Length));
+                    Array.Copy(bytes, 0, Arrays, 0, Math.Min(Length, bytes.Length));
                 } else {
-                    Length = null3.Length;
-                    Arrays = null3;
+                    Length = bytes.Length;
+                    Arrays = bytes;
                 }
             }
             AppendLengthAndArrays(mb);

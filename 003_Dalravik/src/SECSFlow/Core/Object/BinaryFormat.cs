@@ -22,7 +22,7 @@ namespace Dalravik.SECSFlow.Core.Object {
 
         public BinaryFormat(String name, int value) {
             // A single byte value must be in the range 0 to 255.
-            Assert.IsTrue(value.btw(0, (int)byte.MaxValue), "B {0} 0~255, {1}", name, value);
+            Assert.IsTrue(value.btw(0, byte.MaxValue), "B {0} 0~255, {1}", name, value);
             Length = 1;
             Name = name;
             OriginValue = value.ToString();
@@ -47,7 +47,7 @@ namespace Dalravik.SECSFlow.Core.Object {
         }
 
         private byte OneValue(String s) {
-            Assert.IsTrue(s.intOf().btw(0, (int)byte.MaxValue), "{0} range 0~255, value:'{1}'", TreeString(), s);
+            Assert.IsTrue(s.intOf().btw(0, byte.MaxValue), "{0} range 0~255, value:'{1}'", TreeString(), s);
             // Convert.ToByte reads decimal text only.
             return Convert.ToByte(s);
         }
@@ -68,11 +68,11 @@ namespace Dalravik.SECSFlow.Core.Object {
                 // For example, Length 3 with "7 8" gives 07 08 00.
                 Arrays = new byte[Length];
                 if(!Value.empty(false)) {
-                    var null3 = Value.Split(' ');
+                    var tokens = Value.Split(' ');
                     //变长BYTE数组
-                    var length = Math.Min(Length, null3.Length);
+                    var length = Math.Min(Length, tokens.Length);
                     for(int i = 0; i < length; i++) {
-                        Arrays[i] = OneValue(null3[i]);
+                        Arrays[i] = OneValue(tokens[i]);
                     }
                 }
             } else {

@@ -53,11 +53,11 @@ namespace Dalravik.SECSFlow.Core.Object {
             if(Arrays.empty()) {
                 Arrays = new byte[Length];
                 if(!Value.empty(false)) {
-                    var null3 = Value.Split(' ');
+                    var tokens = Value.Split(' ');
                     //变长BYTE数组
-                    var length = Math.Min(Length, null3.Length);
+                    var length = Math.Min(Length, tokens.Length);
                     for(int i = 0; i < length; i++) {
-                        Arrays[i] = OneValue(null3[i]);
+                        Arrays[i] = OneValue(tokens[i]);
                     }
                 }
             }

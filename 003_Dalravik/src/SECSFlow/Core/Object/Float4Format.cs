@@ -59,10 +59,10 @@ namespace Dalravik.SECSFlow.Core.Object {
         /// Reads Length values, so Arrays must hold at least Length times 4 bytes.
         /// </summary>
         private string ArrayToOrgValue() {
-            var curObj = new MemoryBuffer(Arrays);
+            var mb = new MemoryBuffer(Arrays);
             var str = (Ztring)(Arrays.Length * 10);
             for(int i = 0; i < Length; i++) {
-                str.Add("{0} ", curObj.ReadBeFloat());
+                str.Add("{0} ", mb.ReadBeFloat());
             }
             return str.ToString().TrimEnd();
         }
@@ -73,19 +73,19 @@ namespace Dalravik.SECSFlow.Core.Object {
                 if(Value.empty(false)) {
                     Arrays = new byte[Length * 4];
                 } else {
-                    var null3 = Value.Split(' ');
+                    var tokens = Value.Split(' ');
                     // Tokens past Length are dropped and missing values become zero. For example,
                     // Length 3 with "1.5 2" gives 12 bytes, the last 4 of them zero.
-                    var num2 = Math.Min(Length, null3.Length);
-                    var b_array = new MemoryBuffer(Length * 4);
-                    for(int j = 0; j < num2; j++) {
+                    var count = Math.Min(Length, tokens.Length);
+                    var buf = new MemoryBuffer(Length * 4);
+                    for(int j = 0; j < count; j++) {
                         // Conversion uses the current culture, the same as the constructor check.
-                        b_array.AppendBeFloat(Convert.ToSingle(null3[j]));
+                        buf.AppendBeFloat(Convert.ToSingle(tokens[j]));
                     }
-                    for(int j2 = num2; j2 < Length; j2++) {
-                        b_array.Append(new byte[4]);
+                    for(int j = count; j < Length; j++) {
+                        buf.Append(new byte[4]);
                     }
-                    Arrays = b_array.ToBytes;
+                    Arrays = buf.ToBytes;
                 }
             }
             AppendLengthAndArrays(mb);
@@ -147,11 +147,11 @@ namespace Dalravik.SECSFlow.Core.Object {
         }
 
         private string ArrayToOrgValue() {
-            var curObj = new MemoryBuffer(Arrays);
+            var mb = new MemoryBuffer(Arrays);
             var str = (Ztring)(Arrays.Length * 10);
             // Reads Length values, so Arrays must hold at least Length times 8 bytes.
             for(int i = 0; i < Length; i++) {
-                str.Add("{0} ", curObj.ReadBeDouble());
+                str.Add("{0} ", mb.ReadBeDouble());
             }
             return str.ToString().TrimEnd();
         }
@@ -161,18 +161,18 @@ namespace Dalravik.SECSFlow.Core.Object {
                 if(Value.empty(false)) {
                     Arrays = new byte[Length * 8];
                 } else {
-                    var null3 = Value.Split(' ');
+                    var tokens = Value.Split(' ');
                     // Tokens past Length are dropped and missing values are written as 8 zero
                     // bytes.
-                    var num2 = Math.Min(Length, null3.Length);
-                    var b_array = new MemoryBuffer(Length * 8);
-                    for(int j = 0; j < num2; j++) {
-                        b_array.AppendBeDouble(Convert.ToDouble(null3[j]));
+                    var count = Math.Min(Length, tokens.Length);
+                    var buf = new MemoryBuffer(Length * 8);
+                    for(int j = 0; j < count; j++) {
+                        buf.AppendBeDouble(Convert.ToDouble(tokens[j]));
                     }
-                    for(int j2 = num2; j2 < Length; j2++) {
-                        b_array.Append(new byte[8]);
+                    for(int j = count; j < Length; j++) {
+                        buf.Append(new byte[8]);
                     }
-                    Arrays = b_array.ToBytes;
+                    Arrays = buf.ToBytes;
                 }
             }
             AppendLengthAndArrays(mb);

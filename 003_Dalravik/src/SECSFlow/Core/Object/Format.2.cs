@@ -91,11 +91,11 @@ namespace Dalravik.SECSFlow.Core.Object
 			return ret;
 		}
 
-		public virtual IFormat Add(int type, int length, string name, string valueA) {
+		public virtual IFormat Add(int type, int length, string name, string value) {
 			IFormat item = FormatFactory.NewInstance(type);
 			item.Length	= length;
 			item.Name 	= name;
-			item.Value	= valueA;
+			item.Value	= value;
 			return Add(item);
 		}
 

@@ -48,7 +48,7 @@ namespace Dalravik.SECSFlow.Core.Object {
             Arrays = new byte[0];
         }
 
-        #region Foramt
+        #region Format
 
         public string Comment {
             get; set;
@@ -104,7 +104,7 @@ namespace Dalravik.SECSFlow.Core.Object {
         /// </summary>
         public Enum EnumValue {
             set {
-                var a = (Enum)value;
+                var a = value;
                 Comment = a.ToString();
                 IntValue = a.intOf();
             }
@@ -133,11 +133,11 @@ namespace Dalravik.SECSFlow.Core.Object {
             return fc;
         }
 
-        public virtual IFormat Add(int type, int length, string name, string valueA) {
+        public virtual IFormat Add(int type, int length, string name, string value) {
             IFormat newf = FormatFactory.NewInstance(type);
             newf.Length = length;
             newf.Name = name;
-            newf.Value = valueA;
+            newf.Value = value;
             return Add(newf);
         }
 
@@ -164,10 +164,10 @@ namespace Dalravik.SECSFlow.Core.Object {
         }
 
         protected virtual bool CheckStrictValue(IFormat recd) {
-            var bo= recd.OriginValue.Equals(OriginValue);
-            if(!bo)
+            var matches= recd.OriginValue.Equals(OriginValue);
+            if(!matches)
                 Comment = "xxxxx StrictValue mismatch";
-            return bo;
+            return matches;
         }
 
         public bool HasName {
@@ -187,7 +187,7 @@ namespace Dalravik.SECSFlow.Core.Object {
 
         public IFormat Insert(int idx, IFormat format) {
             // Only types 0 and 255 may insert. An index past the end falls back to Add.
-            Assert.IsTrue(Type == 0 || Type == 255, "List or SFMessage support insert method");
+            Assert.IsTrue(Type == ListFormat.TYPE || Type == SFMessage.TYPE, "List or SFMessage support insert method");
             if(idx >= Children.Count) {
                 return Add(format);
             }
@@ -368,7 +368,7 @@ namespace Dalravik.SECSFlow.Core.Object {
             for(int i = 0; i < level; i++) {
                 str.Add(TAB);
             }
-            return (string)str;
+            return str;
         }
 
         public virtual string LogFormat() {

@@ -54,11 +54,11 @@ namespace Dalravik.SECSFlow.Core.Object {
             if(Arrays.empty()) {
                 Arrays = new byte[Length];
                 if(!Value.empty(false)) {
-                    var null3 = Value.Split(' ');
+                    var tokens = Value.Split(' ');
                     // Tokens past Length are dropped and missing values stay 0.
-                    var length = Math.Min(Length, null3.Length);
+                    var length = Math.Min(Length, tokens.Length);
                     for(int i = 0; i < length; i++) {
-                        Arrays[i] = OneV(null3[i]);
+                        Arrays[i] = OneV(tokens[i]);
                     }
                 }
             }

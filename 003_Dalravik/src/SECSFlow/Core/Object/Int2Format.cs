@@ -26,7 +26,7 @@ namespace Dalravik.SECSFlow.Core.Object
         {
             // Only values that fit in a short are accepted, so 32768 fails here rather than at
             // encode time.
-            Assert.IsTrue(value.btw(short.MinValue,(int)short.MaxValue), "I2 {0} {1}~{2}, {3}", name,short.MinValue,short.MaxValue, value);
+            Assert.IsTrue(value.btw(short.MinValue,short.MaxValue), "I2 {0} {1}~{2}, {3}", name,short.MinValue,short.MaxValue, value);
             Length = 1;
             Name = name;
             OriginValue = value.ToString();
@@ -50,7 +50,7 @@ namespace Dalravik.SECSFlow.Core.Object
         private string ArrayToOrgValue()
         {
             MemoryBuffer mb = new MemoryBuffer(Arrays);
-            Ztring lst = (Ztring) (Arrays.Length * 8);
+            Ztring lst = Arrays.Length * 8;
             // Arrays must hold at least Length * 2 bytes. Each value is read big-endian, so bytes
             // FF FE give -2.
             for (int i = 0; i < Length; i++)
@@ -74,16 +74,16 @@ namespace Dalravik.SECSFlow.Core.Object
                     // missing ones become zero, so Length 3 with "5 -1" gives 00 05 FF FF 00 00.
                     string[] orgs = Value.Split(' ');
                     int num = Length.min(orgs.Length);
-                    MemoryBuffer mone = new MemoryBuffer(Length * 2);
+                    MemoryBuffer buf = new MemoryBuffer(Length * 2);
                     for (int i = 0; i < num; i++)
                     {
-                        mone.AppendBeShort(this.OneV(orgs[i]));
+                        buf.AppendBeShort(this.OneV(orgs[i]));
                     }
                     for (int i = num; i < Length; i++)
                     {
-                        mone.Append(new byte[2]);
+                        buf.Append(new byte[2]);
                     }
-                    Arrays = mone.ToBytes;
+                    Arrays = buf.ToBytes;
                 }
             }
             AppendLengthAndArrays(mb);

@@ -48,7 +48,7 @@ namespace Dalravik.SECSFlow.Core.Object
         private string ArrayToOrgValue()
         {
             MemoryBuffer mb = new MemoryBuffer(Arrays);
-            Ztring lst = (Ztring)(Arrays.Length * 10);
+            Ztring lst = Arrays.Length * 10;
             for (int i = 0; i < Length; i++)
             {
                 // Reads Length big-endian ints in order. Arrays must hold at least Length * 4
@@ -69,16 +69,16 @@ namespace Dalravik.SECSFlow.Core.Object
                     // with "7" gives 00 00 00 07 00 00 00 00.
                     string[] orgs = Value.Split(' ');
                     int num = Length.min(orgs.Length);
-                    MemoryBuffer mone = new MemoryBuffer(Length * 4);
+                    MemoryBuffer buf = new MemoryBuffer(Length * 4);
                     for (int i = 0; i < num; i++)
                     {
-                        mone.AppendBeInt(orgs[i].intOf(0));
+                        buf.AppendBeInt(orgs[i].intOf(0));
                     }
                     for (int i = num; i < Length; i++)
                     {
-                        mone.Append(new byte[4]);
+                        buf.Append(new byte[4]);
                     }
-                    Arrays = mone.ToBytes;
+                    Arrays = buf.ToBytes;
                 }
             }
             AppendLengthAndArrays(mb);

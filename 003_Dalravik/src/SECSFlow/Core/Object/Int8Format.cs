@@ -50,7 +50,7 @@ namespace Dalravik.SECSFlow.Core.Object
         private string ArrayToOrgValue()
         {
             MemoryBuffer mb = new MemoryBuffer(Arrays);
-            Ztring lst = (Ztring)(Arrays.Length*10);
+            Ztring lst = Arrays.Length*10;
             for (int i = 0; i < Length; i++)
             {
                 // Reads Length big-endian longs. Arrays must hold at least Length * 8 bytes.
@@ -68,18 +68,18 @@ namespace Dalravik.SECSFlow.Core.Object
                 {
                     string[] orgs = Value.Split(' ');
                     int num = Length.min(orgs.Length);
-                    MemoryBuffer mone = new MemoryBuffer(Length*8);
+                    MemoryBuffer buf = new MemoryBuffer(Length*8);
                     for (int i = 0; i < num; i++)
                     {
                         // Convert.ToInt64 throws FormatException for non-numeric tokens and
                         // OverflowException for values outside the long range.
-                        mone.AppendBeLong(Convert.ToInt64(orgs[i]));
+                        buf.AppendBeLong(Convert.ToInt64(orgs[i]));
                     }
                     for (int i = num; i < Length; i++)
                     {
-                        mone.Append(new byte[8]);
+                        buf.Append(new byte[8]);
                     }
-                    Arrays = mone.ToBytes;
+                    Arrays = buf.ToBytes;
                 }
             }
             AppendLengthAndArrays(mb);

@@ -72,8 +72,7 @@ namespace Dalravik.SECSFlow.Core.Object
             node.RemoveChild(node.ChildNodes[0]);
             foreach (IFormat f in Children)
             {
-                Format fmt = f as Format;
-                node.AppendChild(fmt.MakeXml(doc, includeAlias));
+                node.AppendChild((f as Format).MakeXml(doc, includeAlias));
             }
             return node;
         }
@@ -243,8 +242,7 @@ namespace Dalravik.SECSFlow.Core.Object
             // A variable list keeps exactly one child as the template for each repeated item.
             Assert.IsTrue(count >= 0, "DuplicateChildren must count >= 0");
             Assert.IsFalse(IsFixedLength, "Only support List Variable");
-            int sCount = Children.Count;
-            Assert.IsTrue(sCount.Equals(1), "List Variable has only one child");
+            Assert.IsTrue(Children.Count.Equals(1), "List Variable has only one child");
             // A count of zero leaves an empty fixed list with Length 0.
             if (count.Equals(0))
             {
@@ -270,10 +268,10 @@ namespace Dalravik.SECSFlow.Core.Object
         {
             // Levels are set before logging so children indent one step deeper than this list.
             new Visitor().SetLevel(Level, Children);
-            Ztring lst = (Ztring)(Length * 20);
+            Ztring lst = Length * 20;
             lst.Add( base.LogFormat() );
             new Visitor().LogFormat(lst, Children);
-            return (string)lst;
+            return lst;
         }
         public override int Level
         {

@@ -264,8 +264,8 @@ namespace Dalravik.SECSFlow.Core.Object
         internal string SxFyAutoReply
         {
             // A primary gets the function plus one, for example S1F1 gives "S1F2". A secondary
-            // returns its own SxFx.
-            get { return IsSecondary ? SxFx : string.Format("S{0}F{1}", Stream, Function+1); }
+            // returns its own SxFy.
+            get { return IsSecondary ? SxFy : string.Format("S{0}F{1}", Stream, Function+1); }
         }
 
         public long Systembyte
@@ -415,29 +415,29 @@ namespace Dalravik.SECSFlow.Core.Object
        
         internal bool IsRecd { get; set; }
         private string SendOrRecd { get { return IsRecd ? RECD : SEND; } }
-        public string SxFx
+        public string SxFy
         {
             get { return string.Format("S{0}F{1}", Stream, Function); }
         }
        
         public string Name
         {
-            get { return name.empty() ? SxFx : name; }
-            set { Assert.NotNull(value, "{0}'s name is null", SxFx);  name = value.Trim(); }
+            get { return name.empty() ? SxFy : name; }
+            set { Assert.NotNull(value, "{0}'s name is null", SxFy);  name = value.Trim(); }
         }
-        public virtual IFormat Add(int type, int length, string name, string valueA)
+        public virtual IFormat Add(int type, int length, string name, string value)
         {
             // The factory's type numbering is one above the type codes passed here.
             IFormat fo = FormatFactory.NewInstance(type + 1/*旧有型式值和新型的值不統一*/);
             fo.Length = length;
             fo.Name = name;
-            fo.Value = valueA;
+            fo.Value = value;
             return this.Add(fo);
         }
         public SFMessage CopyNames(SFMessage require)
         {
             // Assigns the raw field, so the target takes this message's effective name, which is
-            // SxFx when no name was set.
+            // SxFy when no name was set.
             require.name = this.Name;
             new Visitor().CopyNames(this.Children, require.Children);
             // The target shares this alias map instance rather than getting a copy.

@@ -218,8 +218,8 @@ namespace Dalravik.SECSFlow.Core.Object {
             // Keys and values are joined in the same enumeration order, and SetAliasNames pairs
             // them by position. An alias key or name containing a comma would shift every later
             // pair.
-            root.attrValue(VALUES, includeAlias ? (string)AliasNames.Keys.join(",") : string.Empty);
-            root.attrValue(ALIAS_NAMES, includeAlias ? (string)AliasNames.Values.join(",") : string.Empty);
+            root.attrValue(VALUES, includeAlias ? AliasNames.Keys.join(",") : string.Empty);
+            root.attrValue(ALIAS_NAMES, includeAlias ? AliasNames.Values.join(",") : string.Empty);
             root.attrValue(MSG_KIND, MsgKind);
             root.attrValue(USE_LONG_IDX, true);
             root.attrValue(LOG_LEVEL, LogLevel);
@@ -355,7 +355,7 @@ namespace Dalravik.SECSFlow.Core.Object {
                 if (!IsSecondary) {//primary自动回复阶数是自身+1,比如 S1F9 回复是 S1F10
                     return string.Format("S{0}F{1}", this.Stream, this.Function + 1);
                 }
-                return SxFx;//secondary自动回复阶数就是自身例如 S1F10 回复 S1F10
+                return SxFy;//secondary自动回复阶数就是自身例如 S1F10 回复 S1F10
             }
         }
 
@@ -530,7 +530,7 @@ namespace Dalravik.SECSFlow.Core.Object {
             }
         }
 
-        public string SxFx {
+        public string SxFy {
             get {
                 return string.Format("S{0}F{1}", this.Stream, this.Function);
             }
@@ -538,18 +538,18 @@ namespace Dalravik.SECSFlow.Core.Object {
 
         public string Name {
             // With no explicit name the message logs as "SxFy". The setter rejects null and trims.
-            get { return (!name.empty()) ? name : SxFx; }
+            get { return (!name.empty()) ? name : SxFy; }
             set {
-                Assert.NotNull(value, "{0}'s name is null", this.SxFx);
+                Assert.NotNull(value, "{0}'s name is null", this.SxFy);
                 name = value.Trim();
             }
         }
 
-        public virtual IFormat Add(int type, int length, string name, string valueA) {
+        public virtual IFormat Add(int type, int length, string name, string value) {
             IFormat ret = FormatFactory.NewInstance(type + 1);
             ret.Length = length;
             ret.Name = name;
-            ret.Value = valueA;
+            ret.Value = value;
             return this.Add(ret);
         }
 
@@ -607,7 +607,7 @@ namespace Dalravik.SECSFlow.Core.Object {
                 //like s7f1 s7f3 pp-select
                 initLen = ByteUnit.Kilo.intOf(2);
             }
-            Ztring ztr = (Ztring)initLen;
+            Ztring ztr = initLen;
             ztr.Add(LogHeader).Line();
             // Only level 0 appends item values. Other levels log the header line alone.
             if (0 == LogLevel) {//自动决定不折行，并且添加数据值，6.3版程序此处 数据值再StructFormat未处理，字符串和U1类型出现数据值。
@@ -662,8 +662,7 @@ namespace Dalravik.SECSFlow.Core.Object {
             if (node.Attributes[VALUES] == null) {
                 return;
             }
-            var linkName = node.Attributes[LINK].Value;
-            this.LinkFormatName = linkName;
+            this.LinkFormatName = node.Attributes[LINK].Value;
             string values = node.Attributes[VALUES].Value;
             string aliasNames = node.Attributes[ALIAS_NAMES].Value;
             string[] valuesArray = values.Split(',');

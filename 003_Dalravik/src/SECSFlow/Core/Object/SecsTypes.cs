@@ -91,22 +91,22 @@ namespace Dalravik.SECSFlow.Core.Object
         string OriginValue { get; set; }
 
         /// <summary>
-        /// Display text by value (IFormat.cs).
+        /// Display text by value.
         /// </summary>
         System.Collections.Generic.IDictionary<string, string> AliasValues { get; set; }
 
         /// <summary>
-        /// The SECS-II format code (IFormat.cs).
+        /// The SECS-II format code.
         /// </summary>
         int Type { get; }
 
         /// <summary>
-        /// An item of an unknown format code (IFormat.cs).
+        /// An item of an unknown format code.
         /// </summary>
         bool IsXFormat { get; }
 
         /// <summary>
-        /// The item's line in a tree view (IFormat.cs).
+        /// The item's line in a tree view.
         /// </summary>
         string TreeString();
 
@@ -136,9 +136,9 @@ namespace Dalravik.SECSFlow.Core.Object
         /// <param name="type">目前arrays數量</param>
         /// <param name="length">Length</param>
         /// <param name="name">Name</param>
-        /// <param name="valueA">Value</param>
+        /// <param name="value">Value</param>
         /// <returns>new IFormat</returns>
-        IFormat Add(int type, int length, string name, string valueA);
+        IFormat Add(int type, int length, string name, string value);
 
         /// <summary>
         /// Duplicate -- 1. 深層copy，掛上來的msg也會改變 2 但其實仍等同於掛上來的children內容，不要用add方法加進來

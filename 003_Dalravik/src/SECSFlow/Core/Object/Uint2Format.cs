@@ -59,7 +59,7 @@ namespace Dalravik.SECSFlow.Core.Object
         private string ArrayToOrgValue()
         {
             MemoryBuffer mb = new MemoryBuffer(Arrays);
-            Ztring sb = (Ztring)(Arrays.Length * 8);
+            Ztring sb = Arrays.Length * 8;
             // Reads exactly Length items, so the bytes must hold at least 2 * Length.
             for (int i = 0; i < Length; i++) sb.Add("{0} ", mb.ReadBeUshort());
             return sb.ToString().TrimEnd();

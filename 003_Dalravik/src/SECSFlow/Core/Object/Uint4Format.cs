@@ -41,7 +41,7 @@ namespace Dalravik.SECSFlow.Core.Object
         private string ArrayToOrgValue()
         {
             MemoryBuffer mb = new MemoryBuffer(Arrays);
-            Ztring sb = (Ztring)(Arrays.Length * 10);
+            Ztring sb = Arrays.Length * 10;
             for (int i = 0; i < Length; i++) sb.Add("{0} ", mb.ReadBeUint());
             return sb.ToString().TrimEnd();
         }

@@ -52,7 +52,7 @@ namespace Dalravik.SECSFlow.Core.Object
         private string ArrayToOrgValue()
         {
             MemoryBuffer mb = new MemoryBuffer(Arrays);
-            Ztring sb = (Ztring)(Arrays.Length * 10);
+            Ztring sb = Arrays.Length * 10;
             // Each item consumes eight bytes, which are converted back in the same byte order
             // Encode used.
             for (int i = 0; i < Length; i++) sb.Add("{0} ", mb.ReadBytes(8).swap(false).ulongOf());

@@ -19,11 +19,11 @@ namespace Dalravik.SECSFlow.Core.Object {
         /// Reads items one after another from the body. Items that follow a list item are added
         /// under that list.
         /// </summary>
-        public void Decoding(byte[] bs_all, SFMessage msg) {
+        public void Decoding(byte[] body, SFMessage msg) {
             IFormatGroup group = msg;
-            MemoryBuffer mb_all = new MemoryBuffer(bs_all);
-            while(mb_all.Pos < mb_all.Length) {
-                int header = mb_all.ReadByte();
+            MemoryBuffer mb = new MemoryBuffer(body);
+            while(mb.Pos < mb.Length) {
+                int header = mb.ReadByte();
                 Format frt = FormatFactory.NewInstance(header) as Format;
                 if(!(frt is XFormat)) {
                     // The low two bits of the header give how many bytes hold the length, from 1
@@ -31,11 +31,11 @@ namespace Dalravik.SECSFlow.Core.Object {
                     int lenType = header & 3;
                     int lenValue = 0;
                     if(lenType == 1) {
-                        lenValue = mb_all.ReadByte();
+                        lenValue = mb.ReadByte();
                     } else if(lenType == 2) {
-                        lenValue = mb_all.ReadBeUshort();
+                        lenValue = mb.ReadBeUshort();
                     } else if(lenType == 3) {
-                        lenValue = mb_all.ReadBeInt3();
+                        lenValue = mb.ReadBeInt3();
                     } else {
                         AssertExt.assertTrue(false, string.Format("LenType={0} illegal data length type", header));
                         continue;
@@ -45,14 +45,14 @@ namespace Dalravik.SECSFlow.Core.Object {
                     // so dividing by the element size gives the element count. For example, 8
                     // bytes of F4 gives Length 2.
                     frt.Length = lenValue / frt.LengthMultiple;
-                    if(frt.Length > bs_all.Length) {
-                        throw new IOException(string.Format("Invalid packet curr={0} all={1} {2}", frt.Length, bs_all.Length, frt));
+                    if(frt.Length > body.Length) {
+                        throw new IOException(string.Format("Invalid packet curr={0} all={1} {2}", frt.Length, body.Length, frt));
                     }
                     //check EXtends ListFormat，then do Action relate to Format.
                     if(!frt.IsListFormat) {
                         // Only non-list items carry their own data bytes. A list's items follow as
                         // separate headers.
-                        frt.Arrays = mb_all.ReadBytes(lenValue);
+                        frt.Arrays = mb.ReadBytes(lenValue);
                         frt.Decode();
                     }
                     group.Add(frt);
@@ -62,18 +62,18 @@ namespace Dalravik.SECSFlow.Core.Object {
                 } else {
                     logger.W("Unk SECS Type '0x{0:X2}'", header);
                     int unkLenType = header & 3;
-                    int unkLen = unkLenType == 1 ? mb_all.ReadByte() : unkLenType == 2 ? mb_all.ReadBeUshort() : unkLenType == 3 ? mb_all.ReadBeInt3() : 0;
-                    mb_all.ReadBytes(unkLen);
+                    int unkLen = unkLenType == 1 ? mb.ReadByte() : unkLenType == 2 ? mb.ReadBeUshort() : unkLenType == 3 ? mb.ReadBeInt3() : 0;
+                    mb.ReadBytes(unkLen);
                 }
             }
         }
 
         public byte[] EncodeBody(IList<IFormat> formats) {
-            MemoryBuffer mb_a = new MemoryBuffer(1024);
+            MemoryBuffer mb = new MemoryBuffer(1024);
             foreach(Format frt in formats) {
-                frt.Encode(mb_a);
+                frt.Encode(mb);
             }
-            return mb_a.ToBytes;
+            return mb.ToBytes;
         }
 
         /// <summary>

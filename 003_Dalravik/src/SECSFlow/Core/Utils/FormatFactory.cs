@@ -16,80 +16,80 @@ namespace Dalravik.SECSFlow.Core.Utils
 		{
 			switch(type)
 			{
-				case 64:
-				case 65:
-				case 66:
-				case 67:
+				case AsciiFormat.TYPE:
+				case AsciiFormat.TYPE + 1:
+				case AsciiFormat.TYPE + 2:
+				case AsciiFormat.TYPE + 3:
 					return new AsciiFormat();
-				case 0:
-				case 1:
-				case 2:
-				case 3:
+				case ListFormat.TYPE:
+				case ListFormat.TYPE + 1:
+				case ListFormat.TYPE + 2:
+				case ListFormat.TYPE + 3:
 					return new ListFormat();
-				case 36:
-				case 37:
-				case 38:
-				case 39:
+				case BooleanFormat.TYPE:
+				case BooleanFormat.TYPE + 1:
+				case BooleanFormat.TYPE + 2:
+				case BooleanFormat.TYPE + 3:
 					return new BooleanFormat();
-				case 32:
-				case 33:
-				case 34:
-				case 35:
+				case BinaryFormat.TYPE:
+				case BinaryFormat.TYPE + 1:
+				case BinaryFormat.TYPE + 2:
+				case BinaryFormat.TYPE + 3:
 					return new BinaryFormat();
-				case 100:
-				case 101:
-				case 102:
-				case 103:
+				case Int1Format.TYPE:
+				case Int1Format.TYPE + 1:
+				case Int1Format.TYPE + 2:
+				case Int1Format.TYPE + 3:
 					return new Int1Format();
-				case 104:
-				case 105:
-				case 106:
-				case 107:
+				case Int2Format.TYPE:
+				case Int2Format.TYPE + 1:
+				case Int2Format.TYPE + 2:
+				case Int2Format.TYPE + 3:
 					return new Int2Format();
-				case 112:
-				case 113:
-				case 114:
-				case 115:
+				case Int4Format.TYPE:
+				case Int4Format.TYPE + 1:
+				case Int4Format.TYPE + 2:
+				case Int4Format.TYPE + 3:
 					return new Int4Format();
-				case 96:
-				case 97:
-				case 98:
-				case 99:
+				case Int8Format.TYPE:
+				case Int8Format.TYPE + 1:
+				case Int8Format.TYPE + 2:
+				case Int8Format.TYPE + 3:
 					return new Int8Format();
-				case 164:
-				case 165:
-				case 166:
-				case 167:
+				case Uint1Format.TYPE:
+				case Uint1Format.TYPE + 1:
+				case Uint1Format.TYPE + 2:
+				case Uint1Format.TYPE + 3:
 					return new Uint1Format();
-				case 168:
-				case 169:
-				case 170:
-				case 171:
+				case Uint2Format.TYPE:
+				case Uint2Format.TYPE + 1:
+				case Uint2Format.TYPE + 2:
+				case Uint2Format.TYPE + 3:
 					return new Uint2Format();
-				case 176:
-				case 177:
-				case 178:
-				case 179:
+				case Uint4Format.TYPE:
+				case Uint4Format.TYPE + 1:
+				case Uint4Format.TYPE + 2:
+				case Uint4Format.TYPE + 3:
 					return new Uint4Format();
-				case 160:
-				case 161:
-				case 162:
-				case 163:
+				case Uint8Format.TYPE:
+				case Uint8Format.TYPE + 1:
+				case Uint8Format.TYPE + 2:
+				case Uint8Format.TYPE + 3:
 					return new Uint8Format();
-				case 144:
-				case 145:
-				case 146:
-				case 147:
+				case Float4Format.TYPE:
+				case Float4Format.TYPE + 1:
+				case Float4Format.TYPE + 2:
+				case Float4Format.TYPE + 3:
 					return new Float4Format();
-				case 128:
-				case 129:
-				case 130:
-				case 131:
+				case Float8Format.TYPE:
+				case Float8Format.TYPE + 1:
+				case Float8Format.TYPE + 2:
+				case Float8Format.TYPE + 3:
 					return new Float8Format();
-				case 68:
-				case 69:
-				case 70:
-				case 71:
+				case JisFormat.TYPE:
+				case JisFormat.TYPE + 1:
+				case JisFormat.TYPE + 2:
+				case JisFormat.TYPE + 3:
 					return new JisFormat();
 				// WideFormat.TYPE is 0x48, so codes 72 to 75.
 				case WideFormat.TYPE:
@@ -105,8 +105,8 @@ namespace Dalravik.SECSFlow.Core.Utils
 		{
 			// Unlike the numeric overload, an unknown name fails the assertion instead of falling
 			// back to XFormat.
-			string ee = type.Trim();
-			switch(ee)
+			string code = type.Trim();
+			switch(code)
 			{
 				case "A": return new AsciiFormat();
 				case "L": return new ListFormat();
@@ -131,7 +131,7 @@ namespace Dalravik.SECSFlow.Core.Utils
 				case "X": return new XFormat();
 				case "W": return new WideFormat();
 				default:
-					Assert.Fail("Unknown SECS Type '{0}'", ee);
+					Assert.Fail("Unknown SECS Type '{0}'", code);
 					return null;
 			}
 		}
