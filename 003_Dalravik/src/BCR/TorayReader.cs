@@ -63,10 +63,10 @@ namespace Dalravik.BCR
                     //R,XX 형태 (NAK, XX Hex 값 1바이트는 아래 표 참조)
                     //보고서 상태의 Read 패킷 응답
                     //1bPXXXXCRLF 형태 (P: ACK, XXXX : Read Data)
-                    var pos = dataString.Length - 2; //ESC 'P' before the data; ReadUntil drops the CR, Clean the LF
-                    var nruResult = dataString.Substring(2, pos);
-                    logger.Ictx(nruResult);
-                    return nruResult;
+                    var len = dataString.Length - 2; //ESC 'P' before the data; ReadUntil drops the CR, Clean the LF
+                    var result = dataString.Substring(2, len);
+                    logger.Ictx(result);
+                    return result;
                 }
                 catch (TimeoutException e)
                 {

@@ -10,7 +10,7 @@ static class FpcUtils {
     public static MemoryBuffer CurrTimeLe {
         get {
             // Twelve bytes hold six 2-byte little-endian fields, year first and second last.
-            MemoryBuffer mb = (MemoryBuffer)12;
+            MemoryBuffer mb = 12;
             mb.AppendLeUshort(DateTime.Now.Year);
             mb.AppendLeUshort(DateTime.Now.Month);
             mb.AppendLeUshort(DateTime.Now.Day);

@@ -307,7 +307,7 @@ namespace Dalravik.PLC.CAT
             // The second byte is the frame kind: 0x01 for bit frames here, 0x02 for word and 0x03
             // for byte frames.
             rt.Append((byte)cmd);
-            rt.Append(0x01);
+            rt.Append((byte)CatSubCmd.BIT);
 
             rt.AppendLeUshort(SlaveNo);
             rt.Append(new byte[] { Device.Code });
@@ -338,7 +338,7 @@ namespace Dalravik.PLC.CAT
             // Same 11-byte length as a bit frame; Idx and the value take the last two bytes.
             rt.AppendLeInt(9 + 2);
             rt.Append((byte)cmd);
-            rt.Append(0x03);
+            rt.Append((byte)CatSubCmd.BYTE);
 
             rt.AppendLeUshort(SlaveNo);
             rt.Append(new byte[] { Device.Code });
@@ -352,7 +352,7 @@ namespace Dalravik.PLC.CAT
         {
             // Idx 0 takes the first reply byte and any other Idx takes the second, so the reply
             // needs two bytes unless Idx is 0.
-            var v = (byte)(Idx == 0 ? bs[0] : bs[1]);
+            var v = Idx == 0 ? bs[0] : bs[1];
             // The byte goes in as its decimal text, so 0x41 becomes "65".
             CheckWordChgdPropAndSetValue(v + "");
         }
@@ -482,8 +482,7 @@ namespace Dalravik.PLC.CAT
             var body = (Dalravik.Utils.MemoryBuffer)20;
             // 7 counts command, zero byte, 2-byte slave, 2-byte index and 1-byte sub-index.
             body.AppendLeInt(7);
-            // Written as a raw byte; it must stay equal to the MbxGetValue command code.
-            body.Append(new byte[] { 0x10 }); // (byte)CatCmd.MbxGetValue
+            body.Append(Dalravik.LINQ.EnumExt.intOf(CatCmd.MbxGetValue));
             body.Append(0x00);
             body.AppendLeUshort(slNo);
             body.AppendLeUshort(idx);
@@ -608,7 +607,7 @@ namespace Dalravik.PLC.CAT
             rt.AppendLeInt(9 + enc.Length);
 
             rt.Append((byte)cmd);
-            rt.Append(0x02);
+            rt.Append((byte)CatSubCmd.WORD);
             rt.AppendLeUshort(SlaveNo);
             rt.Append(new byte[] { Device.Code });
             rt.AppendLeInt(Address);

@@ -138,7 +138,7 @@ namespace Dalravik.PLC.CAT
                 var mb = (MemoryBuffer)16;
                 mb.AppendLeInt(2 + 9);
                 mb.Append((byte)CatCmd.Read);
-                mb.Append(0x02);
+                mb.Append((byte)CatSubCmd.WORD);
                 mb.Append(new byte[] { d.Code });
                 mb.AppendLeInt(addr + done);
                 mb.AppendLeInt(n);

@@ -306,8 +306,7 @@ namespace Dalravik.PLC.KNC
             {
                 // Every block is decoded on each read, with no change check as in ReadBits.
                 var idx = (block.Address - grp.FromAddress) * 2;
-                var newBytes = bytes.copy(idx, block.Point * 2);
-                block.Decode(newBytes);
+                block.Decode(bytes.copy(idx, block.Point * 2));
             }
         }
 

@@ -38,7 +38,7 @@ namespace Dalravik.PLC.MEW
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         protected override MemoryBuffer Read1BW(MewDevice d, int wddr, int point) {
-            MemoryBuffer t = (MemoryBuffer)64;
+            MemoryBuffer t = 64;
             t.AppendAscii(StringExt.format("{0}{1:d2}#", PREFIX, Config.StNoMy));
             int end = wddr + point - 1;
             // Word devices take five-digit start and end addresses with RD; the others use RCC
@@ -70,7 +70,7 @@ namespace Dalravik.PLC.MEW
             // The 2-character BCC and the CR end the reply, as in RspNak's 9 bytes.
             _sp.Read(3);
 
-            return (MemoryBuffer)bytes;
+            return bytes;
         }
 
         protected override void WriteOneWord(WordBlock wd) {

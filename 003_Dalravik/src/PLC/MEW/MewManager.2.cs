@@ -68,38 +68,38 @@ namespace Dalravik.PLC.MEW
                         continue;
                     }
 
-                    foreach (var queue in _qSend.Consume())
+                    foreach (var item in _qSend.Consume())
                     {
-                        if (queue is MewGroup)
+                        if (item is MewGroup)
                         {
-                            var grp = queue.grp();
+                            var grp = item.grp();
                             var qw = QuickWatch.StartNew(); // #--QUICKWATCH--#
                             ReadBitWdGroup(grp);
                             CatchSlowPLC(qw, grp, Config.Id);
                         }
-                        else if (queue is MewBitBlock)
+                        else if (item is MewBitBlock)
                         {
-                            var bk = queue.bit();
+                            var bk = item.bit();
                             WriteOneBit(bk);
                             _OnWrote(bk);
                         }
-                        else if (queue is MewWordBlock)
+                        else if (item is MewWordBlock)
                         {
-                            var wd = queue.wd();
+                            var wd = item.wd();
                             WriteOneWord(wd);
                             _OnWrote(wd);
                         }
-                        else if (queue is QoChgdChk)
+                        else if (item is QoChgdChk)
                             _ChgdChkWordsBits();
 
-                        else if (queue is QoStop)
+                        else if (item is QoStop)
                         {
                             _sp.CleanupCore();
                             break;
                         }
 
                         else
-                            Assert.Fail("Unknown queue object:{0}", queue);
+                            Assert.Fail("Unknown queue object:{0}", item);
                     }
                 }
                 catch (System.IO.IOException ioex)
@@ -190,11 +190,11 @@ namespace Dalravik.PLC.MEW
             tx.AppendLeUshort(wddr);       // wddr -->(2B)
             tx.AppendLeUshort(point);      // point -->(2B)
             _sp.Send(tx.ToBytes);
-            var rsphead = (MemoryBuffer) _sp.Read(15).toMemBuf() >> 14;
+            var rsphead = _sp.Read(15).toMemBuf() >> 14;
             var cc = rsphead.ReadByte();
             CheckError(cc);
 
-            return (MemoryBuffer)_sp.Read(point * 2);
+            return _sp.Read(point * 2);
         }
 
 
@@ -211,7 +211,7 @@ namespace Dalravik.PLC.MEW
             rawbuf.Append(wd.Encode);           // point -->(2x Point B)
             _sp.Send(rawbuf.ToBytes);
 
-            var rsphead = (MemoryBuffer)_sp.Read(15).toMemBuf() >> 14;
+            var rsphead = _sp.Read(15).toMemBuf() >> 14;
             var cc = rsphead.ReadByte();
             CheckError(cc);
         }
@@ -228,7 +228,7 @@ namespace Dalravik.PLC.MEW
             rawbuf.Append(block.Encode);     // Bit State On/Off
             _sp.Send(rawbuf.ToBytes);
 
-            var rsphead = (MemoryBuffer)_sp.Read(15).toMemBuf() >> 14;
+            var rsphead = _sp.Read(15).toMemBuf() >> 14;
             var cc = rsphead.ReadByte();
             CheckError(cc);
         }

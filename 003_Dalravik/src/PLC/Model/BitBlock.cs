@@ -46,8 +46,7 @@ namespace Dalravik.PLC.Model {
 		/// Only the first byte is used. An empty array throws.
 		/// </summary>
 		public override void Decode(byte[] bs) {
-			byte v = bs[0];
-			b = v;
+			b = bs[0];
 		}
 
 		public override string ToString() {

@@ -150,7 +150,7 @@ namespace Dalravik.PLC.SLMP
                     if (q is SlmpGroup g)
                     {
                         var t1 = QuickWatch.StartNew();
-                        MemoryBuffer mb = (int)g.OptimizedBufSize;
+                        MemoryBuffer mb = g.OptimizedBufSize;
 
                         if (g.IsBit)
                         {
@@ -230,8 +230,7 @@ namespace Dalravik.PLC.SLMP
                 // Each block decodes only its own slice: offset (Address - FromAddress) * 2,
                 // length Point * 2.
                 int begOfst = (b.Address - grp.FromAddress) * 2;
-                var bs = bufWhole.copy(begOfst, b.Point * 2);
-                b.Decode(bs);
+                b.Decode(bufWhole.copy(begOfst, b.Point * 2));
             }
         }
 

@@ -208,15 +208,14 @@ namespace Dalravik.PLC.SLMP
 
         private void ReadGrpBitM(Group grp, MemoryBuffer mb)
         {
-            foreach (var sap in grp.PekenList)
+            foreach (var pk in grp.PekenList)
             {
                 // Zero padding makes each byte's index equal Address - FromAddress. PekenList must
                 // be ascending and must not overlap, because a negative margin makes the array
                 // allocation throw.
-                var addrMargin = sap.Address - grp.FromAddress - mb.Length;
+                var addrMargin = pk.Address - grp.FromAddress - mb.Length;
                 mb.Append(new byte[addrMargin]);
-                var sap1 = ReadPkB(grp.Device.asSlmp(), sap.Address, sap.Point);
-                mb.Append(sap1.makeBCD());
+                mb.Append(ReadPkB(grp.Device.asSlmp(), pk.Address, pk.Point).makeBCD());
             }
 
             var srcBuf = mb.ToBytes;
@@ -241,13 +240,13 @@ namespace Dalravik.PLC.SLMP
             // A second byte of 0x50 means the controller is not set to passive MC protocol.
             Assert.IsTrue((_sp.Read(2).toMemBuf() >> 1).ReadByte() != 0x50, "Not passive(MC Protocol) setting");
             // The first byte of the second reply is the model code.
-            var mql = ((MemoryBuffer)_sp.Read(2)).ReadByte();
-            switch (mql)
+            var modelCode = ((MemoryBuffer)_sp.Read(2)).ReadByte();
+            switch (modelCode)
             {
                 case 0xF3: return "FX3U,FX3UC";
                 case 0xF4: return "FX3G,FX3GC";
                 case 0xF5: return "FX3S";
-                default: return $"Unk{mql:X2}";
+                default: return $"Unk{modelCode:X2}";
             }
         }
 
@@ -280,8 +279,7 @@ namespace Dalravik.PLC.SLMP
             foreach (WordBlock blk in grp.BlockList)
             {
                 var blkFrom = (blk.Address - grp.FromAddress) * 2;
-                var blkBuf = srcBuf.copy(blkFrom, blk.Point * 2);
-                blk.Decode(blkBuf);
+                blk.Decode(srcBuf.copy(blkFrom, blk.Point * 2));
             }
         }
 

@@ -25,7 +25,7 @@ namespace Dalravik.PLC.SLMP
             mb.Append(READ);
             mb.Append(BIT);
             mb.AppendLeInt(addr);
-            mb.AppendLeUshort((ushort)grp.Device.Code);
+            mb.AppendLeUshort(grp.Device.Code);
             mb.AppendLeUshort(point);
             _sp.Send(mb.ToBytes);
             return RspData(RwCmd.ReadBit);
@@ -35,13 +35,13 @@ namespace Dalravik.PLC.SLMP
         internal override MemoryBuffer Read1W(SlmpGroup grp, int addr, int point)
         {
             // Zero points sends no request.
-            if (point == 0) return (MemoryBuffer)0;
+            if (point == 0) return 0;
 
             MemoryBuffer mb = Header(14, grp);
             mb.Append(READ);
             mb.Append(WORD);
             mb.AppendLeInt(addr);
-            mb.AppendLeUshort((ushort)grp.Device.Code);
+            mb.AppendLeUshort(grp.Device.Code);
             mb.AppendLeUshort(point);
             _sp.Send(mb.ToBytes);
 
@@ -55,7 +55,7 @@ namespace Dalravik.PLC.SLMP
             mb.Append(WRITE_BATCH);
             mb.Append(BIT);
             mb.AppendLeInt(block.Address);
-            mb.AppendLeUshort((ushort)block.Device.Code);
+            mb.AppendLeUshort(block.Device.Code);
             mb.AppendLeUshort(block.Point);
             // The bit value goes in the high nibble of the single data byte.
             mb.Append(block.IsBitOn ? 0x10 : 0x00);
@@ -74,7 +74,7 @@ namespace Dalravik.PLC.SLMP
             mb.Append(WRITE_BATCH);
             mb.Append(WORD);
             mb.AppendLeInt(addr);
-            mb.AppendLeUshort((ushort)grp.Device.Code);
+            mb.AppendLeUshort(grp.Device.Code);
             // The point count is in words, so 6 bytes gives 3 points.
             mb.AppendLeUshort(bs.Length / 2);
             mb.Append(bs);

@@ -152,7 +152,7 @@ namespace Dalravik.PLC.SLMP
 					CmdOthers(mode, grp);
 					break;
 				case Mode.LedOffCommErr:
-					CmdLefOff(grp);
+					CmdLedOff(grp);
 					break;
 				case Mode.SX7_RESET:
 					break;
@@ -192,7 +192,7 @@ namespace Dalravik.PLC.SLMP
 		private void ReadGroup(Group grp)
 		{
 			// The size saved from the previous pass pre-sizes this buffer.
-			MemoryBuffer all = (MemoryBuffer)grp.OptimizedBufSize;
+			MemoryBuffer all = grp.OptimizedBufSize;
 			if (grp.IsBit)
 				GrpReadBit(grp, all);
 			else
@@ -226,20 +226,19 @@ namespace Dalravik.PLC.SLMP
 
 		private void GrpReadWord(Group grp, MemoryBuffer mb)
 		{
-			foreach (Peken i in grp.PekenList)
+			foreach (Peken pk in grp.PekenList)
 			{
 				// Zero bytes pad the gap between pekens so each word sits at (Address -
 				// FromAddress)*2; a peken at 110 with FromAddress 100 after 8 bytes adds 12.
-				var numZero = (i.Address - grp.FromAddress) * 2 - mb.Length;
+				var numZero = (pk.Address - grp.FromAddress) * 2 - mb.Length;
 				mb.Append(new byte[numZero]);
-				mb.Append(ReadWordBytes(grp.asSlmp(), i.Address, i.Point * 2));
+				mb.Append(ReadWordBytes(grp.asSlmp(), pk.Address, pk.Point * 2));
 			}
 			byte[] bytes = mb.ToBytes;
 			foreach (WordBlock block in grp.BlockList)
 			{
 				var off = (block.Address - grp.FromAddress) * 2;
-				var bs = bytes.copy(off, block.Point * 2);
-				block.Decode(bs);
+				block.Decode(bytes.copy(off, block.Point * 2));
 			}
 		}
 		protected MemoryBuffer RspData(RwCmd cmd)
@@ -249,10 +248,10 @@ namespace Dalravik.PLC.SLMP
 			// the controller reports an error.
 			var rsp = _sp.Read(11).toMemBuf() >> 7;
 			var respLen = rsp.ReadLeUshort();
-			var plcCorrectness = rsp.ReadLeUshort();
+			var endCode = rsp.ReadLeUshort();
 			var buf = _sp.Read(respLen - 2);
-			AssertExt.assertEqual(plcCorrectness, 0, cmd + " error " + LINQ.ErrText(plcCorrectness));
-			return (MemoryBuffer)buf;
+			AssertExt.assertEqual(endCode, 0, cmd + " error " + LINQ.ErrText(endCode));
+			return buf;
 		}
 		private void ModelName(int cmd, SlmpGroup g)
 		{
@@ -262,7 +261,7 @@ namespace Dalravik.PLC.SLMP
 			_sp.Send(mb.ToBytes);
 			CmdReply(Mode.ModelName);
 		}
-		private void CmdLefOff(SlmpGroup g)
+		private void CmdLedOff(SlmpGroup g)
 		{
 			var mb = Header(6, g);
 			mb.AppendLeUshort(Mode.LedOffCommErr.intOf());
@@ -277,9 +276,9 @@ namespace Dalravik.PLC.SLMP
 			var rsp = _sp.Read(9).toMemBuf() >> 7;
 			var respLen = rsp.ReadLeUshort();
 			var mb = _sp.Read(respLen).toMemBuf();
-			var plcCorrectness = mb.ReadLeUshort();
-			if (plcCorrectness != 0)
-				logger.Wctx(LINQ.ErrText(plcCorrectness));
+			var endCode = mb.ReadLeUshort();
+			if (endCode != 0)
+				logger.Wctx(LINQ.ErrText(endCode));
 			else if (mode == Mode.ModelName)
 				logger.Ictx(mode + " " + mb.ReadAscii(respLen - 2));
 		}
@@ -314,7 +313,7 @@ namespace Dalravik.PLC.SLMP
 		{
 			// A byte size that is an exact multiple of MAX_BYTE leaves a zero-point remainder
 			// here, which returns empty without a request.
-			if (point == 0) return (MemoryBuffer)0;
+			if (point == 0) return 0;
 			var mb = Header(12, grp);
 			mb.Append(READ);
 			mb.Append(WORD);

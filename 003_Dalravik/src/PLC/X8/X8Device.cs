@@ -28,8 +28,7 @@ namespace Dalravik.PLC.X8
         public override string ToString()
         {
             // Must stay in step with the codes above; any other code prints Unk.
-            var code = Code;
-            switch (code)
+            switch (Code)
             {
                 case 140:
                     return "X";

@@ -66,19 +66,19 @@ namespace Dalravik.PLC.X8 {
                         else MonitorExt.wait(TimeSpan.FromSeconds(1));
                     }
                     else {
-                        foreach (var lo in _qSend.Consume()) {
-                            if (lo is X8Group) {
-                                var grp = lo as X8Group;
+                        foreach (var item in _qSend.Consume()) {
+                            if (item is X8Group) {
+                                var grp = item as X8Group;
                                 ReadBitOrWordGroup(grp);
                             }
-                            else if (lo is Block) {
-                                var block = lo as Block;
+                            else if (item is Block) {
+                                var block = item as Block;
                                 WriteOneBlock(block);
                             }
-                            else if (lo is QoChgdChk) {
+                            else if (item is QoChgdChk) {
                                 _ChgdChkWordsBits();
                             }
-                            else if (lo is QoStop) {
+                            else if (item is QoStop) {
                                 logger.I("XnetTcp disconnect req.:{0}", Config.Id);
                                 _sp.CleanupCore();
                                 // break ends only this batch; the loop keeps going while the comm
@@ -293,8 +293,8 @@ namespace Dalravik.PLC.X8 {
                     // FromAddress 100 and 20 bytes buffered, a chunk at 110 needs no padding,
                     // while one at 115 needs 10 bytes. Chunks must be ascending and
                     // non-overlapping, or the count goes negative and the allocation throws.
-                    var makeReqIndex = (pek.Address - grp.FromAddress) * 2 - mbIndicateDataBuf.Length;
-                    mbIndicateDataBuf.Append(new byte[makeReqIndex]);
+                    var gap = (pek.Address - grp.FromAddress) * 2 - mbIndicateDataBuf.Length;
+                    mbIndicateDataBuf.Append(new byte[gap]);
                     var mb = MakeXnetPeken(grp, pek);
                     WriteWithDataLayer(mb);
 
@@ -351,8 +351,7 @@ namespace Dalravik.PLC.X8 {
                         byteidx1 *= 2;
                         // Each word block takes Point * 2 bytes from its own offset and decodes
                         // them itself.
-                        var tmpv1 = tmpbuf.copy(byteidx1, item.Point * 2);
-                        item.Decode(tmpv1);
+                        item.Decode(tmpbuf.copy(byteidx1, item.Point * 2));
                     }
                 }
             }

@@ -162,8 +162,7 @@ namespace Dalravik.PLC.XGT {
                 foreach (WordBlock blk in grp.BlockList) {
                     var idx = blk.Address - grp.FromAddress;
                     idx *= 2;
-                    var rx = bytes.copy(idx, blk.Point * 2);
-                    blk.Decode(rx);
+                    blk.Decode(bytes.copy(idx, blk.Point * 2));
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace Dalravik.RFID.CEYON {
 
                 #region Write
                 Buff writeM = iff.Req;
-                writeM.Append(0x02);
+                writeM.Append(STX);
                 writeM.AppendAscii(ReaderID.ToString("X2"));
                 // The write channel always gets 0x10 added, whereas AdjustChNo adds it only for
                 // 128 to 131.
@@ -55,7 +55,7 @@ namespace Dalravik.RFID.CEYON {
 
                 #region Reader
                 Buff readM = iff.Req; 
-                readM.Append(0x05);
+                readM.Append(ENQ);
                 readM.AppendAscii(ReaderID.ToString("X2"));
                 readM.AppendAscii(ChNo.ToString("X2"));
                 readM.AppendAscii(iff.Addr.ToString("X2"));

@@ -31,14 +31,13 @@ namespace Dalravik.RFID.CEYON {
                 }
 
                 Buff req = iff.Req;
-                req.Append(0x05);
+                req.Append(ENQ);
                 req.AppendAscii(ReaderID.ToString("X2"));
                 // Write sends AdjustChNo(ChNo), which maps 128 to 144, while Read sends ChNo
                 // unchanged.
                 req.AppendAscii(AdjustChNo(ChNo).ToString("X2"));
                 req.AppendAscii(iff.Addr.ToString("X2"));
-                var size = iff.Size;
-                req.AppendAscii(size.ToString("X2"));
+                req.AppendAscii(iff.Size.ToString("X2"));
                 // WriteV is already padded to Size. After ToFF, Size * 2 characters are appended.
                 var hexaw = iff.WriteV.bytesOf(20127).ToFF();
                 req.AppendAscii(iff.Size * 2, hexaw);
@@ -83,7 +82,7 @@ namespace Dalravik.RFID.CEYON {
                 }
 
                 Buff req = iff.Req;
-                req.Append(0x05);
+                req.Append(ENQ);
                 req.AppendAscii(ReaderID.ToString("X2"));
                 req.AppendAscii(ChNo.ToString("X2"));
                 req.AppendAscii(iff.Addr.ToString("X2"));
@@ -102,8 +101,7 @@ namespace Dalravik.RFID.CEYON {
                 rsp.ReadBytes(4); // read off ChNo/Addr/Size
                 if (STX == d) {
                     // The data arrives as Size * 2 characters, which FromFF decodes.
-                    byte[] s = rsp.ReadAscii(iff.Size * 2).FromFF();
-                    iff.ReadV = s.asciiOf(20127);
+                    iff.ReadV = rsp.ReadAscii(iff.Size * 2).FromFF().asciiOf(20127);
                     iff.ErrCode = 0;
                 } else {
                     // Any lead byte other than STX is treated as an error reply.

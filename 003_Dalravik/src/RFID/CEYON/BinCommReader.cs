@@ -28,7 +28,7 @@ namespace Dalravik.RFID.CEYON {
                 var w = Dalravik.Common.QuickWatch.StartNew();
 
                 Buff req = iff.Req;
-                req.Append(0x05);
+                req.Append(ENQ);
                 req.Append(ReaderID);
                 req.Append(ChNo);
                 req.Append(iff.Addr);

@@ -31,7 +31,7 @@ namespace Dalravik.RFID.CEYON {
                 logger.I("CEYON RFID Binary(CAP1.3S) -> Ascii(CAP1.3) Try Change");
                 Buff req = new Buff(8);
                 // The trailing byte is the byte sum of the frame, computed for the current ReaderID.
-                req.Append(0x05, (byte)ReaderID, 0x18, 0x0B, 0x01, 0x86);
+                req.Append(ENQ, (byte)ReaderID, 0x18, 0x0B, 0x01, 0x86);
                 ChksumBin(req);
                 h.WriteFlush(req.ToBytes);
                 logger.I("CEYON RFID Binary(CAP1.3S) -> Ascii(CAP1.3) Change, {0}", req.ToHex);
@@ -50,7 +50,7 @@ namespace Dalravik.RFID.CEYON {
 
                 logger.I("CEYON RFID Ascii(CAP1.3) -> Binary(CAP1.3S) Try Change");
                 Buff req = new Buff(32);
-                req.Append(0x05);
+                req.Append(ENQ);
                 req.AppendAscii(ReaderID.ToString("X2"));
                 req.AppendAscii("18");
                 req.AppendAscii("0B");
@@ -113,7 +113,7 @@ namespace Dalravik.RFID.CEYON {
                 }
 
                 Buff req = iff.Req;
-                req.Append(0x05);
+                req.Append(ENQ);
                 req.Append(ReaderID);
                 req.Append(AdjustChNo(ChNo));
                 req.Append(iff.Addr);
@@ -165,7 +165,7 @@ namespace Dalravik.RFID.CEYON {
                 }
 
                 Buff req = iff.Req;
-                req.Append(0x05);
+                req.Append(ENQ);
                 req.Append(ReaderID);
                 req.Append(ChNo);
                 req.Append(iff.Addr);

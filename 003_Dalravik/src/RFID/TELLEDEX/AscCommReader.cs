@@ -31,7 +31,7 @@ namespace Dalravik.RFID.TELLEDEX {
                 MakeChecksum(bin);
 
                 Buff req = new Buff(32);
-                req.Append(0x05);
+                req.Append(ENQ);
                 // The binary frame, checksum included, is converted by ToFF and sent between ENQ
                 // and CR LF.
                 req.AppendAscii(bin.ToBytes.ToFF());
