@@ -167,9 +167,9 @@ namespace Dalravik
         /// </summary>
         public static int millis(this float source) => source > 0f ? source.multi(1000).intOf() : source.intOf();
 
-        public static byte[] ascInflOf(this byte[] source, int code = 20127) => xFF(source).bytesOf(code);
+        public static byte[] ascInflOf(this byte[] source, int code = (int)Charset.ASCII) => xFF(source).bytesOf(code);
 
-        public static byte[] ascDeflOf(this byte[] source, int code = 20127) => HexaUtils.FromFF(source.asciiOf(code));
+        public static byte[] ascDeflOf(this byte[] source, int code = (int)Charset.ASCII) => HexaUtils.FromFF(source.asciiOf(code));
 
         public static string xFF(this byte[] source) => HexaUtils.ToFF(source);
 
@@ -237,7 +237,7 @@ namespace Dalravik
             source = Nullable.GetUnderlyingType(source) ?? source;
             // The numeric TypeCode members run from SByte (5) to Decimal (15). Boolean (3) and
             // Char (4) fall outside that range.
-            return Type.GetTypeCode(source).intOf().btw(5, 15);
+            return Type.GetTypeCode(source).intOf().btw((int)TypeCode.SByte, (int)TypeCode.Decimal);
         }
 
         public static float multi(this float source, int multiple) => source * multiple;

@@ -177,8 +177,7 @@ namespace Dalravik
             {
                 return null;
             }
-            var is_arr = seqType.GetTypeInfo().IsArray;
-            if (is_arr)
+            if (seqType.GetTypeInfo().IsArray)
             {
                 return typeof(IEnumerable<>).MakeGenericType(seqType.GetElementType());
             }

@@ -44,8 +44,7 @@ namespace Dalravik.Archive
 
 		private static string GetArchiveArg(ArchiveType archiveType)
 		{
-			string sss = archiveType.ToString().ToLower().Replace("_", string.Empty);
-			return sss;
+			return archiveType.ToString().ToLower().Replace("_", string.Empty);
 		}
 
 		public static void CompFile(ArchiveType archiveType, string srcFile, string archiveName)

@@ -60,7 +60,7 @@ namespace Dalravik.Concurrent
             List<int> array = procids.Where(x => x > 11 && x < 10_000000).OrderBy(x => x).ToList();
             logger.I(string.Format("{0} {1} -> {2}", qw, usage, change));
 
-            array.ForEach(new Action<int>((x) => SetAffy(x)));
+            array.ForEach(new Action<int>((x) => SetAffinity(x)));
 
 
             pse.EventArrived += NewProcStarted;
@@ -71,11 +71,11 @@ namespace Dalravik.Concurrent
         static private void NewProcStarted(object sender, EventArrivedEventArgs e)
         {
             int pid = e.NewEvent.Properties["ProcessID"].Value.ToString().intOf(0);
-            SetAffy(pid);
+            SetAffinity(pid);
         }
 
 
-        static private void SetAffy(int pid)
+        static private void SetAffinity(int pid)
         {
             // A process that has exited or refuses access is skipped, and the error reaches
             // neither the caller nor the event.

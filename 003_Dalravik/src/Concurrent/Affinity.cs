@@ -14,7 +14,7 @@ namespace Dalravik.Concurrent {
     /// </summary>
     public static class Affinity {
         static private Logger logger = Logger.GetLogger();
-        static private ManagementEventWatcher pse;
+        static private ManagementEventWatcher procStartWatcher;
         static private Process cp = Process.GetCurrentProcess();
         /// <summary>
         /// Nonzero after the first ChangeWatch, which makes later calls return early. A usage mask
@@ -46,13 +46,13 @@ namespace Dalravik.Concurrent {
             var pids = procIds.Where(x => (x > 11 && x < 10000000)).OrderBy(x => (x)).ToList();
 
             logger.I($"{qw} {usage} -> {change}");
-            pids.ForEach(x => SetAffy(x));
+            pids.ForEach(x => SetAffinity(x));
 
             // Existing processes are handled first, then the watcher catches processes started
             // afterwards.
-            pse = new ManagementEventWatcher("SELECT * FROM Win32_ProcessStartTrace");
-            pse.EventArrived += NewProcStarted;
-            pse.Start();
+            procStartWatcher = new ManagementEventWatcher("SELECT * FROM Win32_ProcessStartTrace");
+            procStartWatcher.EventArrived += NewProcStarted;
+            procStartWatcher.Start();
         }
 
         public static Process Change(string usage) {
@@ -70,10 +70,10 @@ namespace Dalravik.Concurrent {
         }
 
         private static void NewProcStarted(object sender, EventArrivedEventArgs e) {
-            SetAffy(e.NewEvent.Properties["ProcessID"].Value.ToString().intOf());
+            SetAffinity(e.NewEvent.Properties["ProcessID"].Value.ToString().intOf());
         }
 
-        private static void SetAffy(int pid) {
+        private static void SetAffinity(int pid) {
             try {
                 // The current process is never changed.
                 if (pid == cp.Id) return;

@@ -50,11 +50,11 @@ namespace Dalravik.Concurrent {
 
             /// <summary>(EN) Waits for wake-up (milliseconds).\n(KR) 깨울 때까지 대기(밀리초).</summary>
             /// <param name="millis">(EN) timeout ms\n(KR) 타임아웃(ms)</param>
-            public bool Wait(int millis) => ((ILockable)_latch).wait(millis);
+            public bool Wait(int millis) => _latch.wait(millis);
 
             /// <summary>(EN) Waits for wake-up (TimeSpan).\n(KR) 깨울 때까지 대기( TimeSpan ).</summary>
             /// <param name="timeout">(EN) timeout\n(KR) 타임아웃</param>
-            public bool Wait(TimeSpan timeout) => ((ILockable)_latch).wait(timeout);
+            public bool Wait(TimeSpan timeout) => _latch.wait(timeout);
 
             /// <summary>(EN) At block end only remove from map if it's the same instance (preserves re-registered keys).\n(KR) 블록 종료 시 동일 인스턴스일 때만 맵에서 제거(재등록된 키는 보존).</summary>
             public void Dispose() {
@@ -79,7 +79,7 @@ namespace Dalravik.Concurrent {
             // The latch is entered before it becomes visible in the map, so Wake only ever finds
             // latches that are already entered.
             var latch = new Latch<T>();
-            ((ILockable)latch).enter();
+            latch.enter();
             if (_map.TryAdd(key, latch))
                 return new WaitContext(this, key, latch);
 

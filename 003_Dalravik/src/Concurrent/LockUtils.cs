@@ -26,10 +26,10 @@ namespace Dalravik.Concurrent {
             return tc.Min;
         }
 
-        public static bool Wait() => Wait(-1);
+        public static bool Wait() => Wait(Timeout.Infinite);
         // -1 or millis
         public static bool Wait(int ms) => Wait(ms, new object());
-        public static bool Wait(object obj) => Wait(-1, obj);
+        public static bool Wait(object obj) => Wait(Timeout.Infinite, obj);
         // -1 or millis
         public static bool Wait(int ms, object obj) {
             // Zero returns false at once without taking the lock.

@@ -10,24 +10,24 @@ namespace Dalravik.Concurrent
     /// Blocking FIFO where each semaphore count matches one queued item, so Dequeue waits until
     /// something is enqueued.
     /// </summary>
-    internal class TsQueue1805<T> : IEnumerable<T>
+    internal class SemaphoreQueue<T> : IEnumerable<T>
     {
         private readonly Queue<T> queue;
         /// <summary>
         /// Lets an int stand for a new queue of that initial capacity, e.g. assigning 256.
         /// </summary>
-        public static implicit operator TsQueue1805<T>(int capacity) { return new TsQueue1805<T>(capacity); }
+        public static implicit operator SemaphoreQueue<T>(int capacity) { return new SemaphoreQueue<T>(capacity); }
 
         /// <summary>
         /// 1024 is only the starting capacity; the queue grows past it.
         /// </summary>
-        public TsQueue1805() : this(1024) { }
+        public SemaphoreQueue() : this(1024) { }
 
 
         Semaphore sem = new Semaphore(0, int.MaxValue);
         private readonly object lock1 = new object();
 
-        public TsQueue1805(int capacity) { queue = new Queue<T>(capacity); }
+        public SemaphoreQueue(int capacity) { queue = new Queue<T>(capacity); }
 
         public void Enqueue(T o)
         {

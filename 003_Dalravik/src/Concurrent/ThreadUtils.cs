@@ -16,8 +16,8 @@ namespace Dalravik.Concurrent {
         private static bool PoolSizeMin(int min) {
             // Only the worker minimum changes; the second value read here is the current I/O
             // completion minimum, passed back unchanged.
-            ThreadPool.GetMinThreads(out var iocpMin, out var iocpMax);
-            var okMin = ThreadPool.SetMinThreads(min, iocpMax);
+            ThreadPool.GetMinThreads(out var workerMin, out var iocpMin);
+            var okMin = ThreadPool.SetMinThreads(min, iocpMin);
             AssertExt.assertTrue(okMin, $"ThreadUtils InitPoolSize[{min}] Error");
             return okMin;
         }
@@ -31,7 +31,7 @@ namespace Dalravik.Concurrent {
             // The minimum is set first, and SetMinThreads fails when the new minimum is above the
             // current maximum, so raising both past the old maximum fails at this step.
             var okMin = PoolSizeMin(min);
-            ThreadPool.GetMaxThreads(out var iocpMin, out var iocpMax);
+            ThreadPool.GetMaxThreads(out var workerMax, out var iocpMax);
             // The second value is the current I/O completion maximum, passed back unchanged.
             var okMax = ThreadPool.SetMaxThreads(max, iocpMax);
             // A non-short-circuit and; both settings have already been attempted.

@@ -12,13 +12,13 @@ namespace Dalravik.Concurrent {
         /// returns false for a duplicate, while AddOrUpdate always succeeds.
         /// </summary>
         readonly object _holder = new object();
-        readonly TsMap<T, object> cdd = new TsMap<T, object>();
-        public void AddOrUpdate(T item) => cdd.AddOrUpdate(item, _holder);
-        public bool TryAdd(T key) => cdd.TryAdd(key, _holder);
-        public bool Remove(T item) => cdd.Remove(item);
-        public bool ContainsKey(T item) => cdd.ContainsKey(item);
-        public int Count => cdd.Count;
-        public IEnumerator<T> GetEnumerator() => cdd.Keys.GetEnumerator();
+        readonly TsMap<T, object> _map = new TsMap<T, object>();
+        public void AddOrUpdate(T item) => _map.AddOrUpdate(item, _holder);
+        public bool TryAdd(T key) => _map.TryAdd(key, _holder);
+        public bool Remove(T item) => _map.Remove(item);
+        public bool ContainsKey(T item) => _map.ContainsKey(item);
+        public int Count => _map.Count;
+        public IEnumerator<T> GetEnumerator() => _map.Keys.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

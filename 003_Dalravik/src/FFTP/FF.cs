@@ -1,4 +1,5 @@
 using System.Text;
+using Dalravik.Utils;
 
 namespace Dalravik.FFTP
 {
@@ -17,7 +18,7 @@ namespace Dalravik.FFTP
         /// <summary>
         /// The bytes of one file block on the wire.
         /// </summary>
-        public int BufferSize { get; set; } = 64 * 1024;
+        public int BufferSize { get; set; } = 64 * ConstUtils.ONE_KILO_BYTES;
 
         /// <summary>
         /// How a remote path travels.

@@ -22,7 +22,7 @@ namespace Dalravik.FFTP
 
 		public string IpAddress { get; set; }
 
-		private readonly Tcp4 h = new Tcp4
+		private readonly Tcp4 _tcp = new Tcp4
 		{
 			MaxBufSize = ByteUnit.Mega.intOf(100)
 		};
@@ -86,14 +86,14 @@ namespace Dalravik.FFTP
 
 		private void TryTcp1()
 		{
-			if (h.Connected) return;
+			if (_tcp.Connected) return;
 
-			h.Comm.Ip = IpAddress;
-			h.Comm.PortNo = Port;
-			h.Comm.T6 = Timeout;
-			h.Init();
+			_tcp.Comm.Ip = IpAddress;
+			_tcp.Comm.PortNo = Port;
+			_tcp.Comm.T6 = Timeout;
+			_tcp.Init();
 
-			Dalravik.Utils.Assert.IsTrue(h.Connected,
+			Dalravik.Utils.Assert.IsTrue(_tcp.Connected,
 				"FileClient [{0}/{1}] connect fail", IpAddress, Port);
 		}
 
@@ -109,12 +109,12 @@ namespace Dalravik.FFTP
 				fphead.AppendAscii(remote, PathEncoding);
 				fphead.PosChange(4);
 				fphead.AppendBeInt(fphead.Length - 8);
-				h.Send(fphead);
+				_tcp.Send(fphead);
 
 				using (var fsr = FileUtils.OpenRead(local, BufferSize))
 				{
 					int filesize = (int)fsr.Length;
-					h.Send(filesize);
+					_tcp.Send(filesize);
 
 					int read_accum = 0;
 					while (read_accum < filesize)
@@ -127,8 +127,8 @@ namespace Dalravik.FFTP
 						}
 
 						int r = fsr.Read(buf, 0, buf.Length);
-						h.Send(r);
-						h.send(buf, 0, r);
+						_tcp.Send(r);
+						_tcp.send(buf, 0, r);
 						read_accum += r;
 
 						InvokeState(filesize, read_accum);
@@ -137,7 +137,7 @@ namespace Dalravik.FFTP
 						SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), local);
 				} //using
 
-				h.Ignore(4);
+				_tcp.Ignore(4);
 				DlgUtils.Invoke(OnCompleted, remote, local);
 			}
 			catch (TimeoutException e)
@@ -172,26 +172,25 @@ namespace Dalravik.FFTP
 				fphead.AppendAscii(remote, PathEncoding);
 				fphead.PosChange(4);
 				fphead.AppendBeInt(fphead.Length - 8);
-				h.Send(fphead);
+				_tcp.Send(fphead);
 
 				FileUtils.CreateFolder(local, true);
 
-				int filesize = h.Read(4).ReadBeInt();
+				int filesize = _tcp.Read(4).ReadBeInt();
 				using (var fsw = File.OpenWrite(local))
 				{
 					while (fsw.Length < filesize)
 					{
-						int r = h.Read(4).ReadBeInt();
-						byte[] bs = h.Read(r).ToBytes;
+						int r = _tcp.Read(4).ReadBeInt();
+						byte[] bs = _tcp.Read(r).ToBytes;
 						fsw.Write(bs, 0, r);
 						fsw.Flush();
 
-						int len = (int)fsw.Length;
-						InvokeState(filesize, len);
+						InvokeState(filesize, (int)fsw.Length);
 					}
 					logger.I("{0} ({1}kb) download comp. [{2}]",
 					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), local);
-					h.Send(0); //종료패킷
+					_tcp.Send(0); //종료패킷
 					MonitorExt.wait(100);
 				} //using
 
@@ -224,7 +223,7 @@ namespace Dalravik.FFTP
 
 		public void Close()
 		{
-			h.Close();
+			_tcp.Close();
 		}
 	}
 }

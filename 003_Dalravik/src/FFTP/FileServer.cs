@@ -51,15 +51,15 @@ namespace Dalravik.FFTP
 					while (true)
 					{
 						try {
-							TcpClient so = serv.AcceptTcpClient();
-							logger.I("TCP ACCEPTED {0} < {1}", Port, so.Client.RemoteEndPoint);
-							Tcp4 h = new Tcp4
+							TcpClient client = serv.AcceptTcpClient();
+							logger.I("TCP ACCEPTED {0} < {1}", Port, client.Client.RemoteEndPoint);
+							Tcp4 tcp = new Tcp4
 							{
 								MaxBufSize = ByteUnit.Mega.intOf(100)
 							};
-							h.Comm.T6 = Timeout;
-							h.DefSckOpt(so);
-							ThreadUtils.InvokePool<Tcp4>(PoolWhatAction, h);
+							tcp.Comm.T6 = Timeout;
+							tcp.DefSckOpt(client);
+							ThreadUtils.InvokePool<Tcp4>(PoolWhatAction, tcp);
 						}
 						catch (SocketException e)
 						{
@@ -79,17 +79,17 @@ namespace Dalravik.FFTP
 			});
 		}
 
-		private void PoolWhatAction(Tcp4 h)
+		private void PoolWhatAction(Tcp4 tcp)
 		{
 			try
 			{
 				while (true)
 				{
-					int actionCode = h.Read(4).ReadBeInt();
+					int actionCode = tcp.Read(4).ReadBeInt();
 					switch (actionCode)
 					{
-						case 1: ClientDwReq(h); break;
-						case 2: ClientUpReq(h); break;
+						case 1: ClientDwReq(tcp); break;
+						case 2: ClientUpReq(tcp); break;
 						default:
 							logger.W("FileServer unk action code [{0}]", actionCode);
 							break;
@@ -98,11 +98,11 @@ namespace Dalravik.FFTP
 			}
 			catch (SocketException)
 			{
-				h.Close();
+				tcp.Close();
 			}
 			catch (IOException)
 			{
-				h.Close();
+				tcp.Close();
 			}
 			catch (Exception e)
 			{
@@ -117,12 +117,12 @@ namespace Dalravik.FFTP
 		/// Y - path length
 		/// Z - path ascii
 		/// </summary>
-		private void ClientUpReq(Tcp4 h)
+		private void ClientUpReq(Tcp4 tcp)
 		{
 			long t1 = SwUtils.T;
 
-			int pathlen = h.Read(4).ReadBeInt();
-			string path = InFolder(h.Read(pathlen).ReadAscii(pathlen, PathEncoding));
+			int pathlen = tcp.Read(4).ReadBeInt();
+			string path = InFolder(tcp.Read(pathlen).ReadAscii(pathlen, PathEncoding));
 
 			if (File.Exists(path) &&
 				!File.GetAttributes(path).HasFlag(FileAttributes.Directory))
@@ -130,14 +130,14 @@ namespace Dalravik.FFTP
 					path += "_FFS_DelFail" + DalravikExt.make(UUID.Hyphenless);
 			FileUtils.CreateFolder(path, true);
 
-			int filesize = h.ReadInt(4);
+			int filesize = tcp.ReadInt(4);
 
 			using (var fsw = File.OpenWrite(path))
 			{
 				while (fsw.Length < filesize)
 				{
-					int r = h.Read(4).ReadBeInt();
-					byte[] bs = h.Read(r).ToBytes;
+					int r = tcp.Read(4).ReadBeInt();
+					byte[] bs = tcp.Read(r).ToBytes;
 					fsw.Write(bs, 0, r);
 					fsw.Flush();
 				}
@@ -145,7 +145,7 @@ namespace Dalravik.FFTP
 					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), path);
 			}
 			// The end packet goes once the file is closed, so the client can open it at once.
-			h.Send(0); //종료패킷
+			tcp.Send(0); //종료패킷
 		}
 
 		/// <summary>
@@ -154,17 +154,17 @@ namespace Dalravik.FFTP
 		/// Y - path length
 		/// Z - path ascii
 		/// </summary>
-		private void ClientDwReq(Tcp4 h)
+		private void ClientDwReq(Tcp4 tcp)
 		{
 			long t1 = SwUtils.T;
 
-			int pathlen = h.ReadInt(4);
-			string path = InFolder(h.Read(pathlen).ReadAscii(pathlen, PathEncoding));
+			int pathlen = tcp.ReadInt(4);
+			string path = InFolder(tcp.Read(pathlen).ReadAscii(pathlen, PathEncoding));
 
 			using (var fsr = FileUtils.OpenRead(path, BufferSize))
 			{
 				int filesize = (int)fsr.Length;
-				h.Send(filesize);
+				tcp.Send(filesize);
 
 				int read_accum = 0;
 				while (read_accum < filesize)
@@ -177,14 +177,14 @@ namespace Dalravik.FFTP
 					}
 
 					int r = fsr.Read(buf, 0, buf.Length);
-					h.Send(r);
-					h.send(buf, 0, r);
+					tcp.Send(r);
+					tcp.send(buf, 0, r);
 					read_accum += r;
 				}
 				logger.I("{0} ({1}kb) FileServer push to client completely [{2}]",
 					SwUtils.F(t1), filesize / ByteUnit.Kilo.intOf(), path);
 			}
-			h.Ignore(4);
+			tcp.Ignore(4);
 		}
 	}
 }

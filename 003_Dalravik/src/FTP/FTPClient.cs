@@ -37,7 +37,7 @@ namespace Dalravik.FTP
         /// Shared by DownloadFile and UploadFile; WebClient allows one operation at a time, and the
         /// Synchronized attribute serialises these calls. UploadFileAsync uses its own WebClient.
         /// </summary>
-        private readonly WebClient h = new WebClient();
+        private readonly WebClient _webClient = new WebClient();
 
         public FTPClient()
         {
@@ -47,14 +47,14 @@ namespace Dalravik.FTP
             Port = 21;
             // A null proxy sends requests direct, with no proxy discovery before the first
             // request.
-            h.Proxy = null; //speed up for requesting be place
+            _webClient.Proxy = null; //speed up for requesting be place
             // No caching, so every listing and download goes to the server.
-            h.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+            _webClient.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
         }
         public IWebProxy Proxy
         {
-            get { return h.Proxy; }
-            set { h.Proxy = value; }
+            get { return _webClient.Proxy; }
+            set { _webClient.Proxy = value; }
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Dalravik.FTP
         {
             if (User.Equals(ANONYMOUS)) logger.I("FTP connect with anonymous user");
             credentials = new NetworkCredential(User, Password);
-            h.Credentials = credentials;
+            _webClient.Credentials = credentials;
         }
         private Uri GetRemoteUri(string fileOrDir)
         {
@@ -97,10 +97,10 @@ namespace Dalravik.FTP
 
             // Splits on each of CR and LF and drops empty pieces, so "a\r\nb\r\n" gives ["a",
             // "b"].
-            string[] tokenizer = new StreamReader(((FtpWebResponse)ftpWebRequest.GetResponse()).GetResponseStream()).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = new StreamReader(((FtpWebResponse)ftpWebRequest.GetResponse()).GetResponseStream()).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             var result = new List<string>();
-            foreach (var s in tokenizer)
+            foreach (var s in lines)
                 if (s.Length >= 1)
                     result.Add(s);
             return result;
@@ -220,7 +220,7 @@ namespace Dalravik.FTP
                 var watch = QuickWatch.StartNew();
                 var uri = GetRemoteUri(remotePath);
                 // Failures are logged and return false, as in UploadFile.
-                h.DownloadFile(uri, localPath);
+                _webClient.DownloadFile(uri, localPath);
                 logger.I("FTP Download Success [{0} > {1}] {2}", displayRemote, localPath, watch);
                 return true;
             }
@@ -241,7 +241,7 @@ namespace Dalravik.FTP
                 logger.I("FTP Upload Ready   [{0} > {1}]", localPath, displayRemote);
                 var watch = QuickWatch.StartNew();
                 var uri = GetRemoteUri(remotePath);
-                h.UploadFile(uri, localPath);
+                _webClient.UploadFile(uri, localPath);
                 logger.I("FTP Upload Success [{0} > {1}] {2}", localPath, displayRemote, watch);
                 return true;
             }
@@ -284,7 +284,7 @@ namespace Dalravik.FTP
                 var uri = GetRemoteUri(remotePath);
                 // Returns once the upload has started; the lock is released before the transfer
                 // ends, and completion or failure is not observed here.
-                var client = new WebClient { Proxy = h.Proxy, Credentials = credentials, CachePolicy = h.CachePolicy };
+                var client = new WebClient { Proxy = _webClient.Proxy, Credentials = credentials, CachePolicy = _webClient.CachePolicy };
                 client.UploadFileCompleted += (s, e) => client.Dispose();
                 client.UploadFileAsync(uri, localPath);
                 logger.I("FTP Upload FileAsync Request {0} > {1}", localPath, displayRemote);

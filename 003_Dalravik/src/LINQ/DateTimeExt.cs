@@ -81,12 +81,12 @@ namespace Dalravik.LINQ
 
 		public static DateTime beginOfYear(this DateTime source) => new DateTime(source.Year, 1, 1);
 
-		public static DateTime beginOfQuarter(this DateTime source, int quater)
+		public static DateTime beginOfQuarter(this DateTime source, int quarter)
 		{
-			AssertExt.assertTrue(quater.btw(1, 4), "quarter 1~4");
+			AssertExt.assertTrue(quarter.btw(1, 4), "quarter 1~4");
 			// Quarter q starts (q-1)*3 months into the year; quarter 3 gives an offset of 6, which
 			// is July 1.
-			int n = quater - 1;
+			int n = quarter - 1;
 			n *= 3;
 			return source.beginOfYear().AddMonths(n);
 		}
@@ -128,10 +128,10 @@ namespace Dalravik.LINQ
 			return begin.AddMilliseconds(-1);
 		}
 
-		public static DateTime endOfQuarter(this DateTime source, int quater)
+		public static DateTime endOfQuarter(this DateTime source, int quarter)
 		{
-			AssertExt.assertTrue(quater.btw(1, 4), "quarter 1~4");
-			var begin = source.beginOfQuarter(quater);
+			AssertExt.assertTrue(quarter.btw(1, 4), "quarter 1~4");
+			var begin = source.beginOfQuarter(quarter);
 			begin = begin.AddMonths(3);
 			return begin.AddMilliseconds(-1);
 		}

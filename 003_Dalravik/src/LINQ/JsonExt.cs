@@ -56,13 +56,13 @@ namespace Dalravik.LINQ {
                         string readKey = r.Value?.ToString();
 
                         if (readKey is not null &&
-                            remKeys.TryGetValue(readKey, out string dummy)) {
+                            remKeys.TryGetValue(readKey, out string key)) {
 
                             // Moves the reader onto the value token. Its Value is null for JSON
                             // null, objects and arrays.
                             r.Read();
 
-                            result[dummy] = r.Value?.ToString();
+                            result[key] = r.Value?.ToString();
                             // Removing the key makes later duplicates of it ignored and lets the
                             // loop end early.
                             remKeys.Remove(readKey);

@@ -25,9 +25,9 @@ namespace Dalravik.LINQ {
         public static bool wait(this TimeSpan source) => new Lockable().wait(source);
         public static bool wait(this ILockable source, int millis) {
             // -1 means wait forever, matching Timeout.Infinite.
-            millis.btw(-1, int.MaxValue).assertTrue($"-1 ~ int.MaxValue");
+            millis.btw(Timeout.Infinite, int.MaxValue).assertTrue($"-1 ~ int.MaxValue");
             return millis switch {
-                -1 => source.wait(Timeout.InfiniteTimeSpan),
+                Timeout.Infinite => source.wait(Timeout.InfiniteTimeSpan),
                 _ => source.wait(TimeSpan.FromMilliseconds(millis)),
             };
         }

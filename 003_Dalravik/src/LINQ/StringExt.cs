@@ -60,13 +60,13 @@ namespace Dalravik.LINQ
 		/// default is US-ASCII(20127)
 		/// source.IndexOf('?') == -1 => no-issue
 		/// https://msdn.microsoft.com/ko-kr/library/system.text.encoding.codepage(v=vs.80).aspx
-		public static byte[] bytesOf(this string source, int code = 20127) {
+		public static byte[] bytesOf(this string source, int code = (int)Charset.ASCII) {
 			if (source.emptyNull()) return new byte[0];
 			// Code page 20127 turns each non-ASCII character into '?'.
 			return Encoding.GetEncoding(code).GetBytes(source);
 		}
 
-		public static string asciiOf(this byte[] source, int code = 20127) {
+		public static string asciiOf(this byte[] source, int code = (int)Charset.ASCII) {
 			if (source.empty()) return string.Empty;
 			source.space();
 			return Encoding.GetEncoding(code).GetString(source);
@@ -117,7 +117,7 @@ namespace Dalravik.LINQ
 		public static string format2(this string source, params object[] args) {
 			/// Converts "{}" escapes to "{0}"...
 			if (args.empty()) return source;
-			var format = source.Split(F, StringSplitOptions.None);
+			var format = source.Split(EMPTY_BRACES, StringSplitOptions.None);
 			AssertExt.assertEqual(args.Length, format.Length - 1);
 			var zt = (Ztring)200;
 			for (int i = 0; i < args.Length; i++) {
@@ -141,7 +141,7 @@ namespace Dalravik.LINQ
 		}
 		#endregion
 
-		static readonly string[] F = { "{}" };
+		static readonly string[] EMPTY_BRACES = { "{}" };
 
 		[Obsolete("Use empty()")]
 		public static bool nssNull(this string source) => empty(source);

@@ -102,9 +102,9 @@ namespace Dalravik.Logging
             XmlConfigurator.Configure(new FileInfo(cfgPath));
         }
         public static Hierarchy.Logger RootLogger => LoggerUtils.RootLogger;
-        public static void ChangeAdditivity(string loggerName, bool bl)
+        public static void ChangeAdditivity(string loggerName, bool additivity)
         {
-            LoggerUtils.GetLogger(loggerName).Additivity = bl;
+            LoggerUtils.GetLogger(loggerName).Additivity = additivity;
         }
         public static IAppender CreateConsoleAppender() => AppenderUtils.CreateConsoleAppender(null, Level.Info, DefaultLayout); // named auto
         public static IAppender CreateConsoleAppender(string name) => AppenderUtils.CreateConsoleAppender(name, Level.Info, DefaultLayout);

@@ -63,17 +63,17 @@ namespace Dalravik.Logging
             // An unnamed appender gets a name like "<logger>-CsvAppender" so it can be found
             // again.
             if (StringExt.empty(source.Name)) source.Name = RootLogger.Name + "-" + source.GetType().Name;
-            IAppender lost = FindAppender(RootLogger, source);
+            IAppender existing = FindAppender(RootLogger, source);
             // If an appender with that name is already attached, it is returned and source is
             // neither activated nor added.
-            if (lost == null)
+            if (existing == null)
             {
                 (source as IOptionHandler)?.ActivateOptions();
                 RootLogger.AddAppender(source);
                 return source;
             }
 
-            return lost;
+            return existing;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -82,15 +82,15 @@ namespace Dalravik.Logging
             EnsureConfigured();
             if (StringExt.empty(source.Name)) source.Name = loggerName + "-" + source.GetType().Name;
             HLogger logger = GetLogger(loggerName);
-            IAppender lost = FindAppender(logger, source);
-            if (lost == null)
+            IAppender existing = FindAppender(logger, source);
+            if (existing == null)
             {
                 (source as IOptionHandler)?.ActivateOptions();
                 logger.AddAppender(source);
                 return source;
             }
 
-            return lost;
+            return existing;
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -98,14 +98,14 @@ namespace Dalravik.Logging
         {
             // When no logger holds it, nothing is closed and source is returned.
             HLogger logger = FindLogger(source);
-            IAppender lost = FindAppender(logger, source);
-            if (lost != null)
+            IAppender existing = FindAppender(logger, source);
+            if (existing != null)
             {
-                lost.Close();
-                logger.RemoveAppender(lost);
+                existing.Close();
+                logger.RemoveAppender(existing);
             }
 
-            return lost ?? source;
+            return existing ?? source;
         }
 
         public static IAppender setAdditivity(this IAppender source, bool additivity)

@@ -137,7 +137,7 @@ namespace Dalravik.Logging
         }
         public static void Configure(string configPath)
         {
-            var xmlConfigurator = XmlConfigurator.Configure(new FileInfo(configPath));
+            XmlConfigurator.Configure(new FileInfo(configPath));
         }
         // sugar utils
         public static log4net.Appender.ConsoleAppender CreateConsoleAppender()
@@ -159,7 +159,7 @@ namespace Dalravik.Logging
         {
             // Each call adds another handler, so calling twice logs every crash twice. Logging
             // does not stop the runtime from ending the process.
-            AppDomain.CurrentDomain.UnhandledException += (sender, ex) =>
+            AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
             {
                 // The handler must never throw while the process is already failing, so every
                 // error is swallowed.
@@ -167,12 +167,12 @@ namespace Dalravik.Logging
                 {
                     // ExceptionObject need not be an Exception (non-CLS throws); such objects are
                     // logged through ToString.
-                    if (ex.ExceptionObject is Exception e)
+                    if (args.ExceptionObject is Exception e)
                     {
                         _logger.E("Crash by1 "+e?.ToString());
                         return;
                     }
-                    _logger.E("Crash by2 "+ex.ExceptionObject?.ToString());
+                    _logger.E("Crash by2 "+args.ExceptionObject?.ToString());
                 }
                 catch
                 {
@@ -215,11 +215,11 @@ namespace Dalravik.Logging
                 }
             }
             catch { }
-            void Handler(object sender, ThreadExceptionEventArgs ex) 
+            void Handler(object sender, ThreadExceptionEventArgs args) 
             {
                 try 
                 {
-                    _logger.E(ex.Exception);
+                    _logger.E(args.Exception);
                 }
                 catch 
                 {

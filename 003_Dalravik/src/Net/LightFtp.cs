@@ -37,7 +37,7 @@ namespace Dalravik.Net
         public string Password { get; set; }
 
         ICredentials credentials;
-        private readonly WebClient h = new WebClient();
+        private readonly WebClient _webClient = new WebClient();
 
         public LightFtp()
         {
@@ -47,11 +47,11 @@ namespace Dalravik.Net
             Port = 21;
             // The proxy and cache policy set here apply only to the WebClient transfers. The
             // FtpWebRequest calls do not use them.
-            h.Proxy = null;
-            h.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+            _webClient.Proxy = null;
+            _webClient.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
         }
 
-        public IWebProxy Proxy { get { return h.Proxy; } set { h.Proxy = value; } }
+        public IWebProxy Proxy { get { return _webClient.Proxy; } set { _webClient.Proxy = value; } }
         private void CheckCredential()
         {
             credentials.assertNotNull("Need connect");
@@ -64,7 +64,7 @@ namespace Dalravik.Net
 
             // Changing User or Password afterwards has no effect until Connect is called again.
             credentials = new NetworkCredential(User, Password);
-            h.Credentials = credentials;
+            _webClient.Credentials = credentials;
         }
 
         private Uri GetRemoteUri(string fileOrDir)
@@ -217,7 +217,7 @@ namespace Dalravik.Net
                 logger.I("FTP Download Ready   [{0} > {1}]", logCurr, localPath);
                 QuickWatch w = QuickWatch.StartNew();
                 var remoteUri = GetRemoteUri(remotePath);
-                h.DownloadFile(remoteUri, localPath);
+                _webClient.DownloadFile(remoteUri, localPath);
                 logger.I("FTP Download Success [{0} > {1}] {2}", logCurr, localPath, w);
                 return true;
             }
@@ -236,7 +236,7 @@ namespace Dalravik.Net
                 logger.I("FTP Upload Ready   [{0} > {1}]", localPath, logCurr);
                 QuickWatch w = QuickWatch.StartNew();
                 var remoteUri = GetRemoteUri(remotePath);
-                h.UploadFile(remoteUri, localPath);
+                _webClient.UploadFile(remoteUri, localPath);
                 logger.I("FTP Upload Success [{0} > {1}] {2}", localPath, logCurr, w);
                 return true;
             }
@@ -282,7 +282,7 @@ namespace Dalravik.Net
                 remotePath = AdjustRemotePath(remotePath);
                 var logdir = LoggingRemotePath(remotePath);
                 var remoteUri = GetRemoteUri(remotePath);
-                var client = new WebClient { Proxy = h.Proxy, Credentials = credentials, CachePolicy = h.CachePolicy };
+                var client = new WebClient { Proxy = _webClient.Proxy, Credentials = credentials, CachePolicy = _webClient.CachePolicy };
                 client.UploadFileCompleted += (s, e) => client.Dispose();
                 client.UploadFileAsync(remoteUri, localPath);
                 logger.I("FTP Upload FileAsync Request {0} > {1}", localPath, logdir);

@@ -22,11 +22,11 @@ namespace Dalravik.Net
 
         BinaryReader _reader;
         BinaryWriter _writer;
-        TcpListener _msListener;
+        TcpListener _listener;
         EndPoint _epContd;
-        private Socket _mssock { get; set; }
+        private Socket _socket { get; set; }
 
-        public bool Connected { get => _mssock?.Connected ?? false; }
+        public bool Connected { get => _socket?.Connected ?? false; }
 
         /// <summary>
         /// NetworkToHostOrder reverses the byte order of the ReadLeInt result on a little-endian
@@ -147,15 +147,15 @@ namespace Dalravik.Net
         public TimeSpan ReadTimeout
         {
             // With no socket this reports -1 ms, meaning infinite.
-            get => TimeSpan.FromMilliseconds(_mssock?.ReceiveTimeout ?? -1);
+            get => TimeSpan.FromMilliseconds(_socket?.ReceiveTimeout ?? -1);
             set
             {
                 // Zero and MaxValue both mean infinite (-1). Other values become whole
                 // milliseconds, for example 1.5 s gives 1500. The value is applied only while
                 // connected.
-                int nSec = (value == TimeSpan.Zero) || (value == TimeSpan.MaxValue) ? -1 : (int)value.TotalMilliseconds;
-                if (Connected && (_mssock.ReceiveTimeout != nSec))
-                    _mssock.ReceiveTimeout = nSec;
+                int millis = (value == TimeSpan.Zero) || (value == TimeSpan.MaxValue) ? -1 : (int)value.TotalMilliseconds;
+                if (Connected && (_socket.ReceiveTimeout != millis))
+                    _socket.ReceiveTimeout = millis;
             }
         }
         readonly Lockable _connectCancelLock = new Lockable();
@@ -174,8 +174,8 @@ namespace Dalravik.Net
                 var ctask = client.ConnectAsync(ipOrHost, port);
                 // The connect races a wait on _connectCancelLock. Close notifies that lock, so
                 // Close cancels a pending connect. Index 0 means the connect task finished first.
-                int loser = Task.WaitAny(ctask, Task.Run(() => _connectCancelLock.wait(connTimeout)));
-                if (loser == 0)
+                int first = Task.WaitAny(ctask, Task.Run(() => _connectCancelLock.wait(connTimeout)));
+                if (first == 0)
                 {
                     // If the connect task ended without a connection, Wait rethrows its failure as
                     // an AggregateException, which the catch below reports.
@@ -222,10 +222,10 @@ namespace Dalravik.Net
             try
             {
                 IPEndPoint me = new IPEndPoint(IPAddress.Any, port);
-                _msListener = new TcpListener(me);
-                _msListener.Start();
+                _listener = new TcpListener(me);
+                _listener.Start();
                 StateChanged.call($"TCP LISTENING {me}");
-                var client = _msListener.AcceptTcpClient();
+                var client = _listener.AcceptTcpClient();
                 AssignSocket(client, false);
                 StateChanged.call($"TCP CONNECTED {port}<{_epContd}");
                 StopListener();
@@ -236,23 +236,23 @@ namespace Dalravik.Net
             }
             catch (Exception ex) { logger.E(ex); }
         }
-        public void AssignSocket(TcpClient msclt, bool active)
+        public void AssignSocket(TcpClient client, bool active)
         {
-            _mssock = msclt.Client;
+            _socket = client.Client;
 
             // If the socket is not connected, the reader, writer and endpoint keep their previous
-            // values even though _mssock has been replaced.
+            // values even though _socket has been replaced.
             if (Connected)
             { 
                 // An outgoing connection records its local endpoint and an accepted one records
                 // the peer. This value is used only in state messages.
-                _epContd = active ? _mssock.LocalEndPoint : _mssock.RemoteEndPoint;
+                _epContd = active ? _socket.LocalEndPoint : _socket.RemoteEndPoint;
                 // NoDelay sends small requests immediately instead of batching them.
-                msclt.NoDelay = true;
+                client.NoDelay = true;
                 // On close, unsent data is given up to one second to go out before the connection
                 // is reset.
-                msclt.LingerState = new LingerOption(true, 1);
-                NetworkStream strm = msclt.GetStream();
+                client.LingerState = new LingerOption(true, 1);
+                NetworkStream strm = client.GetStream();
                 _writer = new BinaryWriter(strm);
                 _reader = new BinaryReader(strm);
             }
@@ -261,8 +261,8 @@ namespace Dalravik.Net
         {
             try
             {
-                _msListener?.Stop();
-                _msListener = null;
+                _listener?.Stop();
+                _listener = null;
             }
             catch { }
         }
@@ -276,8 +276,8 @@ namespace Dalravik.Net
             StopListener();
             // Each step has its own try so one failure does not skip the rest, and repeated calls
             // do not throw.
-            try { _mssock?.Shutdown(SocketShutdown.Both); } catch (Exception) { }
-            try { _mssock?.Close(); } catch (Exception) {}
+            try { _socket?.Shutdown(SocketShutdown.Both); } catch (Exception) { }
+            try { _socket?.Close(); } catch (Exception) {}
             try { _reader?.Dispose(); } catch (Exception) { }
             try { _writer?.Dispose(); } catch (Exception) { }
         }

@@ -25,13 +25,13 @@ namespace Dalravik.OSView {
         /// once. Set the handler before calling, because entries can arrive as soon as raising is
         /// enabled.
         /// </summary>
-        public void Watch(EventLogSpy.LogType e) { 
+        public void Watch(EventLogSpy.LogType logType) { 
             Assert.NotNull(OnEntryWritten, "OnEventWritten event not set");
 
             //  Watch system event log
             if (!logs.Select(x => x.Log)
-                    .Contains(e.ToString())) {
-                var log = new EventLog { Log = e.ToString() };
+                    .Contains(logType.ToString())) {
+                var log = new EventLog { Log = logType.ToString() };
                 log.EntryWritten += app_EntryWritten;
                 log.EnableRaisingEvents = true;
                 logs.Add(log);

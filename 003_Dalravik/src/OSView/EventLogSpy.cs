@@ -13,16 +13,16 @@ namespace Dalravik.OSView
          
          public event Action<EventLog, EventLogEntry> OnEntryWritten;
 
-         public void Watch(LogType e)
+         public void Watch(LogType logType)
          {
              // A subscriber must be attached first; the assertion fails otherwise.
              Assert.NotNull(OnEntryWritten, "OnEventWritten event not set");
              
              // Logs are matched by name, so watching the same type again adds no second handler
              // and no duplicate entries.
-             if (!logs.Select(x => x.Log).Contains(e.ToString()))
+             if (!logs.Select(x => x.Log).Contains(logType.ToString()))
              {
-                 var eventLog = new EventLog() { Log = e.ToString() };
+                 var eventLog = new EventLog() { Log = logType.ToString() };
                  eventLog.EntryWritten += app_EntryWritten;
                  eventLog.EnableRaisingEvents = true;
                  logs.Add(eventLog);

@@ -7,14 +7,14 @@ namespace Dalravik.Quartz
     [Obsolete]
     public class CbTimer
     {
-        private readonly Timer microsoft;
+        private readonly Timer timer;
         private Action call;
 
         public CbTimer()
         {
             // Created with no due time, so nothing fires until Once or Repeat.
-            microsoft = new Timer(OnTime);
-            GC.KeepAlive(microsoft);
+            timer = new Timer(OnTime);
+            GC.KeepAlive(timer);
         }
 
         /// <summary>
@@ -27,19 +27,19 @@ namespace Dalravik.Quartz
             this.call = method;
             // Infinite period makes this a single tick; the result is the Timer.Change return
             // value.
-            return microsoft.Change(timeout, Timeout.Infinite);
+            return timer.Change(timeout, Timeout.Infinite);
         }
 
         public bool Repeat(Action method, int timeout)
         {
             Stop();
             this.call = method;
-            return microsoft.Change(timeout, timeout);
+            return timer.Change(timeout, timeout);
         }
 
         public bool Stop()
         {
-            return microsoft.Change(Timeout.Infinite, Timeout.Infinite);
+            return timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         private void OnTime(object obj)

@@ -8,13 +8,13 @@ namespace Dalravik.Quartz
     [Obsolete]
     public class CbTimer
     {
-        readonly Timer microsoft;
+        readonly Timer timer;
         Action call;
         public CbTimer()
         {
             // This constructor leaves the timer disarmed until Once or Repeat arms it.
-            microsoft = new Timer(new TimerCallback(OnTime));
-            GC.KeepAlive(microsoft);
+            timer = new Timer(new TimerCallback(OnTime));
+            GC.KeepAlive(timer);
         }
 
         public bool Once(Action method, int timeout)
@@ -23,7 +23,7 @@ namespace Dalravik.Quartz
             // time.
             Stop();
             call = method;
-            return microsoft.Change(timeout, Timeout.Infinite);
+            return timer.Change(timeout, Timeout.Infinite);
         }
         public bool Repeat(Action method, int timeout)
         {
@@ -31,11 +31,11 @@ namespace Dalravik.Quartz
             call = method;
             // A timeout of 0 sets period 0, which System.Threading.Timer treats as a single
             // callback.
-            return microsoft.Change(timeout, timeout);
+            return timer.Change(timeout, timeout);
         }
         public bool Stop()
         {
-            return microsoft.Change(Timeout.Infinite, Timeout.Infinite);
+            return timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         void OnTime(object obj)

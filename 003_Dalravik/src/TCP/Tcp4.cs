@@ -21,7 +21,7 @@ namespace Dalravik.TCP
         /// <summary>
         /// The largest block Read takes at once; a larger count is refused as a broken frame.
         /// </summary>
-        public int MaxBufSize { get; set; } = 1024 * 1024;
+        public int MaxBufSize { get; set; } = ConstUtils.ONE_MEGA_BYTES;
 
         public bool Connected => _client?.Connected ?? false;
 

@@ -340,8 +340,7 @@ namespace Dalravik.TCP
 			try
 			{
 				ChkTcpInfo();
-				IPAddress ipAddress = IPAddress.Any;
-				listener = new TcpListener(ipAddress, Port);
+				listener = new TcpListener(IPAddress.Any, Port);
 				listener.Start();
 				LogOrEvent("TCP LISTENING {0}", Port);
 				TcpClient client = listener.AcceptTcpClient();

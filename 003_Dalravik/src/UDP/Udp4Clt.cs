@@ -14,7 +14,7 @@ namespace Dalravik.UDP
 
         private const int MAX_UDP_SIZE = 2048;
         private MemoryBuffer all = (MemoryBuffer)ByteUnit.Mega.intOf(2);
-        private UdpClient U = new UdpClient();
+        private UdpClient _udp = new UdpClient();
         private IPEndPoint rcvip;
 
         public string IpAddr { get; set; }
@@ -39,13 +39,13 @@ namespace Dalravik.UDP
         /// </summary>
         public void Init()
         {
-            U.Ttl = TTL.shortOf();
-            U.DontFragment = false;
-            U.Connect(new IPEndPoint(IPAddress.Parse(IpAddr), PortNo));
+            _udp.Ttl = TTL.shortOf();
+            _udp.DontFragment = false;
+            _udp.Connect(new IPEndPoint(IPAddress.Parse(IpAddr), PortNo));
 
             // Timeout is in seconds and ReceiveTimeout in milliseconds, so 60 becomes 60000. Zero
             // or a negative value leaves the socket's timeout as it was.
-            if (Timeout > 0) { U.Client.ReceiveTimeout = Timeout.intOf() * 1000; }
+            if (Timeout > 0) { _udp.Client.ReceiveTimeout = Timeout.intOf() * 1000; }
         }
 
         /// <summary>
@@ -58,22 +58,22 @@ namespace Dalravik.UDP
             mb.PosBegin();
             for (int i = 0; i < n; i++)
             {
-                U.Send(mb.ReadBytes(MAX_UDP_SIZE), MAX_UDP_SIZE);
+                _udp.Send(mb.ReadBytes(MAX_UDP_SIZE), MAX_UDP_SIZE);
             }
             var bytesLast=mb.ReadBytesRest();
-            U.Send(bytesLast, bytesLast.Length);
+            _udp.Send(bytesLast, bytesLast.Length);
         }
 
         public virtual MemoryBuffer Read(int size)
         {
-            MemoryBuffer tmb;
+            MemoryBuffer result;
             try
             {
                 // Datagrams arrive whole, so the buffer can grow past size. The surplus is kept
                 // below for the next Read.
                 while (all.Pos < size)
                 {
-                    all.Append(U.Receive(ref rcvip));
+                    all.Append(_udp.Receive(ref rcvip));
                 }
 
                 int allLength= all.Pos;
@@ -85,10 +85,10 @@ namespace Dalravik.UDP
 
                 // With 3000 bytes buffered and size 2048, this returns 2048 bytes, moves 952 to
                 // the front and leaves Pos at 952.
-                tmb = (MemoryBuffer)all.ReadBytes(size);
-                var f2 = all.ReadBytes(allLength - size);
+                result = (MemoryBuffer)all.ReadBytes(size);
+                var rest = all.ReadBytes(allLength - size);
                 all.PosBegin();
-                all.Append(f2);
+                all.Append(rest);
             }
             catch (SocketException e)
             {
@@ -99,7 +99,7 @@ namespace Dalravik.UDP
                 throw;
             }
 
-            return tmb;
+            return result;
         }
     }
 }
