@@ -64,8 +64,7 @@ namespace FCAT
         {
             var ctt = Environment.ProcessorCount;
             // For 8 CPUs this gives "11110000".
-            var msk = string.Empty.PadLeft(ctt / 2, '0').PadLeft(ctt, '1');
-            return msk;
+            return string.Empty.PadLeft(ctt / 2, '0').PadLeft(ctt, '1');
         }
 
         string Last2Core()
@@ -73,8 +72,7 @@ namespace FCAT
             var ctt = Environment.ProcessorCount;
             // For 8 CPUs this gives "11000000". With fewer than 2 CPUs PadLeft gets a negative
             // width and throws.
-            var msk = string.Empty.PadLeft(ctt - 2, '0').PadLeft(ctt, '1');
-            return msk;
+            return string.Empty.PadLeft(ctt - 2, '0').PadLeft(ctt, '1');
         }
 
         Process Gcp { get => Process.GetCurrentProcess(); }
@@ -150,9 +148,9 @@ namespace FCAT
         {
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
 
-            var tickfreq = EnumExt.option(OptName.Idle, "2").intOf();
-            tickfreq = tickfreq < 1 ? 1 : tickfreq;
-            while (!MonitorExt.wait(tickfreq))
+            var cycleMs = EnumExt.option(OptName.Idle, "2").intOf();
+            cycleMs = cycleMs < 1 ? 1 : cycleMs;
+            while (!MonitorExt.wait(cycleMs))
             {
                 try
                 {

@@ -227,14 +227,14 @@ namespace FCAT
 
                  case CatSubCmd.WORD_LE:
                 {
-                    var lo = mb.ReadByte(); var hi = mb.ReadByte();
+                    var byteIdx = mb.ReadByte(); var value = mb.ReadByte();
                     if (cd == CatDevice.M.Code)
                     {
-                        M[offs * 2 + lo] = hi;
+                        M[offs * 2 + byteIdx] = value;
                     }
                     else if (cd == CatDevice.Y.Code)
                     {
-                        Yc[offs * 2 + lo] = hi;
+                        Yc[offs * 2 + byteIdx] = value;
                     }
                     break;
                 }

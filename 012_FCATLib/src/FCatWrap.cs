@@ -153,12 +153,12 @@ namespace FCATLib
         {
             _iocount = 0;
             byte[] bs = SendReply(CatCmd.GET_NetInfo, new byte[1]);
-            string json = $@"{bs.asciiOf(20127)}".unzip();
+            string netInfo = $@"{bs.asciiOf((int)Charset.ASCII)}".unzip();
             // The first three characters of the reply give the node count. The node lines follow
             // them, separated by newlines.
-            int nodecount = json.Substring(0, 3).intOf();
-            logger.I($"Network info ({nodecount}) node{Environment.NewLine}{json.Substring(3)}");
-            foreach (var node in json.Substring(3).split(Environment.NewLine))
+            int nodecount = netInfo.Substring(0, 3).intOf();
+            logger.I($"Network info ({nodecount}) node{Environment.NewLine}{netInfo.Substring(3)}");
+            foreach (var node in netInfo.Substring(3).split(Environment.NewLine))
             {
 				string type = node.Substring(0, 1);
 				string desc = node.Substring(1);
@@ -206,7 +206,7 @@ namespace FCATLib
         {
             _iocount++;
             byte[] bs = SendReply(CatCmd.GET_IOInfo, dio.AdpOrNumHW.toUshortBytes());
-            var str = $@"{bs.asciiOf(20127)}".unzip();
+            var str = $@"{bs.asciiOf((int)Charset.ASCII)}".unzip();
             string[] poList = str.Split('#');
             // Digital I/O bits are packed from the station's first word, 16 to a word. Bit 17 of
             // station 2 lands at word 41, bit 1.
@@ -256,8 +256,7 @@ namespace FCATLib
             qWrite.AppendLeUshort(slaveNo);
             qWrite.AppendLeUshort(mbxid);
             qWrite.Append(mbxsubid);
-            byte[] bs = SendReply(CatCmd.EOR_GetMailInt, qWrite.ToBytes);
-            return toInt32(bs);
+            return toInt32(SendReply(CatCmd.EOR_GetMailInt, qWrite.ToBytes));
 		}
 
         private static void MailboxSet(int slaveNo, int mbxid, int mbxsubid, int value)
@@ -276,20 +275,20 @@ namespace FCATLib
 			// MotorInfo must therefore run before motorList.Add, so the first motor gets index 0.
 			int motorindex = motorList.Count;
 			byte[] bs = SendReply(CatCmd.GET_IOInfo, motor.AdpOrNumHW.toUshortBytes());
-            var str = $@"{bs.asciiOf(20127)}".unzip();
+            var str = $@"{bs.asciiOf((int)Charset.ASCII)}".unzip();
             string[] poList = str.split("#");
             var pdorU32 = poList[0].split(",").Select(x => MotorY.Def.enumOf(x.intOf(true))).ToList();
             var pdotU32 = poList[1].split(",").Select(x => MotorX.Def.enumOf(x.intOf(true))).ToList();
             
-            // ppbit advances in the same order as the drive's RxPDO list, so the word addresses
+            // wordOfs advances in the same order as the drive's RxPDO list, so the word addresses
             // follow the mapping order. An entry that is not known here is asserted and does not
             // advance the offset.
-            for (int i = 0, ppbit = 0; i < pdorU32.Count; i++)
+            for (int i = 0, wordOfs = 0; i < pdorU32.Count; i++)
             {
                 // Each station owns WDR_SPACE (20) process-data words starting at station*20. For
                 // station 3 that is words 60..79. The control word takes one word, and each 32-bit
                 // object takes two.
-                var word = motor.AdpOrNumHW * WDR_SPACE + ppbit;
+                var word = motor.AdpOrNumHW * WDR_SPACE + wordOfs;
                 switch (pdorU32[i])
 					{
                     case MotorY.MY_CTL_: // 24640(6040), 2
@@ -298,7 +297,7 @@ namespace FCATLib
 							var bit = new CatBitBlock { Address = word, BitIndex = y.intOf(), Name = y.bitNameMotorY(motorindex) };
 							grpBitY.AddBitBlock(bit);
 						}
-						ppbit++;
+						wordOfs++;
                         break;
                     case MotorY.MY_POS_: // 24698(607a), 2
                     case MotorY.MY_PPV_: // 24705(6081), 2
@@ -307,11 +306,11 @@ namespace FCATLib
                     case MotorY.MY_DO_: // 24830(60fe), 2
                     case MotorY.MY_PVV_: // 24831(60ff), 2
                         grpWrdY.AddWordBlock(new CatWordBlock { Name = $"{pdorU32[i]}{motorindex}", Address = word, Point = 2 });
-                        ppbit += 2;
+                        wordOfs += 2;
                         break;
                     case MotorY.MY_OPM_: // 24672(6060), 1
                         grpWrdY.AddWordBlock(new CatWordBlock { Name = $"{pdorU32[i]}{motorindex}", Address = word, Point = 1 });
-                        ppbit++;
+                        wordOfs++;
                         break;
 					default:
                         false.assertTrue($"Unk PDOR=0x{pdorU32[i]:x}");
@@ -321,9 +320,9 @@ namespace FCATLib
             // TxPDO entries get addresses the same way as the outputs. The status word is
             // registered both as single bits and as a one-word block, so MX_STAT_ can be read
             // either way.
-            for (int i = 0, pdobit = 0; i < pdotU32.Count; i++)
+            for (int i = 0, wordOfs = 0; i < pdotU32.Count; i++)
             {
-				var word = motor.AdpOrNumHW * WDR_SPACE + pdobit;
+				var word = motor.AdpOrNumHW * WDR_SPACE + wordOfs;
 				switch (pdotU32[i])
                 {
                     case MotorX.MX_STAT_: // 24641(6041), 2
@@ -333,18 +332,18 @@ namespace FCATLib
 							grpBitX.AddBitBlock(bit);
 						}
                         grpWrdX.AddWordBlock(new CatWordBlock { Name = $"{pdotU32[i]}{motorindex}", Address = word, Point = 1 });
-						pdobit++;
+						wordOfs++;
 					    break;
                     case MotorX.MX_CPOS_: // 24676(6064), 4
                     case MotorX.MX_CVEL_: // 24684(606c), 4
                         grpWrdX.AddWordBlock(new CatWordBlock { Name = $"{pdotU32[i]}{motorindex}", Address = word, Point = 2 });
-                        pdobit += 2;
+                        wordOfs += 2;
 					    break;
                     case MotorX.MX_ERCD_: // 24639(603f), 2
                     case MotorX.MX_CTOQ_: // 24695(6077), 2
                     case MotorX.MX_OPM_: // 24673(6061), 1
                         grpWrdX.AddWordBlock(new CatWordBlock { Name = $"{pdotU32[i]}{motorindex}", Address = word, Point = 1 });
-						pdobit++;
+						wordOfs++;
 					    break;
                     case MotorX.MX_DI_: // 24829(60fd), 4
                         foreach (MotorHomeBitX x in Enum.GetValues(typeof(MotorHomeBitX)))
@@ -354,7 +353,7 @@ namespace FCATLib
 						}
                         // MX_DI_ is a 32-bit object, so it takes two words, but only the three low
                         // bits (negative limit, positive limit, home switch) are named.
-                        pdobit += 2;
+                        wordOfs += 2;
                         break;
                     default:
 						false.assertTrue($"Unk PDOT=0x{pdotU32[i]:x}");
@@ -380,8 +379,7 @@ namespace FCATLib
             qWrite.Append(0); // isResp
             if (bs.Length > 0) qWrite.Append(bs); 
             dp5.Send(ipe, qWrite.ToBytes);
-			var bs2 = dp5.Read();
-			return bs2;
+			return dp5.Read();
 		}
 
 		#region AXL API
@@ -507,7 +505,7 @@ namespace FCATLib
         public static List<int> AxmHomeMethodList(int axis)
         {
             int slaveNo = motorList[axis].AdpOrNumHW;
-            int mbxid = 0x60E3;
+            int mbxid = CANstd.HomeMethodList.intOf();
             int mbxsubid = 0x0;
             int valuesz = MailboxGet(slaveNo, mbxid, mbxsubid);
 			List<int> retv = new List<int>();
@@ -521,21 +519,21 @@ namespace FCATLib
 		}
 		public static void AxmSetHomeVel(int axis, int vel)
         {
-            MailboxSet(motorList[axis].AdpOrNumHW, 0x6099, 1, vel);
+            MailboxSet(motorList[axis].AdpOrNumHW, CANstd.HomeSpeed.intOf(), 1, vel);
         }
 		public static void AxmSetHomeVelAccel(int axis, int accel)
 		{
-			MailboxSet(motorList[axis].AdpOrNumHW, 0x609A, 0, accel);
+			MailboxSet(motorList[axis].AdpOrNumHW, CANstd.HomeAccel.intOf(), 0, accel);
 		}
 
 		public static int AxmHomeMethodGet(int axis)
         {
-            return MailboxGet(motorList[axis].AdpOrNumHW, 0x6098, 0);
+            return MailboxGet(motorList[axis].AdpOrNumHW, CANstd.HomeMethod.intOf(), 0);
 		}
 
         public static void AxmHomeMethodSet(int axis, int homeMethod)
         {
-            MailboxSet(motorList[axis].AdpOrNumHW, 0x6098, 0, homeMethod);
+            MailboxSet(motorList[axis].AdpOrNumHW, CANstd.HomeMethod.intOf(), 0, homeMethod);
 		}
 
         public static void AxmHome(int axis)

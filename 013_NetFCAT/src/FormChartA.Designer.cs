@@ -204,7 +204,7 @@ namespace NetFCAT
       this.ShowInTaskbar = false;
       this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
       this.Text = "Current velocity";
-      this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormCurrVel_FormClosing);
+      this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormChartA_FormClosing);
       this.Load += new System.EventHandler(this.Form_Load);
       ((System.ComponentModel.ISupportInitialize)(this.ch1)).EndInit();
       ((System.ComponentModel.ISupportInitialize)(this.numWait)).EndInit();

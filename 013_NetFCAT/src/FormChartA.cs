@@ -187,7 +187,7 @@ namespace NetFCAT
         Process.Start(IMG_FOLDER);
     }
 
-    private void FormCurrVel_FormClosing(object sender, FormClosingEventArgs e)
+    private void FormChartA_FormClosing(object sender, FormClosingEventArgs e)
     {
       dp5.Close(0);
     }

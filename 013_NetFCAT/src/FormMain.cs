@@ -1,5 +1,6 @@
 namespace NetFCAT
 {
+	using Dalravik;
 	using Dalravik.LINQ;
 	using Dalravik.PLC.CAT;
 	using Dalravik.UDP;
@@ -40,7 +41,7 @@ namespace NetFCAT
 			string list;
 			try
 			{
-				list = dp5.sendReply(CatCmd.LanList).asciiOf(20127).unzip();
+				list = dp5.sendReply(CatCmd.LanList).asciiOf((int)Charset.ASCII).unzip();
 			}
 			catch (System.Net.Sockets.SocketException x)
 			{
@@ -62,7 +63,7 @@ namespace NetFCAT
 			if (e.Node is NodeMT node)
 			{
 				// LanDetail is "rxIds#txIds".
-				var detail = dp5.sendReply(CatCmd.LanDetail, node.HybridNo.bs2u()).asciiOf(20127).unzip().Split('#');
+				var detail = dp5.sendReply(CatCmd.LanDetail, node.HybridNo.bs2u()).asciiOf((int)Charset.ASCII).unzip().Split('#');
 				selPdoT = detail.Length > 1 ? detail[1].split(",") : new string[0];
 			}
 		}

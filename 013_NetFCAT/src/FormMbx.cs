@@ -123,7 +123,7 @@ namespace NetFCAT
 
 		private void bHomeList_Click(object sender, EventArgs e)
 		{
-			numMbxId.Value = (decimal)CANstd.Homing_method_list.intOf();
+			numMbxId.Value = CANstd.Homing_method_list.intOf();
 			numMbxSubid.Value = 0;
 			bGet_Click(sender, e);
 			// Sub-index 0 gives the entry count. Zero or less yields an empty list. Each read
@@ -135,7 +135,7 @@ namespace NetFCAT
 				numMbxSubid.Value = k;
 				bGet_Click(sender, e);
 				// The short cast keeps the low 16 bits as signed, so a reply of 65535 lists as -1.
-				list.Add((int)(short)numMbxGet.Value.intOf());
+				list.Add((short)numMbxGet.Value.intOf());
 			}
 			MessageBox.Show(list.ToArray().logOf(","), "Home method list");
 		}

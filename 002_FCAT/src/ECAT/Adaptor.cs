@@ -134,8 +134,8 @@ namespace FCAT.ECAT {
             logger.I(Marshal.PtrToStringAnsi(pcap_lib_version()));
 
             // The option is in kilobytes, so the default 128 becomes a 131072-byte kernel buffer.
-            var optBufSizeM = EnumExt.option(OptName.BufSizeK, "128");
-            AssertExt.assertEqual(pcap_setbuff(opened, Dalravik.LINQ.NumberExt.intOf(optBufSizeM) * 1024), 0, "pcap_setbuff fail {0}", LastError);
+            var optBufSizeK = EnumExt.option(OptName.BufSizeK, "128");
+            AssertExt.assertEqual(pcap_setbuff(opened, Dalravik.LINQ.NumberExt.intOf(optBufSizeK) * 1024), 0, "pcap_setbuff fail {0}", LastError);
 
             #region pcap_setfilter
             // bpf_program is allocated unmanaged because pcap_compile writes the instruction

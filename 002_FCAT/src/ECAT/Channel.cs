@@ -102,7 +102,7 @@ namespace FCAT.ECAT {
                           LINQ.zBwrB(REG._981_DC_SYNC_ACT, new byte[1]));
         }
         public void DcSync0(int adp, uint delay) {
-            var systimeAf0 = (ulong)SendWait(dcSystime(8)).BodyRd.longu();
+            var systimeAf0 = SendWait(dcSystime(8)).BodyRd.longu();
             // Start time is the current system time plus the sync delay, rounded down to a cycle
             // boundary and advanced one cycle. Example with a 4 ms cycle (4000000 ns) and systime
             // 1000000000: 1100000000 / 4000000 = 275, times 4000000 is 1100000000, plus 4000000
@@ -113,7 +113,7 @@ namespace FCAT.ECAT {
         }
         void DcOnSync0() {
             SendWait(LINQ.zBwrL(REG._980_DC_CUC, 8));  // GhostClock - need initializing
-            var systimeAf0 = (ulong)SendWait(dcSystime(8)).BodyRd.longu();
+            var systimeAf0 = SendWait(dcSystime(8)).BodyRd.longu();
             // Same cycle-aligned start as DcSync0; each node then gets this start plus its own
             // port-0 delay so all SYNC0 pulses land together.
             var timeStart = DC_CYCL_TIME <= 0 ? systimeAf0 + DC_SYNC_DELAY : ((systimeAf0 + DC_SYNC_DELAY) / DC_CYCL_TIME) * DC_CYCL_TIME + DC_CYCL_TIME;
@@ -604,7 +604,7 @@ namespace FCAT.ECAT {
             var qw = QuickWatch.StartNew();
             if (OptName.CoeLook.option("0").boolOf()) {
                 NodeAll.Values.Where(x => x.RomMbxPtl.bitAndEq(1 << 2)).groupList(x => x.VendorProdVer)
-                        .Select(x => x.Value.First()).each(x => x.DefdCOE()).each(x => x.DefdPDO(7186)).each(x => x.DefdPDO(7187));
+                        .Select(x => x.Value.First()).each(x => x.DefdCOE()).each(x => x.DefdPDO(CatNode.SM2_PDO)).each(x => x.DefdPDO(CatNode.SM3_PDO));
                 logger.I("Predefined PDO mapping {0}", qw);
             }
             NodeAll.Values.Where(x => x.SuptCOE).each(x => {

@@ -66,7 +66,7 @@ namespace FCAT.ECAT
 			MB.AppendLeUshort(4 + body.Length);
 			MB.AppendLeUshort(0);
 			MB.Append(0);
-			MB.Append(2);
+			MB.Append(Type);
 			MB.Append(0);
 			MB.Append(last ? 1 : 0);
 			// Counts 32-byte blocks rounded up by one: a 40-byte body gives 40/32+1 = 2, and a
@@ -86,7 +86,7 @@ namespace FCAT.ECAT
 			MB.AppendLeUshort(62);
 			MB.AppendLeUshort(0);
 			MB.Append(0);
-			MB.Append(2);
+			MB.Append(Type);
 			MB.Append(2);       //Frame=IpReq
 			MB.Append(0);       //port     don't care at master req.
 			MB.AppendLeUshort(0);
@@ -120,7 +120,7 @@ namespace FCAT.ECAT
 			// The count takes bits 0-3 and the mask starts at bit 4, so a mask above 7 runs into
 			// the broadcast bit set below.
 			Int32 ftr = mfcnt | (mfmask << 4);
-			ftr = inhbBrcast ? (ftr | (Int32)0x80) : (ftr & (Int32)0x7f);
+			ftr = inhbBrcast ? (ftr | 0x80) : (ftr & 0x7f);
 			MB.Append(ftr);
 			MB.Append(0);
 			MB >>= 0;

@@ -33,9 +33,9 @@ namespace FCAT.EOEs {
         /// Raw UDP socket used only to send reply IPv4 packets back to the host sender with their
         /// original headers.
         /// </summary>
-        Socket L = new Socket(AddressFamily.InterNetwork, SocketType.Raw, System.Net.Sockets.ProtocolType.Udp);
+        Socket rawSck = new Socket(AddressFamily.InterNetwork, SocketType.Raw, System.Net.Sockets.ProtocolType.Udp);
         /// <summary>
-        /// Unbounded in practice; Udp5001 never waits on enqueue, so a slow node lets the queue
+        /// Unbounded in practice; ReadUdp never waits on enqueue, so a slow node lets the queue
         /// grow.
         /// </summary>
         TsQueue<Qdata> queue = new TsQueue<Qdata>(int.MaxValue);
@@ -44,10 +44,10 @@ namespace FCAT.EOEs {
         public void Open() {
             // Open must run once before traffic: it binds the port and starts the reader and the
             // queue worker threads.
-            L.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
+            rawSck.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, true);
             dp5.Bind(new IPEndPoint(IPAddress.Any, portNo));
             ThreadExt.thread(true, Queue);
-            ThreadExt.thread(true, Udp5001);
+            ThreadExt.thread(true, ReadUdp);
         }
         Stopwatch watch = new Stopwatch();
 
@@ -109,7 +109,7 @@ namespace FCAT.EOEs {
             return sgRt;
         }
 
-        void Udp5001() {
+        void ReadUdp() {
             while (true) {
                 try {
                     IPEndPoint ipe1;
@@ -141,10 +141,10 @@ namespace FCAT.EOEs {
                     // The last destination octet is both the node lookup key and the last byte of
                     // the node's MAC address. For example, a destination ending in .12 gives node
                     // 12 and MAC byte 0x0C.
-                    var ip4 = q1.To.Address.GetAddressBytes()[3];
-                    var cd2 = TcpNode.GetCatNode(ip4);
+                    var lastOctet = q1.To.Address.GetAddressBytes()[3];
+                    var cd2 = TcpNode.GetCatNode(lastOctet);
                     var arr = EOE.optEoeMac.copy(0, 6);
-                    arr[5] = ip4;
+                    arr[5] = lastOctet;
                     var paS = new PhysicalAddress(arr);
 
                     var eth = new EthernetPacket(Channel.adap.MacAdr, paS, EthernetType.IPv4);
@@ -223,7 +223,7 @@ namespace FCAT.EOEs {
                         logger.W("EOE UDP malformed message {0}", udp1.Bytes.hex(8, 10));
                     }
                     var bs1 = udp1.PayloadData;
-                    L.SendTo(ipr1.Bytes, qd.From);
+                    rawSck.SendTo(ipr1.Bytes, qd.From);
                     logE.I("<<<< {0,-16} {1} ({2}ms)", qd.To.Address, bs1.hex(10), watch.ElapsedMilliseconds);
                 }
             }

@@ -36,10 +36,10 @@ namespace FCAT.IO {
     public override void ParamROM(ParamAction action, ParamType type) {
       switch(action) {
       case ParamAction.Load:
-        MbxSetValue(0x1011, type.intOf(), "load".bytesOf(20127));
+        MbxSetValue(COMMstd.RestoreDefParams.intOf(), type.intOf(), "load".bytesOf((int)Charset.ASCII));
         break;
       case ParamAction.Save:
-        MbxSetValue(0x1010, type.intOf(), "save".bytesOf(20127));
+        MbxSetValue(COMMstd.StoreParams.intOf(), type.intOf(), "save".bytesOf((int)Charset.ASCII));
         break;
       }
     }

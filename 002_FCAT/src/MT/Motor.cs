@@ -88,7 +88,7 @@ namespace FCAT.MT {
         grp.each((x, idx) => {
           var sdoSize = SIZE.Wd2;
           var stdId = cia402[x];
-          var val = 0;
+          var subidx = 0;
           switch(stdId) {
           case CANstd._0x6060: // operation mode
           case CANstd._0x6098:
@@ -107,11 +107,11 @@ namespace FCAT.MT {
             rxsize += 4;
             break;
           }
-          // 60FE is mapped with a value of 1, unlike every other entry, which uses 0.
+          // 60FE is mapped at sub-index 1, unlike every other entry, which uses 0.
           if(stdId == CANstd._0x60FE) {
-            val = 1;
+            subidx = 1;
           }
-          MbxSetValue(grpId, idx+1, sdoSize.pdo(stdId, val));
+          MbxSetValue(grpId, idx+1, sdoSize.pdo(stdId, subidx));
         });
         MbxSetValue(grpId, 0, new byte[]{(byte)grp.Count});
         ++grp0;
@@ -140,7 +140,7 @@ namespace FCAT.MT {
         grp.each((x, idx) => {
           var sdoSize = SIZE.Wd2;
           var stdId = cia402[x];
-          var val = 0;
+          var subidx = 0;
           switch(stdId) {
           case CANstd._0x6061:
             sdoSize = SIZE.Byte;
@@ -156,7 +156,7 @@ namespace FCAT.MT {
             txsize += 4;
             break;
           }
-          MbxSetValue(grpId, idx+1, sdoSize.pdo(stdId, val));
+          MbxSetValue(grpId, idx+1, sdoSize.pdo(stdId, subidx));
         });
         MbxSetValue(grpId, 0, new byte[]{(byte)grp.Count});
         ++grp0;
@@ -168,10 +168,10 @@ namespace FCAT.MT {
     public override void ParamROM(ParamAction action, ParamType type) {
       switch(action) {
       case ParamAction.Load:
-        MbxSetValue(0x1011, type.intOf(), "load".bytesOf(20127));
+        MbxSetValue(COMMstd.RestoreDefParams.intOf(), type.intOf(), "load".bytesOf((int)Charset.ASCII));
         break;
       case ParamAction.Save:
-        MbxSetValue(0x1010, type.intOf(), "save".bytesOf(20127));
+        MbxSetValue(COMMstd.StoreParams.intOf(), type.intOf(), "save".bytesOf((int)Charset.ASCII));
         break;
       }
     }
@@ -186,7 +186,7 @@ namespace FCAT.MT {
       base.OnAfterOP();
       // Clears the fault-reset bit (bit 7) after entering OP, so a later rising edge can trigger a
       // reset.
-      Off_6040(7);   // MOTOR_FAULT_RESET
+      Off_6040(FALT7);   // MOTOR_FAULT_RESET
     }
     
     public virtual void Jog(int action) {
@@ -277,30 +277,30 @@ namespace FCAT.MT {
       }
       // Clears the whole low control byte so the enable sequence starts from a known state.
       MapYe[FmRxAddr] = 0;
-      On__6040(1);
-      On__6040(2);
-      Off_6040(6);
+      On__6040(VOLT1);
+      On__6040(QSTP2);
+      Off_6040(ABS6);
       // Two cycle ends: the cycle running now may have taken the outputs before the shutdown
       // pattern was set, so only the next one surely carries it.
       WaitLWRD(2);
     
       // Enable-operation bits are set one cycle after the shutdown pattern, because the drive must
       // pass through its intermediate state first.
-      On__6040(0); 
-      On__6040(3); 
+      On__6040(SWCH0); 
+      On__6040(OPRT3); 
     }
     
     public void ServoOFF() {
-      Off_6040(0);
-      Off_6040(1);
-      Off_6040(3);
+      Off_6040(SWCH0);
+      Off_6040(VOLT1);
+      Off_6040(OPRT3);
     }
     
     public void FaultRst() {
       //6040 = 128(7)
-      On__6040(7);
+      On__6040(FALT7);
       WaitLWRD(2);
-      Off_6040(7);
+      Off_6040(FALT7);
     }
     
     [MethodImplAttribute(MethodImplOptions.Synchronized)]
@@ -339,26 +339,26 @@ namespace FCAT.MT {
       MapYe[addr]&= OFFs[bitIdx];
     }
   
-    protected int TX_PDO0 = 6656; //0x1A00;
-    protected int RX_PDO0 = 5632; //0x1600;
+    protected int TX_PDO0 = COMMstd.TxPDO1.intOf(); //0x1A00;
+    protected int RX_PDO0 = COMMstd.RxPDO1.intOf(); //0x1600;
     /// <summary>
     /// Pulses new-setpoint (bit 4) for about two cycles so the drive sees a rising edge.
     /// </summary>
     void On__6040_MOVE4_W2_Off() {
-      On__6040(4);
+      On__6040(NSTP4);
       WaitLWRD(2);
-      Off_6040(4);
+      Off_6040(NSTP4);
     }
     protected void Off_6040_MOVE4_W2() {
-      Off_6040(4);
+      Off_6040(NSTP4);
       WaitLWRD(2);
     }
     [MethodImplAttribute(MethodImplOptions.Synchronized)]
     public void HaltON(){
-      On__6040(8);
+      On__6040(HALT8);
     }
     public virtual void HaltOFF(){
-      Off_6040(8);
+      Off_6040(HALT8);
     }
     
     [MethodImplAttribute(MethodImplOptions.Synchronized)]
@@ -366,9 +366,9 @@ namespace FCAT.MT {
       //6060 = 1 
       CmdMode = MotorMode.PP;
       Off_6040_MOVE4_W2();
-      Off_6040(5);
+      Off_6040(IMMD5);
       HaltOFF();
-      Off_6040(9);
+      Off_6040(SETP9);
       On__6040_MOVE4_W2_Off();
     }
   
@@ -376,25 +376,25 @@ namespace FCAT.MT {
     public void MoveToOvd() {
       //6060 = 1
       CmdMode = MotorMode.PP;
-      Off_6040(4);
+      Off_6040(NSTP4);
       WaitLWRD(1);
       HaltOFF();
-      On__6040(5);
+      On__6040(IMMD5);
       // If the previous setpoint acknowledge is still set, the code toggles bit 4 to clear it
       // first. The assert then requires it to be clear before the new edge.
       if(SetPtAckPP) {
-        Off_6040(9);
-        On__6040(4);
+        Off_6040(SETP9);
+        On__6040(NSTP4);
         WaitLWRD(2);
-        Off_6040(4);
+        Off_6040(NSTP4);
         WaitSetPtOff(5);
       }
       SetPtAckPP.assertFalse("!SetPtAck fail");
-      On__6040(4);
+      On__6040(NSTP4);
       // Waits up to 10 cycles for the acknowledge. Bit 4 is then dropped whether or not the
       // acknowledge came.
       WaitSetPtOn(10);
-      Off_6040(4);
+      Off_6040(NSTP4);
     }
     private void WaitSetPtOff(int count){
       for(var retry =0; retry < count && SetPtAckPP; ++retry) {
@@ -411,9 +411,9 @@ namespace FCAT.MT {
       //6060 = 1
       CmdMode = MotorMode.PP;
       Off_6040_MOVE4_W2();
-      Off_6040(5);
+      Off_6040(IMMD5);
       HaltOFF();
-      On__6040(9);
+      On__6040(SETP9);
       On__6040_MOVE4_W2_Off();
     }
   
@@ -521,7 +521,7 @@ namespace FCAT.MT {
       HaltOFF();
       Off_6040_MOVE4_W2();
       // Unlike the base Home, this leaves bit 4 set after starting homing.
-      On__6040(4);
+      On__6040(NSTP4);
     }
   }
 
