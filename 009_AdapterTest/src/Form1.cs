@@ -173,7 +173,7 @@ namespace Adapter.Test
 
             if (!mqc.Connected) return;
 
-            // 4. Send
+            // Send
             MQMessage mts = new MQMessage();
 
             // The whole sample text goes in as one unnamed field, unlike bFormat_Click, which adds
@@ -199,7 +199,7 @@ namespace Adapter.Test
         {
             if (!mqc.Connected) return;
 
-            // 3. Make Message
+            // Make Message
             MQMessage mts = new MQMessage();
 
             mts.AddField("cmd", "BIN");

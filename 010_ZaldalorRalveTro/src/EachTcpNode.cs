@@ -46,22 +46,22 @@ namespace Zaldalor.RalveTro {
             //: header
             _sp.Read(10);
             //: L port head
-            int lh = 10;
+            int nameLength = 10;
             MemoryBuffer mmr = (MemoryBuffer)_sp.Read(11);
-            byte deviceName = mmr.ReadByte();
+            byte deviceCode = mmr.ReadByte();
             bool isBitData = mmr.ReadByte() == 88;//'X' bit or byte  (W,B,X)
-            int addr = mmr.ReadAscii(lh - 3).intOf();
+            int addr = mmr.ReadAscii(nameLength - 3).intOf();
             int len = mmr.ReadLeUshort();
             byte[] data = _sp.Read(len);
             if (isBitData) {
-                MapUtils.WriteBit(deviceName, addr, data[0] == 1);
+                MapUtils.WriteBit(deviceCode, addr, data[0] == 1);
 
                 int wIndex = addr / 16;
                 int bIndex = addr - wIndex * 16;
-                mf._OnBitChange(deviceName, wIndex, bIndex, data[0] == 1);
+                mf._OnBitChange(deviceCode, wIndex, bIndex, data[0] == 1);
             } else {
-                MapUtils.WriteWord(deviceName, addr, data);
-                mf._OnWordChanged(deviceName, addr / 2, data);
+                MapUtils.WriteWord(deviceCode, addr, data);
+                mf._OnWordChanged(deviceCode, addr / 2, data);
             }
             byte[] head = new byte[20 + 10];
             head[16] = 0x0A;
@@ -71,18 +71,18 @@ namespace Zaldalor.RalveTro {
             //: header
             _sp.Read(10);
             //: L port info
-            int lh = 10 + 0;
+            int nameLength = 10 + 0;
             MemoryBuffer mmr = (MemoryBuffer)_sp.Read(11);
-            int deviceName = mmr.ReadByte();
+            int deviceCode = mmr.ReadByte();
             mmr.ReadBytes(1);
-            int addr = mmr.ReadAscii(lh - 3).intOf();
+            int addr = mmr.ReadAscii(nameLength - 3).intOf();
             int len = mmr.ReadLeUshort();
-            byte[] data = MapUtils.ReadMemory(deviceName, addr, len);
+            byte[] data = MapUtils.ReadMemory(deviceCode, addr, len);
             //: head
-            byte[] ch = new byte[30 + 2];
+            byte[] head = new byte[30 + 2];
             ushort replyLen = (ushort)(data.Length + 12);
-            BitConverter.GetBytes(replyLen).CopyTo(ch, 16);
-            _sp.Send(ch);
+            BitConverter.GetBytes(replyLen).CopyTo(head, 16);
+            _sp.Send(head);
 
             _sp.Send(data);
         }

@@ -43,8 +43,7 @@ namespace Zaldalor.RalveTro {
             };
             List<Group> grpList = new List<Group>();
 
-            string[] sections = iniu.GetSectionNames();
-            foreach (string sn in sections) {
+            foreach (string sn in iniu.GetSectionNames()) {
                 string[] snArray = sn.Split('/');
                 Assert.IsTrue(snArray.Length >= 3, "Invalid Device --> [Device/B or W/GroupName] ({0})", sn);
 
@@ -59,8 +58,7 @@ namespace Zaldalor.RalveTro {
                 if (snArray.Length.Equals(4)) {
                     grp.SplitGapPointSize = snArray[3].intOf();
                 }
-                string[] keys = iniu.GetKeyNames(sn);
-                foreach (string k in keys) {
+                foreach (string k in iniu.GetKeyNames(sn)) {
                     string v = iniu.GetString(sn, k, string.Empty);
                     Assert.IsTrue(v.Length > 0, "Invalid Map Definition");
 

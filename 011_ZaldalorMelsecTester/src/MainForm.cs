@@ -117,8 +117,7 @@ namespace Zaldalor.MelsecTester
         }
         private void toolMonitor_Click(object sender, EventArgs e)
         {
-            var dr = new Zaldalor.MelsecTester.MonitorComm(this).ShowDialog(this);
-            if (dr == DialogResult.OK)
+            if (new Zaldalor.MelsecTester.MonitorComm(this).ShowDialog(this) == DialogResult.OK)
             {
                 DisableListenAndMonitor();
 
@@ -923,18 +922,18 @@ namespace Zaldalor.MelsecTester
             if (v == null) return;
             // The click flips the bit. A displayed "0" becomes "1", and anything else becomes "0".
             var on = v.Equals("0");
-            var mem = (string)dgv["bName", e.RowIndex].Value;
+            var name = (string)dgv["bName", e.RowIndex].Value;
             var setVal = on ? "1" : "0";
             dgv["bValue", e.RowIndex].Value = setVal;
-            if (!_kvBlock.ContainsKey(mem)) return;
-            var meml = _kvBlock[mem] as BitBlock;
-            meml.IsBitOn = setVal.Equals("1");
-            dgv["bChange", e.RowIndex].Value = meml.IsBitOn ? "ON" : "OFF";
+            if (!_kvBlock.ContainsKey(name)) return;
+            var bit = _kvBlock[name] as BitBlock;
+            bit.IsBitOn = setVal.Equals("1");
+            dgv["bChange", e.RowIndex].Value = bit.IsBitOn ? "ON" : "OFF";
             // A bit is written as one byte, 1 or 0. The first argument to WriteMemory is true for
             // bits and false for words.
-            var buf = meml.IsBitOn ? (byte)1 : (byte)0;
-            MapUtils.WriteMemory(true, meml.Device.Code, meml.Address, new[] { buf });
-            logger.I(meml);
+            var buf = bit.IsBitOn ? (byte)1 : (byte)0;
+            MapUtils.WriteMemory(true, bit.Device.Code, bit.Address, new[] { buf });
+            logger.I(bit);
         }
         private void gridWord_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
@@ -943,21 +942,21 @@ namespace Zaldalor.MelsecTester
             // wValue.
             if (e.ColumnIndex != 5) return;
 
-            var mem = (string)dgvW["wName", e.RowIndex].Value;
-            if (mem == null) return;
-            if (!_kvBlock.ContainsKey(mem)) return;
-            var meml = _kvBlock[mem] as SlmpWordBlock;
+            var name = (string)dgvW["wName", e.RowIndex].Value;
+            if (name == null) return;
+            if (!_kvBlock.ContainsKey(name)) return;
+            var word = _kvBlock[name] as SlmpWordBlock;
             string val = (string)dgvW["wValue", e.RowIndex].Value;
             // A cleared cell means "0" for numeric blocks and an empty string for the others.
-            if (val == null) val = meml.IsNumeric ? "0" : "";
-            if (meml.IsAscii)
+            if (val == null) val = word.IsNumeric ? "0" : "";
+            if (word.IsAscii)
             {
                 // ASCII words keep two characters per point. For example, Point 4 allows 8
                 // characters, so "ABCDEFGHIJ" is stored as "ABCDEFGH".
-                if (val.Length > meml.Point * 2) val = val.Substring(0, meml.Point * 2);
+                if (val.Length > word.Point * 2) val = val.Substring(0, word.Point * 2);
             }
-            meml.Value = val;
-            MapUtils.WriteMemory(false, meml.Device.Code, meml.Address, meml.Encode);
+            word.Value = val;
+            MapUtils.WriteMemory(false, word.Device.Code, word.Address, word.Encode);
         }
         #endregion
 
@@ -1018,8 +1017,7 @@ namespace Zaldalor.MelsecTester
             console.ChangeFontColor(Color.Brown);
 
             logger.I("{0} Changed", block);
-            var rows = dgvB.Rows;
-            foreach (DataGridViewRow x in rows)
+            foreach (DataGridViewRow x in dgvB.Rows)
             {
                 if (!x.Cells["bName"].Value.Equals(block.Name)) continue;
 
@@ -1033,8 +1031,7 @@ namespace Zaldalor.MelsecTester
             console.ChangeFontColor(Color.Blue);
 
             logger.I("{0} Changed", block);
-            var rows = dgvW.Rows;
-            foreach (DataGridViewRow x in rows)
+            foreach (DataGridViewRow x in dgvW.Rows)
             {
                 if (!x.Cells["wName"].Value.Equals(block.Name)) continue;
 
@@ -1101,19 +1098,19 @@ namespace Zaldalor.MelsecTester
             // GetClipboardContent returns null when no cell is selected. Otherwise the selected
             // text is copied and echoed in the status bar.
             if (dgvB.GetClipboardContent() == null) return;
-            var agcc = dgvB.GetClipboardContent().GetText();
+            var text = dgvB.GetClipboardContent().GetText();
 
-            lblUserNote.Text = string.Format("[{0}] clipboard copied", agcc);
-            Clipboard.SetDataObject(agcc);
+            lblUserNote.Text = string.Format("[{0}] clipboard copied", text);
+            Clipboard.SetDataObject(text);
         }
 
         private void gridWord_MouseDoubleClick(object sender, MouseEventArgs e)
         {
             if (dgvW.GetClipboardContent() == null) return;
-            var wgcc = dgvW.GetClipboardContent().GetText();
+            var text = dgvW.GetClipboardContent().GetText();
 
-            lblUserNote.Text = string.Format("[{0}] clipboard copied", wgcc);
-            Clipboard.SetDataObject(wgcc);
+            lblUserNote.Text = string.Format("[{0}] clipboard copied", text);
+            Clipboard.SetDataObject(text);
         }
     }
 }
