@@ -104,9 +104,8 @@ namespace Dalravik.SECSFlow.Core.Object {
         /// </summary>
         public Enum EnumValue {
             set {
-                var a = value;
-                Comment = a.ToString();
-                IntValue = a.intOf();
+                Comment = value.ToString();
+                IntValue = value.intOf();
             }
         }
 
